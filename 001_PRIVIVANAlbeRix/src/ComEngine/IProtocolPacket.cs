@@ -1,0 +1,6 @@
+namespace PRIVIVAN.AlbeRix.ComEngine {
+    public interface IProtocolPacket {
+        byte[] GetRawPacket();
+        byte[] GetPacketData();
+    }
+}

@@ -1,0 +1,7 @@
+using System.Collections.Generic;
+
+namespace PRIVIVAN.AlbeRix.ComLinks {
+    public interface IComLinkCaps {
+        IDictionary<string, object> Capabilites { get; }
+    }
+}

@@ -1,0 +1,5 @@
+namespace PRIVIVAN.AlbeRix.ComLinks {
+    public interface IComLinkData {
+        byte[] DeviceData { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace PRIVIVAN.AlbeRix.Config
+{
+    public interface IConfigSectionConverter
+    {
+        ConfigSection ToConfigSection();
+    }
+}

@@ -1,0 +1,12 @@
+namespace PRIVIVAN.AlbeRix.Controllers
+{
+    public enum ControllerState
+    {
+        NotAvailable,
+        Connecting,
+        Connected,
+        Disconnecting,
+        Disconnected,
+        Error
+    }
+}

@@ -1,0 +1,4 @@
+namespace PRIVIVAN.AlbeRix.Controllers
+{
+    public delegate void ControllerStateChangedDelegate(IController controller, ControllerStateChangedEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace PRIVIVAN.AlbeRix.Controllers.DataRequester
+{
+    public delegate void RequesterDataItemEventDelegate(object source, RequesterDataItemEventArgs eventArgs);
+}

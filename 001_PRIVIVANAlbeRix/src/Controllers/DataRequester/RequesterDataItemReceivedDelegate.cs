@@ -1,0 +1,4 @@
+namespace PRIVIVAN.AlbeRix.Controllers.DataRequester
+{
+    public delegate void RequesterDataItemReceivedDelegate(object source, RequesterDataItem item);
+}

@@ -1,0 +1,4 @@
+namespace PRIVIVAN.AlbeRix.Controllers.DataRequester
+{
+    public delegate void RequesterDataNotReceivedDelegate(object source, RequesterDataItem item);
+}

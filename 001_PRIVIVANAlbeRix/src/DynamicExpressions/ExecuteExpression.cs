@@ -1,0 +1,4 @@
+namespace PRIVIVAN.AlbeRix.DynamicExpressions
+{
+    public delegate R ExecuteExpression<R>();
+}

@@ -1,0 +1,11 @@
+namespace PRIVIVAN.AlbeRix.Platform
+{
+    public static class Platform
+    {
+        public enum StorageType
+        {
+            Local,
+            Private
+        }
+    }
+}

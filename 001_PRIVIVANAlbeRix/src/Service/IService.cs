@@ -1,0 +1,7 @@
+namespace PRIVIVAN.AlbeRix.Service
+{
+    public interface IService
+    {
+        string Name { get; }
+    }
+}

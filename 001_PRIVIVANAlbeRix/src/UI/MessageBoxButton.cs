@@ -1,0 +1,10 @@
+namespace PRIVIVAN.AlbeRix.UI
+{
+    public enum MessageBoxButton
+    {
+        Ok,
+        OkCancel,
+        YesNo,
+        YesNoCancel
+    }
+}

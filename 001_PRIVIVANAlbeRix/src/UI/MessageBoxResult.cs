@@ -1,0 +1,10 @@
+namespace PRIVIVAN.AlbeRix.UI
+{
+    public enum MessageBoxResult
+    {
+        Ok,
+        Cancel,
+        Yes,
+        No
+    }
+}

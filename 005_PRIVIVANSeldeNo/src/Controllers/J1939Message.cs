@@ -1,0 +1,15 @@
+using PRIVIVAN.AlbeRix.Controllers.J1939.Services;
+
+namespace PRIVIVAN.SeldeNo.Controllers
+{
+    public abstract class J1939Message
+    {
+        public J1939Message(byte[] data)
+        {
+        }
+
+        public abstract int MessagePgn { get; }
+
+        public abstract void InitFromData(byte[] data);
+    }
+}

@@ -1,0 +1,23 @@
+using PRIVIVAN.AlbeRix.Controllers;
+using PRIVIVAN.AlbeRix.Service;
+using PRIVIVAN.AlbeRix.Service.Reflash;
+using System;
+
+namespace PRIVIVAN.SeldeNo.Services
+{
+  public enum ReflashState
+  {
+    Idle,
+    Running,
+    Complete,
+    Message,
+    Error
+  }
+
+  public interface IReflashService : IService
+  {
+    event Action<ReflashStatus> Status;
+
+    void Flash(IController controller, string file);
+  }
+}

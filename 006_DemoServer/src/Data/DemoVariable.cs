@@ -1,0 +1,17 @@
+using DemoServer.Data.DemoData;
+using PRIVIVAN.AlbeRix.Utility;
+
+namespace DemoServer.Data
+{
+    interface IVariable
+    {
+        #region Properties
+        string Name { get; }
+        #endregion
+    }
+
+    interface IValueExpression
+    {
+        byte EvalByte(params object[] args);
+    }
+}

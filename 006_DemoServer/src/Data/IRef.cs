@@ -1,0 +1,9 @@
+using PRIVIVAN.AlbeRix.Utility;
+
+namespace DemoServer.Data
+{
+    interface IRef : IVariable
+    {
+        IValue GetValue(string name);
+    }   
+}

@@ -1,0 +1,21 @@
+using System.Xml.Linq;
+
+namespace DemoServer.DemoAppXml.XmlTypes
+{
+    class XmlBit : BaseXmlTypeData
+    {
+        public static readonly string TagName = "bit";
+
+        public XmlBit(XElement element)
+            : base(element)
+        {
+        }
+
+        public static XmlBit Parse(XElement element)
+        {
+            XmlBit result = new XmlBit(element);
+            
+            return result; 
+        }
+    }
+}

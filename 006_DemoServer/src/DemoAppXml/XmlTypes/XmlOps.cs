@@ -1,0 +1,9 @@
+using PRIVIVAN.AlbeRix.DigitalNetwork;
+
+namespace DemoServer.DemoAppXml.XmlTypes
+{
+    class XmlOps : BaseXmlTypeCollection<BaseXmlTypeOp>
+    {
+        public static readonly string TagName = "ops";
+    }
+}

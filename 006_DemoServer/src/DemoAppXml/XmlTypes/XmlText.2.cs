@@ -1,0 +1,15 @@
+using System.Xml.Linq;
+
+namespace DemoServer.DemoAppXml.XmlTypes
+{
+    internal class XmlText : BaseXmlTypeData
+    {
+        public static readonly string TagName = "text";
+        public XmlText(XElement element) : base(element) { }
+
+        public static XmlText Parse(XElement element)
+        {
+            return new XmlText(element);
+        }
+    }
+}
