@@ -281,15 +281,6 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
         }
     }
 
-    public enum SecurityEntityType
-    {
-        CertAuth = 0x00,
-        SecFunc = 0x01,
-        Key = 0x02,
-        Reserved = 0x0F
-    }
-
-
     /// <summary>
     /// J1939 DM18: DataSecurity Parameter. 
     /// </summary>

@@ -28,19 +28,4 @@ namespace DemoServer.DemoAppXml.XmlTypes
             return result;
         }
     }
-
-    class XmlSendPgn : BaseXmlTypeOp
-    {
-        public static readonly string TagName = "sendpgn";
-        public string Pgn { get; private set; }
-
-        public static XmlSendPgn Parse(XElement element)
-        {
-            XmlSendPgn result = new XmlSendPgn();
-
-            result.Pgn = GetAttribute("pgn", element, true);
-
-            return result;
-        }
-    }
 }
