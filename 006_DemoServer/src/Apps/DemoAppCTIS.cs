@@ -235,7 +235,7 @@ namespace DemoServer.Apps
         private void Ctis_PacketReceived(DemoController controller, J1939Packet packet)
         {
             // respong to Seldelio Bus Requests
-            if (packet.PduFormat == PduFormat.Pdu1)
+            if (packet.PduFormat == PduFormat.PDU1)
             {
                 // PS == 255 or == my Source Address
                 if (packet.Ps == 255 || packet.Ps == controller.SourceAddress)

@@ -4,17 +4,16 @@ using PRIVIVAN.AlbeRix.ComLinks.RP1210;
 using PRIVIVAN.AlbeRix.EndPoints;
 using PRIVIVAN.AlbeRix.EndPoints.RP1210;
 using PRIVIVAN.AlbeRix.Net;
-using PRIVIVAN.AlbeRix.Utility;
 using DemoServer.Data;
 using DemoServer.Data.Refs;
-using DemoServer.Data.Variables;
+using static DemoServer.Data.Variables;
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using PRIVIVAN.AlbeRix.Logging;
-using DemoServer.Data.DemoData;
+using static DemoServer.Data.DemoData;
 using PRIVIVAN.AlbeRix;
 
 namespace DemoServer.Apps
@@ -157,7 +156,7 @@ namespace DemoServer.Apps
             ControllerState state;
             if (States.TryGetValue(controller.SourceAddress, out state))
             {
-                if (packet.PduFormat == PduFormat.Pdu1)
+                if (packet.PduFormat == PduFormat.PDU1)
                 {
                     if (packet.Ps == 0xFF || packet.Ps == controller.SourceAddress)
                     {
@@ -219,11 +218,11 @@ namespace DemoServer.Apps
                 };
                 if (packet.Data.Length > 8)
                 {
-                    if (packet.PduFormat == PduFormat.Pdu1)
+                    if (packet.PduFormat == PduFormat.PDU1)
                     {
                         destAddress = packet.Ps;
                     }
-                    else if (packet.PduFormat == PduFormat.Pdu2)
+                    else if (packet.PduFormat == PduFormat.PDU2)
                     {
                         destAddress = 0xFF;
                     }

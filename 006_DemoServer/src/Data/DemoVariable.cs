@@ -1,5 +1,4 @@
-using DemoServer.Data.DemoData;
-using PRIVIVAN.AlbeRix.Utility;
+using static DemoServer.Data.DemoData;
 
 namespace DemoServer.Data
 {

@@ -1,5 +1,3 @@
-using PRIVIVAN.AlbeRix.Utility;
-
 namespace DemoServer.Data
 {
     interface IValue : IVariable

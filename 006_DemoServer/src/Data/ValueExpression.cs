@@ -11,7 +11,7 @@ namespace DemoServer.Data
     /// ValueExpression.Create(typeof(Type), equationString)
     /// evaluate with ((ValueExpression)ValueExpObject).EvalByte(arg1, arg2,....argN)
     /// </summary>
-    internal class ValueExpression : IValueExpression
+    internal class ValueExpression : IValueExpression, IValue
     {
         private object Expression { get; set; }
 

@@ -1,0 +1,3 @@
+using PRIVIVAN.AlbeRix.Application;
+
+[assembly: PrimaryApp("DemoServer.DemoServerApp, DemoServer", "DemoServer.DemoServerConfig, DemoServer")]
