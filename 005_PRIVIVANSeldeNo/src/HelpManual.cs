@@ -1,6 +1,6 @@
 using System;
 using System.Diagnostics;
-using PRIVIVAN.AlbeRix.Logging.Log;
+using PRIVIVAN.AlbeRix.Logging;
 
 namespace PRIVIVAN.SeldeNo
 {

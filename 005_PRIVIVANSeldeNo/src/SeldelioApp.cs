@@ -17,7 +17,7 @@ using PRIVIVAN.AlbeRix.Controllers;
 using PRIVIVAN.AlbeRix.EndPoints;
 using PRIVIVAN.AlbeRix.EndPoints.RP1210;
 using PRIVIVAN.AlbeRix.Logging;
-using PRIVIVAN.AlbeRix.Base.Error;
+using static PRIVIVAN.AlbeRix.Base.Error;
 using PRIVIVAN.AlbeRix.Simulation;
 using PRIVIVAN.AlbeRix.Simulation.Network;
 using PRIVIVAN.AlbeRix.UI.AppWindow;

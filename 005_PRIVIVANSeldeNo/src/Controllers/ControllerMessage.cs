@@ -1,5 +1,4 @@
 using PRIVIVAN.AlbeRix.Controllers.J1939;
-using PRIVIVAN.AlbeRix.Controllers.J1939.Services;
 
 namespace PRIVIVAN.SeldeNo.Controllers
 {

@@ -1,4 +1,3 @@
-using PRIVIVAN.AlbeRix.Controllers.J1939.Services;
 
 namespace PRIVIVAN.SeldeNo.Controllers
 {

@@ -1,11 +1,9 @@
 using PRIVIVAN.AlbeRix;
 using PRIVIVAN.AlbeRix.Data;
-using PRIVIVAN.AlbeRix.Data.Conversion;
 using PRIVIVAN.AlbeRix.Data.AppDatabase;
 using System.Collections.Generic;
 using System.Security;
 
-using PRIVIVAN.AlbeRix.Device;
 using PRIVIVAN.AlbeRix.Data.DBStore;
 
 namespace PRIVIVAN.SeldeNo.Data

@@ -1,6 +1,5 @@
 using PRIVIVAN.AlbeRix.Controllers;
 using PRIVIVAN.AlbeRix.Service;
-using PRIVIVAN.AlbeRix.Service.Reflash;
 using System;
 
 namespace PRIVIVAN.SeldeNo.Services

@@ -9,17 +9,14 @@ using PRIVIVAN.AlbeRix.Controllers;
 using PRIVIVAN.AlbeRix.Controllers.DataRequester;
 using PRIVIVAN.AlbeRix.Logging;
 using PRIVIVAN.AlbeRix.Service.EcuId;
-using PRIVIVAN.AlbeRix.Service.Parameters;
 using PRIVIVAN.SeldeNo.Controllers.Bus.Services;
-using PRIVIVAN.AlbeRix.Database.Service;
-using PRIVIVAN.AlbeRix.Service.PgnMessage;
 using PRIVIVAN.AlbeRix.Service.TroubleCode;
 using PRIVIVAN.AlbeRix;
 using PRIVIVAN.AlbeRix.Application;
 using PRIVIVAN.SeldeNo.Controllers.Bus.Messages;
 using PRIVIVAN.AlbeRix.Base;
 using PRIVIVAN.SeldeNo.Properties;
-using PRIVIVAN.SeldeNo.Unit.UnitSystem;
+using static PRIVIVAN.SeldeNo.Unit.UnitSystem;
 
 namespace PRIVIVAN.SeldeNo.Controllers.Bus
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Xml.Linq;
 using PRIVIVAN.AlbeRix.Application;
 using PRIVIVAN.AlbeRix.Base;
 using PRIVIVAN.AlbeRix.ComEngine.J1939;
@@ -11,14 +12,12 @@ using PRIVIVAN.AlbeRix.Controllers.DataRequester;
 using PRIVIVAN.AlbeRix.Logging;
 using PRIVIVAN.AlbeRix.Service;
 using PRIVIVAN.AlbeRix.Service.EcuId;
-using PRIVIVAN.AlbeRix.Service.Manager;
 using PRIVIVAN.AlbeRix.Service.TroubleCode;
-using PRIVIVAN.SeldeNo.Application;
 using PRIVIVAN.SeldeNo.Controllers.CTIS.Messages;
 using PRIVIVAN.SeldeNo.Controllers.CTIS.Services;
 using PRIVIVAN.SeldeNo.Properties;
 using PRIVIVAN.SeldeNo.Unit;
-using PRIVIVAN.SeldeNo.Unit.UnitSystem;
+using static PRIVIVAN.SeldeNo.Unit.UnitSystem;
 
 namespace PRIVIVAN.SeldeNo.Controllers.CTIS
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Xml.Linq;
 using PRIVIVAN.AlbeRix.Logging;
-using PRIVIVAN.AlbeRix.Logging.Log;
+using static PRIVIVAN.AlbeRix.Logging.Log;
 
 namespace PRIVIVAN.SeldeNo.Controllers.CTIS
 {

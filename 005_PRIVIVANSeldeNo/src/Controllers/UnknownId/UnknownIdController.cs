@@ -10,15 +10,12 @@ using System;
 using System.Collections.Generic;
 using PRIVIVAN.AlbeRix.Controllers;
 using PRIVIVAN.AlbeRix.Controllers.DataRequester;
-using PRIVIVAN.AlbeRix.ComEngine.Config;
 using PRIVIVAN.AlbeRix.ComEngine.J1939;
-using PS9501;
-using PRIVIVAN.AlbeRix.ComEngine.Can;
+using PRIVIVAN.AlbeRix.ComEngine.CAN;
 using PRIVIVAN.AlbeRix.ComEngine.J1939.Services;
 using PRIVIVAN.AlbeRix.Helpers;
 using PRIVIVAN.AlbeRix.Controllers.J1939;
 using PRIVIVAN.SeldeNo.Controllers;
-using PRIVIVAN.AlbeRix.Controllers.J1587;
 using PRIVIVAN.AlbeRix.ComEngine;
 using PRIVIVAN.SeldeNo.Controllers.Bootloader;
 using PRIVIVAN.AlbeRix;
@@ -38,6 +35,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.UnknownId
 
         #region ReadOnly Properties
         public override string Description { get { return "Incorrect ID Resistor (" + this.NetworkLocation + ")"; } }
+        public override IDataRequester Requester { get { return ActualController?.Requester; } }
         public IController ActualController
         { 
             get

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using PRIVIVAN.AlbeRix.Database.Models;
 using PRIVIVAN.AlbeRix.Service.TroubleCode;
 
 namespace PRIVIVAN.SeldeNo.Controllers.Bus.Services

@@ -1,5 +1,5 @@
 using System.Security.Policy;
-using SeldelioApp;
+using static PRIVIVAN.SeldeNo.SeldelioApp;
 
 namespace PRIVIVAN.SeldeNo.Controllers.CTIS.Messages
 {

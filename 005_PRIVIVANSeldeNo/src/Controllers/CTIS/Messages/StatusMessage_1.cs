@@ -5,7 +5,7 @@
  * the fault display so that Create can fill them by index. Lookup helpers turn nibble codes into
  * CTISController enums and map codes they do not list to NotAvailable or Error.
  */
-using SeldelioApp;
+using static PRIVIVAN.SeldeNo.SeldelioApp;
 
 namespace PRIVIVAN.SeldeNo.Controllers.CTIS.Messages
 {

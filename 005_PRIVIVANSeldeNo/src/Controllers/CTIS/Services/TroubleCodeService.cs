@@ -7,7 +7,7 @@ using PRIVIVAN.AlbeRix.ComEngine.J1939;
 using PRIVIVAN.AlbeRix.ComEngine.J1939.Messages;
 using PRIVIVAN.AlbeRix.ComEngine.J1939.Services;
 using PRIVIVAN.AlbeRix.Controllers;
-using PRIVIVAN.AlbeRix.Logging.Log;
+using static PRIVIVAN.AlbeRix.Logging.Log;
 using PRIVIVAN.AlbeRix.Security;
 using PRIVIVAN.AlbeRix.Service.TroubleCode;
 

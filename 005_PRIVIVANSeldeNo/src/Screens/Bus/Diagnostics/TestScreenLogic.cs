@@ -1,11 +1,9 @@
 using PRIVIVAN.AlbeRix.Base;
 using PRIVIVAN.AlbeRix.ComEngine.J1939;
-using PRIVIVAN.AlbeRix.Logging.Log;
+using static PRIVIVAN.AlbeRix.Logging.Log;
 using PRIVIVAN.AlbeRix.UI.Screen;
-using PRIVIVAN.SeldeNo.Config.Bus;
 using PRIVIVAN.SeldeNo.Controllers.Bus;
 using PRIVIVAN.SeldeNo.Controllers.Bus.Messages;
-using SharedUI;
 using System;
 using System.Collections.Generic;
 using System.Threading;
