@@ -1,5 +1,4 @@
 using PRIVIVAN.AlbeRix.Logging;
-using PRIVIVAN.AlbeRix.Utilities;
 
 namespace PRIVIVAN.AlbeRix.Application
 {

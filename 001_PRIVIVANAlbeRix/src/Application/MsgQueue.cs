@@ -8,7 +8,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
-using PRIVIVAN.AlbeRix.Logging.Log;
+using PRIVIVAN.AlbeRix.Logging;
 
 namespace PRIVIVAN.AlbeRix.Application
 {

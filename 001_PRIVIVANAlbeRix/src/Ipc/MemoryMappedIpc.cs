@@ -6,6 +6,7 @@
  * the offset a string Write used.
  */
 using System;
+using System.IO;
 using System.IO.MemoryMappedFiles;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -34,11 +35,17 @@ namespace PRIVIVAN.AlbeRix.Ipc
         }
         public static MemoryMappedIpc CreateNew(string name, int size)
         {
-            return new MemoryMappedIpc(MemoryMappedFile.CreateNew(name, size));
+            return new MemoryMappedIpc(MemoryMappedFile.CreateFromFile(MapFilePath(name), FileMode.Create, null, size));
         }
         public static MemoryMappedIpc Open(string name)
         {
-            return new MemoryMappedIpc(MemoryMappedFile.OpenExisting(name));
+            return new MemoryMappedIpc(MemoryMappedFile.CreateFromFile(MapFilePath(name), FileMode.Open));
+        }
+        // A map backed by a file in the temp folder, since a named map is private to its process
+        // under Mono.
+        private static string MapFilePath(string name)
+        {
+            return Path.Combine(Path.GetTempPath(), name);
         }
         public unsafe void Write(int offset, byte[] data)
         {

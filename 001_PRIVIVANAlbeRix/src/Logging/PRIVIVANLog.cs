@@ -116,11 +116,6 @@ namespace PRIVIVAN.AlbeRix.Logging
             PRIVIVAN.AlbeRix.Logging.Log.LogIt(new PRIVIVANLogInfo(Name, level, message));
         }
 
-        public void Log(LogLevel level, Logger.DeferredMessageDelegate deferredMessage)
-        {
-            PRIVIVAN.AlbeRix.Logging.Log.LogIt(new PRIVIVANLogInfo(Name, level, deferredMessage));
-        }
-
         /// <summary>
         /// オブジェクトまたは文字列を指定したVerbosityレベルで記録します。
         /// </summary>
@@ -325,15 +320,6 @@ namespace PRIVIVAN.AlbeRix.Logging
             PRIVIVAN.AlbeRix.Logging.Log.LogIt(new PRIVIVANLogInfo(Name, LogLevel.Trace, message));
         }
 
-        /// <summary>
-        /// Writes the diagnostic message at the <c>Trace</c> level.
-        /// </summary>
-        /// <param name="deferredMesage">A deferred message delegate.</param>
-        public void Trace(Logger.DeferredMessageDelegate deferredMesage)
-        {
-            PRIVIVAN.AlbeRix.Logging.Log.LogIt(new PRIVIVANLogInfo(Name, LogLevel.Trace, deferredMesage));
-        }
-
 
         /// <summary>
         /// Writes the diagnostic message at the <c>Trace</c> level.
@@ -486,15 +472,6 @@ namespace PRIVIVAN.AlbeRix.Logging
         public void Debug([Localizable(false)] string message)
         {
             PRIVIVAN.AlbeRix.Logging.Log.LogIt(new PRIVIVANLogInfo(Name, LogLevel.Debug, message));
-        }
-
-        /// <summary>
-        /// Writes the diagnostic message at the <c>Debug</c> level.
-        /// </summary>
-        /// <param name="deferredMesage">A deferred message delegate.</param>
-        public void Debug(Logger.DeferredMessageDelegate deferredMesage)
-        {
-            PRIVIVAN.AlbeRix.Logging.Log.LogIt(new PRIVIVANLogInfo(Name, LogLevel.Debug, deferredMesage));
         }
 
 
@@ -651,15 +628,6 @@ namespace PRIVIVAN.AlbeRix.Logging
             PRIVIVAN.AlbeRix.Logging.Log.LogIt(new PRIVIVANLogInfo(Name, LogLevel.Info, message));
         }
 
-        /// <summary>
-        /// Writes the diagnostic message at the <c>Info</c> level.
-        /// </summary>
-        /// <param name="deferredMesage">A deferred message delegate.</param>
-        public void Info(Logger.DeferredMessageDelegate deferredMesage)
-        {
-            PRIVIVAN.AlbeRix.Logging.Log.LogIt(new PRIVIVANLogInfo(Name, LogLevel.Info, deferredMesage));
-        }
-
 
         /// <summary>
         /// Writes the diagnostic message at the <c>Info</c> level.
@@ -812,15 +780,6 @@ namespace PRIVIVAN.AlbeRix.Logging
         public void Warn([Localizable(false)] string message)
         {
             PRIVIVAN.AlbeRix.Logging.Log.LogIt(new PRIVIVANLogInfo(Name, LogLevel.Warn, message));
-        }
-
-        /// <summary>
-        /// Writes the diagnostic message at the <c>Warn</c> level.
-        /// </summary>
-        /// <param name="deferredMesage">A deferred message delegate.</param>
-        public void Warn(Logger.DeferredMessageDelegate deferredMesage)
-        {
-            PRIVIVAN.AlbeRix.Logging.Log.LogIt(new PRIVIVANLogInfo(Name, LogLevel.Warn, deferredMesage));
         }
 
 
@@ -977,15 +936,6 @@ namespace PRIVIVAN.AlbeRix.Logging
             PRIVIVAN.AlbeRix.Logging.Log.LogIt(new PRIVIVANLogInfo(Name, LogLevel.Error, message));
         }
 
-        /// <summary>
-        /// Writes the diagnostic message at the <c>Error</c> level.
-        /// </summary>
-        /// <param name="deferredMesage">A deferred message delegate.</param>
-        public void Error(Logger.DeferredMessageDelegate deferredMesage)
-        {
-            PRIVIVAN.AlbeRix.Logging.Log.LogIt(new PRIVIVANLogInfo(Name, LogLevel.Error, deferredMesage));
-        }
-
 
         /// <summary>
         /// Writes the diagnostic message at the <c>Error</c> level.
@@ -1138,15 +1088,6 @@ namespace PRIVIVAN.AlbeRix.Logging
         public void Fatal([Localizable(false)] string message)
         {
             PRIVIVAN.AlbeRix.Logging.Log.LogIt(new PRIVIVANLogInfo(Name, LogLevel.Fatal, message));
-        }
-
-        /// <summary>
-        /// Writes the diagnostic message at the <c>Fatal</c> level.
-        /// </summary>
-        /// <param name="deferredMesage">A deferred message delegate.</param>
-        public void Fatal(Logger.DeferredMessageDelegate deferredMesage)
-        {
-            PRIVIVAN.AlbeRix.Logging.Log.LogIt(new PRIVIVANLogInfo(Name, LogLevel.Fatal, deferredMesage));
         }
 
 

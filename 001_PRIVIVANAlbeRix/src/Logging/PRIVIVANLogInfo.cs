@@ -30,8 +30,6 @@ namespace PRIVIVAN.AlbeRix.Logging
 
         public long TimeCreated { get; set; }
 
-        public NLog.Logger.DeferredMessageDelegate DeferredMessage { get; set; }
-
         public PRIVIVANLogInfo(string name, NLog.LogLevel level, object value)
         {
             Name = name;
@@ -154,14 +152,6 @@ namespace PRIVIVAN.AlbeRix.Logging
             Value2 = argument2;
             Value3 = argument3;
             OverloadId = 13;
-        }
-
-        public PRIVIVANLogInfo(string name, NLog.LogLevel level, NLog.Logger.DeferredMessageDelegate deferredMessage)
-        {
-            Name = name;
-            Level = level;
-            DeferredMessage = deferredMessage;
-            OverloadId = 14;
         }
     }
 }

@@ -4,7 +4,7 @@
  */
 using System;
 using System.Data;
-using System.Data.SQLite;
+using SQLiteConnection = Mono.Data.Sqlite.SqliteConnection;
 using System.Security;
 using PRIVIVAN.AlbeRix.Helpers;
 
