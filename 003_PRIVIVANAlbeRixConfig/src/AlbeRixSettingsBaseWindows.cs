@@ -55,9 +55,9 @@ namespace PRIVIVAN.AlbeRix.Config
 
         private ApplicationSettingsBase CreateNewAppSettingsObj(object template)
         {
-            Random rnd = new Random(Environment.TickCount);
-            string assemblyName = "AlbeRixDyn-" + rnd.Next();
-            string typeName = "AlbeRixDynSettingsBase_" + rnd.Next();
+            // Named after the template so that settings saved in one run are found in the next.
+            string assemblyName = "AlbeRixDyn-" + template.GetType().FullName;
+            string typeName = template.GetType().FullName;
             TypeBuilder typeBuilder = CreateTypeBuilder(assemblyName, typeName);
             Type templateType= template.GetType();
             CopyPropertiesFromTemplate(typeBuilder, templateType);
