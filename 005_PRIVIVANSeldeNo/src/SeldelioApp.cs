@@ -663,6 +663,8 @@ namespace PRIVIVAN.SeldeNo
         protected override void OnAppReady()
         {
             base.OnAppReady();
+            (Configuration as ISeldelioConfig).RegisterDefaultServices();
+            (Configuration as ISeldelioConfig).RegisterDefaultScreens();
             foreach (var demoMode in (Configuration as ISeldelioConfig).DemoModes)
             {
                 var name = demoMode.Name;
