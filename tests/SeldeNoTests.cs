@@ -1,0 +1,220 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using PRIVIVAN.AlbeRix.Controllers;
+using PRIVIVAN.AlbeRix.EndPoints;
+using PRIVIVAN.AlbeRix.Service.EcuId;
+using PRIVIVAN.AlbeRix.Service.TroubleCode;
+using PRIVIVAN.AlbeRix.Simulation;
+using PRIVIVAN.SeldeNo;
+using PRIVIVAN.SeldeNo.Controllers.Bus;
+using PRIVIVAN.SeldeNo.Controllers.CTIS;
+using PRIVIVAN.SeldeNo.Screens.Bus.Diagnostics;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("App")]
+    public class SeldeNoTests
+    {
+        private const int WAIT_MS = 20000;
+
+        private static SeldelioApp Seldelio => SeldelioApp.Instance;
+
+        [Fact]
+        public void DemoEndpointStartsTheDemoServerAndLoadsItsApp()
+        {
+            var endPoints = Seldelio.FindAvailableEndPoints(new List<Type>() { typeof(NetworkEndPoint) });
+            Assert.Equal(((ISeldelioConfig)Seldelio.Configuration).DemoModes.Select(m => m.Name).OrderBy(n => n),
+                         endPoints.Select(e => e.ConnectionString).OrderBy(n => n));
+            Assert.All(endPoints, e => Assert.Contains("Demo:", e.Description));
+            Assert.False(Seldelio.DemoModeActive());
+
+            var server = Connect("CTIS_6_Channel", SeldelioApp.SystemTypeCTIS);
+            try
+            {
+                Assert.True(Seldelio.DemoModeActive());
+                Assert.False(server.HasExited);
+                // CTIS_6_Channel's two controllers: the rear one at 0x33 and the front one at 0x99.
+                Assert.True(WaitUntil(() => CTISController.Get(0x33)?.Position == CTISController.ControllerPosition.Rear &&
+                                            CTISController.Get(0x99)?.Position == CTISController.ControllerPosition.Front));
+            }
+            finally
+            {
+                Disconnect(server);
+            }
+            Assert.Equal(SeldelioApp.AdapterConnectionState.NotConnected, Seldelio.AdapterState);
+        }
+
+        [Fact]
+        public void CtisSystemIsDetectedAndSelected()
+        {
+            var server = Connect("CTIS_6_Channel", SeldelioApp.SystemTypeCTIS);
+            try
+            {
+                Assert.DoesNotContain(SeldelioApp.SystemTypeBus, Seldelio.DetectedSystems);
+                Seldelio.SelectSystem(SeldelioApp.SystemTypeCTIS.Id);
+                Assert.Same(SeldelioApp.SystemTypeCTIS, Seldelio.SelectedSystem);
+                Assert.Equal(SeldelioApp.SystemConnectionState.Connected, Seldelio.SystemState);
+                Assert.NotNull(Seldelio.GetAController<CTISController>());
+                Assert.Null(Seldelio.ScreenManager.GetActiveScreenRef());
+            }
+            finally
+            {
+                Disconnect(server);
+            }
+        }
+
+        [Fact]
+        public void BusSystemIsDetectedAndSelected()
+        {
+            var server = Connect("BUS_3_Controller", SeldelioApp.SystemTypeBus);
+            try
+            {
+                Seldelio.SelectSystem(SeldelioApp.SystemTypeBus);
+                Assert.Same(SeldelioApp.SystemTypeBus, Seldelio.SelectedSystem);
+                Assert.Equal(SeldelioApp.SystemConnectionState.Connected, Seldelio.SystemState);
+                Assert.True(WaitUntil(() => BusController.Get(BusController.ControllerPosition.Front) != null &&
+                                            BusController.Get(BusController.ControllerPosition.Center) != null &&
+                                            BusController.Get(BusController.ControllerPosition.Rear) != null));
+                Assert.Equal("(F)", Seldelio.GetGraphLegendDesc(BusController.Get(0x2F)));
+                Assert.Equal("(C)", Seldelio.GetGraphLegendDesc(BusController.Get(0x16)));
+                Assert.Equal("(R)", Seldelio.GetGraphLegendDesc(BusController.Get(0x15)));
+            }
+            finally
+            {
+                Disconnect(server);
+            }
+        }
+
+        [Theory]
+        [InlineData("CTIS_6_Channel", 0)]
+        [InlineData("BUS_3_Controller", 1)]
+        public void EcuIdAndTroubleCodesComeBackThroughTheControllersServices(string demo, int systemId)
+        {
+            var system = Seldelio.PossibleSystems.Single(s => s.Id == systemId);
+            var server = Connect(demo, system);
+            try
+            {
+                var controller = system.GetSystemControllers().First();
+
+                var ecuId = Seldelio.ServiceManager.GetService<IEcuIdService>(controller.GetType()).GetEcuId(controller);
+                Assert.False(string.IsNullOrEmpty(ecuId.Fields["ECUPartNumber"].Value));
+
+                var codes = Seldelio.ServiceManager.GetService<ITroubleCodeService>(controller.GetType());
+                IList<TroubleCode> received = null;
+                TroubleCodesReceivedDelegate onCodes = (c, list) => { if (c == controller && list.Count > 0) received = list; };
+                codes.TroubleCodeReceived += onCodes;
+                codes.RequestTroubleCodes(controller, 1000);
+                try
+                {
+                    Assert.True(WaitUntil(() => received != null));
+                    Assert.All(received, code => Assert.False(string.IsNullOrEmpty(code.GetHash())));
+                }
+                finally
+                {
+                    codes.StopRequestingTroubleCodes(controller);
+                    codes.TroubleCodeReceived -= onCodes;
+                }
+            }
+            finally
+            {
+                Disconnect(server);
+            }
+        }
+
+        [Fact]
+        public void SelectingTheBusSystemShowsTheTestScreenAndActivatesItsLogic()
+        {
+            var server = Connect("BUS_3_Controller", SeldelioApp.SystemTypeBus);
+            try
+            {
+                Seldelio.SelectSystem(SeldelioApp.SystemTypeBus);
+                var active = Seldelio.ScreenManager.GetActiveScreenRef();
+                Assert.Equal(typeof(TestScreen), active?.ScreenType);
+
+                var logic = (TestScreenLogic)active.GetScreen().Logic;
+                var statusFrom = new HashSet<int>();
+                logic.StatusReceived += (s, address, msg) => { lock (statusFrom) statusFrom.Add(address); };
+                Assert.True(WaitUntil(() => { lock (statusFrom) return statusFrom.SetEquals(new[] { 0x2F, 0x16, 0x15 }); }));
+
+                Seldelio.DeselectSystem();
+                Assert.Null(Seldelio.ScreenManager.GetActiveScreenRef());
+            }
+            finally
+            {
+                Disconnect(server);
+            }
+        }
+
+        [Fact]
+        public void EngineeringModeOpensOnlyWithTheKeyOfTheSeed()
+        {
+            // Seed 12345: the digit sum 15, times ten, plus the first digit.
+            Assert.True(Seldelio.CheckEngPassword(12345, 151));
+            Assert.False(Seldelio.CheckEngPassword(12345, 150));
+
+            Assert.False(Seldelio.SetEngModeEnabled(true, 12345, 150));
+            Assert.False(Seldelio.EngModeEnabled);
+            Assert.True(Seldelio.SetEngModeEnabled(true, 12345, 151));
+            Assert.True(Seldelio.EngModeEnabled);
+            Assert.True(Seldelio.SetEngModeEnabled(false, 12345, 151));
+        }
+
+        [Fact]
+        public void FeatureLockKeepsItsFieldsForTheNextInstance()
+        {
+            var featureLock = new SeldelioFeatureLock();
+            var lastSeed = featureLock.LastSeed;
+            var expiration = new DateTime(2030, 1, 2, 3, 4, 5);
+            try
+            {
+                featureLock.LastSeed = 4711;
+                featureLock.SeedExpiration = expiration;
+
+                var next = new SeldelioFeatureLock();
+                Assert.Equal(4711, next.LastSeed);
+                Assert.Equal(expiration, next.SeedExpiration);
+            }
+            finally
+            {
+                featureLock.LastSeed = lastSeed;
+            }
+        }
+
+        /// <summary>
+        /// Connects to the named demo endpoint and waits until the system is detected; returns the
+        /// DemoServer process that serves it.
+        /// </summary>
+        private static Process Connect(string demo, SystemType system)
+        {
+            var endPoint = Seldelio.FindAvailableEndPoints(new List<Type>() { typeof(NetworkEndPoint) })
+                                   .Single(e => e.ConnectionString == demo);
+            Seldelio.Connect(endPoint, SeldelioApp.ConnectionSpeed.Speed250, false);
+            Assert.Equal(SeldelioApp.AdapterConnectionState.Connected, Seldelio.AdapterState);
+            var server = Process.GetProcessById(SimServer.GetServerConfig(demo).ProcessId);
+            Assert.True(WaitUntil(() => Seldelio.DetectedSystems.Contains(system)), demo + " gave no " + system.Name);
+            return server;
+        }
+
+        private static void Disconnect(Process server)
+        {
+            Seldelio.Disconnect();
+            Assert.True(server.WaitForExit(WAIT_MS));
+        }
+
+        private static bool WaitUntil(Func<bool> condition)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > WAIT_MS)
+                    return false;
+                Thread.Sleep(50);
+            }
+            return true;
+        }
+    }
+}
