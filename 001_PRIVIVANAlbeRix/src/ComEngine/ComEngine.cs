@@ -1,5 +1,4 @@
 using PRIVIVAN.AlbeRix.ComLinks;
-using PRIVIVAN.AlbeRix.EndPoints.J2534;
 using System;
 using System.Collections.Generic;
 

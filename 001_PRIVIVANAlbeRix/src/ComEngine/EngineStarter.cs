@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
 using PRIVIVAN.AlbeRix.ComEngine.CAN;
-using PRIVIVAN.AlbeRix.ComEngine.ELM327;
 using PRIVIVAN.AlbeRix.ComEngine.Iso15765;
-using PRIVIVAN.AlbeRix.ComEngine.J1708;
 using PRIVIVAN.AlbeRix.ComEngine.J1939;
-using PRIVIVAN.AlbeRix.ComEngine.MCP2200;
 using PRIVIVAN.AlbeRix.ComLinks;
 using PRIVIVAN.AlbeRix.Helpers;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using PRIVIVAN.AlbeRix.Application;
 using PRIVIVAN.AlbeRix.Base;
-using PRIVIVAN.AlbeRix.Base.Lock;
+using static PRIVIVAN.AlbeRix.Base.Lock;
 using PRIVIVAN.AlbeRix.ComEngine;
 using PRIVIVAN.AlbeRix.EndPoints;
 using PRIVIVAN.AlbeRix.Logging;
@@ -54,7 +54,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks
 		public bool TxQueueEnabled { get; private set; }
 		public int TxPacketQueueDelay { get; private set; }
 
-		public virtual void EnableTxMsgQueue(int delayBetweenMsgs)
+		public virtual void EnableTxMsgQueue(int delayBetweenMsgs = 0)
 		{
 			if (_txThreadInfo != null)
 			{

@@ -12,7 +12,8 @@ namespace PRIVIVAN.AlbeRix.ComLinks
 			Disconnecting,
 			Disconnected,
 			DisconnectFailed,
-			Error
+			Error,
+			ConnectionLost
 		};
 
 		public EventType Event { get; private set; }

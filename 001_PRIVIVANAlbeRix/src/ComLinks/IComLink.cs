@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using PRIVIVAN.AlbeRix.Base.Lock;
+using static PRIVIVAN.AlbeRix.Base.Lock;
 using PRIVIVAN.AlbeRix.ComEngine;
 using PRIVIVAN.AlbeRix.EndPoints;
 

@@ -1,9 +1,6 @@
-using PRIVIVAN.AlbeRix.Imports;
 using PRIVIVAN.AlbeRix.ComEngine;
-using PRIVIVAN.AlbeRix.ComEngine.Queue;
 using PRIVIVAN.AlbeRix.Controllers.DataRequester;
 using PRIVIVAN.AlbeRix.DataEngine;
-using PRIVIVAN.AlbeRix.Helpers.Log;
 using PRIVIVAN.AlbeRix.Data.AppDatabase;
 
 namespace PRIVIVAN.AlbeRix.Controllers

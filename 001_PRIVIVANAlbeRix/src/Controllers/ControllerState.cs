@@ -7,6 +7,8 @@ namespace PRIVIVAN.AlbeRix.Controllers
         Connected,
         Disconnecting,
         Disconnected,
-        Error
+        Error,
+        Ready,
+        NotActive
     }
 }

@@ -118,7 +118,7 @@ namespace PRIVIVAN.AlbeRix.Controllers
         // Invoked when ecuDescriptor file is loaded initially (or sent over the network)
         // Get unique controllers from list and their locations, and listen
         // for the expected packets...
-        public static void MonitorControllers(IList<EcuDescriptor> controllers, int timeout)
+        public static void MonitorControllers(IList<EcuDescriptor> controllers, int timeout = 0)
         {
             VerifyLink();
 
@@ -450,7 +450,7 @@ namespace PRIVIVAN.AlbeRix.Controllers
                     // If it was for an available controller, mark it as heard...
                     foreach (var cInfo in _availableControllers)
                     {
-                        if (cInfo.EcuLocation.DiscoveryExpression != null && cInfo.EcuLocation.DiscoveryExpression(rawPacket))
+                        if (cInfo.EcuLocation.DiscoveryExpression != null && cInfo.EcuLocation.DiscoveryExpression.Invoke(rawPacket))
                         {
                             // I don't care about the packet; just that it was sent...
                             cInfo.LastHeard = Time.Tick;
@@ -488,6 +488,7 @@ namespace PRIVIVAN.AlbeRix.Controllers
                         break;
 
                     case ControllerState.Disconnected:
+                    case ControllerState.NotActive:
                         {
                             Log.AppLog.Trace($"Controller disconnected: {controller.Name} - {controller.Description} ({controller.NetworkLocation})");
 
@@ -504,9 +505,9 @@ namespace PRIVIVAN.AlbeRix.Controllers
                 }
             }
 
-            if (e.State == ControllerState.Connected || e.State == ControllerState.Disconnected)
+            if (e.State == ControllerState.Connected || e.State == ControllerState.Ready || e.State == ControllerState.Disconnected || e.State == ControllerState.NotActive)
             {
-                ControllerPresence?.Invoke(null, new ControllerPresenceEventArgs(controller, e.State == ControllerState.Connected));
+                ControllerPresence?.Invoke(null, new ControllerPresenceEventArgs(controller, e.State == ControllerState.Connected || e.State == ControllerState.Ready));
             }
         }
 
@@ -621,7 +622,7 @@ namespace PRIVIVAN.AlbeRix.Controllers
             foreach (var c in PossibleControllers)
             {
                 var l = c.EcuLocation;
-                if (l.DiscoveryExpression != null && l.DiscoveryExpression(rawPacket))
+                if (l.DiscoveryExpression != null && l.DiscoveryExpression.Invoke(rawPacket))
                 {
                     cinfo = c;
                     break;

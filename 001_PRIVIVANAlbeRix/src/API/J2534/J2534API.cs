@@ -80,6 +80,7 @@ namespace PRIVIVAN.AlbeRix.API.J2534
         [Flags]
         public enum TxFlagsBit : int
         {
+            None = 0,
             // 0x01..0x20 -- RESERVED.  DON'T USE
             ISO15765_FRAME_PAD = 0x40,
             ISO15765_ADDR_TYPE = 0x80,        // Receive/transmit byte follows ID bytes in message

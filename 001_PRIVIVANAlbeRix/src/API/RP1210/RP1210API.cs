@@ -51,13 +51,15 @@ namespace PRIVIVAN.AlbeRix.API.RP1210 {
 
     public enum FilterMode {
       Inclusive = 0,
-      Exclusive = 1
+      Exclusive = 1,
+      BlockAll = Inclusive
     }
 
     public enum FilterType {
       PGN = 1,
       Source = 4,
-      Destination = 8
+      Destination = 8,
+      IndividualAddressOnly = Source
     }
 
     public enum Protocol {

@@ -126,7 +126,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.CAN
         /// Return the significant values of the packet as a byte array.
         /// </summary>
         /// <returns>A byte array of the packet</returns>
-        public static explicit operator byte[](CANPacket packet)
+        public static implicit operator byte[](CANPacket packet)
         {
             byte[] result;
             if (packet.Type == PacketType.Extended)

@@ -653,7 +653,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
         #region Public
         public static bool IsFixedAddressing(CANPacket packet)
         {
-            if (packet.Type == CANPacketType.Standard)
+            if (packet.Type == CANPacket.PacketType.Standard)
             {
                 // Standard IDs cannot be fixed addressed.
                 return false;
@@ -1069,7 +1069,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                         if (this._multiFrameRecd == this._multiFrameLen)
                         {
                             CANPacket cp =
-                                (packet.Type == CANPacketType.Standard) ?
+                                (packet.Type == CANPacket.PacketType.Standard) ?
                                     new CANPacket(packet.StandardId, this._multiFrameData) :
                                     new CANPacket(packet.ExtendedId, this._multiFrameData);
                             iso15765packet = new Iso15765Packet(this, GetPduType(this._multiFrameData[0]), cp);

@@ -6,7 +6,6 @@ using PRIVIVAN.AlbeRix.ComEngine.CAN;
 using PRIVIVAN.AlbeRix.ComLinks;
 using PRIVIVAN.AlbeRix.Logging;
 using System.Threading.Tasks;
-using PRIVIVAN.AlbeRix.Device;
 using PRIVIVAN.AlbeRix.Application;
 using PRIVIVAN.AlbeRix.Helpers;
 
@@ -296,7 +295,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
     /// <param name="priority">Priority of the request.</param>
     public void SendRequest(int pgn, byte destination = DEFAULT_DESTINATION, byte source = DEFAULT_SOURCE, int priority = DEFAULT_PRIORITY)
         {
-            byte[] pgnBytes = Data.Pgn.ToBytes(pgn);
+            byte[] pgnBytes = Pgn.ToBytes(pgn);
 
             J1939Packet rtsPacket = new J1939Packet();
             rtsPacket.PGN = 59904 | destination;
@@ -586,7 +585,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
         /// </summary>
         public void EndOfMsgAck(int eomAckDest, int bytesRcvd, byte packetsRcvd, int pgnOfMsg, byte sourceAddress = DEFAULT_SOURCE)
         {
-            byte[] pgnBytes = Data.Pgn.ToBytes(pgnOfMsg);
+            byte[] pgnBytes = Pgn.ToBytes(pgnOfMsg);
             J1939Packet packet = new J1939Packet(sourceAddress, 0xEC00 | eomAckDest, 
                 new byte[] { 0x13, (byte)(bytesRcvd & 0xFF), (byte)((bytesRcvd & 0xFF00) >> 8), packetsRcvd,  0xFF,
                     pgnBytes[2], pgnBytes[1], pgnBytes[0] });
@@ -601,7 +600,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
         /// </summary>
         public void ClearToSend(int dest, byte packetsToRcv, byte nextPacketNum, int pgn, int priority = 7, byte sourceAddress = DEFAULT_SOURCE)
         {
-            byte[] pgnBytes = Data.Pgn.ToBytes(pgn);
+            byte[] pgnBytes = Pgn.ToBytes(pgn);
             J1939Packet packet = new J1939Packet(sourceAddress, 0xEC00 | dest,
                 new byte[] { 0x11, packetsToRcv, nextPacketNum, 0xff, 0xff,
                     pgnBytes[2], pgnBytes[1], pgnBytes[0] });
@@ -616,7 +615,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
         /// </summary>
         public void RequestToSend(int dest, int byteSize, byte numPackets, byte maxPacketsPerCTS, int pgn, int priority = 7, byte sourceAddress = DEFAULT_SOURCE)
         {
-            byte[] pgnBytes = Data.Pgn.ToBytes(pgn);
+            byte[] pgnBytes = Pgn.ToBytes(pgn);
             J1939Packet packet = new J1939Packet(SourceAddress, 0xEC00 | dest, 
                 new byte[] { 0x10, (byte)(byteSize & 0xFF), (byte)((byteSize & 0xFF00) >> 8), numPackets, maxPacketsPerCTS, 
                     pgnBytes[2], pgnBytes[1], pgnBytes[0] });
@@ -628,7 +627,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
 
         public void BAM(int dest, int byteSize, byte numPackets, byte maxPacketsPerCTS, int pgn, int priority = 7, byte sourceAddress = DEFAULT_SOURCE)
         {
-            byte[] pgnBytes = Data.Pgn.ToBytes(pgn);
+            byte[] pgnBytes = Pgn.ToBytes(pgn);
             J1939Packet packet = new J1939Packet(SourceAddress, 0xEC00 | dest,
                 new byte[] { 0x20, (byte)(byteSize & 0xFF), (byte)((byteSize & 0xFF00) >> 8), numPackets, maxPacketsPerCTS,
                     pgnBytes[2], pgnBytes[1], pgnBytes[0] });
@@ -643,7 +642,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
         /// </summary>
         public void ConnectionAbort(ConnectionAbortReason reason, int dest, int pgn, byte sourceAddress = DEFAULT_SOURCE)
         {
-            byte[] pgnBytes = Data.Pgn.ToBytes(pgn);
+            byte[] pgnBytes = Pgn.ToBytes(pgn);
 
             J1939Packet packet = new J1939Packet(sourceAddress, 0xEC00 | dest,
                 new byte[] { 0xff, (byte)reason, 0xff, 0xff, 0xff,
@@ -955,7 +954,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
 
             PgnRequest request = null;
 
-            int pgn = Pgn.GetFormat(packet.PGN) == PgnPduFormat.PDU1 ? packet.PGN & 0xFF00 : packet.PGN;
+            int pgn = Pgn.GetFormat(packet.PGN) == PduFormat.PDU1 ? packet.PGN & 0xFF00 : packet.PGN;
             //Is it a decline to respond?
             if (pgn == 0xE800)
             {
@@ -987,7 +986,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
 
         private void ServicePgnWaits(J1939Packet packet)
         {
-            int pgn = Pgn.GetFormat(packet.PGN) == PgnPduFormat.PDU1 ? packet.PGN & 0xFF00 : packet.PGN;
+            int pgn = Pgn.GetFormat(packet.PGN) == PduFormat.PDU1 ? packet.PGN & 0xFF00 : packet.PGN;
             if (pgn == 0xE800) //Decline.
             {
                 pgn = Data.Pgn.ToInt(packet.Data, 5);

@@ -1,6 +1,6 @@
 using System;
 using System.Threading;
-using PRIVIVAN.AlbeRix.Logging.Log;
+using static PRIVIVAN.AlbeRix.Logging.Log;
 
 namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
     public class MemoryAccess {

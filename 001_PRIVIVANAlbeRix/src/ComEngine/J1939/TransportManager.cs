@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using PRIVIVAN.AlbeRix.Application;
-using PRIVIVAN.AlbeRix.Logging.Log;
+using static PRIVIVAN.AlbeRix.Logging.Log;
 using Math = System.Math;
 
 namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {

@@ -1,10 +1,9 @@
 using PRIVIVAN.AlbeRix.API.RP1210;
 using PRIVIVAN.AlbeRix.Base;
 using PRIVIVAN.AlbeRix.ComEngine;
-using PRIVIVAN.AlbeRix.Utility;
 using System;
 using PRIVIVAN.AlbeRix.EndPoints;
-using PRIVIVAN.AlbeRix.Logging.Log;
+using PRIVIVAN.AlbeRix.Logging;
 using PRIVIVAN.AlbeRix.ComLinks.RP1210.Commands;
 using PRIVIVAN.AlbeRix.Helpers;
 using PRIVIVAN.AlbeRix.ComEngine.J1939;

@@ -98,7 +98,18 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink {
         ConfigExtDevsResponse = 0x91,
         SetExtDevsResponse = 0x92,
         ClearExtDevsResponse = 0x93,
-        GetExtDevsResponse = 0x94
+        GetExtDevsResponse = 0x94,
+
+        // Names the link uses for the requests above
+        SyncModes = Protocol,
+        GetStatus = ReportVersion,
+        GetIdentProperties = ReportId,
+        SetSerialBaudRate = BaudSerial,
+        Reset = Reboot,
+        CANSend = SendCAN,
+        CanRxMask = SetMask,
+        CanRxFilter = SetFilter,
+        SetIsoBaudRate = BaudIso
     }
 
     public enum SmartLinkCANFilter {

@@ -11,7 +11,7 @@
 using PRIVIVAN.AlbeRix.Application;
 using PRIVIVAN.AlbeRix.Data.AppDatabase;
 using PRIVIVAN.AlbeRix.DataEngine;
-using PRIVIVAN.AlbeRix.Logging.Log;
+using PRIVIVAN.AlbeRix.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
