@@ -36,7 +36,6 @@ namespace PRIVIVAN.AlbeRix.Application
             {
                 AppWindow.RaiseWindowInitialized(new WindowInitializedEventArgs(window, null));
                 form.Load += (s, e) => AppWindow.RaiseWindowLoaded(new WindowLoadedEventArgs(window, null));
-                form.FormClosed += (s, e) => AppWindow.WindowClosed(window);
             }
 
             App.SignalAppReady(new App.AppReadyEventArgs(appContext, form != null ? GetScreenContainers(form) : null));
@@ -44,6 +43,11 @@ namespace PRIVIVAN.AlbeRix.Application
             if (form != null)
             {
                 System.Windows.Forms.Application.Run(form);
+                // The loop ends when the main form closes (Mono's Application.Exit raises no FormClosed).
+                if (window != null)
+                {
+                    AppWindow.WindowClosed(window);
+                }
             }
             else
             {

@@ -66,7 +66,7 @@ namespace PRIVIVAN.AlbeRix.Platform.Windows
         public void SendMessage(PlatformMessage msg, PlatformMessageInfo msgInfo)
         {
             var datagram = new byte[DATAGRAM_SIZE];
-            Array.Copy(BitConverter.GetBytes(msg.Id), 0, datagram, 0, 4);
+            Array.Copy(BitConverter.GetBytes((int)msg.NativeId), 0, datagram, 0, 4);
             Array.Copy(BitConverter.GetBytes(msgInfo.NativeData1.ToInt64()), 0, datagram, 4, 8);
             Array.Copy(BitConverter.GetBytes(msgInfo.NativeData2.ToInt64()), 0, datagram, 12, 8);
 
@@ -105,9 +105,9 @@ namespace PRIVIVAN.AlbeRix.Platform.Windows
             }
             if (nativeMsg is System.Windows.Forms.Message)
             {
-                return ((System.Windows.Forms.Message)nativeMsg).Msg == platformMsg.Id;
+                return ((System.Windows.Forms.Message)nativeMsg).Msg == (int)platformMsg.NativeId;
             }
-            return nativeMsg is int && (int)nativeMsg == platformMsg.Id;
+            return nativeMsg is int && (int)nativeMsg == (int)platformMsg.NativeId;
         }
 
         private void Receive()

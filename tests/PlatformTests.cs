@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using PRIVIVAN.AlbeRix.Platform;
+using PRIVIVAN.AlbeRix.Platform.Windows;
+using Xunit;
+
+namespace Tests
+{
+    // Run under Xvfb (xvfb-run -a dotnet test): the probe opens a WinForms message loop.
+    public class PlatformTests
+    {
+        [Theory]
+        [InlineData("form")]
+        [InlineData("noform")]
+        public void AppStartsThroughWinFormsStartupAndItsFilterGetsAMessageFromThisProcess(string mode)
+        {
+            using (var probe = new Probe(mode))
+            {
+                if (mode == "form") probe.WaitFor("WINDOW INITIALIZED ProbeWindow");
+                probe.WaitFor("READY PlatformWindows context=True");
+                probe.WaitFor("INITIALIZED");
+                if (mode == "form") probe.WaitFor("WINDOW LOADED ProbeWindow");
+
+                Assert.Equal($"PING 4242 {Process.GetCurrentProcess().Id} uithread=True", probe.Ping(4242));
+                // The probe then shuts down from a worker thread, as the DemoServer does when its parent ends.
+                probe.WaitFor("ENDED windows=0");
+                Assert.Equal(0, probe.WaitForExit());
+            }
+        }
+
+        [Fact]
+        public void RegisteredMessageIdsDependOnlyOnTheName()
+        {
+            var first = new PlatformWindows().GetMessenger();
+            var second = new PlatformWindows().GetMessenger();
+            var msg = first.RegisterMessage("PRIVIVAN.AlbeRix.SimServer.SimServerMsg");
+
+            Assert.True(second.IsMessage(msg.NativeId, second.RegisterMessage("PRIVIVAN.AlbeRix.SimServer.SimServerMsg")));
+            Assert.False(second.IsMessage(msg.NativeId, second.RegisterMessage("PRIVIVAN.AlbeRix.SimServer.SimServerInitMsg")));
+        }
+
+        // PlatformProbe.exe (tests/PlatformProbe) in a process of its own, its output read line by line.
+        private sealed class Probe : IDisposable
+        {
+            private const int TimeoutMs = 20000;
+            private readonly Process _process;
+            private readonly List<string> _lines = new List<string>();
+
+            public Probe(string mode)
+            {
+                var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PlatformProbe.exe");
+                _process = Process.Start(new ProcessStartInfo(exe, mode)
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                    WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
+                });
+                _process.OutputDataReceived += (s, e) =>
+                {
+                    lock (_lines)
+                    {
+                        if (e.Data != null) _lines.Add(e.Data);
+                        Monitor.PulseAll(_lines);
+                    }
+                };
+                _process.BeginOutputReadLine();
+            }
+
+            public string WaitFor(string prefix, int timeoutMs = TimeoutMs)
+            {
+                var watch = Stopwatch.StartNew();
+                lock (_lines)
+                {
+                    while (true)
+                    {
+                        var line = _lines.Find(l => l.StartsWith(prefix));
+                        if (line != null) return line;
+                        var left = timeoutMs - (int)watch.ElapsedMilliseconds;
+                        if (left <= 0) throw new TimeoutException($"No '{prefix}' from the probe; it wrote: {string.Join(" | ", _lines)}");
+                        Monitor.Wait(_lines, left);
+                    }
+                }
+            }
+
+            // Sends the probe's registered message until its filter reports it.
+            public string Ping(int data)
+            {
+                var messenger = new PlatformWindows().GetMessenger();
+                var ping = messenger.RegisterMessage("PlatformProbe.Ping");
+                var info = new PlatformMessageInfo { NativeData1 = new IntPtr(data), NativeData2 = new IntPtr(Process.GetCurrentProcess().Id) };
+                for (var i = 0; ; i++)
+                {
+                    messenger.SendMessage(ping, info);
+                    try
+                    {
+                        return WaitFor("PING", 500);
+                    }
+                    catch (TimeoutException) when (i < 20)
+                    {
+                    }
+                }
+            }
+
+            public int WaitForExit()
+            {
+                Assert.True(_process.WaitForExit(TimeoutMs), "The probe did not end.");
+                return _process.ExitCode;
+            }
+
+            public void Dispose()
+            {
+                if (!_process.HasExited)
+                {
+                    _process.Kill();
+                    _process.WaitForExit(TimeoutMs);
+                }
+                _process.Dispose();
+            }
+        }
+    }
+}
