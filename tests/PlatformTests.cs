@@ -32,6 +32,20 @@ namespace Tests
         }
 
         [Fact]
+        public void SimServerLaunchesItsProgramTakesItsAddressAndSendsItMessages()
+        {
+            // The probe as client launches itself as the SimServer, which answers as the DemoServer does.
+            using (var probe = new Probe("client"))
+            {
+                Assert.Equal("LAUNCHED 127.0.0.1 6006", probe.WaitFor("LAUNCHED", "FAILED"));
+                Assert.Equal("LOADAPP CTIS_6_Channel 5", probe.WaitFor("LOADAPP"));
+                Assert.Equal("STOPPED exited=True", probe.WaitFor("STOPPED"));
+                probe.WaitFor("ENDED");
+                Assert.Equal(0, probe.WaitForExit());
+            }
+        }
+
+        [Fact]
         public void RegisteredMessageIdsDependOnlyOnTheName()
         {
             var first = new PlatformWindows().GetMessenger();
@@ -69,14 +83,14 @@ namespace Tests
                 _process.BeginOutputReadLine();
             }
 
-            public string WaitFor(string prefix, int timeoutMs = TimeoutMs)
+            public string WaitFor(string prefix, string failPrefix = null, int timeoutMs = TimeoutMs)
             {
                 var watch = Stopwatch.StartNew();
                 lock (_lines)
                 {
                     while (true)
                     {
-                        var line = _lines.Find(l => l.StartsWith(prefix));
+                        var line = _lines.Find(l => l.StartsWith(prefix) || (failPrefix != null && l.StartsWith(failPrefix)));
                         if (line != null) return line;
                         var left = timeoutMs - (int)watch.ElapsedMilliseconds;
                         if (left <= 0) throw new TimeoutException($"No '{prefix}' from the probe; it wrote: {string.Join(" | ", _lines)}");
@@ -96,7 +110,7 @@ namespace Tests
                     messenger.SendMessage(ping, info);
                     try
                     {
-                        return WaitFor("PING", 500);
+                        return WaitFor("PING", null, 500);
                     }
                     catch (TimeoutException) when (i < 20)
                     {

@@ -1,12 +1,16 @@
 // A minimal WinForms application for tests/PlatformTests.cs, started in a process of its own through
 // WinFormsStartup: it prints what the framework signals ("form" as argument gives it a main form that
 // is an IWindow) and shuts down from a worker thread when the registered message "PlatformProbe.Ping"
-// reaches its message filter.
+// reaches its message filter. With "client" it launches itself as a SimServer; started as a SimServer
+// (autoshutdown=... parentpid=... comchannelsize=...) it answers through SimClient the way the
+// DemoServer does and prints the load-app messages it gets.
 using System;
 using System.Threading;
 using System.Windows.Forms;
 using PRIVIVAN.AlbeRix.Application;
 using PRIVIVAN.AlbeRix.Platform;
+using PRIVIVAN.AlbeRix.Simulation;
+using PRIVIVAN.AlbeRix.Simulation.Network;
 using PRIVIVAN.AlbeRix.UI.AppWindow;
 
 [assembly: PrimaryApp("PlatformProbe.ProbeApp, PlatformProbe", "PRIVIVAN.AlbeRix.Config.DefaultConfigWin, PRIVIVAN.AlbeRix.Windows")]
@@ -31,6 +35,9 @@ namespace PlatformProbe
     class ProbeApp : DefaultApp, IMessageFilter
     {
         private PlatformMessage _ping;
+        private PlatformMessage _simServerMsg;
+        private PlatformMessage _simServerInitMsg;
+        private SimClient _simClient;
         private int _uiThreadId;
 
         protected override void OnAppReady()
@@ -38,6 +45,8 @@ namespace PlatformProbe
             base.OnAppReady();
             _uiThreadId = Thread.CurrentThread.ManagedThreadId;
             _ping = Platform.GetMessenger().RegisterMessage("PlatformProbe.Ping");
+            _simServerMsg = Platform.GetMessenger().RegisterMessage(SimServerComChannel.SimServerMsgId);
+            _simServerInitMsg = Platform.GetMessenger().RegisterMessage(SimServerComChannel.SimServerInitMsgId);
             System.Windows.Forms.Application.AddMessageFilter(this);
             Console.WriteLine("READY " + Platform.GetType().Name + " context=" + (AppContext != null));
         }
@@ -46,10 +55,48 @@ namespace PlatformProbe
         {
             base.OnAppInitialized();
             Console.WriteLine("INITIALIZED");
+            if (App.CommandLine.ContainsKey("client"))
+            {
+                ThreadPool.QueueUserWorkItem(_ => RunSimServerClient());
+            }
+        }
+
+        private static void RunSimServerClient()
+        {
+            try
+            {
+                var config = new ServerConfigNetwork { Name = "ProbeServer", ServerPath = "PlatformProbe.exe", ComChannelSize = 2000 };
+                SimServer.AddServer(config.Name, config);
+                SimServer.LaunchServer(config.Name);
+                Console.WriteLine($"LAUNCHED {config.ServerAddress} {config.ServerPort}");
+                SimServer.SendMessage(config.Name, new SimServerLoadAppMessage { AppName = "CTIS_6_Channel", ClientId = 5 });
+                Thread.Sleep(1000);
+                var server = System.Diagnostics.Process.GetProcessById(config.ProcessId);
+                SimServer.StopServer(config.Name);
+                Console.WriteLine("STOPPED exited=" + server.WaitForExit(5000));
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("FAILED " + e);
+            }
+            App.Shutdown(false);
         }
 
         public bool PreFilterMessage(ref Message m)
         {
+            var messenger = Platform.GetMessenger();
+            if (messenger.IsMessage(m.Msg, _simServerInitMsg) && _simClient == null)
+            {
+                _simClient = SimClient.Create(m.LParam.ToInt32(), Convert.ToInt32(App.CommandLine["comchannelsize"]));
+                _simClient.ComChannel.SendMessage(new SimServerNetworkInitMessage { NetworkAddress = "127.0.0.1", NetworkPort = "6006" });
+                return true;
+            }
+            if (messenger.IsMessage(m.Msg, _simServerMsg) && _simClient != null && m.WParam.ToInt32() == System.Diagnostics.Process.GetCurrentProcess().Id)
+            {
+                var load = _simClient.ComChannel.ReadMessage() as SimServerLoadAppMessage;
+                Console.WriteLine($"LOADAPP {load?.AppName} {load?.ClientId}");
+                return true;
+            }
             if (!Platform.GetMessenger().IsMessage(m.Msg, _ping))
             {
                 return false;

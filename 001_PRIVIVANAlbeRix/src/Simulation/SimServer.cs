@@ -134,16 +134,8 @@ namespace PRIVIVAN.AlbeRix.Simulation
                 }
 
                 server.Channel.SendChannelInit();
-                SimServerMessage reply = null;
-                try
-                {
-                    reply = server.Channel.ReadMessage();
-                }
-                catch (TimeoutException)
-                {
-                }
-
-                var initMessage = reply as SimServerNetworkInitMessage;
+                // ReadMessage waits up to a second for the answer.
+                var initMessage = server.Channel.ReadMessage() as SimServerNetworkInitMessage;
                 if (initMessage != null)
                 {
                     return initMessage;

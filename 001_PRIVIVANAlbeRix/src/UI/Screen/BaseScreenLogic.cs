@@ -7,7 +7,7 @@
 using System;
 using System.Collections.Generic;
 
-using ScreenManager;
+using static PRIVIVAN.AlbeRix.UI.Screen.ScreenManager;
 
 using PRIVIVAN.AlbeRix.Application;
 

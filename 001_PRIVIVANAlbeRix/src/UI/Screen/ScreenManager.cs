@@ -15,7 +15,7 @@ namespace PRIVIVAN.AlbeRix.UI.Screen
 	using System.Collections.Generic;
 	using Base;
 	using Config;
-	using Logging.Log;
+	using static Logging.Log;
 
 	/// <summary>
 	/// Definition of the screen manager
