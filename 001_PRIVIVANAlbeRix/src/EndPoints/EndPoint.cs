@@ -116,7 +116,7 @@ namespace PRIVIVAN.AlbeRix.EndPoints
             }
 
             var section = App.Instance.Configuration.GetConfigSection(attr.Name);
-            return section == null ? null : new EndPointConfig(attr.Name, section);
+            return section == null ? null : new EndPointConfig(attr.Name, section.Parameters);
         }
 
         /// <summary>

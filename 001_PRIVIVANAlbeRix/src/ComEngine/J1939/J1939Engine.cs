@@ -959,7 +959,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
             if (pgn == 0xE800)
             {
                 //It is so get the associated request.
-                int ack_pgn = Data.Pgn.ToInt(packet.Data, 5);
+                int ack_pgn = Pgn.ToInt(packet.Data, 5);
                 request = _requests[ack_pgn];
                 if (request != null && (packet.Data[0] != 0x00 || (packet.Data[0] == 0x00 && !request.IgnoreAck)))
                 {
@@ -989,7 +989,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
             int pgn = Pgn.GetFormat(packet.PGN) == PduFormat.PDU1 ? packet.PGN & 0xFF00 : packet.PGN;
             if (pgn == 0xE800) //Decline.
             {
-                pgn = Data.Pgn.ToInt(packet.Data, 5);
+                pgn = Pgn.ToInt(packet.Data, 5);
             }
             PgnWait waitPgn;
 
