@@ -589,7 +589,14 @@ namespace PRIVIVAN.AlbeRix.Controllers
         private static void OnStatusTimer(object s)
         {
             var list = new List<IController>();
-            lock (_syncLock)
+            // Skip this tick while the monitor is busy (MonitorControllers compiles the discovery
+            // expressions under this lock): blocked ticks would fill the thread pool that the compiler
+            // needs to read its output, and neither could go on.
+            if (!Monitor.TryEnter(_syncLock))
+            {
+                return;
+            }
+            try
             {
                 lock (_availableControllerLock)
                 {                    
@@ -606,6 +613,10 @@ namespace PRIVIVAN.AlbeRix.Controllers
                         }
                     }
                 }
+            }
+            finally
+            {
+                Monitor.Exit(_syncLock);
             }
 
             foreach (var c in list)

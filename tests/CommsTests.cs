@@ -1,0 +1,301 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using PRIVIVAN.AlbeRix.Application;
+using PRIVIVAN.AlbeRix.ComEngine;
+using PRIVIVAN.AlbeRix.ComEngine.J1939;
+using PRIVIVAN.AlbeRix.ComEngine.J1939.Messages;
+using PRIVIVAN.AlbeRix.ComEngine.J1939.Services;
+using PRIVIVAN.AlbeRix.ComLinks.RP1210;
+using PRIVIVAN.AlbeRix.Controllers;
+using PRIVIVAN.AlbeRix.Controllers.DataRequester;
+using PRIVIVAN.AlbeRix.Data.AppDatabase;
+using PRIVIVAN.AlbeRix.EndPoints;
+using PRIVIVAN.AlbeRix.EndPoints.RP1210;
+using PRIVIVAN.AlbeRix.Net;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// A tool and an ECU joined as the demo server joins its clients: a NetworkServer/NetworkClient
+    /// pair on loopback, an RP1210ComLink over a NetworkEndPoint on each end, a J1939Engine on each link.
+    /// The ECU link connects first, so the tool link is the one Controller monitors.
+    /// </summary>
+    internal sealed class J1939Pair : IDisposable
+    {
+        public const byte EcuAddress = 0x33;
+
+        public NetworkServer Server { get; } = new NetworkServer();
+        public NetworkClient Client { get; } = new NetworkClient();
+        public NetworkClient ServerSide { get; private set; }
+        public RP1210ComLink EcuLink { get; }
+        public RP1210ComLink ToolLink { get; }
+        public J1939Engine Ecu { get; }
+        public J1939Engine Tool { get; }
+
+        public J1939Pair()
+        {
+            Server.ClientEventReceived += (c, e) =>
+            {
+                if (e.Event == NetworkServer.ClientEvent.EventType.Connected) ServerSide = c;
+            };
+            Server.Start(IPAddress.Loopback, 0);
+            Client.Connect(IPAddress.Loopback, Server.Port);
+
+            EcuLink = Connect(ServerSide);
+            ToolLink = Connect(Client);
+            Ecu = EcuLink.GetProtocolEngine<J1939Engine>();
+            Ecu.SourceAddress = EcuAddress;
+            Tool = ToolLink.GetProtocolEngine<J1939Engine>();
+        }
+
+        private static RP1210ComLink Connect(NetworkClient client)
+        {
+            var link = new RP1210ComLink();
+            link.Connect(new NetworkEndPointInfo
+            {
+                Client = client,
+                TransmissionWrapper = RP1210EndPoint.WrapData,
+                Description = "loopback"
+            });
+            return link;
+        }
+
+        public void Dispose()
+        {
+            ToolLink.Disconnect();
+            EcuLink.Disconnect();
+            Client.Disconnect();
+            Server.Stop();
+        }
+    }
+
+    /// <summary>A controller that reports Ready once connected, as the CTIS controller does.</summary>
+    public class ReadyController : BaseController
+    {
+        public ReadyController(IComEngine engine) : base(engine) { }
+
+        public override IDataRequester Requester { get { return null; } }
+        public override string NetworkLocation { get { return "0x33"; } }
+
+        public override void Connect()
+        {
+            base.Connect();
+            OnStateChanged(new ControllerStateChangedEventArgs(ControllerState.Ready));
+        }
+
+        public override void Disconnect()
+        {
+            base.Disconnect();
+            OnStateChanged(new ControllerStateChangedEventArgs(ControllerState.Disconnected));
+        }
+    }
+
+    /// <summary>An application database holding one J1939 ECU found by a discovery expression.</summary>
+    internal class OneEcuAppData : IAppData
+    {
+        private readonly string _discoveryExpression;
+
+        public OneEcuAppData(string discoveryExpression)
+        {
+            _discoveryExpression = discoveryExpression;
+        }
+
+        public IList<EcuDescriptor> GetAllEcuDescriptors()
+        {
+            return new List<EcuDescriptor>
+            {
+                new EcuDescriptor
+                {
+                    Id = 1, Name = "Test ECU", ControllerDataType = typeof(ReadyController),
+                    ComEngineConfigId = 1, AutoDiscover = true, MonitorDisconnect = true
+                }
+            };
+        }
+
+        public ComEngineDescriptor GetComEngineDescriptor(long id)
+        {
+            return new ComEngineDescriptor { Id = id, Name = "J1939", ConfigTable = "J1939EngineConfig", ComEngineDataType = typeof(J1939Engine) };
+        }
+
+        public IList<EcuDiscovery> GetDiscoveryForEcu(long ecuId)
+        {
+            return new List<EcuDiscovery>
+            {
+                new EcuDiscovery { Id = 1, EcuIndex = ecuId, DiscoveryExpression = _discoveryExpression, ControllerDescription = "ECU at 0x33" }
+            };
+        }
+
+        public IList<ComEngineConfig> GetComEngineConfig(string configTable, long id) { return new List<ComEngineConfig>(); }
+        public IList<EcuConfig> GetEcuConfig(long ecuId) { return new List<EcuConfig>(); }
+        public void SetDataParameter(string name, object value) { }
+        public object GetDataParameter(string name) { return null; }
+        public IList<IDictionary<string, object>> Query(string query) { throw new NotSupportedException(); }
+        public void RefreshData() { }
+        public Parameter GetParameter(long parameterId) { throw new NotSupportedException(); }
+        public DataItemDescriptor GetDataItemDescriptor(long ecuId, string dataItemTagName) { throw new NotSupportedException(); }
+        public DataItemDescriptor GetDataItemDescriptor(long ecuId, int dataItemId) { throw new NotSupportedException(); }
+        public List<DataItemDescriptor> GetAllDataItems(long ecuId) { throw new NotSupportedException(); }
+        public DataPacketDescriptor GetDataPacketDescriptor(long ecuId, int packetId) { throw new NotSupportedException(); }
+    }
+
+    public class CommsTests
+    {
+        private const int Wait = 5000;
+
+        private static readonly byte[] Twenty = Enumerable.Range(1, 20).Select(i => (byte)i).ToArray();
+
+        [Fact]
+        public void NetworkClient_BothEndsShareTheId_BytesPassUnchanged_AndTheServerSeesTheDisconnect()
+        {
+            var server = new NetworkServer();
+            NetworkClient serverSide = null;
+            var events = new List<NetworkServer.ClientEvent.EventType>();
+            var gone = new ManualResetEventSlim();
+            server.ClientEventReceived += (c, e) =>
+            {
+                serverSide = c;
+                lock (events) events.Add(e.Event);
+                if (e.Event == NetworkServer.ClientEvent.EventType.Disconnected) gone.Set();
+            };
+            var client = new NetworkClient();
+            try
+            {
+                server.Start(IPAddress.Loopback, 0);
+                client.Connect(IPAddress.Loopback, server.Port);
+                Assert.NotNull(serverSide);   // registered before Connect returned
+                Assert.Equal(serverSide.Id, client.Id);
+
+                var received = new List<byte>();
+                var got = new ManualResetEventSlim();
+                serverSide.DataReceived += (c, d) => { lock (received) { received.AddRange(d.Data); if (received.Count >= 6) got.Set(); } };
+                client.Send(new byte[] { 0, 1, 0xFF, 0x10, 0x13, 0x00 });
+                Assert.True(got.Wait(Wait));
+                Assert.Equal(new byte[] { 0, 1, 0xFF, 0x10, 0x13, 0x00 }, received);
+
+                client.Disconnect();
+                Assert.True(gone.Wait(Wait));
+                Assert.Equal(new List<NetworkServer.ClientEvent.EventType> { NetworkServer.ClientEvent.EventType.Connected, NetworkServer.ClientEvent.EventType.Disconnected }, events);
+            }
+            finally
+            {
+                client.Disconnect();
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void J1939_RequestOverTheNetworkLink_IsAnswered()
+        {
+            using (var pair = new J1939Pair())
+            {
+                pair.Ecu.PacketReceived += (s, e) =>
+                {
+                    if (e.Packet.Pf == 0xEA && Pgn.ToInt(e.Packet.Data, 0) == 0xFF0B)
+                        pair.Ecu.Send(new J1939Packet(J1939Pair.EcuAddress, 0xFF0B, new byte[] { 0, 0, 3, 0, 0, 0, 0, 0 }));
+                };
+
+                var answer = pair.Tool.Request(0xFF0B, true, J1939Pair.EcuAddress, Wait);
+
+                Assert.Equal(J1939Pair.EcuAddress, answer.SourceAddress);
+                Assert.Equal(0xFF0B, answer.PGN);
+                Assert.Equal(new byte[] { 0, 0, 3, 0, 0, 0, 0, 0 }, answer.Data);
+            }
+        }
+
+        [Theory]
+        [InlineData(0xFF)]   // broadcast: BAM
+        [InlineData(0xF9)]   // to the tool: RTS/CTS
+        public void J1939_TwentyByteMessage_IsReassembled(int destination)
+        {
+            using (var pair = new J1939Pair())
+            {
+                J1939Packet received = null;
+                var got = new ManualResetEventSlim();
+                pair.Tool.PacketReceived += (s, e) =>
+                {
+                    if (e.Packet.PGN == 0xFEEB) { received = e.Packet; got.Set(); }
+                };
+
+                pair.Ecu.Send(new J1939Packet(J1939Pair.EcuAddress, 0xFEEB, Twenty), destination);
+
+                Assert.True(got.Wait(Wait));
+                Assert.Equal(J1939Pair.EcuAddress, received.SourceAddress);
+                Assert.Equal(Twenty, received.Data);
+            }
+        }
+
+        [Fact]
+        public void TroubleCodeCollection_ReadsSpnAndFmi_AndAnEmptyDm1HasNoCodes()
+        {
+            var dm1 = new J1939Packet(0x33, (int)J1939Pgn.DM1_ACTIVE_DIAGNOSTIC_TROUBLE_CODES,
+                new byte[] { 0x04, 0xFF, 0x23, 0xF1, 0xE5, 0x01, 0x64, 0x00, 0x01, 0x02 });
+
+            var codes = new TroubleCodeCollection(dm1).Select(c => Tuple.Create(c.SPN, c.FMI)).ToList();
+
+            Assert.Equal(new[] { Tuple.Create(0x7F123, 5), Tuple.Create(100, 1) }, codes);
+            Assert.Empty(new TroubleCodeCollection(new J1939Packet(0x33, 65226, new byte[] { 0, 0xFF, 0, 0, 0, 0, 0xFF, 0xFF })));
+        }
+
+        [Fact]
+        public void IdMessages_AreSplitIntoTheirStarDelimitedFields()
+        {
+            var ecuId = PGNFDC5_EcuId.Parse(Encoding.ASCII.GetBytes("PartNumber*HardwareSerial*REAR*EcuType*ManName*HardId"));
+            var componentId = PGNFEEB_ComponentId.Parse(Encoding.ASCII.GetBytes("MAKE*MODEL*CompSerialNumber*PDNAssembly"));
+            var softwareId = PGNFEDA_SoftwareId.Parse(new byte[] { 4 }.Concat(Encoding.ASCII.GetBytes("SOFT_BUILD*SOFT_VARIANT*SOFT_OEM*SOFT_PDN*")).ToArray());
+
+            Assert.Equal(new[] { "PartNumber", "HardwareSerial", "REAR", "EcuType", "ManName", "HardId" },
+                new[] { ecuId.EcuPartNumber, ecuId.EcuSerialNumber, ecuId.EcuLocation, ecuId.EcuType, ecuId.EcuManufacturerName, ecuId.EcuHardwareId });
+            Assert.Equal(new[] { "MAKE", "MODEL", "CompSerialNumber" }, new[] { componentId.Make, componentId.Model, componentId.SerialNumber });
+            Assert.Equal(new[] { "SOFT_BUILD", "SOFT_VARIANT", "SOFT_OEM", "SOFT_PDN" }, softwareId.Fields);
+        }
+
+        [Fact]
+        public void Controller_FoundFromItsDiscoveryExpression_IsPresentWhenReady_AndDroppedWhenSilent()
+        {
+            var presence = new List<bool>();
+            var present = new ManualResetEventSlim();
+            var absent = new ManualResetEventSlim();
+            Action<object, ControllerPresenceEventArgs> onPresence = (s, e) =>
+            {
+                lock (presence) presence.Add(e.IsPresent);
+                (e.IsPresent ? present : absent).Set();
+            };
+            Controller.ControllerPresence += onPresence;
+            Controller.ControllerDisconnectTimeout = 600;
+            ((TestApp)App.Instance).Data = new OneEcuAppData("return data[1] == 0xFF && data[2] == 0x00 && data[3] == 0x33;");
+            try
+            {
+                using (var pair = new J1939Pair())
+                {
+                    Controller.MonitorControllers(App.Instance.Data.GetAllEcuDescriptors());
+
+                    // an unrelated broadcast finds nothing
+                    pair.Ecu.Send(new J1939Packet(J1939Pair.EcuAddress, 0xFF05, new byte[8]));
+                    Assert.False(present.Wait(700));
+
+                    for (int i = 0; i < 50 && !present.IsSet; i++)
+                    {
+                        pair.Ecu.Send(new J1939Packet(J1939Pair.EcuAddress, 0xFF00, new byte[8]));
+                        present.Wait(100);
+                    }
+                    Assert.True(present.IsSet);
+                    Assert.IsType<ReadyController>(Controller.AvailableControllers.Single());
+
+                    Assert.True(absent.Wait(Wait));
+                    Assert.Empty(Controller.AvailableControllers);
+                    lock (presence) Assert.Equal(new[] { true, false }, presence.Take(2));
+                }
+            }
+            finally
+            {
+                Controller.ControllerPresence -= onPresence;
+                ((TestApp)App.Instance).Data = null;
+            }
+        }
+    }
+}
