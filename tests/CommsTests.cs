@@ -16,7 +16,10 @@ using PRIVIVAN.AlbeRix.Data.AppDatabase;
 using PRIVIVAN.AlbeRix.EndPoints;
 using PRIVIVAN.AlbeRix.EndPoints.RP1210;
 using PRIVIVAN.AlbeRix.Net;
+using PRIVIVAN.AlbeRix.Simulation;
+using PRIVIVAN.AlbeRix.Simulation.Network;
 using Xunit;
+using EndPoint = PRIVIVAN.AlbeRix.EndPoints.EndPoint;
 
 namespace Tests
 {
@@ -227,6 +230,23 @@ namespace Tests
                 Assert.Equal(J1939Pair.EcuAddress, received.SourceAddress);
                 Assert.Equal(Twenty, received.Data);
             }
+        }
+
+        [Fact]
+        public void EndPointDiscover_ListsTheNetworkEndPointOfEachSimServer()
+        {
+            SimServer.AddServer("Demo: comms", new ServerConfigNetwork
+            {
+                Name = "Demo: comms", Description = "Demo: comms test", ServerAddress = IPAddress.Loopback, ServerPort = 6006,
+                TransmissionWrapper = RP1210EndPoint.WrapData
+            });
+
+            var found = EndPoint.Discover(new List<Type> { typeof(NetworkEndPoint) })
+                .OfType<NetworkEndPointInfo>().Single(i => i.ConnectionString == "Demo: comms");
+
+            Assert.Equal("Demo: comms test", found.Description);
+            Assert.Equal(6006, found.Port);
+            Assert.False(found.HardwareHandlesTransport);
         }
 
         [Fact]
