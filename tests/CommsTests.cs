@@ -250,6 +250,17 @@ namespace Tests
         }
 
         [Fact]
+        public void EndPointInfo_FromParameters_SetsTheNamedPropertiesThroughTheirConverters()
+        {
+            var info = (RP1210EndPointInfo)new RP1210EndPoint().GetEndPointInfo(
+                new Dictionary<string, string> { { "connectionstring", "2" }, { "Protocol", "J1939" }, { "Unknown", "x" } });
+
+            Assert.Equal("2", info.ConnectionString);
+            Assert.Equal(PRIVIVAN.AlbeRix.API.RP1210.RP1210API.Protocol.J1939, info.Protocol);
+            Assert.Null(info.Description);
+        }
+
+        [Fact]
         public void TroubleCodeCollection_ReadsSpnAndFmi_AndAnEmptyDm1HasNoCodes()
         {
             var dm1 = new J1939Packet(0x33, (int)J1939Pgn.DM1_ACTIVE_DIAGNOSTIC_TROUBLE_CODES,
