@@ -35,6 +35,8 @@ namespace PRIVIVAN.AlbeRix.Ipc
         }
         public static MemoryMappedIpc CreateNew(string name, int size)
         {
+            // Mono leaves a map file that is created over an old one empty, so the old one goes first.
+            File.Delete(MapFilePath(name));
             return new MemoryMappedIpc(MemoryMappedFile.CreateFromFile(MapFilePath(name), FileMode.Create, null, size));
         }
         public static MemoryMappedIpc Open(string name)
