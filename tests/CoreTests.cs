@@ -10,6 +10,7 @@ using PRIVIVAN.AlbeRix.Collections;
 using PRIVIVAN.AlbeRix.Config;
 using PRIVIVAN.AlbeRix.Data.AppDatabase;
 using PRIVIVAN.AlbeRix.Data.DBStore.SQLite;
+using PRIVIVAN.AlbeRix.DataEngine;
 using PRIVIVAN.AlbeRix.DynamicExpressions;
 using PRIVIVAN.AlbeRix.Helpers;
 using PRIVIVAN.AlbeRix.Ipc;
@@ -219,8 +220,13 @@ namespace Tests
             Assert.True(condition.Invoke(new byte[] { 0x18, 0x01 }));
             Assert.False(condition.Invoke(new byte[] { 0x19, 0x01 }));
 
-            var doubled = new DynamicExpression<Func<int, int>>("return x * 2", "CoreTests.Generated", typeof(int), "System.Int32 x");
-            Assert.Equal(42, doubled.Eval(21));
+            var item = new RuntimeDataItemDescriptor(new DataItemDescriptor
+            {
+                ParseExpression = "return data[0] | (data[1] << 8)",
+                ConversionExpression = "return data * 0.5"
+            });
+            Assert.Equal(0x0102, item.Expression.Parse(new byte[] { 0x02, 0x01 }));
+            Assert.Equal(21.0, item.Expression.Convert(42));
 
             var e = Assert.Throws<ExpressionCompilerException>(() =>
                 new DynamicExpression<Func<int, int>>("return x *", "CoreTests.Generated", typeof(int), "System.Int32 x"));
