@@ -51,6 +51,7 @@ namespace Tests
                 "<nlog xmlns='http://www.nlog-project.org/schemas/NLog.xsd' xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance'>" +
                 "<targets><target name='f' xsi:type='File' fileName='" + logFile + "' layout='${logger}|${message}|${exception}' /></targets>" +
                 "<rules><logger name='AppLog' minlevel='Trace' writeTo='f' /></rules></nlog>");
+            var previous = NLog.LogManager.Configuration;
             try
             {
                 Log.SetLogConfiguration(configFile);
@@ -69,7 +70,7 @@ namespace Tests
             }
             finally
             {
-                NLog.LogManager.Configuration = null;
+                NLog.LogManager.Configuration = previous;
                 File.Delete(configFile);
                 File.Delete(logFile);
             }
@@ -289,7 +290,6 @@ namespace Tests
             PRIVIVAN.AlbeRix.IModule module = new PRIVIVAN.AlbeRix.Module();
             module.OnLoad(typeof(CoreTests).Assembly);
             Assert.True(StaticInitSeen.Ran);
-            Assert.True(module.Loaded);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using PRIVIVAN.AlbeRix.Base;
@@ -9,11 +10,12 @@ namespace PRIVIVAN.AlbeRix
     /// <summary>
     /// App creates this when the assembly loads and calls OnLoad, which runs the static
     /// constructors of the assembly's [AlbeRixStaticInit] classes so that what they register
-    /// exists before the application is ready. It runs once per process.
+    /// exists before the application is ready. Each assembly is handled once per process;
+    /// Loaded tells whether this library's own assembly has been.
     /// </summary>
     public class Module : IModule
     {
-        private static bool _loaded;
+        private static readonly HashSet<Assembly> _loaded = new HashSet<Assembly>();
 
         public string Name
         {
@@ -22,14 +24,20 @@ namespace PRIVIVAN.AlbeRix
 
         public bool Loaded
         {
-            get { return _loaded; }
+            get
+            {
+                lock (_loaded)
+                    return _loaded.Contains(typeof(Module).Assembly);
+            }
         }
 
         public void OnLoad(Assembly assembly)
         {
-            if (_loaded)
-                return;
-            _loaded = true;
+            lock (_loaded)
+            {
+                if (!_loaded.Add(assembly))
+                    return;
+            }
 
             Type[] types;
             try
