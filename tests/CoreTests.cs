@@ -240,33 +240,38 @@ namespace Tests
             var ipcName = TempName("coreipc");
             var queueName = TempName("corequeue");
             const int size = 200;
-            // A map made again under a used name starts afresh.
-            IpcUtil.CreateNew(IpcUtil.IpcType.MemoryMap, ipcName, size + IpcQueue.MIN_SIZE).Dispose();
-            using (var created = IpcUtil.CreateNew(IpcUtil.IpcType.MemoryMap, ipcName, size + IpcQueue.MIN_SIZE))
-            using (var opened = IpcUtil.Open(IpcUtil.IpcType.MemoryMap, ipcName))
+            try
             {
-                var writer = new IpcQueue<SimServerMessage>(queueName, created, 0, size, true);
-                var reader = new IpcQueue<SimServerMessage>(queueName, opened, 0, size, true);
-
-                // Several rounds, so records wrap around the end of the ring.
-                for (int i = 0; i < 5; i++)
+                // A map made again under a used name starts afresh.
+                IpcUtil.CreateNew(IpcUtil.IpcType.MemoryMap, ipcName, size + IpcQueue.MIN_SIZE).Dispose();
+                using (var created = IpcUtil.CreateNew(IpcUtil.IpcType.MemoryMap, ipcName, size + IpcQueue.MIN_SIZE))
+                using (var opened = IpcUtil.Open(IpcUtil.IpcType.MemoryMap, ipcName))
                 {
-                    writer.Enqueue(new SimServerLoadAppMessage { AppName = "App" + i, ClientId = i }, 100);
-                    var message = Assert.IsType<SimServerLoadAppMessage>(reader.Dequeue(100));
-                    Assert.Equal("App" + i, message.AppName);
-                    Assert.Equal(i, message.ClientId);
+                    var writer = new IpcQueue<SimServerMessage>(queueName, created, 0, size, true);
+                    var reader = new IpcQueue<SimServerMessage>(queueName, opened, 0, size, true);
+
+                    // Several rounds, so records wrap around the end of the ring.
+                    for (int i = 0; i < 5; i++)
+                    {
+                        writer.Enqueue(new SimServerLoadAppMessage { AppName = "App" + i, ClientId = i }, 100);
+                        var message = Assert.IsType<SimServerLoadAppMessage>(reader.Dequeue(100));
+                        Assert.Equal("App" + i, message.AppName);
+                        Assert.Equal(i, message.ClientId);
+                    }
+
+                    reader.Enqueue(new SimServerInitMessage(), 100);
+                    Assert.IsType<SimServerInitMessage>(writer.Dequeue(100));
+
+                    Assert.Null(reader.Dequeue(10));
+                    writer.Enqueue(new SimServerLoadAppMessage { AppName = new string('x', 20) }, 100);
+                    Assert.Throws<TimeoutException>(() => writer.Enqueue(new SimServerLoadAppMessage { AppName = new string('y', 20) }, 10));
                 }
-
-                reader.Enqueue(new SimServerInitMessage(), 100);
-                Assert.IsType<SimServerInitMessage>(writer.Dequeue(100));
-
-                Assert.Null(reader.Dequeue(10));
-                writer.Enqueue(new SimServerLoadAppMessage { AppName = new string('x', 20) }, 100);
-                Assert.Throws<TimeoutException>(() => writer.Enqueue(new SimServerLoadAppMessage { AppName = new string('y', 20) }, 10));
             }
-
-            File.Delete(Path.Combine(Path.GetTempPath(), ipcName));
-            File.Delete(Path.Combine(Path.GetTempPath(), queueName + ".lock"));
+            finally
+            {
+                File.Delete(Path.Combine(Path.GetTempPath(), ipcName));
+                File.Delete(Path.Combine(Path.GetTempPath(), queueName + ".lock"));
+            }
         }
 
         public static class StaticInitSeen
