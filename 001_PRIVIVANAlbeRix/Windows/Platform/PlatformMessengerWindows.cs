@@ -99,10 +99,6 @@ namespace PRIVIVAN.AlbeRix.Platform.Windows
 
         public bool IsMessage(object nativeMsg, PlatformMessage platformMsg)
         {
-            if (platformMsg == null)
-            {
-                return false;
-            }
             if (nativeMsg is System.Windows.Forms.Message)
             {
                 return ((System.Windows.Forms.Message)nativeMsg).Msg == (int)platformMsg.NativeId;
@@ -139,13 +135,17 @@ namespace PRIVIVAN.AlbeRix.Platform.Windows
 
                 // Delivered only where a UI thread runs message filters.
                 var context = App.AppContext?.MainWindowContext;
-                if (context != null)
+                try
                 {
-                    context.BeginInvoke(() =>
+                    context?.BeginInvoke(() =>
                     {
                         var message = System.Windows.Forms.Message.Create(App.AppContext.MainWindowHandle, id, wParam, lParam);
                         System.Windows.Forms.Application.FilterMessage(ref message);
                     });
+                }
+                catch (Exception)
+                {
+                    /* the UI thread has ended its message loop */
                 }
             }
         }
