@@ -29,6 +29,7 @@ namespace PlatformProbe
             var withForm = args.Length > 0 && args[0] == "form";
             WinFormsStartup.GoMultiInstance("PlatformProbe", () => withForm ? new ProbeForm() : null);
             Console.WriteLine("ENDED windows=" + AppWindow.Windows.Count);
+            GC.KeepAlive(watchdog);
         }
     }
 
