@@ -35,7 +35,8 @@ namespace Tests
         public void SimServerLaunchesItsProgramTakesItsAddressAndSendsItMessages()
         {
             // The probe as client launches itself as the SimServer, which answers as the DemoServer does.
-            using (var probe = new Probe("client"))
+            // A temp folder of their own keeps other programs' SimServers on this machine from answering.
+            using (var probe = new Probe("client", privateTempFolder: true))
             {
                 Assert.Equal("LAUNCHED 127.0.0.1 6006", probe.WaitFor("LAUNCHED", "FAILED"));
                 Assert.Equal("LOADAPP CTIS_6_Channel 5", probe.WaitFor("LOADAPP"));
@@ -63,15 +64,24 @@ namespace Tests
             private readonly Process _process;
             private readonly List<string> _lines = new List<string>();
 
-            public Probe(string mode)
+            private readonly string _tempFolder;
+
+            public Probe(string mode, bool privateTempFolder = false)
             {
                 var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PlatformProbe.exe");
-                _process = Process.Start(new ProcessStartInfo(exe, mode)
+                var startInfo = new ProcessStartInfo(exe, mode)
                 {
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
                     WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
-                });
+                };
+                if (privateTempFolder)
+                {
+                    // Messenger peers and IPC maps live in the temp folder (TMPDIR under Mono).
+                    _tempFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "PlatformTests-" + Guid.NewGuid())).FullName;
+                    startInfo.EnvironmentVariables["TMPDIR"] = _tempFolder;
+                }
+                _process = Process.Start(startInfo);
                 _process.OutputDataReceived += (s, e) =>
                 {
                     lock (_lines)
@@ -132,6 +142,7 @@ namespace Tests
                     _process.WaitForExit(TimeoutMs);
                 }
                 _process.Dispose();
+                if (_tempFolder != null) Directory.Delete(_tempFolder, true);
             }
         }
     }
