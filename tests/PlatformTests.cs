@@ -32,6 +32,21 @@ namespace Tests
         }
 
         [Fact]
+        public void SimServerLaunchesItsProgramTakesItsAddressAndSendsItMessages()
+        {
+            // The probe as client launches itself as the SimServer, which answers as the DemoServer does.
+            // A temp folder of their own keeps other programs' SimServers on this machine from answering.
+            using (var probe = new Probe("client", privateTempFolder: true))
+            {
+                Assert.Equal("LAUNCHED 127.0.0.1 6006", probe.WaitFor("LAUNCHED", "FAILED"));
+                Assert.Equal("LOADAPP CTIS_6_Channel 5", probe.WaitFor("LOADAPP"));
+                Assert.Equal("STOPPED exited=True", probe.WaitFor("STOPPED"));
+                probe.WaitFor("ENDED");
+                Assert.Equal(0, probe.WaitForExit());
+            }
+        }
+
+        [Fact]
         public void RegisteredMessageIdsDependOnlyOnTheName()
         {
             var first = new PlatformWindows().GetMessenger();
@@ -49,15 +64,24 @@ namespace Tests
             private readonly Process _process;
             private readonly List<string> _lines = new List<string>();
 
-            public Probe(string mode)
+            private readonly string _tempFolder;
+
+            public Probe(string mode, bool privateTempFolder = false)
             {
                 var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PlatformProbe.exe");
-                _process = Process.Start(new ProcessStartInfo(exe, mode)
+                var startInfo = new ProcessStartInfo(exe, mode)
                 {
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
                     WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
-                });
+                };
+                if (privateTempFolder)
+                {
+                    // Messenger peers and IPC maps live in the temp folder (TMPDIR under Mono).
+                    _tempFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "PlatformTests-" + Guid.NewGuid())).FullName;
+                    startInfo.EnvironmentVariables["TMPDIR"] = _tempFolder;
+                }
+                _process = Process.Start(startInfo);
                 _process.OutputDataReceived += (s, e) =>
                 {
                     lock (_lines)
@@ -69,14 +93,14 @@ namespace Tests
                 _process.BeginOutputReadLine();
             }
 
-            public string WaitFor(string prefix, int timeoutMs = TimeoutMs)
+            public string WaitFor(string prefix, string failPrefix = null, int timeoutMs = TimeoutMs)
             {
                 var watch = Stopwatch.StartNew();
                 lock (_lines)
                 {
                     while (true)
                     {
-                        var line = _lines.Find(l => l.StartsWith(prefix));
+                        var line = _lines.Find(l => l.StartsWith(prefix) || (failPrefix != null && l.StartsWith(failPrefix)));
                         if (line != null) return line;
                         var left = timeoutMs - (int)watch.ElapsedMilliseconds;
                         if (left <= 0) throw new TimeoutException($"No '{prefix}' from the probe; it wrote: {string.Join(" | ", _lines)}");
@@ -96,7 +120,7 @@ namespace Tests
                     messenger.SendMessage(ping, info);
                     try
                     {
-                        return WaitFor("PING", 500);
+                        return WaitFor("PING", null, 500);
                     }
                     catch (TimeoutException) when (i < 20)
                     {
@@ -118,6 +142,7 @@ namespace Tests
                     _process.WaitForExit(TimeoutMs);
                 }
                 _process.Dispose();
+                if (_tempFolder != null) Directory.Delete(_tempFolder, true);
             }
         }
     }
