@@ -150,6 +150,7 @@ namespace PRIVIVAN.AlbeRix.Application {
       try {
         //Find the PrimaryApp Attribute by scanning all assemblies
         foreach (var a in AppDomain.CurrentDomain.GetAssemblies()) {
+          if (a.IsDynamic) continue; // Mono's AssemblyBuilder throws NotImplementedException for CustomAttributes
           foreach (var attr in a.CustomAttributes) {
             if (attr.AttributeType == typeof(PrimaryAppAttribute)) {
               primaryAppAttributeData = attr;

@@ -29,7 +29,6 @@ namespace PRIVIVAN.AlbeRix.Net
 
         private TcpClient _tcpClient;
         private NetworkStream _stream;
-        private Thread _readThread;
         private readonly object _sendLock = new object();
         private volatile bool _closing;
 
@@ -141,14 +140,8 @@ namespace PRIVIVAN.AlbeRix.Net
         /// </summary>
         public void Disconnect()
         {
+            // The read thread ends by itself once the socket is closed.
             Close();
-
-            var readThread = _readThread;
-            _readThread = null;
-            if (readThread != null && readThread != Thread.CurrentThread)
-            {
-                readThread.Join(1000);
-            }
         }
 
         internal void SendId()
@@ -161,10 +154,10 @@ namespace PRIVIVAN.AlbeRix.Net
 
         internal void StartReading()
         {
-            _readThread = new Thread(ReadThread);
-            _readThread.IsBackground = true;
-            _readThread.Name = "NetworkClient " + Id;
-            _readThread.Start(_stream);
+            var readThread = new Thread(ReadThread);
+            readThread.IsBackground = true;
+            readThread.Name = "NetworkClient " + Id;
+            readThread.Start(_stream);
         }
 
         private void ReadThread(object state)

@@ -29,7 +29,6 @@ namespace PRIVIVAN.AlbeRix.Net
         private static int _nextClientId;
 
         private TcpListener _listener;
-        private Thread _acceptThread;
         private readonly List<NetworkClient> _clients = new List<NetworkClient>();
         private volatile bool _stopping;
 
@@ -52,10 +51,10 @@ namespace PRIVIVAN.AlbeRix.Net
             _listener.Start();
             Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
 
-            _acceptThread = new Thread(AcceptThread);
-            _acceptThread.IsBackground = true;
-            _acceptThread.Name = "NetworkServer " + Port;
-            _acceptThread.Start(_listener);
+            var acceptThread = new Thread(AcceptThread);
+            acceptThread.IsBackground = true;
+            acceptThread.Name = "NetworkServer " + Port;
+            acceptThread.Start(_listener);
         }
 
         /// <summary>
@@ -82,13 +81,6 @@ namespace PRIVIVAN.AlbeRix.Net
                 client.Disconnected -= Client_Disconnected;
                 try { client.Disconnect(); }
                 catch (Exception) { }
-            }
-
-            var acceptThread = _acceptThread;
-            _acceptThread = null;
-            if (acceptThread != null && acceptThread != Thread.CurrentThread)
-            {
-                acceptThread.Join(1000);
             }
         }
 
