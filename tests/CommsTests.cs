@@ -260,6 +260,44 @@ namespace Tests
             Assert.Null(info.Description);
         }
 
+        public class ComponentIdResult
+        {
+            public PGNFEEB_ComponentId Id { get; set; }
+        }
+
+        [Fact]
+        public void WaitResponse_RequestsAComponentId_AnsweredByRtsCts_AsCtisControllerDoes()
+        {
+            using (var pair = new J1939Pair())
+            {
+                pair.Ecu.PacketReceived += (s, e) =>
+                {
+                    if (e.Packet.Pf == 0xEA && Pgn.ToInt(e.Packet.Data, 0) == 0xFEEB)
+                        pair.Ecu.Send(new J1939Packet(J1939Pair.EcuAddress, 0xFEEB, Encoding.ASCII.GetBytes("MAKE*MODEL*CompSerialNumber*PDNAssembly")), 0xF9);
+                };
+
+                var waitable = J1939Utils.WaitResponse<ComponentIdResult>(pair.Tool,
+                    p =>
+                    {
+                        p.EnablePgn(0xFEEB);
+                        pair.Tool.Request(0xFEEB, true, J1939Pair.EcuAddress, 0);
+                        if (!p.Wait(Wait))
+                            p.SetState(J1939Utils.WaitParams.OpState.Timeout);
+                        if (p.State != J1939Utils.WaitParams.OpState.Timeout)
+                            p.SetState(J1939Utils.WaitParams.OpState.Done);
+                    },
+                    (packet, p) =>
+                    {
+                        ((ComponentIdResult)p.GetParam("Result")).Id = PGNFEEB_ComponentId.Parse(packet.Data);
+                        p.Set();
+                    });
+
+                var result = waitable.Wait(Wait);
+                Assert.Equal("MAKE", result.Id.Make);
+                Assert.Equal("CompSerialNumber", result.Id.SerialNumber);
+            }
+        }
+
         [Fact]
         public void TroubleCodeCollection_ReadsSpnAndFmi_AndAnEmptyDm1HasNoCodes()
         {
