@@ -222,7 +222,7 @@ namespace DemoServer
          *-------------------------------------------------------------------*/
         private static void ParentProcess_Exited(object sender, EventArgs e)
         {
-            Shutdown(false);
+            App.Shutdown(false);
         }
 
         private void SimClientProcessExited(SimClient client)
