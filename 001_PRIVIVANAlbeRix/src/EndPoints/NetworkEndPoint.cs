@@ -182,16 +182,16 @@ namespace PRIVIVAN.AlbeRix.EndPoints
             if (this.State == EndPointState.Connected)
             {
                 base.PostDisconnect();
+                //unregister for network client data reception
+                _networkClient.DataReceived -= _networkClient_DataReceived;
+                _networkClient.Disconnected -= _networkClient_Disconnected;
+                _networkClient.OnError -= _networkClient_OnError;
                 //stop our SimServer, but do not remove it
                 try
                 {
                     SimServer.StopServer(_connectedEndPointInfo.ConnectionString);
                 }
                 catch (Exception) { }
-                //unregister for network client data reception
-                _networkClient.DataReceived -= _networkClient_DataReceived;
-                _networkClient.Disconnected -= _networkClient_Disconnected;
-                _networkClient.OnError -= _networkClient_OnError;
 
                 try
                 {
