@@ -3,11 +3,12 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
-using PRIVIVAN.AlbeRix.Controllers;
+using PRIVIVAN.AlbeRix.Application;
 using PRIVIVAN.AlbeRix.EndPoints;
 using PRIVIVAN.AlbeRix.Service.EcuId;
 using PRIVIVAN.AlbeRix.Service.TroubleCode;
 using PRIVIVAN.AlbeRix.Simulation;
+using PRIVIVAN.AlbeRix.UI.AppWindow;
 using PRIVIVAN.SeldeNo;
 using PRIVIVAN.SeldeNo.Controllers.Bus;
 using PRIVIVAN.SeldeNo.Controllers.CTIS;
@@ -24,6 +25,18 @@ namespace Tests
         private static SeldelioApp Seldelio => SeldelioApp.Instance;
 
         [Fact]
+        public void TheStartOpensTheMainWindowWithItsScreenContainer()
+        {
+            var window = Assert.IsType<AppMainWindow>(AppWindow.Windows["AppMainWindow"]);
+            bool visible = false;
+            string caption = null;
+            App.AppContext.MainWindowContext.Invoke(() => { visible = window.Visible; caption = window.Text; });
+            Assert.True(visible);
+            Assert.Equal(Seldelio.MainWindowCaption, caption);
+            Assert.NotNull(Seldelio.ScreenManager);
+        }
+
+        [Fact]
         public void DemoEndpointStartsTheDemoServerAndLoadsItsApp()
         {
             var endPoints = Seldelio.FindAvailableEndPoints(new List<Type>() { typeof(NetworkEndPoint) });
@@ -32,9 +45,10 @@ namespace Tests
             Assert.All(endPoints, e => Assert.Contains("Demo:", e.Description));
             Assert.False(Seldelio.DemoModeActive());
 
-            var server = Connect("CTIS_6_Channel", SeldelioApp.SystemTypeCTIS);
+            var server = Connect("CTIS_6_Channel");
             try
             {
+                WaitForSystem(SeldelioApp.SystemTypeCTIS);
                 Assert.True(Seldelio.DemoModeActive());
                 Assert.False(server.HasExited);
                 // CTIS_6_Channel's two controllers: the rear one at 0x33 and the front one at 0x99.
@@ -51,9 +65,10 @@ namespace Tests
         [Fact]
         public void CtisSystemIsDetectedAndSelected()
         {
-            var server = Connect("CTIS_6_Channel", SeldelioApp.SystemTypeCTIS);
+            var server = Connect("CTIS_6_Channel");
             try
             {
+                WaitForSystem(SeldelioApp.SystemTypeCTIS);
                 Assert.DoesNotContain(SeldelioApp.SystemTypeBus, Seldelio.DetectedSystems);
                 Seldelio.SelectSystem(SeldelioApp.SystemTypeCTIS.Id);
                 Assert.Same(SeldelioApp.SystemTypeCTIS, Seldelio.SelectedSystem);
@@ -70,9 +85,10 @@ namespace Tests
         [Fact]
         public void BusSystemIsDetectedAndSelected()
         {
-            var server = Connect("BUS_3_Controller", SeldelioApp.SystemTypeBus);
+            var server = Connect("BUS_3_Controller");
             try
             {
+                WaitForSystem(SeldelioApp.SystemTypeBus);
                 Seldelio.SelectSystem(SeldelioApp.SystemTypeBus);
                 Assert.Same(SeldelioApp.SystemTypeBus, Seldelio.SelectedSystem);
                 Assert.Equal(SeldelioApp.SystemConnectionState.Connected, Seldelio.SystemState);
@@ -95,9 +111,10 @@ namespace Tests
         public void EcuIdAndTroubleCodesComeBackThroughTheControllersServices(string demo, int systemId)
         {
             var system = Seldelio.PossibleSystems.Single(s => s.Id == systemId);
-            var server = Connect(demo, system);
+            var server = Connect(demo);
             try
             {
+                WaitForSystem(system);
                 var controller = system.GetSystemControllers().First();
 
                 var ecuId = Seldelio.ServiceManager.GetService<IEcuIdService>(controller.GetType()).GetEcuId(controller);
@@ -128,9 +145,10 @@ namespace Tests
         [Fact]
         public void SelectingTheBusSystemShowsTheTestScreenAndActivatesItsLogic()
         {
-            var server = Connect("BUS_3_Controller", SeldelioApp.SystemTypeBus);
+            var server = Connect("BUS_3_Controller");
             try
             {
+                WaitForSystem(SeldelioApp.SystemTypeBus);
                 Seldelio.SelectSystem(SeldelioApp.SystemTypeBus);
                 var active = Seldelio.ScreenManager.GetActiveScreenRef();
                 Assert.Equal(typeof(TestScreen), active?.ScreenType);
@@ -185,18 +203,20 @@ namespace Tests
         }
 
         /// <summary>
-        /// Connects to the named demo endpoint and waits until the system is detected; returns the
-        /// DemoServer process that serves it.
+        /// Connects to the named demo endpoint; returns the DemoServer process that serves it.
         /// </summary>
-        private static Process Connect(string demo, SystemType system)
+        private static Process Connect(string demo)
         {
             var endPoint = Seldelio.FindAvailableEndPoints(new List<Type>() { typeof(NetworkEndPoint) })
                                    .Single(e => e.ConnectionString == demo);
             Seldelio.Connect(endPoint, SeldelioApp.ConnectionSpeed.Speed250, false);
             Assert.Equal(SeldelioApp.AdapterConnectionState.Connected, Seldelio.AdapterState);
-            var server = Process.GetProcessById(SimServer.GetServerConfig(demo).ProcessId);
-            Assert.True(WaitUntil(() => Seldelio.DetectedSystems.Contains(system)), demo + " gave no " + system.Name);
-            return server;
+            return Process.GetProcessById(SimServer.GetServerConfig(demo).ProcessId);
+        }
+
+        private static void WaitForSystem(SystemType system)
+        {
+            Assert.True(WaitUntil(() => Seldelio.DetectedSystems.Contains(system)), system.Name + " not detected.");
         }
 
         private static void Disconnect(Process server)
