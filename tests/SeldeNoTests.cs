@@ -186,6 +186,7 @@ namespace Tests
         {
             var featureLock = new SeldelioFeatureLock();
             var lastSeed = featureLock.LastSeed;
+            var lastExpiration = featureLock.SeedExpiration;
             var expiration = new DateTime(2030, 1, 2, 3, 4, 5);
             try
             {
@@ -199,6 +200,7 @@ namespace Tests
             finally
             {
                 featureLock.LastSeed = lastSeed;
+                featureLock.SeedExpiration = lastExpiration;
             }
         }
 

@@ -1,4 +1,3 @@
-
 namespace PRIVIVAN.SeldeNo.Controllers
 {
     public abstract class J1939Message
