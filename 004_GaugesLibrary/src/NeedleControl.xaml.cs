@@ -105,6 +105,7 @@ namespace GaugesLibrary
     public NeedleControl()
     {
       InitializeComponent();
+      Loaded += (s, e) => ParentGauge = FindParentGauge(this);
     }
 
     public void ResetMarkers()

@@ -1,12 +1,11 @@
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 
 namespace GaugesLibrary
 {
   /// <summary>
-  /// A radial gauge in which needles sit; it gives each NeedleControl in it its ParentGauge
+  /// A radial gauge in which needles sit; each NeedleControl in it finds it as its ParentGauge
   /// </summary>
   public class RadialGaugeControl : Grid
   {
@@ -40,31 +39,6 @@ namespace GaugesLibrary
     {
       get { return (bool)GetValue(IsErrorProperty); }
       set { SetValue(IsErrorProperty, value); }
-    }
-
-    public RadialGaugeControl()
-    {
-      Loaded += RadialGaugeControl_Loaded;
-    }
-
-    void RadialGaugeControl_Loaded(object sender, RoutedEventArgs e)
-    {
-      SetParentGauge(this);
-    }
-
-    void SetParentGauge(DependencyObject d)
-    {
-      // Walk down the visual tree and make this gauge the parent gauge of every needle found
-      for (int i = 0; i < VisualTreeHelper.GetChildrenCount(d); i++)
-      {
-        DependencyObject child = VisualTreeHelper.GetChild(d, i);
-        NeedleControl nc = child as NeedleControl;
-        if (nc != null)
-        {
-          nc.ParentGauge = this;
-        }
-        SetParentGauge(child);
-      }
     }
   }
 }
