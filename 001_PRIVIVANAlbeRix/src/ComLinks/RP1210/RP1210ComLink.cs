@@ -106,11 +106,11 @@ namespace PRIVIVAN.AlbeRix.ComLinks.RP1210
                 {
                     if (_endPoint != null)
                     {
+                        _endPoint.EndPointStateChanged -= _endPoint_EndPointStateChanged;
                         if (_endPoint.State == EndPointState.Connected)
                             _endPoint.Disconnect();
 
                         _endPoint.DataAvailable -= _endPoint_DataAvailable;
-                        _endPoint.EndPointStateChanged -= _endPoint_EndPointStateChanged;
                         _endPoint = null;
                         ConnectedEndPoint = null;
                         State = DeviceState.Disconnected;
