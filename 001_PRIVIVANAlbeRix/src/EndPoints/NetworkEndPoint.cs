@@ -181,6 +181,10 @@ namespace PRIVIVAN.AlbeRix.EndPoints
             //only attempt to disconnect if we are connected
             if (this.State == EndPointState.Connected)
             {
+                //unregister for network client data reception
+                _networkClient.DataReceived -= _networkClient_DataReceived;
+                _networkClient.Disconnected -= _networkClient_Disconnected;
+                _networkClient.OnError -= _networkClient_OnError;
                 base.PostDisconnect();
                 //stop our SimServer, but do not remove it
                 try
@@ -188,10 +192,6 @@ namespace PRIVIVAN.AlbeRix.EndPoints
                     SimServer.StopServer(_connectedEndPointInfo.ConnectionString);
                 }
                 catch (Exception) { }
-                //unregister for network client data reception
-                _networkClient.DataReceived -= _networkClient_DataReceived;
-                _networkClient.Disconnected -= _networkClient_Disconnected;
-                _networkClient.OnError -= _networkClient_OnError;
 
                 try
                 {
