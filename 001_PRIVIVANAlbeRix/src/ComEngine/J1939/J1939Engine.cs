@@ -329,7 +329,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
                     gotIt = true;
 
 
-                if (gotIt)
+                if (gotIt && result == null)
                 {
                     result = p;
                     pgnWaitEvent.Set();
