@@ -139,9 +139,9 @@ namespace PRIVIVAN.SeldeNo
             Controller.ControllerDisconnectTimeout = 3000;
             MainWindowCaption = "Seldelio Diagnostic System - " +
                 String.Format("{0}.{1}.{2}",
-                              AppVersion.Major,
-                              AppVersion.Minor,
-                              AppVersion.Build);
+                              App.AppVersion.Major,
+                              App.AppVersion.Minor,
+                              App.AppVersion.Build);
 
             Units = new UnitSystem();
             _detectedSystems = new List<SystemType>();

@@ -1,4 +1,3 @@
-using PRIVIVAN.AlbeRix.DigitalNetwork;
 
 namespace DemoServer.DemoAppXml.XmlTypes
 {
