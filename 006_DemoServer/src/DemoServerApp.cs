@@ -31,6 +31,7 @@ namespace DemoServer
         private bool _autoShutdown;
         private int? _parentPid;
         private int? _comChannelSize;
+        private object _stateLock = new object();
 
         private DemoServerState State { get; set; }
 
@@ -93,9 +94,13 @@ namespace DemoServer
                 try { _networkServer.Stop(); } catch (Exception) { /* do nothing */ }
             }
 
-            State.Apps.UnloadAllApps();
-            State.NetClients.DisconnectAll();
-            State.SimClients.DeleteAll();
+            /* a client's disconnect, seen on a network thread, may unload its app at the same time */
+            lock (_stateLock)
+            {
+                State.Apps.UnloadAllApps();
+                State.NetClients.DisconnectAll();
+                State.SimClients.DeleteAll();
+            }
         }
 
         /*---------------------------------------------------------------------
@@ -209,8 +214,11 @@ namespace DemoServer
                         State.NetClients.Add(client);
                         break;
                     case NetworkServer.ClientEvent.EventType.Disconnected:
-                        State.Apps.NetClientDisconnected(client);
-                        State.NetClients.Disconnect(client.Id);
+                        lock (_stateLock)
+                        {
+                            State.Apps.NetClientDisconnected(client);
+                            State.NetClients.Disconnect(client.Id);
+                        }
                         break;
                 }
             }
@@ -222,7 +230,7 @@ namespace DemoServer
          *-------------------------------------------------------------------*/
         private static void ParentProcess_Exited(object sender, EventArgs e)
         {
-            Shutdown(false);
+            App.Shutdown(false);
         }
 
         private void SimClientProcessExited(SimClient client)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 
+using PRIVIVAN.AlbeRix.Logging;
 using PRIVIVAN.AlbeRix.Net;
 using PRIVIVAN.AlbeRix.Simulation;
 
@@ -101,6 +102,7 @@ namespace DemoServer
                 where T : DemoApp
             {
                 _appMap.Add(appName, new AppInfo() { AppType = typeof(T), AppData = xmlData });
+                Log.AppLog.Info($"Registered demo app '{appName}'.");
             }
 
             public DemoApp GetApp(string name)
