@@ -58,7 +58,7 @@ namespace Tests
         }
 
         // PlatformProbe.exe (tests/PlatformProbe) in a process of its own, its output read line by line.
-        private sealed class Probe : IDisposable
+        internal sealed class Probe : IDisposable
         {
             private const int TimeoutMs = 20000;
             private readonly Process _process;

@@ -3,11 +3,19 @@
 // is an IWindow) and shuts down from a worker thread when the registered message "PlatformProbe.Ping"
 // reaches its message filter. With "client" it launches itself as a SimServer; started as a SimServer
 // (autoshutdown=... parentpid=... comchannelsize=...) it answers through SimClient the way the
-// DemoServer does and prints the load-app messages it gets.
+// DemoServer does and prints the load-app messages it gets. With "demo=<DemoServer.exe>" it connects an
+// RP1210 link to the DemoServer's IxveNoServerCTIS and CTIS_6_Channel in turn, prints the CTIS status
+// broadcasts it receives, and stays connected to the second until it is ended.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using PRIVIVAN.AlbeRix.Application;
+using PRIVIVAN.AlbeRix.ComEngine.J1939;
+using PRIVIVAN.AlbeRix.ComLinks.RP1210;
+using PRIVIVAN.AlbeRix.EndPoints;
+using PRIVIVAN.AlbeRix.EndPoints.RP1210;
 using PRIVIVAN.AlbeRix.Platform;
 using PRIVIVAN.AlbeRix.Simulation;
 using PRIVIVAN.AlbeRix.Simulation.Network;
@@ -60,6 +68,40 @@ namespace PlatformProbe
             {
                 ThreadPool.QueueUserWorkItem(_ => RunSimServerClient());
             }
+            if (App.CommandLine.ContainsKey("demo"))
+            {
+                ThreadPool.QueueUserWorkItem(_ => RunDemoClient(App.CommandLine["demo"]));
+            }
+        }
+
+        private static void RunDemoClient(string demoServerPath)
+        {
+            try
+            {
+                foreach (var app in new[] { "IxveNoServerCTIS", "CTIS_6_Channel" })
+                {
+                    SimServer.AddServer(app, new ServerConfigNetwork { Name = app, ServerPath = demoServerPath, TransmissionWrapper = RP1210EndPoint.WrapData });
+                    var endPoint = EndPoint.Discover(new List<Type> { typeof(NetworkEndPoint) }).Single(e => e.ConnectionString == app);
+                    var link = new RP1210ComLink();
+                    link.Connect(endPoint);
+                    var status = link.GetProtocolEngine<J1939Engine>().WaitPGN(0xFF00, 10000, p => p.SourceAddress == 0x33);
+                    Console.WriteLine($"STATUS {app} {status.PGN:X4} {status.SourceAddress:X2}");
+                    if (app == "IxveNoServerCTIS")
+                    {
+                        var server = System.Diagnostics.Process.GetProcessById(SimServer.GetServerConfig(app).ProcessId);
+                        link.Disconnect();
+                        Console.WriteLine("DISCONNECTED exited=" + server.WaitForExit(5000));
+                    }
+                }
+                // The test ends this process while it is connected: its DemoServer is to end with it.
+                Console.WriteLine("SERVER " + SimServer.GetServerConfig("CTIS_6_Channel").ProcessId);
+                return;
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("FAILED " + e);
+            }
+            App.Shutdown(false);
         }
 
         private static void RunSimServerClient()

@@ -1,0 +1,166 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading;
+using PRIVIVAN.AlbeRix.ComEngine.J1939;
+using PRIVIVAN.AlbeRix.ComLinks.RP1210;
+using PRIVIVAN.AlbeRix.EndPoints;
+using PRIVIVAN.AlbeRix.EndPoints.RP1210;
+using PRIVIVAN.AlbeRix.Simulation;
+using PRIVIVAN.AlbeRix.Simulation.Network;
+using PRIVIVAN.SeldeNo.DemoServer.Messages;
+using Xunit;
+
+namespace Tests
+{
+    // The built DemoServer, launched the way a client process launches it (SimServer through a
+    // NetworkEndPoint under an RP1210 link). Every DemoServer listens on 127.0.0.1:6006, so these tests
+    // stay in one collection with the SeldeNo tests, whose demo endpoints start it too; the J1939
+    // engine needs App.Instance. Run under Xvfb (xvfb-run -a dotnet test).
+    [Collection("App")]
+    public class DemoServerTests
+    {
+        private const int WAIT_MS = 20000;
+        private const int DM1 = 0xFECA;
+        private const int ECU_ID = 0xFDC5;
+        private const int CTIS_STATUS = 0xFF00;
+
+        // The build of this checkout: tests/bin/<configuration>/net48 -> 006_DemoServer/bin/<configuration>/net48.
+        private static readonly string DemoServerExe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
+            "..", "..", "..", "..", "006_DemoServer", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48", "DemoServer.exe"));
+
+        [Theory]
+        [InlineData("IxveNoServerCTIS", 0x33, 0x99)]
+        [InlineData("CTIS_4_Channel", 0x33)]
+        [InlineData("CTIS_AG_4_Channel", 0x33)]
+        [InlineData("CTIS_6_Channel", 0x33, 0x99)]
+        [InlineData("CTIS_8_Channel", 0x33, 0x99)]
+        [InlineData("CTIS_6_Channel_Unknown", 0x33, 0x99)]
+        [InlineData("CTIS_6_Channel_Bootloader", 0x33, 0x99)]
+        [InlineData("Bootloader", 0x33)]
+        [InlineData("BUS_2_Controller", 0x2F, 0x15)]
+        [InlineData("BUS_3_Controller", 0x2F, 0x16, 0x15)]
+        [InlineData("BUS_CTIS", 0x2F, 0x15, 0x33)]
+        public void AppIsLoadedForItsClientAndItsControllersBroadcastAndAnswerRequests(string app, params int[] addresses)
+        {
+            using (var demo = new DemoConnection(app))
+            {
+                foreach (byte address in addresses)
+                {
+                    Assert.NotNull(demo.Engine.WaitPGN(DM1, WAIT_MS, p => p.SourceAddress == address));
+                    var ecuId = demo.Engine.Request(ECU_ID, destination: address);
+                    Assert.Equal(address, ecuId.SourceAddress);
+                    Assert.True(ecuId.Data.Length > 8, "ECU id over the transport protocol");
+                }
+            }
+        }
+
+        [Fact]
+        public void ShowConfigMessageOpensTheConfigFormOfTheLoadedApp()
+        {
+            using (var demo = new DemoConnection("CTIS_6_Channel"))
+            {
+                demo.Engine.WaitPGN(CTIS_STATUS, WAIT_MS);
+                Assert.DoesNotContain("CTIS_6_Channel", X11.TopLevelWindowNames());
+
+                SimServer.SendMessage("CTIS_6_Channel", new ShowConfigMessage { ConfigName = "CTIS_6_Channel" });
+                Assert.True(WaitUntil(() => X11.TopLevelWindowNames().Contains("CTIS_6_Channel")), "no ConfigForm window");
+            }
+        }
+
+        [Fact]
+        public void AProcessOfItsOwnLoadsTwoCtisAppsAndItsDemoServerEndsWithIt()
+        {
+            var probe = new PlatformTests.Probe("demo=" + DemoServerExe, privateTempFolder: true);
+            int serverPid;
+            try
+            {
+                Assert.Equal("STATUS IxveNoServerCTIS FF00 33", probe.WaitFor("STATUS IxveNoServerCTIS", "FAILED"));
+                Assert.Equal("DISCONNECTED exited=True", probe.WaitFor("DISCONNECTED", "FAILED"));
+                Assert.Equal("STATUS CTIS_6_Channel FF00 33", probe.WaitFor("STATUS CTIS_6_Channel", "FAILED"));
+                serverPid = int.Parse(probe.WaitFor("SERVER", "FAILED").Split(' ')[1]);
+            }
+            finally
+            {
+                // Ends the probe while its link is connected; nothing stops its DemoServer but the parent's end.
+                probe.Dispose();
+            }
+            Assert.True(WaitUntil(() => Process.GetProcesses().All(p => p.Id != serverPid)), "the DemoServer outlived its parent");
+        }
+
+        private static bool WaitUntil(Func<bool> condition)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > WAIT_MS)
+                    return false;
+                Thread.Sleep(100);
+            }
+            return true;
+        }
+
+        // An RP1210 link to a demo app of the DemoServer, as a client process connects it; ends the server on disposal.
+        private sealed class DemoConnection : IDisposable
+        {
+            private readonly RP1210ComLink _link = new RP1210ComLink();
+            private readonly Process _server;
+
+            public J1939Engine Engine { get; }
+
+            public DemoConnection(string app)
+            {
+                SimServer.AddServer(app, new ServerConfigNetwork { Name = app, ServerPath = DemoServerExe, TransmissionWrapper = RP1210EndPoint.WrapData });
+                _link.Connect(EndPoint.Discover(new List<Type> { typeof(NetworkEndPoint) }).Single(e => e.ConnectionString == app));
+                _server = Process.GetProcessById(SimServer.GetServerConfig(app).ProcessId);
+                Engine = _link.GetProtocolEngine<J1939Engine>();
+            }
+
+            public void Dispose()
+            {
+                _link.Disconnect();
+                Assert.True(_server.WaitForExit(WAIT_MS), "the DemoServer did not end");
+            }
+        }
+
+        // The names of the top-level windows on the X display the tests run on (the DemoServer's forms are there).
+        private static class X11
+        {
+            private const string LIB = "libX11.so.6";
+
+            [DllImport(LIB)] private static extern IntPtr XOpenDisplay(IntPtr name);
+            [DllImport(LIB)] private static extern IntPtr XDefaultRootWindow(IntPtr display);
+            [DllImport(LIB)] private static extern int XQueryTree(IntPtr display, IntPtr window, out IntPtr root, out IntPtr parent, out IntPtr children, out uint count);
+            [DllImport(LIB)] private static extern int XFetchName(IntPtr display, IntPtr window, out IntPtr name);
+            [DllImport(LIB)] private static extern int XFree(IntPtr data);
+            [DllImport(LIB)] private static extern int XCloseDisplay(IntPtr display);
+
+            public static List<string> TopLevelWindowNames()
+            {
+                var names = new List<string>();
+                var display = XOpenDisplay(IntPtr.Zero);
+                try
+                {
+                    XQueryTree(display, XDefaultRootWindow(display), out _, out _, out var children, out var count);
+                    for (var i = 0; i < count; i++)
+                    {
+                        if (XFetchName(display, Marshal.ReadIntPtr(children, i * IntPtr.Size), out var name) != 0 && name != IntPtr.Zero)
+                        {
+                            names.Add(Marshal.PtrToStringAnsi(name));
+                            XFree(name);
+                        }
+                    }
+                    if (children != IntPtr.Zero) XFree(children);
+                }
+                finally
+                {
+                    XCloseDisplay(display);
+                }
+                return names;
+            }
+        }
+    }
+}
