@@ -17,7 +17,7 @@ using PRIVIVAN.AlbeRix.Controllers;
 using PRIVIVAN.AlbeRix.EndPoints;
 using PRIVIVAN.AlbeRix.EndPoints.RP1210;
 using PRIVIVAN.AlbeRix.Logging;
-using PRIVIVAN.AlbeRix.Base.Error;
+using static PRIVIVAN.AlbeRix.Base.Error;
 using PRIVIVAN.AlbeRix.Simulation;
 using PRIVIVAN.AlbeRix.Simulation.Network;
 using PRIVIVAN.AlbeRix.UI.AppWindow;
@@ -139,9 +139,9 @@ namespace PRIVIVAN.SeldeNo
             Controller.ControllerDisconnectTimeout = 3000;
             MainWindowCaption = "Seldelio Diagnostic System - " +
                 String.Format("{0}.{1}.{2}",
-                              AppVersion.Major,
-                              AppVersion.Minor,
-                              AppVersion.Build);
+                              App.AppVersion.Major,
+                              App.AppVersion.Minor,
+                              App.AppVersion.Build);
 
             Units = new UnitSystem();
             _detectedSystems = new List<SystemType>();
@@ -663,6 +663,8 @@ namespace PRIVIVAN.SeldeNo
         protected override void OnAppReady()
         {
             base.OnAppReady();
+            (Configuration as ISeldelioConfig).RegisterDefaultServices();
+            (Configuration as ISeldelioConfig).RegisterDefaultScreens();
             foreach (var demoMode in (Configuration as ISeldelioConfig).DemoModes)
             {
                 var name = demoMode.Name;
