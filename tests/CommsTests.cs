@@ -77,75 +77,7 @@ namespace Tests
         }
     }
 
-    /// <summary>A controller that reports Ready once connected, as the CTIS controller does.</summary>
-    public class ReadyController : BaseController
-    {
-        public ReadyController(IComEngine engine) : base(engine) { }
-
-        public override IDataRequester Requester { get { return null; } }
-        public override string NetworkLocation { get { return "0x33"; } }
-
-        public override void Connect()
-        {
-            base.Connect();
-            OnStateChanged(new ControllerStateChangedEventArgs(ControllerState.Ready));
-        }
-
-        public override void Disconnect()
-        {
-            base.Disconnect();
-            OnStateChanged(new ControllerStateChangedEventArgs(ControllerState.Disconnected));
-        }
-    }
-
-    /// <summary>An application database holding one J1939 ECU found by a discovery expression.</summary>
-    internal class OneEcuAppData : IAppData
-    {
-        private readonly string _discoveryExpression;
-
-        public OneEcuAppData(string discoveryExpression)
-        {
-            _discoveryExpression = discoveryExpression;
-        }
-
-        public IList<EcuDescriptor> GetAllEcuDescriptors()
-        {
-            return new List<EcuDescriptor>
-            {
-                new EcuDescriptor
-                {
-                    Id = 1, Name = "Test ECU", ControllerDataType = typeof(ReadyController),
-                    ComEngineConfigId = 1, AutoDiscover = true, MonitorDisconnect = true
-                }
-            };
-        }
-
-        public ComEngineDescriptor GetComEngineDescriptor(long id)
-        {
-            return new ComEngineDescriptor { Id = id, Name = "J1939", ConfigTable = "J1939EngineConfig", ComEngineDataType = typeof(J1939Engine) };
-        }
-
-        public IList<EcuDiscovery> GetDiscoveryForEcu(long ecuId)
-        {
-            return new List<EcuDiscovery>
-            {
-                new EcuDiscovery { Id = 1, EcuIndex = ecuId, DiscoveryExpression = _discoveryExpression, ControllerDescription = "ECU at 0x33" }
-            };
-        }
-
-        public IList<ComEngineConfig> GetComEngineConfig(string configTable, long id) { return new List<ComEngineConfig>(); }
-        public IList<EcuConfig> GetEcuConfig(long ecuId) { return new List<EcuConfig>(); }
-        public void SetDataParameter(string name, object value) { }
-        public object GetDataParameter(string name) { return null; }
-        public IList<IDictionary<string, object>> Query(string query) { throw new NotSupportedException(); }
-        public void RefreshData() { }
-        public Parameter GetParameter(long parameterId) { throw new NotSupportedException(); }
-        public DataItemDescriptor GetDataItemDescriptor(long ecuId, string dataItemTagName) { throw new NotSupportedException(); }
-        public DataItemDescriptor GetDataItemDescriptor(long ecuId, int dataItemId) { throw new NotSupportedException(); }
-        public List<DataItemDescriptor> GetAllDataItems(long ecuId) { throw new NotSupportedException(); }
-        public DataPacketDescriptor GetDataPacketDescriptor(long ecuId, int packetId) { throw new NotSupportedException(); }
-    }
-
+    [Collection("App")]
     public class CommsTests
     {
         private const int Wait = 5000;
@@ -336,12 +268,12 @@ namespace Tests
             };
             Controller.ControllerPresence += onPresence;
             Controller.ControllerDisconnectTimeout = 600;
-            ((TestApp)App.Instance).Data = new OneEcuAppData("return data[1] == 0xFF && data[2] == 0x00 && data[3] == 0x33;");
             try
             {
                 using (var pair = new J1939Pair())
                 {
-                    Controller.MonitorControllers(App.Instance.Data.GetAllEcuDescriptors());
+                    // the application database's CTIS entry (ECU 0): a status message from 0x33 finds it
+                    Controller.MonitorControllers(App.Instance.Data.GetAllEcuDescriptors().Where(d => d.Id == 0).ToList());
 
                     // an unrelated broadcast finds nothing
                     pair.Ecu.Send(new J1939Packet(J1939Pair.EcuAddress, 0xFF05, new byte[8]));
@@ -349,11 +281,12 @@ namespace Tests
 
                     for (int i = 0; i < 50 && !present.IsSet; i++)
                     {
-                        pair.Ecu.Send(new J1939Packet(J1939Pair.EcuAddress, 0xFF00, new byte[8]));
+                        pair.Ecu.Send(new J1939Packet(J1939Pair.EcuAddress, 0xFF0A, new byte[] { 0x34, 0x00, 0xFF, 0xA0, 0x5A, 0xFF, 0xFF, 0xFF }));
+                        pair.Ecu.Send(new J1939Packet(J1939Pair.EcuAddress, 0xFF00, new byte[] { 0x23, 0x10, 0x00, 0x00, 0x01, 0x78, 0x00, 0x00 }));
                         present.Wait(100);
                     }
                     Assert.True(present.IsSet);
-                    Assert.IsType<ReadyController>(Controller.AvailableControllers.Single());
+                    Assert.IsType<PRIVIVAN.SeldeNo.Controllers.CTIS.CTISController>(Controller.AvailableControllers.Single());
 
                     Assert.True(absent.Wait(Wait));
                     Assert.Empty(Controller.AvailableControllers);
@@ -363,7 +296,7 @@ namespace Tests
             finally
             {
                 Controller.ControllerPresence -= onPresence;
-                ((TestApp)App.Instance).Data = null;
+                Controller.ControllerDisconnectTimeout = 3000;
             }
         }
     }
