@@ -91,7 +91,7 @@ namespace Tests
             Assert.True(WaitUntil(() => Process.GetProcesses().All(p => p.Id != serverPid)), "the DemoServer outlived its parent");
         }
 
-        private static bool WaitUntil(Func<bool> condition)
+        internal static bool WaitUntil(Func<bool> condition)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())

@@ -52,7 +52,7 @@ namespace Tests
                 Assert.True(Seldelio.DemoModeActive());
                 Assert.False(server.HasExited);
                 // CTIS_6_Channel's two controllers: the rear one at 0x33 and the front one at 0x99.
-                Assert.True(WaitUntil(() => CTISController.Get(0x33)?.Position == CTISController.ControllerPosition.Rear &&
+                Assert.True(DemoServerTests.WaitUntil(() => CTISController.Get(0x33)?.Position == CTISController.ControllerPosition.Rear &&
                                             CTISController.Get(0x99)?.Position == CTISController.ControllerPosition.Front));
             }
             finally
@@ -92,7 +92,7 @@ namespace Tests
                 Seldelio.SelectSystem(SeldelioApp.SystemTypeBus);
                 Assert.Same(SeldelioApp.SystemTypeBus, Seldelio.SelectedSystem);
                 Assert.Equal(SeldelioApp.SystemConnectionState.Connected, Seldelio.SystemState);
-                Assert.True(WaitUntil(() => BusController.Get(BusController.ControllerPosition.Front) != null &&
+                Assert.True(DemoServerTests.WaitUntil(() => BusController.Get(BusController.ControllerPosition.Front) != null &&
                                             BusController.Get(BusController.ControllerPosition.Center) != null &&
                                             BusController.Get(BusController.ControllerPosition.Rear) != null));
                 Assert.Equal("(F)", Seldelio.GetGraphLegendDesc(BusController.Get(0x2F)));
@@ -127,7 +127,7 @@ namespace Tests
                 codes.RequestTroubleCodes(controller, 1000);
                 try
                 {
-                    Assert.True(WaitUntil(() => received != null));
+                    Assert.True(DemoServerTests.WaitUntil(() => received != null));
                     Assert.All(received, code => Assert.False(string.IsNullOrEmpty(code.GetHash())));
                 }
                 finally
@@ -156,7 +156,7 @@ namespace Tests
                 var logic = (TestScreenLogic)active.GetScreen().Logic;
                 var statusFrom = new HashSet<int>();
                 logic.StatusReceived += (s, address, msg) => { lock (statusFrom) statusFrom.Add(address); };
-                Assert.True(WaitUntil(() => { lock (statusFrom) return statusFrom.SetEquals(new[] { 0x2F, 0x16, 0x15 }); }));
+                Assert.True(DemoServerTests.WaitUntil(() => { lock (statusFrom) return statusFrom.SetEquals(new[] { 0x2F, 0x16, 0x15 }); }));
 
                 Seldelio.DeselectSystem();
                 Assert.Null(Seldelio.ScreenManager.GetActiveScreenRef());
@@ -218,25 +218,13 @@ namespace Tests
 
         private static void WaitForSystem(SystemType system)
         {
-            Assert.True(WaitUntil(() => Seldelio.DetectedSystems.Contains(system)), system.Name + " not detected.");
+            Assert.True(DemoServerTests.WaitUntil(() => Seldelio.DetectedSystems.Contains(system)), system.Name + " not detected.");
         }
 
         private static void Disconnect(Process server)
         {
             Seldelio.Disconnect();
             Assert.True(server.WaitForExit(WAIT_MS));
-        }
-
-        private static bool WaitUntil(Func<bool> condition)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (watch.ElapsedMilliseconds > WAIT_MS)
-                    return false;
-                Thread.Sleep(50);
-            }
-            return true;
         }
     }
 }
