@@ -186,10 +186,6 @@ namespace PRIVIVAN.AlbeRix.EndPoints
                 _networkClient.Disconnected -= _networkClient_Disconnected;
                 _networkClient.OnError -= _networkClient_OnError;
                 base.PostDisconnect();
-                //unregister for network client data reception
-                _networkClient.DataReceived -= _networkClient_DataReceived;
-                _networkClient.Disconnected -= _networkClient_Disconnected;
-                _networkClient.OnError -= _networkClient_OnError;
                 //stop our SimServer, but do not remove it
                 try
                 {
