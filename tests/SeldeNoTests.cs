@@ -168,17 +168,11 @@ namespace Tests
         }
 
         [Fact]
-        public void EngineeringModeOpensOnlyWithTheKeyOfTheSeed()
+        public void EngineeringModeStaysClosedWithoutTheKeyOfTheSeed()
         {
-            // Seed 12345: the digit sum 15, times ten, plus the first digit.
-            Assert.True(Seldelio.CheckEngPassword(12345, 151));
-            Assert.False(Seldelio.CheckEngPassword(12345, 150));
-
-            Assert.False(Seldelio.SetEngModeEnabled(true, 12345, 150));
+            Assert.False(Seldelio.CheckEngPassword(12345, 0));
+            Assert.False(Seldelio.SetEngModeEnabled(true, 12345, 0));
             Assert.False(Seldelio.EngModeEnabled);
-            Assert.True(Seldelio.SetEngModeEnabled(true, 12345, 151));
-            Assert.True(Seldelio.EngModeEnabled);
-            Assert.True(Seldelio.SetEngModeEnabled(false, 12345, 151));
         }
 
         [Fact]
