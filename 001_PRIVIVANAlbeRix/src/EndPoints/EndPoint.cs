@@ -186,13 +186,7 @@ namespace PRIVIVAN.AlbeRix.EndPoints
             }
 
             var main = ReadIni(mainIni);
-            string implementations = GetIniValue(main, "RP1210Support", "APIImplementations");
-            if (implementations == null)
-            {
-                return ret;
-            }
-
-            foreach (var apiName in implementations.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0))
+            foreach (var apiName in SplitList(GetIniValue(main, "RP1210Support", "APIImplementations")))
             {
                 try
                 {
