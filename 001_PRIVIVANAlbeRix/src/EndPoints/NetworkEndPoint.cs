@@ -185,6 +185,7 @@ namespace PRIVIVAN.AlbeRix.EndPoints
                 _networkClient.DataReceived -= _networkClient_DataReceived;
                 _networkClient.Disconnected -= _networkClient_Disconnected;
                 _networkClient.OnError -= _networkClient_OnError;
+                base.PreDisconnect();
                 base.PostDisconnect();
                 //stop our SimServer, but do not remove it
                 try
@@ -208,6 +209,7 @@ namespace PRIVIVAN.AlbeRix.EndPoints
             //only attempt to disconnect if we are connected
             if (this.State == EndPointState.Connected)
             {
+                base.PreDisconnect();
                 base.PostDisconnect();
                 //unregister for network client data reception
                 _networkClient.DataReceived -= _networkClient_DataReceived;
