@@ -249,6 +249,7 @@ namespace PRIVIVAN.SeldeNo
                 try
                 {
                     _detectedSystems.Clear();
+                    _detectedSystemsPublic = new List<SystemType>(_detectedSystems);
 
                     if (AdapterState != AdapterConnectionState.NotConnected && AdapterState != AdapterConnectionState.Error)
                         return;
