@@ -5,6 +5,9 @@ using PRIVIVAN.AlbeRix.Application;
 using PRIVIVAN.SeldeNo;
 using Xunit;
 
+// The application, NLog's configuration, Controller's monitor and port 6006 are one per process: no two tests at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>
