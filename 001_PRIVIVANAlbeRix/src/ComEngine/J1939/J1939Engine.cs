@@ -156,7 +156,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
         {
             PgnWait w = new PgnWait(packet);
 
-            _pgnWaitList.Add(packet.PGN, w);
+            _pgnWaitList.Add(PgnWaitKey(packet.PGN), w);
 
             try
             {
@@ -172,7 +172,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
             }
             finally
             {
-                _pgnWaitList.Remove(packet.PGN);
+                _pgnWaitList.Remove(PgnWaitKey(packet.PGN));
             }
         }
         /// <summary>
@@ -984,12 +984,18 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
             }
         }
 
+        // A PDU1 PGN is waited for without its destination byte: the answer comes from another address.
+        private static int PgnWaitKey(int pgn)
+        {
+            return Pgn.GetFormat(pgn) == PduFormat.PDU1 ? pgn & 0xFF00 : pgn;
+        }
+
         private void ServicePgnWaits(J1939Packet packet)
         {
-            int pgn = Pgn.GetFormat(packet.PGN) == PduFormat.PDU1 ? packet.PGN & 0xFF00 : packet.PGN;
+            int pgn = PgnWaitKey(packet.PGN);
             if (pgn == 0xE800) //Decline.
             {
-                pgn = Pgn.ToInt(packet.Data, 5);
+                pgn = PgnWaitKey(Pgn.ToInt(packet.Data, 5));
             }
             PgnWait waitPgn;
 
