@@ -171,13 +171,18 @@ namespace PRIVIVAN.AlbeRix.EndPoints
 
         /// <summary>
         /// One endpoint for each device of each vendor listed in RP121032.INI, read from the vendor's
-        /// own INI file in the Windows folder.
+        /// own INI file in the Windows folder (else the folder windir names).
         /// </summary>
         private static IList<IEndPointInfo> DiscoverRP1210EndPoints()
         {
             var ret = new List<IEndPointInfo>();
 
+            // Mono gives no Windows folder; windir names the same folder on Windows
             string windowsDir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            if (string.IsNullOrEmpty(windowsDir))
+            {
+                windowsDir = Environment.GetEnvironmentVariable("windir") ?? string.Empty;
+            }
             string mainIni = Path.Combine(windowsDir, RP1210_MAIN_INI);
             if (string.IsNullOrEmpty(windowsDir) || !File.Exists(mainIni))
             {
