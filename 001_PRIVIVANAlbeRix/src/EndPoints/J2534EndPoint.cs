@@ -257,7 +257,7 @@ namespace PRIVIVAN.AlbeRix.EndPoints
         /// <param name="timeout"></param>
         private unsafe void WriteMsgs(J2534API.PASSTHRU_MSG[] msg, EndPointArgs args, byte[] data, uint numMessages, uint timeout)
         {
-            J2534EndPointCommand j2534Args = args as J2534EndPointCommand;
+            J2534EndPointCommand j2534Args = args as J2534EndPointCommand ?? new J2534EndPointCommand { Protocol = (uint)_connectedEndPointInfo.Protocol };
 
             if (j2534Args != null)
             {
@@ -281,7 +281,7 @@ namespace PRIVIVAN.AlbeRix.EndPoints
                 }
             }
 
-            msg[0].TxFlags = (uint)_connectedEndPointInfo.ConnectionFlags;
+            msg[0].TxFlags = (args as J2534Link.J2534LinkEndPointArgs)?.TxFlags ?? (uint)_connectedEndPointInfo.ConnectionFlags;
 
             numMessages = 1;
 

@@ -88,6 +88,8 @@ namespace PRIVIVAN.AlbeRix.ComLinks.J2534
                 _endPoint.DataAvailable += _endPoint_DataAvailable;
                 _endPoint.Connect(endPointInfo);
 
+                ConnectedEndPoint = endPointInfo;
+
                 State = DeviceState.Connected;
 
                 OnStatusReceived(this, new ComLinkStatusEventArgs(ComLinkStatusEventArgs.EventType.Connected));
@@ -115,6 +117,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.J2534
 
                         _endPoint.DataAvailable -= _endPoint_DataAvailable;
                         _endPoint = null;
+                        ConnectedEndPoint = null;
                         State = DeviceState.Disconnected;
                         OnStatusReceived(this, new ComLinkStatusEventArgs(ComLinkStatusEventArgs.EventType.Disconnected));
                     }
@@ -210,19 +213,10 @@ namespace PRIVIVAN.AlbeRix.ComLinks.J2534
 
         public void Send(List<CANPacket> packets)
         {
-            byte[] pac = new byte[packets.Count * 12];
-            int index = 0;
             foreach(CANPacket packet in packets)
             {
-                byte[] pacData = packet;
-                Array.Copy(pacData, 0, pac, index, pacData.Length);
-                index += pacData.Length;
+                Send(packet);
             }
-
-            _endPoint.Send(new J2534LinkEndPointArgs((uint)J2534API.TxFlagsBit.CAN_29BIT_ID), 
-                pac, 
-                (uint)packets.Count, 
-                2500);
         }
 
         public CANPacket ExtractPacket(IComLinkData data)
