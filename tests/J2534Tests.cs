@@ -125,6 +125,7 @@ namespace Tests
 
         [Theory]
         [InlineData(0x7E0, 0x7E8, false)]
+        [InlineData(0x18DA33F9, 0x18DAF933, true)]
         public void Iso15765_RequestIsAnsweredWithAMultiFrameResponse(int requestId, int responseId, bool extended)
         {
             using (var pair = new J2534Pair())
@@ -142,6 +143,29 @@ namespace Tests
                 var response = tester.Send(new Iso15765Packet(tester, PduType.SingleFrame, Frame(requestId, extended, 0x02, 0x21, 0x01)), Wait);
 
                 Assert.Equal(answer, response.Data);
+            }
+        }
+
+        [Fact]
+        public void Iso15765_SenderHoldsOnWait_AndSendsBlockSizeFramesPerFlowControl()
+        {
+            using (var pair = new J2534Pair())
+            {
+                var sender = Iso(pair.A, 0x7E0, 0x7E8, false);
+                var receiver = pair.B.GetProtocolEngine<CANEngine>();
+                var frames = Collect(receiver);
+                // 29 bytes: a first frame and four consecutive frames
+                var send = Task.Run(() => sender.Send((short)0x7E0, Iso15765Service.WriteDataByLocalId, new byte[28]));
+
+                Assert.StartsWith("7E0 10-1D-3B", Take(frames, 1).Single());
+                receiver.Send((short)0x7E8, 0x31, 0, 0);   // flow status Wait
+                Assert.Empty(Take(frames, 1, 300));
+                receiver.Send((short)0x7E8, 0x30, 2, 0);   // continue, block size 2
+                Assert.Equal(new[] { "21", "22" }, Take(frames, 2).Select(f => f.Substring(4, 2)));
+                Assert.Empty(Take(frames, 1, 300));
+                receiver.Send((short)0x7E8, 0x30, 0, 0);
+                Assert.Equal(new[] { "23", "24" }, Take(frames, 2).Select(f => f.Substring(4, 2)));
+                send.Wait(Wait);
             }
         }
 

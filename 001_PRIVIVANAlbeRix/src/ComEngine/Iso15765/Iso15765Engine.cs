@@ -876,7 +876,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                         this._transport.ConsecutiveSent++;
                         if (this._transport.BlockSize > 0)
                         {
-                            if (this._transport.ConsecutiveSent > this._transport.BlockSize)
+                            if (this._transport.ConsecutiveSent >= this._transport.BlockSize)
                             {
                                 this._transport.ConsecutiveSent = 0;
                                 waitForFC = true;
@@ -1001,7 +1001,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
             Log.ProtocolLog.Trace(string.Format("ID {0} [{1}]", e.Packet.StandardId.ToString("X4"), e.Packet.Data.ToHexString()));
             try
             {
-                if (e.Packet.StandardId == this.TargetCANIdentifier)
+                if ((e.Packet.Type == CANPacket.PacketType.Standard ? e.Packet.StandardId : e.Packet.ExtendedId) == this.TargetCANIdentifier)
                 {
                     Iso15765Packet result = this.ProcessPacket(e.Packet);
                     if (result != null)
@@ -1079,7 +1079,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                     }
                 case PduType.FlowControl:
                     {
-                        int fs = packet.Data[0] & 0x08;
+                        int fs = packet.Data[0] & 0x0F;
                         byte blockSize = packet.Data[1];
                         byte stMin = packet.Data[2];
 
