@@ -26,6 +26,7 @@ namespace PRIVIVAN.AlbeRix.EndPoints
       private SerialPort _serialPort;
       private object _onDataReceivedLock;
       private SerialEndPointInfo _connectedEndPointInfo;
+      private Timer _receiveTimer;
 
       /// <summary>
       /// Registers this end point type for end point discovery.
@@ -81,6 +82,8 @@ namespace PRIVIVAN.AlbeRix.EndPoints
          this._serialPort.BaseStream.Flush();
          this._serialPort.DataReceived += this._serialPort_DataReceived;
          this._serialPort.ErrorReceived += this._serialPort_ErrorReceived;
+         // Mono's SerialPort never raises DataReceived: what the port has received also reaches the handler from here
+         this._receiveTimer = new Timer(this._serialPort_Poll, this._serialPort, 10, 10);
 
          _connectedEndPointInfo = serialInfo;
 
@@ -96,6 +99,7 @@ namespace PRIVIVAN.AlbeRix.EndPoints
 
          if (this._serialPort.IsOpen)
          {
+            this._receiveTimer.Dispose();
             this._serialPort.ReadTimeout = 0;
             this._serialPort.DataReceived -= this._serialPort_DataReceived;
             this._serialPort.ErrorReceived -= this._serialPort_ErrorReceived;
@@ -234,6 +238,29 @@ namespace PRIVIVAN.AlbeRix.EndPoints
                    this.OnDataAvailable(this, new EndPointDataAvailableEventArgs(data));
                }
             );
+         }
+      }
+
+      /// <summary>
+      /// Hands what the port has received to _serialPort_DataReceived, as its event would.
+      /// </summary>
+      /// <param name="port">The port this timer was started for</param>
+      private void _serialPort_Poll(object port)
+      {
+         lock (_onDataReceivedLock)
+         {
+            try
+            {
+               if (port == this._serialPort && this._serialPort.BytesToRead > 0)
+               {
+                  this._serialPort_DataReceived(port, null);
+               }
+            }
+            catch (Exception e)
+            {
+               // also when Disconnect closes the port during a tick
+               Log.EndPointLog.Debug("SerialPort poll: " + e.Message);
+            }
          }
       }
 
