@@ -136,6 +136,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
                 _endPoint.DataAvailable += _endPoint_DataReceived;
                 _endPoint.Connect( endPointInfo );
 
+                ConnectedEndPoint = endPointInfo;
                 State = DeviceState.Connected;
 
                 _endPointMethods = new Dictionary<string, object>();
@@ -180,6 +181,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
 
                     _endPoint.DataAvailable -= _endPoint_DataReceived;
                     _endPoint = null;
+                    ConnectedEndPoint = null;
                     State = DeviceState.Disconnected;
                 }
 
@@ -567,17 +569,31 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
             throw new NotSupportedException();
         }
 
+        // "mask" is the one id to receive: both receive buffers compare all its bits and the extended bit, laid out
+        // as the id bytes of a CAN frame (ICANLink.Send below).
         void ICANLink.FilterStandardId( uint mask )
         {
-            throw new NotImplementedException();
+            FilterId( 0xFF0F0000, ( ( mask & 0x7F8 ) << 21 ) | ( ( mask & 0x07 ) << 16 ) );
         }
 
         void ICANLink.FilterExtendedId( uint mask )
         {
-            throw new NotImplementedException();
+            FilterId( 0xFFEBFFFF, ( ( mask & 0x1FE00000 ) << 3 ) | ( ( mask & 0x1C0000 ) << 3 ) | 0x080000 | ( mask & 0x3FFFF ) );
         }
 
-        void ICANLink.Send( List<CANPacket> packets ) { }
+        void FilterId( uint mask, uint id )
+        {
+            SetHardwareMask( SmartLinkCANFilterMask.RXM0, mask, 300 );
+            SetHardwareFilter( SmartLinkCANFilter.RXF0, id, 300 );
+            SetHardwareMask( SmartLinkCANFilterMask.RXM1, mask, 300 );
+            SetHardwareFilter( SmartLinkCANFilter.RXF2, id, 300 );
+        }
+
+        void ICANLink.Send( List<CANPacket> packets )
+        {
+            foreach( var packet in packets )
+                ( (ICANLink) this ).Send( packet );
+        }
 
         void ICANLink.Send( CANPacket packet )
         {
