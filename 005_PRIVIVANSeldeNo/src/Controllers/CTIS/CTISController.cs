@@ -224,7 +224,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.CTIS
 
         public StatusMessage_1 GetStatusMessage1(int timeout = DEFAULT_TIMEOUT)
         {
-            J1939Packet packet = J1939.WaitPGN(PGN_STATUS_1, timeout, null);
+            J1939Packet packet = J1939.WaitPGN(PGN_STATUS_1, timeout, p => p.SourceAddress == DestAddress);
             return StatusMessage_1.Create(packet.Data);
         }
 
@@ -532,7 +532,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.CTIS
                                                   },
                                               (packet, p) =>
                                                   {
-                                                      message.InitFromData(packet.Data);
+                                                      ((J1939Message)p.GetParam("Result")).InitFromData(packet.Data);
                                                       p.Set();
                                                   });
         }

@@ -92,6 +92,7 @@ namespace PRIVIVAN.SeldeNo.Screens.Bus.Diagnostics
 			{
 				foreach (var item in Adjustments)
 				{
+					item.Value.Position = AdjustmentPosition.None;
 					var ctrl = BusController.Get(item.Key);
 					if (ctrl != null)
 					{
