@@ -156,38 +156,35 @@ namespace DemoServer.Apps
             ControllerState state;
             if (States.TryGetValue(controller.SourceAddress, out state))
             {
-                if (packet.PduFormat == PduFormat.PDU1)
+                if (packet.PduFormat == PduFormat.PDU2 || packet.Ps == 0xFF || packet.Ps == controller.SourceAddress)
                 {
-                    if (packet.Ps == 0xFF || packet.Ps == controller.SourceAddress)
+                    if ((packet.PGN & 0xFF00) == 0xEA00)
                     {
-                        if ((packet.PGN & 0xFF00) == 0xEA00)
+                        int pgn = Pgn.ToInt(packet.Data, 0);
+                        if (state.Data.Pgns.ContainsKey(pgn))
                         {
-                            int pgn = Pgn.ToInt(packet.Data, 0);
-                            if (state.Data.Pgns.ContainsKey(pgn))
+                            // Requested PGN
+                            lock (_pgnDataLock)
                             {
-                                // Requested PGN
-                                lock (_pgnDataLock)
+                                PgnRef pgnRef = GetPgnRef(controller, pgn);
+                                controller.Send(new J1939Packet()
                                 {
-                                    PgnRef pgnRef = GetPgnRef(controller, pgn);
-                                    controller.Send(new J1939Packet()
-                                    {
-                                        PGN = pgn,
-                                        Priority = pgnRef.Priority,
-                                        SourceAddress = controller.SourceAddress,
-                                        Data = pgnRef.Data.GetBytes()
-                                    }, packet.SourceAddress);
-                                }
+                                    PGN = pgn,
+                                    Priority = pgnRef.Priority,
+                                    SourceAddress = controller.SourceAddress,
+                                    Data = pgnRef.Data.GetBytes()
+                                }, packet.SourceAddress);
                             }
                         }
-                        if (state.Data.PgnResponses.ContainsKey(packet.PGN))
+                    }
+                    if (state.Data.PgnResponses.ContainsKey(packet.PGN))
+                    {
+                        // Found response event
+                        state.Data.Vars.SetVar(SysVar.ResponseData, new StaticValue<byte[]>(packet.Data));
+                        state.Data.Vars.SetVar(SysVar.ResponseSourceAddress, new StaticValue<byte>(packet.SourceAddress));
+                        foreach (var op in state.Data.PgnResponses[packet.PGN].Ops)
                         {
-                            // Found response event
-                            state.Data.Vars.SetVar(SysVar.ResponseData, new StaticValue<byte[]>(packet.Data));
-                            state.Data.Vars.SetVar(SysVar.ResponseSourceAddress, new StaticValue<byte>(packet.SourceAddress));
-                            foreach (var op in state.Data.PgnResponses[packet.PGN].Ops)
-                            {
-                                RunOp(controller, state.Data, op, packet);
-                            }
+                            RunOp(controller, state.Data, op, packet);
                         }
                     }
                 }
