@@ -201,7 +201,7 @@ namespace Tests
         /// <summary>
         /// Connects to the named demo endpoint; returns the DemoServer process that serves it.
         /// </summary>
-        private static Process Connect(string demo)
+        internal static Process Connect(string demo)
         {
             var endPoint = Seldelio.FindAvailableEndPoints(new List<Type>() { typeof(NetworkEndPoint) })
                                    .Single(e => e.ConnectionString == demo);
@@ -210,12 +210,12 @@ namespace Tests
             return Process.GetProcessById(SimServer.GetServerConfig(demo).ProcessId);
         }
 
-        private static void WaitForSystem(SystemType system)
+        internal static void WaitForSystem(SystemType system)
         {
             Assert.True(DemoServerTests.WaitUntil(() => Seldelio.DetectedSystems.Contains(system)), system.Name + " not detected.");
         }
 
-        private static void Disconnect(Process server)
+        internal static void Disconnect(Process server)
         {
             Seldelio.Disconnect();
             Assert.True(server.WaitForExit(WAIT_MS));
