@@ -134,7 +134,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
             if (packet.Data.Length > 8 && HandlesTransport)
             {
                 _transport.Send(packet.SourceAddress,
-                    destination == null ? packet.Ps : destination.Value, packet.PGN, packet.Data);
+                    destination ?? (packet.PduFormat == PduFormat.PDU2 ? GlobalAddress : packet.Ps), packet.PGN, packet.Data);
             }
             else
                 HardwareSend(packet);
