@@ -721,14 +721,14 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
 
         public void StopBroadcasts(byte destination = GlobalAddress, byte sourceAddress = DEFAULT_SOURCE)
         {
-            J1939Packet packet = new J1939Packet(sourceAddress, 0xDE00 | destination, new byte[] { 0xFC, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF });
+            J1939Packet packet = new J1939Packet(sourceAddress, 0xDF00 | destination, new byte[] { 0xFC, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF });
 
             Send(packet);
         }
 
         public void StartBroadcasts(byte destination = GlobalAddress, byte sourceAddress = DEFAULT_SOURCE)
         {
-            J1939Packet packet = new J1939Packet(sourceAddress, 0xDE00 | destination, new byte[] { 0xFD, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF });
+            J1939Packet packet = new J1939Packet(sourceAddress, 0xDF00 | destination, new byte[] { 0xFD, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF });
 
             Send(packet);
         }
