@@ -683,7 +683,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
             if (data.Length < 8)
             {
                 payload = new byte[8];
-                payload[0] = 0x07;
+                payload[0] = (byte)data.Length;
                 for (int i = 1 ; i < payload.Length - 1 ; i++)
                     payload[i] = 0xFF;
                 Array.Copy(data, 0, payload, 1, data.Length);
@@ -1207,7 +1207,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
             byte[] data, int timeout, byte sourceAddress, Action<DM15> response = null)
         {
             
-            MemoryAccess memoryOp = new MemoryAccess(MemoryAccessCommand.Write, MemoryAccessPointerType.Spatial, pointer, pointerExtension, data, sourceAddress, destination);
+            MemoryAccess memoryOp = new MemoryAccess(MemoryAccessCommand.Write, ptrType, pointer, pointerExtension, data, sourceAddress, destination);
             memoryOp.Response += delegate(DM15 dm15)
             {
                 if (response != null) response(dm15);

@@ -274,7 +274,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
             dm16.Source = packet.SourceAddress;
             dm16.Destination = packet.Ps;
             dm16.RawBinaryDataCount = packet.Data[0];
-            dm16.Data = new byte[dm16.RawBinaryDataCount];
+            // 0xFF: more than 7 bytes, all the packet carries (MemoryData sends it so)
+            dm16.Data = new byte[dm16.RawBinaryDataCount == 0xFF ? packet.Data.Length - 1 : dm16.RawBinaryDataCount];
             Array.Copy(packet.Data, 1, dm16.Data, 0, dm16.Data.Length);
 
             return dm16;
