@@ -373,7 +373,14 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
         }
 
         private void OnTransactionTimeout(object state) {
-            var transaction = (Transaction)state;
+            var transaction = (RxTransaction)state;
+            lock (_syncLock) {
+                // the session may have ended since, and another from the same address begun
+                if (GetTransaction(transaction.ID, transaction.Type) != transaction) return;
+                if (transaction.Type == TransactionType.Direct)
+                    _engine.ConnectionAbort(ConnectionAbortReason.Timeout, transaction.SourceAddress, transaction.PgnOfMessage, _engine.SourceAddress);
+                ExitTransaction(transaction.ID, transaction.Type);
+            }
         }
 
         private void OnPacketReceived(J1939Packet packet) {
