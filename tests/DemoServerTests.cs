@@ -59,6 +59,15 @@ namespace Tests
         }
 
         [Fact]
+        public void ARequestRightAfterConnectIsAnswered()
+        {
+            using (var demo = new DemoConnection("CTIS_6_Channel"))
+            {
+                Assert.Equal(0x33, demo.Engine.Request(ECU_ID, true, 0x33, 5000).SourceAddress);
+            }
+        }
+
+        [Fact]
         public void ShowConfigMessageOpensTheConfigFormOfTheLoadedApp()
         {
             using (var demo = new DemoConnection("CTIS_6_Channel"))

@@ -20,6 +20,7 @@ namespace PRIVIVAN.AlbeRix.EndPoints
         private NetworkEndPointInfo _connectedEndPointInfo;
         private NetworkClient _networkClient;
         private bool _ownsNetworkClient;
+        private const int ATTACH_TIMEOUT_MS = 5000;
 
         static NetworkEndPoint()
         {
@@ -144,12 +145,18 @@ namespace PRIVIVAN.AlbeRix.EndPoints
             _networkClient.DataReceived += _networkClient_DataReceived;
             _networkClient.Disconnected += _networkClient_Disconnected;
             _networkClient.OnError += _networkClient_OnError;
+            //the server drops what comes before it has given the client to the app, which then broadcasts: wait for its first frame
+            var attached = new System.Threading.ManualResetEvent(false);
+            Action<NetworkClient, NetworkClient.NetworkData> onAttached = (c, d) => attached.Set();
+            _networkClient.DataReceived += onAttached;
 
             SimServer.SendMessage(serverConfig.Name, new SimServerLoadAppMessage()
             {
                 AppName = serverConfig.Name,
                 ClientId = _networkClient.Id
             });
+            attached.WaitOne(ATTACH_TIMEOUT_MS);
+            _networkClient.DataReceived -= onAttached;
             this.State = EndPointState.Connected;
             base.PostConnect(endPointInfo);
         }
