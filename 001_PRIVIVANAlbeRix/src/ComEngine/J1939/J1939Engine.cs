@@ -134,7 +134,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
             if (packet.Data.Length > 8 && HandlesTransport)
             {
                 _transport.Send(packet.SourceAddress,
-                    destination == null ? packet.Ps : destination.Value, packet.PGN, packet.Data);
+                    destination ?? (packet.PduFormat == PduFormat.PDU2 ? GlobalAddress : packet.Ps), packet.PGN, packet.Data);
             }
             else
                 HardwareSend(packet);
@@ -683,7 +683,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
             if (data.Length < 8)
             {
                 payload = new byte[8];
-                payload[0] = 0x07;
+                payload[0] = (byte)data.Length;
                 for (int i = 1 ; i < payload.Length - 1 ; i++)
                     payload[i] = 0xFF;
                 Array.Copy(data, 0, payload, 1, data.Length);
@@ -721,14 +721,14 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
 
         public void StopBroadcasts(byte destination = GlobalAddress, byte sourceAddress = DEFAULT_SOURCE)
         {
-            J1939Packet packet = new J1939Packet(sourceAddress, 0xDE00 | destination, new byte[] { 0xFC, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF });
+            J1939Packet packet = new J1939Packet(sourceAddress, 0xDF00 | destination, new byte[] { 0xFC, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF });
 
             Send(packet);
         }
 
         public void StartBroadcasts(byte destination = GlobalAddress, byte sourceAddress = DEFAULT_SOURCE)
         {
-            J1939Packet packet = new J1939Packet(sourceAddress, 0xDE00 | destination, new byte[] { 0xFD, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF });
+            J1939Packet packet = new J1939Packet(sourceAddress, 0xDF00 | destination, new byte[] { 0xFD, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF });
 
             Send(packet);
         }
@@ -1207,7 +1207,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
             byte[] data, int timeout, byte sourceAddress, Action<DM15> response = null)
         {
             
-            MemoryAccess memoryOp = new MemoryAccess(MemoryAccessCommand.Write, MemoryAccessPointerType.Spatial, pointer, pointerExtension, data, sourceAddress, destination);
+            MemoryAccess memoryOp = new MemoryAccess(MemoryAccessCommand.Write, ptrType, pointer, pointerExtension, data, sourceAddress, destination);
             memoryOp.Response += delegate(DM15 dm15)
             {
                 if (response != null) response(dm15);
