@@ -6,10 +6,12 @@ using System.Security;
 using PRIVIVAN.AlbeRix.Application;
 using PRIVIVAN.AlbeRix.Config;
 using PRIVIVAN.AlbeRix.Controllers;
+using PRIVIVAN.AlbeRix.Controllers.J1939;
 using PRIVIVAN.AlbeRix.Data.AppDatabase;
 using PRIVIVAN.AlbeRix.Data.DBStore.SQLite;
 using PRIVIVAN.AlbeRix.Service.EcuId;
 using PRIVIVAN.AlbeRix.Service.TroubleCode;
+using PRIVIVAN.SeldeNo.Controllers;
 using PRIVIVAN.SeldeNo.Controllers.Bus;
 using PRIVIVAN.SeldeNo.Controllers.CTIS;
 using PRIVIVAN.SeldeNo.Controllers.UnknownId;
@@ -86,6 +88,9 @@ namespace PRIVIVAN.SeldeNo
             BusController.RegisterBusServices();
             App.Instance.ServiceManager.RegisterService<IEcuIdService, Controllers.UnknownId.Services.EcuIdService>(typeof(UnknownIdController));
             App.Instance.ServiceManager.RegisterService<ITroubleCodeService, Controllers.UnknownId.Services.TroubleCodeService>(typeof(UnknownIdController));
+            // Any other J1939 controller (the bootloader's, an unknown-id controller's own address).
+            App.Instance.ServiceManager.RegisterService<IEcuIdService, J1939EcuIdService>(typeof(BaseControllerJ1939));
+            App.Instance.ServiceManager.RegisterService<ITroubleCodeService, J1939TroubleCodeService>(typeof(BaseControllerJ1939));
         }
 
         /// <summary>

@@ -1,9 +1,9 @@
 using System;
-using System.Collections.Generic;
 
 using PRIVIVAN.AlbeRix.Service.EcuId;
 using PRIVIVAN.SeldeNo.Controllers.UnknownId;
 using PRIVIVAN.AlbeRix.Controllers;
+using PRIVIVAN.AlbeRix.Controllers.J1939;
 
 namespace PRIVIVAN.SeldeNo.Controllers.UnknownId.Services
 {
@@ -15,15 +15,9 @@ namespace PRIVIVAN.SeldeNo.Controllers.UnknownId.Services
         {
             IController actualController = (controller as UnknownIdController).ActualController ;
             if (actualController == null)
-                return new EmptyIdBlock();
+                return SeldelioApp.Instance.ServiceManager.GetService<IEcuIdService>(typeof(BaseControllerJ1939)).GetEcuId(controller, onFieldReceived);
             return SeldelioApp.Instance.ServiceManager.GetService<IEcuIdService>(actualController.GetType()).GetEcuId(actualController, onFieldReceived);
         }
 
-    }
-
-    public class EmptyIdBlock : EcuIdBlock
-    {
-        private static Dictionary<String, EcuIdField> _availableFields = new Dictionary<string, EcuIdField>();
-        public override IReadOnlyDictionary<String, EcuIdField> AvailableFields => _availableFields;
     }
 }
