@@ -5,6 +5,8 @@ using System;
 using PRIVIVAN.AlbeRix.Data.DBStore;
 using PRIVIVAN.AlbeRix.Data.AppDatabase;
 using System.Collections.Generic;
+using System.Linq;
+using PRIVIVAN.AlbeRix.Application;
 
 namespace PRIVIVAN.SeldeNo.Controllers
 {
@@ -22,5 +24,14 @@ namespace PRIVIVAN.SeldeNo.Controllers
             DataItemKeys = new Dictionary<string, string>();
         }
 
+        /// <summary>
+        /// The data items of this controller's ECU that serve it: those whose ControllerKeys is one
+        /// of its DataItemKeys, is GLOBAL or is not set.
+        /// </summary>
+        public List<DataItemDescriptor> GetDataItems()
+        {
+            return App.Instance.Data.GetAllDataItems(EcuDescriptor.Descriptor.Id)
+                .Where(item => item.ControllerKeys == null || item.ControllerKeys == "GLOBAL" || DataItemKeys.ContainsKey(item.ControllerKeys)).ToList();
+        }
     }
 }

@@ -263,6 +263,14 @@ namespace PRIVIVAN.AlbeRix.Controllers.DataRequester
         /// </summary>
         private void RequestDataItemInternal(DataItemDescriptor dataItem, object source, int interval, bool enableTimers = true)
         {
+            // The item's expressions are compiled before the write lock is taken: the compiler reads
+            // its output on pool threads, which timer ticks waiting for the lock would fill, while
+            // the link's receive thread waited in HandlePacket.
+            RuntimeDataItemDescriptor descriptor;
+            lock (_dataDescriptors)
+            {
+                descriptor = GetDataRuntimeItemDescriptor(dataItem);
+            }
             _lock.EnterWriteLock();
             try
             {
@@ -314,7 +322,7 @@ namespace PRIVIVAN.AlbeRix.Controllers.DataRequester
                 else
                 {
                     DataItemRequest request = new DataItemRequest();
-                    request.Descriptor = GetDataRuntimeItemDescriptor(dataItem);
+                    request.Descriptor = descriptor;
                     request.Source = source;
                     request.LastRequestTick = Environment.TickCount;
                     request.Interval = interval;
@@ -355,8 +363,6 @@ namespace PRIVIVAN.AlbeRix.Controllers.DataRequester
             _lock.EnterWriteLock();
             try
             {
-                // Indexing throws KeyNotFoundException if the tag is no longer tracked.
-                var itemToRequest = _itemsRequested[request.Descriptor.Tag];
                 // There are multiple data items per packet
                 // Do not stop the packet request till all are finished
                 var b = _requestedDataItems.Where(item => item.Value.Descriptor.Id == request.Descriptor.Id).Select(item => item.Value).Count() != 0;
@@ -366,6 +372,7 @@ namespace PRIVIVAN.AlbeRix.Controllers.DataRequester
                 {
                     return;
                 }
+                var itemToRequest = _itemsRequested[request.Descriptor.Tag];
                 // Counted before removal, so a count of 1 means this item is the only one left on
                 // its packet. With two items on packet 7, stopping the first leaves the packet
                 // requested and stopping the second removes it.
