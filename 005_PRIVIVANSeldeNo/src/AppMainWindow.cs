@@ -11,7 +11,8 @@ using PRIVIVAN.AlbeRix.UI.AppWindow;
 namespace PRIVIVAN.SeldeNo
 {
     /// <summary>
-    /// The main window: the endpoints with the bus speed and Connect/Disconnect, the detected
+    /// The main window: the endpoints with the bus speed and Connect/Disconnect (and, while a demo
+    /// endpoint is connected, its DemoServer's config window), the detected
     /// systems with Select/Deselect, and the screen container the selected system's screens show in.
     /// </summary>
     public class AppMainWindow : Form, IWindow
@@ -25,6 +26,7 @@ namespace PRIVIVAN.SeldeNo
         private readonly Button _select = new Button() { Text = "Select", AutoSize = true };
         private readonly Button _deselect = new Button() { Text = "Deselect", AutoSize = true };
         private readonly Label _systemState = new Label() { AutoSize = true, Anchor = AnchorStyles.Left };
+        private readonly Button _demoConfig = new Button() { Text = "Demo config", AutoSize = true, Visible = false };
         private readonly Timer _systemsTimer = new Timer() { Interval = 500 };
         private List<SystemType> _shownSystems;
 
@@ -39,7 +41,7 @@ namespace PRIVIVAN.SeldeNo
 
             _speed.DataSource = Enum.GetValues(typeof(SeldelioApp.ConnectionSpeed));
             var connection = new FlowLayoutPanel() { Dock = DockStyle.Top, AutoSize = true };
-            connection.Controls.AddRange(new Control[] { _endPoints, _speed, _connect, _disconnect, _adapterState });
+            connection.Controls.AddRange(new Control[] { _endPoints, _speed, _connect, _disconnect, _adapterState, _demoConfig });
             var systems = new FlowLayoutPanel() { Dock = DockStyle.Top, AutoSize = true };
             systems.Controls.AddRange(new Control[] { _systems, _select, _deselect, _systemState });
             Controls.Add(ScreenContainer);
@@ -50,7 +52,8 @@ namespace PRIVIVAN.SeldeNo
             _disconnect.Click += (s, e) => SeldelioApp.Instance.DisconnectAsync();
             _select.Click += (s, e) => { if (_systems.SelectedItem != null) SeldelioApp.Instance.SelectSystemAsync((SystemType)_systems.SelectedItem); };
             _deselect.Click += (s, e) => SeldelioApp.Instance.DeselectSystemAsync();
-            _systemsTimer.Tick += (s, e) => ShowDetectedSystems();
+            _demoConfig.Click += (s, e) => SeldelioApp.Instance.ShowDemoConfig();
+            _systemsTimer.Tick += (s, e) => { ShowDetectedSystems(); _demoConfig.Visible = SeldelioApp.Instance.DemoModeActive(); };
 
             SeldelioApp.Instance.AdapterStateChanged += (s, e) => BeginInvoke((Action)(() => _adapterState.Text = e.AdapterState.ToString()));
             SeldelioApp.Instance.SystemStateChanged += App_SystemStateChanged;

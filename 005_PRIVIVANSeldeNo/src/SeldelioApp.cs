@@ -26,6 +26,7 @@ using PRIVIVAN.SeldeNo.Controllers.CTIS;
 using PRIVIVAN.SeldeNo.Controllers.Bootloader;
 using PRIVIVAN.SeldeNo.Controllers.Bus;
 using PRIVIVAN.SeldeNo.Controllers.UnknownId;
+using PRIVIVAN.SeldeNo.DemoServer.Messages;
 using PRIVIVAN.SeldeNo.Unit;
 
 using PRIVIVAN.SeldeNo.Properties;
@@ -608,6 +609,15 @@ namespace PRIVIVAN.SeldeNo
             }
 
             return isConnected;
+        }
+
+        /// <summary>
+        /// Asks the DemoServer of the connected demo endpoint to show its app's config window.
+        /// </summary>
+        public void ShowDemoConfig()
+        {
+            var name = Link.ConnectedEndPoint.ConnectionString;
+            SimServer.SendMessage(name, new ShowConfigMessage() { ConfigName = name });
         }
 
         public T GetAController<T>() where T : class, IController
