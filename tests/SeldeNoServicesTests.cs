@@ -98,7 +98,7 @@ namespace Tests
             var window = (Form)AppWindow.Windows["AppMainWindow"];
             var button = window.Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<Button>()).Single(b => b.Text == "Demo config");
             Func<bool> visible = () => (bool)window.Invoke((Func<bool>)(() => button.Visible));
-            Assert.False(visible());
+            Assert.True(DemoServerTests.WaitUntil(() => !visible()));
 
             var server = Connect("BUS_3_Controller");
             try
