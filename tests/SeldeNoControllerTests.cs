@@ -89,6 +89,13 @@ namespace Tests
                 Assert.Equal(CTISController.DiagnosticStateStatus.Inflate, status2.DiagnosticState);
                 Assert.Equal(CTISController.DiagnosticStatus.Selected, status2.DiagnosticStatusLeft[0]);
                 Assert.Equal(CTISController.DiagnosticStatus.NotSelected, status2.DiagnosticStatusLeft[1]);
+                // The front controller's wait takes its own status, not the rear one's that comes first.
+                var front = Ctis(0x99);
+                var frontStatus2 = front.WaitMessage<StatusMessage_2>();
+                Thread.Sleep(200);
+                rear.RequestStatusMessage2();
+                front.RequestStatusMessage2();
+                Assert.Equal(CTISController.SystemModeStatus.Normal, frontStatus2.Wait(WAIT).SystemMode);
 
                 float[] targets = { 10, 10, 10, 20, 25, 30, 30, 35, 40, 50, 55, 60.5f };
                 // One update at a time: two transport sessions to one address in a row and an answer from it block each other.

@@ -532,8 +532,11 @@ namespace PRIVIVAN.SeldeNo.Controllers.CTIS
                                                   },
                                               (packet, p) =>
                                                   {
-                                                      ((J1939Message)p.GetParam("Result")).InitFromData(packet.Data);
-                                                      p.Set();
+                                                      if (packet.SourceAddress == DestAddress)
+                                                      {
+                                                          ((J1939Message)p.GetParam("Result")).InitFromData(packet.Data);
+                                                          p.Set();
+                                                      }
                                                   });
         }
 
