@@ -3,14 +3,17 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using PRIVIVAN.AlbeRix.Application;
 using PRIVIVAN.AlbeRix.EndPoints;
+using PRIVIVAN.AlbeRix.EndPoints.RP1210;
 using PRIVIVAN.AlbeRix.Service.EcuId;
 using PRIVIVAN.AlbeRix.Service.TroubleCode;
 using PRIVIVAN.AlbeRix.Simulation;
 using PRIVIVAN.AlbeRix.UI.AppWindow;
 using PRIVIVAN.SeldeNo;
 using PRIVIVAN.SeldeNo.Controllers.Bus;
+using PRIVIVAN.SeldeNo.Controllers.Bus.Messages;
 using PRIVIVAN.SeldeNo.Controllers.CTIS;
 using PRIVIVAN.SeldeNo.Screens.Bus.Diagnostics;
 using Xunit;
@@ -54,12 +57,35 @@ namespace Tests
                 // CTIS_6_Channel's two controllers: the rear one at 0x33 and the front one at 0x99.
                 Assert.True(DemoServerTests.WaitUntil(() => CTISController.Get(0x33)?.Position == CTISController.ControllerPosition.Rear &&
                                             CTISController.Get(0x99)?.Position == CTISController.ControllerPosition.Front));
+                Assert.True(DemoServerTests.WaitUntil(() => OnWindow(() => SystemsList().Items.Contains(SeldelioApp.SystemTypeCTIS))));
             }
             finally
             {
                 Disconnect(server);
             }
             Assert.Equal(SeldelioApp.AdapterConnectionState.NotConnected, Seldelio.AdapterState);
+            // The window lists the systems of the current connection only.
+            Assert.True(DemoServerTests.WaitUntil(() => OnWindow(() => SystemsList().Items.Count == 0)));
+        }
+
+        [Fact]
+        public void TheEndPointListShowsEveryEndPoint_AndAtItsStartSelectsTheLastAdapterAndSpeed()
+        {
+            var adapter = BusNode.Discover();
+            var types = new List<Type>() { typeof(RP1210EndPoint), typeof(NetworkEndPoint) };
+            Seldelio.Connect(Seldelio.FindAvailableEndPoints(types).Single(e => e.Description == adapter.Description), SeldelioApp.ConnectionSpeed.Speed500, false);
+            Assert.Equal(SeldelioApp.AdapterConnectionState.Connected, Seldelio.AdapterState);
+            Seldelio.Disconnect();
+
+            var lists = OnWindow(() => EndPointAndSpeedLists());
+            OnWindow(() => lists[1].SelectedIndex = 0);
+            OnWindow(() => { MainWindow.FindEndPoints(); return 0; });
+            var shown = OnWindow(() => lists[0].Items.Cast<object>().Select(lists[0].GetItemText).ToArray());
+            Assert.Equal(Seldelio.FindAvailableEndPoints(types).Select(e => e.Description), shown);
+            Assert.Equal(adapter.Description, shown[0]);
+            Assert.All(shown.Skip(1), d => Assert.StartsWith("Demo:", d));
+            Assert.Equal(adapter.Description, OnWindow(() => ((IEndPointInfo)lists[0].SelectedItem).Description));
+            Assert.Equal(SeldelioApp.ConnectionSpeed.Speed500, OnWindow(() => lists[1].SelectedItem));
         }
 
         [Fact]
@@ -158,6 +184,18 @@ namespace Tests
                 logic.StatusReceived += (s, address, msg) => { lock (statusFrom) statusFrom.Add(address); };
                 Assert.True(DemoServerTests.WaitUntil(() => { lock (statusFrom) return statusFrom.SetEquals(new[] { 0x2F, 0x16, 0x15 }); }));
 
+                // The screen shows what the controllers report: Set mode Diagnostic is seen in the front controller's status.
+                var screen = (TestScreen)active.GetScreen();
+                Func<string> frontStatus = () => OnWindow(() => screen.GetControl<TextBox>("Received").Lines.SingleOrDefault(l => l.StartsWith("StatusMessage from 0x2F: ")));
+                Assert.True(DemoServerTests.WaitUntil(() => frontStatus()?.Contains("SysMode = Normal") == true));
+                OnWindow(() =>
+                {
+                    screen.Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<ComboBox>()).First().SelectedItem = SSCmd1Message.SystemMode.Diagnostic;
+                    screen.Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<Button>()).Single(b => b.Text == "Set mode").PerformClick();
+                    return 0;
+                });
+                Assert.True(DemoServerTests.WaitUntil(() => frontStatus().Contains("SysMode = Diagnostic")), frontStatus());
+
                 Seldelio.DeselectSystem();
                 Assert.Null(Seldelio.ScreenManager.GetActiveScreenRef());
             }
@@ -196,6 +234,23 @@ namespace Tests
                 featureLock.LastSeed = lastSeed;
                 featureLock.SeedExpiration = lastExpiration;
             }
+        }
+
+        private static AppMainWindow MainWindow => (AppMainWindow)AppWindow.Windows["AppMainWindow"];
+
+        private static T OnWindow<T>(Func<T> get)
+        {
+            return (T)MainWindow.Invoke(get);
+        }
+
+        private static ComboBox[] EndPointAndSpeedLists()
+        {
+            return MainWindow.Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<ComboBox>()).ToArray();
+        }
+
+        private static ListBox SystemsList()
+        {
+            return MainWindow.Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<ListBox>()).Single();
         }
 
         /// <summary>

@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 using PRIVIVAN.AlbeRix.EndPoints;
 using PRIVIVAN.AlbeRix.EndPoints.RP1210;
 using PRIVIVAN.AlbeRix.Logging;
 using PRIVIVAN.AlbeRix.UI.AppWindow;
+using PRIVIVAN.SeldeNo.Properties;
 
 namespace PRIVIVAN.SeldeNo
 {
@@ -79,8 +81,16 @@ namespace PRIVIVAN.SeldeNo
         {
             try
             {
-                _endPoints.DataSource = SeldelioApp.Instance.FindAvailableEndPoints(new List<Type>() { typeof(RP1210EndPoint), typeof(NetworkEndPoint) });
+                // An array of the interface: Mono's binding takes the property from a list's first item.
+                var endPoints = SeldelioApp.Instance.FindAvailableEndPoints(new List<Type>() { typeof(RP1210EndPoint), typeof(NetworkEndPoint) }).ToArray();
+                _endPoints.DataSource = endPoints;
                 _endPoints.DisplayMember = nameof(IEndPointInfo.Description);
+                var last = endPoints.FirstOrDefault(endPoint => endPoint.Description == AppSettings.Default.LastEndPoint);
+                if (last != null)
+                {
+                    _endPoints.SelectedItem = last;
+                    _speed.SelectedItem = AppSettings.Default.LastConnectionSpeed;
+                }
             }
             catch (Exception ex)
             {
@@ -103,11 +113,12 @@ namespace PRIVIVAN.SeldeNo
 
         private void ShowDetectedSystems()
         {
-            var detected = SeldelioApp.Instance.DetectedSystems;
+            // The systems of the current connection only.
+            var detected = SeldelioApp.Instance.AdapterState == SeldelioApp.AdapterConnectionState.Connected ? SeldelioApp.Instance.DetectedSystems : null;
             if (detected != _shownSystems)
             {
                 _shownSystems = detected;
-                _systems.DataSource = new List<SystemType>(detected);
+                _systems.DataSource = new List<SystemType>(detected ?? new List<SystemType>());
             }
         }
 

@@ -21,7 +21,7 @@ namespace PRIVIVAN.SeldeNo.Screens.Bus.Diagnostics
 		private readonly ComboBox _direction = new ComboBox() { DropDownStyle = ComboBoxStyle.DropDownList };
 		private readonly CheckBox _fast = new CheckBox() { Text = "Fast", AutoSize = true };
 		private readonly TextBox _received = new TextBox() { Name = "Received", Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, ScrollBars = ScrollBars.Vertical };
-		private readonly SortedDictionary<string, int> _counts = new SortedDictionary<string, int>();
+		private readonly SortedDictionary<string, string> _lastReceived = new SortedDictionary<string, string>();
 		private readonly TestScreenLogic _logic;
 
 		public ScreenManager Manager { get; set; }
@@ -85,8 +85,8 @@ namespace PRIVIVAN.SeldeNo.Screens.Bus.Diagnostics
 		public void Reset()
 		{
 			_fast.Checked = false;
-			lock (_counts)
-				_counts.Clear();
+			lock (_lastReceived)
+				_lastReceived.Clear();
 			_received.Clear();
 		}
 
@@ -105,16 +105,16 @@ namespace PRIVIVAN.SeldeNo.Screens.Bus.Diagnostics
 		}
 
 		/// <summary>
-		/// Counts each kind of message per controller address and lists the counts.
+		/// Lists, per kind of message and controller address, the fields of the last message.
 		/// </summary>
 		private void ShowReceived(object message, int address)
 		{
 			string text;
-			lock (_counts)
+			lock (_lastReceived)
 			{
 				var key = string.Format("{0} from 0x{1:X2}", message.GetType().Name, address);
-				_counts[key] = _counts.TryGetValue(key, out var count) ? count + 1 : 1;
-				text = string.Join(Environment.NewLine, _counts.Select(c => c.Key + ": " + c.Value));
+				_lastReceived[key] = string.Join(", ", message.GetType().GetProperties().Select(p => p.Name + " = " + p.GetValue(message)));
+				text = string.Join(Environment.NewLine, _lastReceived.Select(c => c.Key + ": " + c.Value));
 			}
 			if (IsHandleCreated && !IsDisposed)
 				BeginInvoke((Action)(() => _received.Text = text));
