@@ -22,7 +22,7 @@ typedef struct
 
 /* Joins the bus; returns a client handle (>= 0), or -1. */
 int vbus_open(void);
-/* Sends a frame to every other client; returns 0, or -1. */
+/* Sends a frame to every other client, waiting a while for room at one that is slow to read; returns 0, or -1. */
 int vbus_send(int client, const vbus_frame *frame);
 /* Waits up to timeout_ms (0: returns at once) for a frame; returns 1 with a frame, 0 on timeout, -1 on error. */
 int vbus_recv(int client, vbus_frame *frame, int timeout_ms);
