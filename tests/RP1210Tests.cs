@@ -60,8 +60,6 @@ namespace Tests
     {
         private const int Wait = 5000;
 
-        private static readonly byte[] Twenty = Enumerable.Range(1, 20).Select(i => (byte)i).ToArray();
-
         [Fact]
         public void EndPointDiscover_ListsTheStandInsJ1939Device()
         {
@@ -92,10 +90,12 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(0xFF)]   // broadcast: BAM
-        [InlineData(0xF9)]   // to the tool: RTS/CTS
-        public void J1939_TwentyByteMessageOverTheBus_IsReassembled(int destination)
+        [InlineData(0xFF, 20)]     // broadcast: BAM
+        [InlineData(0xF9, 20)]     // to the tool: RTS/CTS
+        [InlineData(0xF9, 1785)]   // the transport's longest, by RTS/CTS: 255 packets after one CTS
+        public void J1939_MessageOverTheBus_IsReassembled(int destination, int length)
         {
+            var message = Enumerable.Range(1, length).Select(i => (byte)i).ToArray();
             using (var ecu = new BusNode(0x33))
             using (var tool = new BusNode(0xF9))
             {
@@ -106,10 +106,10 @@ namespace Tests
                     if (e.Packet.PGN == 0xFEEB) { received = e.Packet; got.Set(); }
                 };
 
-                ecu.Engine.Send(new J1939Packet(0x33, 0xFEEB, Twenty), destination);
+                ecu.Engine.Send(new J1939Packet(0x33, 0xFEEB, message), destination);
 
                 Assert.True(got.Wait(Wait));
-                Assert.Equal(Twenty, received.Data);
+                Assert.Equal(message, received.Data);
             }
         }
 
