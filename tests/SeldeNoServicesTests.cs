@@ -5,17 +5,15 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using PRIVIVAN.AlbeRix.Application;
-using PRIVIVAN.AlbeRix.EndPoints;
 using PRIVIVAN.AlbeRix.Service.EcuId;
 using PRIVIVAN.AlbeRix.Service.TroubleCode;
-using PRIVIVAN.AlbeRix.Simulation;
-using PRIVIVAN.AlbeRix.UI.AppWindow;
 using PRIVIVAN.SeldeNo;
 using PRIVIVAN.SeldeNo.Controllers;
 using PRIVIVAN.SeldeNo.Controllers.Bootloader;
 using PRIVIVAN.SeldeNo.Controllers.Bus;
 using PRIVIVAN.SeldeNo.Controllers.UnknownId;
 using Xunit;
+using static Tests.SeldeNoTests;
 
 namespace Tests
 {
@@ -95,9 +93,8 @@ namespace Tests
         [Fact]
         public void TheMainWindowsDemoConfigButtonOpensTheConfigWindowOfTheConnectedDemoApp()
         {
-            var window = (Form)AppWindow.Windows["AppMainWindow"];
-            var button = window.Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<Button>()).Single(b => b.Text == "Demo config");
-            Func<bool> visible = () => (bool)window.Invoke((Func<bool>)(() => button.Visible));
+            var button = MainWindow.Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<Button>()).Single(b => b.Text == "Demo config");
+            Func<bool> visible = () => OnWindow(() => button.Visible);
             Assert.True(DemoServerTests.WaitUntil(() => !visible()));
 
             var server = Connect("BUS_3_Controller");
@@ -105,7 +102,7 @@ namespace Tests
             {
                 Assert.True(DemoServerTests.WaitUntil(visible));
                 Assert.DoesNotContain("\"BUS_3_Controller\"", WindowsOnTheDisplay());
-                window.Invoke((Action)button.PerformClick);
+                OnWindow(() => { button.PerformClick(); return 0; });
                 Assert.True(DemoServerTests.WaitUntil(() => WindowsOnTheDisplay().Contains("\"BUS_3_Controller\"")), "no ConfigForm window");
             }
             finally
@@ -130,20 +127,6 @@ namespace Tests
             {
                 return xwininfo.StandardOutput.ReadToEnd();
             }
-        }
-
-        private static Process Connect(string demo)
-        {
-            var endPoint = Seldelio.FindAvailableEndPoints(new List<Type>() { typeof(NetworkEndPoint) }).Single(e => e.ConnectionString == demo);
-            Seldelio.Connect(endPoint, SeldelioApp.ConnectionSpeed.Speed250, false);
-            Assert.Equal(SeldelioApp.AdapterConnectionState.Connected, Seldelio.AdapterState);
-            return Process.GetProcessById(SimServer.GetServerConfig(demo).ProcessId);
-        }
-
-        private static void Disconnect(Process server)
-        {
-            Seldelio.Disconnect();
-            Assert.True(server.WaitForExit(20000));
         }
     }
 }

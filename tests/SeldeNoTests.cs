@@ -236,9 +236,9 @@ namespace Tests
             }
         }
 
-        private static AppMainWindow MainWindow => (AppMainWindow)AppWindow.Windows["AppMainWindow"];
+        internal static AppMainWindow MainWindow => (AppMainWindow)AppWindow.Windows["AppMainWindow"];
 
-        private static T OnWindow<T>(Func<T> get)
+        internal static T OnWindow<T>(Func<T> get)
         {
             return (T)MainWindow.Invoke(get);
         }
