@@ -170,6 +170,59 @@ namespace Tests
         }
 
         [Fact]
+        public void Iso15765_FixedAddressing_SendsFlowControlOnThePhysicalId()
+        {
+            using (var pair = new J2534Pair())
+            {
+                var tester = Iso(pair.A, 0x18DA33F9, 0x18DAF933, true);
+                tester.UseFixedAddressing = true;
+                tester.TargetAddress = 0x33;
+                tester.SourceAddress = 0xF9;
+                var ecu = pair.B.GetProtocolEngine<CANEngine>();
+                var frames = Collect(ecu);
+
+                ecu.Send(new CANPacket(0x18DAF933, 0x10, 0x14, 0x61, 1, 2, 3, 4, 5));   // a first frame to the tester
+
+                Assert.Equal(new[] { "18DA33F9 30-00-01-55-55-55-55-55" }, Take(frames, 1));
+            }
+        }
+
+        [Fact]
+        public void Iso15765_ResponsePendingAndThenNoAnswer_TimesOut()
+        {
+            using (var pair = new J2534Pair())
+            {
+                var tester = Iso(pair.A, 0x7E0, 0x7E8, false);
+                var ecu = pair.B.GetProtocolEngine<CANEngine>();
+                ecu.PacketReceived += (s, e) => ecu.Send((short)0x7E8, 0x03, 0x7F, 0x21, 0x78);
+
+                var send = Task.Run(() => tester.Send(new Iso15765Packet(tester, PduType.SingleFrame, Frame(0x7E0, false, 0x02, 0x21, 0x01)), 1000));
+
+                var failed = Assert.Throws<AggregateException>(() => send.Wait(Wait));
+                Assert.IsAssignableFrom<System.TimeoutException>(failed.InnerException);
+            }
+        }
+
+        [Fact]
+        public void Iso15765_AMultiFramePacketSentTwice_GoesOutWholeEachTime()
+        {
+            using (var pair = new J2534Pair())
+            {
+                var sender = Iso(pair.A, 0x7E0, 0x7E8, false);
+                var receiver = pair.B.GetProtocolEngine<CANEngine>();
+                var frames = Collect(receiver);
+                receiver.PacketReceived += (s, e) => { if (e.Packet.Data[0] == 0x10) receiver.Send((short)0x7E8, 0x30, 0, 0); };
+                var packet = new Iso15765Packet((short)0x7E0, new byte[] { 0x10, 0x0A, 0x3B, 1, 2, 3, 4, 5, 6, 7, 8, 9 });
+
+                sender.Send(packet);
+                sender.Send(packet);
+
+                var once = new[] { "7E0 10-0A-3B-01-02-03-04-05", "7E0 21-06-07-08-09-55-55-55" };
+                Assert.Equal(once.Concat(once), Take(frames, 4));
+            }
+        }
+
+        [Fact]
         public void J1939_RequestOverJ2534_IsAnsweredByRtsCts()
         {
             var twenty = Enumerable.Range(1, 20).Select(i => (byte)i).ToArray();

@@ -40,12 +40,12 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
 
             public int MakeFirstFramePci(int firstFrameDataLength)
             {
-                return (firstFrameDataLength & 0x00000FFF);
+                return (firstFrameDataLength & 0x00000FFF) + 0x00001000;
             }
 
             public byte MakeConsecutiveFramePci(byte sequenceNumber)
             {
-                return (byte)(sequenceNumber & 0x0000000F);
+                return (byte)((sequenceNumber & 0x0000000F) + 0x00000020);
             }
 
             public int MakeFlowControlPci(FlowStatus flowStatus, byte blockSize, byte stmin)
@@ -62,8 +62,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 int pci = MakeFirstFramePci(data.Length);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18DA0000 + (targetAddress << 8) + sourceAddress) :
-                    (int)(0x18DB0000 + (targetAddress << 8) + sourceAddress),
+                    (int)(0x18DB0000 + (targetAddress << 8) + sourceAddress) :
+                    (int)(0x18DA0000 + (targetAddress << 8) + sourceAddress),
                         this.CreateCANData(data,
                             new byte[] { (byte)((pci >> 8) & 0xFF), (byte)(pci & 0xFF) }));
                 return new Iso15765Packet(this._outer, PduType.FirstFrame, cp);
@@ -115,8 +115,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 int pci = MakeFirstFramePci(data.Length);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18CE0000 + (targetAddress << 8) + sourceAddress) :
-                    (int)(0x18CD0000 + (targetAddress << 8) + sourceAddress),
+                    (int)(0x18CD0000 + (targetAddress << 8) + sourceAddress) :
+                    (int)(0x18CE0000 + (targetAddress << 8) + sourceAddress),
                         this.CreateCANData(data,
                             new byte[] { addressExtension,
                         (byte)((pci >> 8) & 0xFF), (byte)(pci & 0xFF) }));
@@ -128,8 +128,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 byte pci = MakeSingleFramePci(data.Length);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18DA0000 + (targetAddress << 8) + sourceAddress) :
-                    (int)(0x18DB0000 + (targetAddress << 8) + sourceAddress),
+                    (int)(0x18DB0000 + (targetAddress << 8) + sourceAddress) :
+                    (int)(0x18DA0000 + (targetAddress << 8) + sourceAddress),
                         this.CreateCANData(data, new byte[] { pci }));
                 return new Iso15765Packet(this._outer, PduType.SingleFrame, cp);
             }
@@ -172,8 +172,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 byte pci = MakeSingleFramePci(data.Length);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18CE0000 + (targetAddress << 8) + sourceAddress) :
-                     (int)(0x18CD0000 + (targetAddress << 8) + sourceAddress),
+                    (int)(0x18CD0000 + (targetAddress << 8) + sourceAddress) :
+                     (int)(0x18CE0000 + (targetAddress << 8) + sourceAddress),
                         this.CreateCANData(data, new byte[] { addressExtension, pci }));
                 return new Iso15765Packet(this._outer, PduType.SingleFrame, cp);
             }
@@ -267,8 +267,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 byte pci = MakeConsecutiveFramePci(sequenceNumber);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18DA0000 + (targetAddress << 8) + sourceAddress) :
-                    (int)(0x18DB0000 + (targetAddress << 8) + sourceAddress),
+                    (int)(0x18DB0000 + (targetAddress << 8) + sourceAddress) :
+                    (int)(0x18DA0000 + (targetAddress << 8) + sourceAddress),
                         this.CreateCANData(data, new byte[] { pci }));
                 return new Iso15765Packet(this._outer, PduType.ConsecutiveFrame, cp);
             }
@@ -315,8 +315,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 byte pci = MakeConsecutiveFramePci(sequenceNumber);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18CE0000 + (targetAddress << 8) + sourceAddress) :
-                    (int)(0x18CD0000 + (targetAddress << 8) + sourceAddress),
+                    (int)(0x18CD0000 + (targetAddress << 8) + sourceAddress) :
+                    (int)(0x18CE0000 + (targetAddress << 8) + sourceAddress),
                         this.CreateCANData(data, new byte[] { addressExtension, pci }));
                 return new Iso15765Packet(this._outer, PduType.ConsecutiveFrame, cp);
             }
@@ -327,8 +327,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 int pci = this.MakeFlowControlPci(flowStatus, blockSize, stmin);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18DA0000 + (targetAddress << 8) + sourceAddress) :
-                    (int)(0x18DB0000 + (targetAddress << 8) + sourceAddress),
+                    (int)(0x18DB0000 + (targetAddress << 8) + sourceAddress) :
+                    (int)(0x18DA0000 + (targetAddress << 8) + sourceAddress),
                         this.CreateCANData(ArraySegmentW<byte>.Empty,
                             new byte[] {
                                 (byte)((pci >> 16) & 0xFF),
@@ -406,8 +406,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 int pci = MakeFlowControlPci(flowStatus, blockSize, stmin);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18CE0000 + (targetAddress << 8) + sourceAddress) :
-                    (int)(0x18CD0000 + (targetAddress << 8) + sourceAddress),
+                    (int)(0x18CD0000 + (targetAddress << 8) + sourceAddress) :
+                    (int)(0x18CE0000 + (targetAddress << 8) + sourceAddress),
                         this.CreateCANData(ArraySegmentW<byte>.Empty,
                             new byte[] { addressExtension,
                                 (byte)((pci >> 16) & 0xFF),
@@ -780,6 +780,10 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                                     }
                                     break;
                                 }
+                                else
+                                {
+                                    throw new TimeoutException(sentPacket);
+                                }
                             }
                         }
                         if (this._waitPacketReceived.Service == Iso15765Service.NegativeAcknowlege)
@@ -820,10 +824,14 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                     this._transport = new TransportSession();
 
                     byte[] data = packet.CanPacket.Data;
+                    CANPacket frame =
+                        (packet.CanPacket.Type == CANPacket.PacketType.Standard) ?
+                            new CANPacket(packet.CanPacket.StandardId, data) :
+                            new CANPacket(packet.CanPacket.ExtendedId, data);
 
-                    packet.CanPacket.Data = new byte[8];
-                    Array.Copy(data, 0, packet.CanPacket.Data, 0, 8);
-                    this._canEngine.Send(packet.CanPacket);
+                    frame.Data = new byte[8];
+                    Array.Copy(data, 0, frame.Data, 0, 8);
+                    this._canEngine.Send(frame);
 
                     int start = 8;
                     int left = data.Length - start;
@@ -856,10 +864,10 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
 
                         int max = (left > 7) ? 7 : left;
 
-                        packet.CanPacket.Data = new byte[max + 1];
-                        packet.CanPacket.Data[0] =
+                        frame.Data = new byte[max + 1];
+                        frame.Data[0] =
                             (byte)(0x20 | this._transport.SequenceNumber++);
-                        Array.Copy(data, start, packet.CanPacket.Data, 1, max);
+                        Array.Copy(data, start, frame.Data, 1, max);
 
                         start += max;
 
@@ -870,7 +878,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                         }
 
                         left = data.Length - start;
-                        this._canEngine.Send(packet.CanPacket);
+                        this._canEngine.Send(frame);
                         tickForStMin = App.Instance.Platform.TickCount;
 
                         this._transport.ConsecutiveSent++;
