@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using PRIVIVAN.AlbeRix.ComEngine.J1939;
 using Xunit;
 
@@ -83,8 +84,68 @@ namespace Tests
 
                 Assert.Equal(new[] { 0, 0 }, dm14s.Take(2).Select(d => (d[1] >> 4) & 1));   // the write's DM14s: Direct
                 Assert.Equal(0xAB, dm14s[1][6]);
-                Assert.Equal(new byte[] { 3, 1, 2, 3 }, dm16.Take(4));
+                Assert.Equal(new byte[] { 3, 1, 2, 3, 0xFF, 0xFF, 0xFF, 0xFF }, dm16);
                 Assert.Equal(Twenty, read.Data);   // its DM16 counted 0xFF
+            }
+        }
+
+        [Fact]
+        public void MemoryAccess_ABootLoadThatProceeds_EndsWithoutSendingItsData()
+        {
+            using (var pair = new J1939Pair())
+            {
+                var dm16 = new ManualResetEventSlim();
+                pair.Ecu.PacketReceived += (s, e) =>
+                {
+                    if (e.Packet.Pf == 0xD9) pair.Ecu.MemoryAccessResponse(Tool, 0, MemoryAccessStatus.Proceed, 0, 0, 0xFFFF, J1939Pair.EcuAddress);
+                    if (e.Packet.Pf == 0xD7) dm16.Set();
+                };
+
+                var op = pair.Tool.SendMemoryAccess(J1939Pair.EcuAddress, 3, MemoryAccessPointerType.Direct, MemoryAccessCommand.BootLoad, 0x1000, 0, new byte[] { 1, 2, 3 }, Wait, Wait, Tool);
+
+                Assert.Equal(MemoryAccessStatus.Proceed, op.Status);
+                Assert.False(dm16.Wait(1000));
+            }
+        }
+
+        [Fact]
+        public void DataSecurity_AKey_ReadsBackByDm18WithItsTypeAndLength()
+        {
+            using (var pair = new J1939Pair())
+            {
+                DM18 key = null;
+                var got = new ManualResetEventSlim();
+                pair.Ecu.PacketReceived += (s, e) =>
+                {
+                    if (e.Packet.Pf == 0xD4) { key = DM18.FromPacket(e.Packet); got.Set(); }
+                };
+
+                pair.Tool.DataSecurity(J1939Pair.EcuAddress, 4, SecurityEntityType.LongKey, new byte[] { 0xA1, 0xA2, 0xA3, 0xA4 }, Tool);
+
+                Assert.True(got.Wait(Wait));
+                Assert.Equal(SecurityEntityType.LongKey, key.SecurityEntityType);
+                Assert.Equal(new byte[] { 0xA1, 0xA2, 0xA3, 0xA4 }, key.DataSecurityParameter);
+            }
+        }
+
+        [Fact]
+        public void Request_TwoAtOnceForOnePgn_AreEachAnswered()
+        {
+            using (var pair = new J1939Pair())
+            {
+                var asked = new SemaphoreSlim(0);
+                pair.Ecu.PacketReceived += (s, e) =>
+                {
+                    if (e.Packet.Pf == 0xEA && Pgn.ToInt(e.Packet.Data, 0) == 0xFF0B) asked.Release();
+                };
+                var requests = new[] { 0, 1 }.Select(i => Task.Run(() => pair.Tool.Request(0xFF0B, true, J1939Pair.EcuAddress, Wait))).ToArray();
+                Assert.True(asked.Wait(Wait) && asked.Wait(Wait));
+
+                pair.Ecu.Send(new J1939Packet(J1939Pair.EcuAddress, 0xFF0B, new byte[] { 1, 0, 0, 0, 0, 0, 0, 0 }));
+                Task.WaitAny(requests, Wait);   // the first is answered and done
+                pair.Ecu.Send(new J1939Packet(J1939Pair.EcuAddress, 0xFF0B, new byte[] { 2, 0, 0, 0, 0, 0, 0, 0 }));
+
+                Assert.Equal(new byte[] { 1, 2 }, requests.Select(r => r.Result.Data[0]).OrderBy(b => b));
             }
         }
 

@@ -239,7 +239,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
             finally
             {
                 //Cleanup in case of success or failure.
-                _requests.Remove(pgn);
+                _requests.Remove(request);
             }
         }
         public J1939Packet Request(int pgn, bool ignoreAck = false, byte destination = DEFAULT_DESTINATION, int timeout = DEFAULT_REQ_TIMEOUT, int priority = DEFAULT_PRIORITY)
@@ -684,7 +684,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
             {
                 payload = new byte[8];
                 payload[0] = (byte)data.Length;
-                for (int i = 1 ; i < payload.Length - 1 ; i++)
+                for (int i = 1 ; i < payload.Length ; i++)
                     payload[i] = 0xFF;
                 Array.Copy(data, 0, payload, 1, data.Length);
             }
@@ -1065,6 +1065,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
                     if (op.Command == MemoryAccessCommand.BootLoad)
                     {
                         OnMemoryOpFinished(op, dm15, packet);
+                        return;
                     }
 
                     if (op.Command == MemoryAccessCommand.Read)
@@ -1483,6 +1484,19 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
                     }
 
                     return request;
+                }
+            }
+
+            public void Remove(PgnRequest request)
+            {
+                lock (_syncLock)
+                {
+                    Queue<PgnRequest> waitingRequests;
+
+                    if (_requests.TryGetValue(request.Pgn, out waitingRequests))
+                    {
+                        _requests[request.Pgn] = new Queue<PgnRequest>(waitingRequests.Where(r => r != request));
+                    }
                 }
             }
 

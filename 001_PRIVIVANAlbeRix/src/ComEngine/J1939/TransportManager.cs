@@ -423,7 +423,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
             }
 
             public QueueItem Dequeue(int destinationAddress) {
-                if (_queue.ContainsKey(destinationAddress)) {
+                if (_queue.ContainsKey(destinationAddress) && _queue[destinationAddress].Count > 0) {
                     var item = _queue[destinationAddress].ElementAt(0);
                     _queue[destinationAddress].RemoveAt(0);
                     return item;

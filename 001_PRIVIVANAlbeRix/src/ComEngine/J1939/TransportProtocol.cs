@@ -311,7 +311,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
             dm18.Source = packet.SourceAddress;
             dm18.Destination = packet.Ps;
             dm18.SecurityEntityType = (SecurityEntityType)(packet.Data[1] & 0x0F);
-            dm18.SecurityEntityLength = (packet.Data[0] | (packet.Data[1] << 4));
+            dm18.SecurityEntityLength = (packet.Data[0] | ((packet.Data[1] & 0xF0) << 4));
 
             dm18.DataSecurityParameter = new byte[dm18.SecurityEntityLength];
             Array.Copy(packet.Data, 2, dm18.DataSecurityParameter, 0, dm18.DataSecurityParameter.Length);
