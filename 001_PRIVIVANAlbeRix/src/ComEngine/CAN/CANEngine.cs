@@ -11,8 +11,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.CAN
         public event EventHandler<CANPacketReceivedEventArgs> PacketReceived;
 
         public bool PadFrames { get; set; }
-        private static byte[] _padFrame;
-        private static byte _paddingByte;
+        private byte[] _padFrame;
+        private byte _paddingByte = 0xFF;
         public byte PaddingByte
         {
             get { return _paddingByte; }
@@ -23,18 +23,13 @@ namespace PRIVIVAN.AlbeRix.ComEngine.CAN
             }
         }
 
-        protected CANEngine(ICANLink link) : base(link)
+        protected CANEngine(ICANLink link) : base(link ?? throw new ArgumentException("The specified communications link cannot be used because it does not support the ICANLink interface"))
         {
-            if (link == null)
-            {
-                throw new ArgumentException("The specified communications link cannot be used because it does not support the ICANLink interface");
-            }
             _link = link;
         }
 
         static CANEngine()
         {
-            _paddingByte = 0xFF;
             var factory = new CANEngineFactory();
             EngineStarter.Register(typeof(CANEngine), factory);
         }
