@@ -87,8 +87,8 @@ namespace PRIVIVAN.AlbeRix.API.J2534
             CAN_29BIT_ID      = 0x100,
             WAIT_P3_MIN_ONLY  = 0x200,        // Ignore h/w tool response timing gap delay and send as soon as ECU silence time allows
             // 0x400..0x8000 -- RESERVED.  DON'T USE
-            SCI_MODE          = 0x00400300,// Used with protocol SCI_A_ENGINE and SCI_B_ENGINE (prototype vehicles)
-            SCI_TX_VOLTAGE    = 0x00800300,// Used with protocol SCI_A_ENGINE and SCI_B_ENGINE (prototype vehicles) -- Ignored by SmartLinkJ
+            SCI_MODE          = 0x00400000,// Used with protocol SCI_A_ENGINE and SCI_B_ENGINE (prototype vehicles)
+            SCI_TX_VOLTAGE    = 0x00800000,// Used with protocol SCI_A_ENGINE and SCI_B_ENGINE (prototype vehicles) -- Ignored by SmartLinkJ
         }
 
         // Valid USB connection flags
