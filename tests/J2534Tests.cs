@@ -102,6 +102,29 @@ namespace Tests
             Assert.Equal("PRIVIVAN stand-in/J2534 on the virtual bus", info.Description);
             Assert.Equal(1, info.NumChannels_CAN);
             Assert.EndsWith("stubs/bin/libj2534.so", info.ConnectionString);
+            // the template parameter is optional
+            Assert.Contains(J2534EndPoint.DiscoverEndPoints(new List<IEndPointInfo>()), i => i.Description == info.Description);
+        }
+
+        [Fact]
+        public void EndPoint_TakesRxParamsBeforeConnect_AndSendsAMessageListWithoutJ2534Args()
+        {
+            using (var pair = new J2534Pair())
+            {
+                var atB = Collect(pair.B.GetProtocolEngine<CANEngine>());
+                var endPoint = new J2534EndPoint { RxMaxMsgCount = 4 };
+                endPoint.Connect(pair.A.ConnectedEndPoint);
+                try
+                {
+                    endPoint.Send(null, new byte[] { 0, 0, 1, 0x23, 0xAA }, 1, 1000);
+
+                    Assert.Equal(new[] { "123 AA" }, Take(atB, 1));
+                }
+                finally
+                {
+                    endPoint.Disconnect();
+                }
+            }
         }
 
         [Fact]

@@ -307,12 +307,12 @@ namespace PRIVIVAN.AlbeRix.EndPoints
 
         private unsafe void WriteMsgsMulti(J2534API.PASSTHRU_MSG[] msgs, uint numMessages, EndPointArgs args, byte[] data, uint dataLength, uint timeout)
         {
-            J2534EndPointCommand j2534Args = args as J2534EndPointCommand;
+            J2534EndPointCommand j2534Args = args as J2534EndPointCommand ?? new J2534EndPointCommand { Protocol = (uint)_connectedEndPointInfo.Protocol };
 
             for (uint i = 0; i < numMessages; i++)
             {
                 msgs[i].ProtocolID = j2534Args.Protocol;
-                msgs[i].TxFlags = (uint)_connectedEndPointInfo.ConnectionFlags;
+                msgs[i].TxFlags = (args as J2534Link.J2534LinkEndPointArgs)?.TxFlags ?? (uint)_connectedEndPointInfo.ConnectionFlags;
                 msgs[i].Timestamp = i;
 
                 if ((j2534Args.Mask != null) && (j2534Args.Mask.Count > 0))
@@ -409,7 +409,7 @@ namespace PRIVIVAN.AlbeRix.EndPoints
         public static IList<IEndPointInfo> DiscoverEndPoints(params object[] discoverParams)
         {
             List<IEndPointInfo> endpoints = new List<IEndPointInfo>();
-            IEndPointInfo epi = discoverParams[1] as IEndPointInfo;
+            IEndPointInfo epi = discoverParams.Length > 1 ? discoverParams[1] as IEndPointInfo : null;
 
             using (RegistryKey hklm = Registry.LocalMachine.OpenSubKey("SOFTWARE\\PassThruSupport.04.04"))
             {
@@ -515,10 +515,11 @@ namespace PRIVIVAN.AlbeRix.EndPoints
                 // used variables...
                 UpdateRxTxParams();
 
-                // Update the messages array if the max read count has changed.
+                // Update the messages array, and the count to read into it, if the max read count has changed.
                 if (msgs.Length != RxMaxMsgCount)
                 {
                     msgs = new J2534API.PASSTHRU_MSG[RxMaxMsgCount];
+                    numMsgs = Math.Min(numMsgs, RxMaxMsgCount);
                 }
 
                 rVal = ReadMsgs(msgs, ref numMsgs, timeout);
@@ -675,13 +676,16 @@ namespace PRIVIVAN.AlbeRix.EndPoints
                 throw new ArgumentException("Unknown J2534EndPoint RxTx Param: " + name);
 
             // If an operation is currently in play - add the change to a list to be made after the current op...
-            if (_readThreadAlive.WaitOne(0))
+            lock (_RxTxChanges)
             {
-                _RxTxChanges.Add(new KeyValuePair<string, uint>(name, value));
-            }
-            else
-            {
-                _RxTxParams[name] = value;
+                if (_readThread != null && _readThread.IsAlive)
+                {
+                    _RxTxChanges.Add(new KeyValuePair<string, uint>(name, value));
+                }
+                else
+                {
+                    _RxTxParams[name] = value;
+                }
             }
         }
 
@@ -690,9 +694,14 @@ namespace PRIVIVAN.AlbeRix.EndPoints
         /// </summary>
         private void UpdateRxTxParams()
         {
-            foreach (KeyValuePair<string, uint> kvp in _RxTxChanges)
+            lock (_RxTxChanges)
             {
-                _RxTxParams[kvp.Key] = kvp.Value;
+                foreach (KeyValuePair<string, uint> kvp in _RxTxChanges)
+                {
+                    _RxTxParams[kvp.Key] = kvp.Value;
+                }
+
+                _RxTxChanges.Clear();
             }
         }
 
