@@ -4,7 +4,8 @@
  * through the INI files in rp1210/ (README.md, "Stand-ins"). Each client is one node on the bus: a
  * J1939 message of up to 8 bytes goes out as one CAN frame with a 29-bit id, and the frames of the
  * other nodes come back as J1939 messages. Longer messages are the application's own transport
- * (application packetizing); this library does none.
+ * (application packetizing); without it the library reassembles broadcast transfers (TP.CM BAM and
+ * TP.DT to the global address) and returns each as one message; it sends no transport itself.
  */
 #include "vbus.h"
 
@@ -17,6 +18,7 @@
 #define MAX_CLIENTS 128
 #define MAX_FILTERS 16
 #define HEADER 6    /* PGN[3] LE, priority, SA, DA */
+#define MAX_TRANSPORT 1785
 
 enum
 {
@@ -46,6 +48,10 @@ typedef struct
     int exclusive;      /* J1939 filter type: 0 inclusive, 1 exclusive */
     int filters;
     uint8_t filter[MAX_FILTERS][7];    /* flags (1 PGN, 2 priority, 4 source, 8 destination), PGN[3], priority, SA, DA */
+    int transport;      /* no application packetizing: BAM transfers are reassembled */
+    int bam_sa, bam_priority, bam_size;    /* the transfer being reassembled: source (-1 none), priority, size */
+    uint32_t bam_pgn;
+    uint8_t bam[MAX_TRANSPORT];
 } client;
 
 static client clients[MAX_CLIENTS];
@@ -74,6 +80,8 @@ int16_t RP1210_ClientConnect(void *hwnd, int16_t device, const char *protocol, i
         memset(&clients[id], 0, sizeof(client));
         clients[id].bus = vbus_open();
         clients[id].used = clients[id].bus >= 0;
+        clients[id].transport = !packetizing;
+        clients[id].bam_sa = -1;
         ret = clients[id].used ? id : ERR_HARDWARE_NOT_RESPONDING;
     }
     pthread_mutex_unlock(&lock);
@@ -126,6 +134,27 @@ static int passes(client *c, uint32_t pgn, int priority, int sa, int da)
     return c->pass_all || match != c->exclusive;
 }
 
+/* Takes a frame of a broadcast transfer (PGN 0xEC00 or 0xEB00 to global); 1 when its message is complete. */
+static int take_bam(client *c, uint32_t pgn, int priority, int sa, const vbus_frame *f)
+{
+    int offset = (f->data[0] - 1) * 7;
+    if (pgn == 0xEC00 && f->len == 8 && f->data[0] == 0x20 && (f->data[1] | f->data[2] << 8) <= MAX_TRANSPORT)
+    {
+        c->bam_sa = sa;
+        c->bam_priority = priority;
+        c->bam_size = f->data[1] | f->data[2] << 8;
+        c->bam_pgn = f->data[5] | f->data[6] << 8 | f->data[7] << 16;
+        return 0;
+    }
+    if (pgn != 0xEB00 || sa != c->bam_sa || f->len != 8 || offset < 0 || offset >= c->bam_size)
+        return 0;
+    memcpy(c->bam + offset, f->data + 1, c->bam_size - offset < 7 ? c->bam_size - offset : 7);
+    if (offset + 7 < c->bam_size)
+        return 0;
+    c->bam_sa = -1;
+    return 1;
+}
+
 int16_t RP1210_ReadMessage(int16_t id, uint8_t *buf, int16_t size, int16_t block)
 {
     client *c = get(id);
@@ -137,24 +166,34 @@ int16_t RP1210_ReadMessage(int16_t id, uint8_t *buf, int16_t size, int16_t block
     while ((got = vbus_recv(c->bus, &f, wait)) == 1)
     {
         uint32_t pgn = (f.id >> 8) & 0x3FFFF, ms;
-        int da = 0xFF, priority = (f.id >> 26) & 7, sa = f.id & 0xFF;
+        int da = 0xFF, priority = (f.id >> 26) & 7, sa = f.id & 0xFF, len = f.len;
+        const uint8_t *data = f.data;
         wait = 0;   /* a frame that does not pass ends the wait */
         if (((pgn >> 8) & 0xFF) < 240)
         {
             da = pgn & 0xFF;
             pgn &= 0x3FF00;
         }
+        if (f.extended && c->transport && da == 0xFF && (pgn == 0xEC00 || pgn == 0xEB00))
+        {
+            if (!take_bam(c, pgn, priority, sa, &f))
+                continue;
+            pgn = c->bam_pgn;
+            priority = c->bam_priority;
+            data = c->bam;
+            len = c->bam_size;
+        }
         if (!f.extended || !passes(c, pgn, priority, sa, da))
             continue;
-        if (size < 4 + HEADER + f.len)
+        if (size < 4 + HEADER + len)
             return -ERR_MESSAGE_TOO_LONG;
         clock_gettime(CLOCK_MONOTONIC, &now);
         ms = (uint32_t)(now.tv_sec * 1000 + now.tv_nsec / 1000000);    /* TimestampWeight=1000 */
         buf[0] = ms >> 24; buf[1] = ms >> 16; buf[2] = ms >> 8; buf[3] = ms;
         buf[4] = pgn; buf[5] = pgn >> 8; buf[6] = pgn >> 16;
         buf[7] = priority; buf[8] = sa; buf[9] = da;
-        memcpy(buf + 4 + HEADER, f.data, f.len);
-        return 4 + HEADER + f.len;
+        memcpy(buf + 4 + HEADER, data, len);
+        return 4 + HEADER + len;
     }
     return got < 0 ? -ERR_HARDWARE_NOT_RESPONDING : 0;
 }

@@ -114,6 +114,37 @@ namespace Tests
         }
 
         [Fact]
+        public void J1939_BroadcastReassembledByTheAdapter_IsReadWhole()
+        {
+            var message = Enumerable.Range(1, 1785).Select(i => (byte)i).ToArray();
+            var info = BusNode.Discover();
+            info.HardwareHandlesTransport = true;
+            var tool = new RP1210ComLink();
+            tool.Connect(info);
+            using (var ecu = new BusNode(0x33))
+            {
+                try
+                {
+                    J1939Packet received = null;
+                    var got = new ManualResetEventSlim();
+                    tool.GetProtocolEngine<J1939Engine>().PacketReceived += (s, e) =>
+                    {
+                        if (e.Packet.PGN == 0xFEEB) { received = e.Packet; got.Set(); }
+                    };
+
+                    ecu.Engine.Send(new J1939Packet(0x33, 0xFEEB, message), 0xFF);
+
+                    Assert.True(got.Wait(Wait));
+                    Assert.Equal(message, received.Data);
+                }
+                finally
+                {
+                    tool.Disconnect();
+                }
+            }
+        }
+
+        [Fact]
         public void SeldeNo_ConnectsToTheAdapterAtTheChosenSpeed_AndDetectsACtisControllerOnTheBus()
         {
             var seldelio = SeldelioApp.Instance;

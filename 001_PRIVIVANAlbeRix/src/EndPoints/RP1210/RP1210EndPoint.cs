@@ -295,7 +295,8 @@ namespace PRIVIVAN.AlbeRix.EndPoints.RP1210
       /// </summary>
       private void ReadThread()
       {
-         const int ReadBufferMax = 255;
+         // timestamp, echo byte, J1939 header and the longest message a device's transport delivers (1785 bytes)
+         const int ReadBufferMax = 4 + 1 + 6 + 1785;
          var buffer = new byte[ReadBufferMax];
          var eventArgs = new EndPointDataAvailableEventArgs();
 
