@@ -90,6 +90,18 @@ namespace PRIVIVAN.AlbeRix.ComLinks.RP1210
             }
             catch (Exception)
             {
+                // State is not Connected, so Disconnect would leave the endpoint open: release it here
+                if (_endPoint != null)
+                {
+                    _endPoint.EndPointStateChanged -= _endPoint_EndPointStateChanged;
+                    if (_endPoint.State == EndPointState.Connected)
+                        _endPoint.Disconnect();
+
+                    _endPoint.DataAvailable -= _endPoint_DataAvailable;
+                    _endPoint = null;
+                    ConnectedEndPoint = null;
+                }
+
                 OnStatusReceived(this, new ComLinkStatusEventArgs(ComLinkStatusEventArgs.EventType.ConnectionFailed));
                 throw;
             }
