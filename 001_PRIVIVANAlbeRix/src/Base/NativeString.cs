@@ -43,10 +43,8 @@ namespace PRIVIVAN.AlbeRix.Base
         {
             if (!_disposed)
             {
-                if (disposing)
-                {
-                    Marshal.FreeHGlobal(NativePtr);
-                }
+                // unmanaged memory: freed on Dispose and by the finalizer alike
+                Marshal.FreeHGlobal(NativePtr);
 
                 _disposed = true;
             }
