@@ -68,6 +68,8 @@ namespace PRIVIVAN.AlbeRix.API
             if (_driver == IntPtr.Zero)
             {
                 LoadDriver(DriverPath);
+                // reopened after a Dispose: the next Dispose frees it again
+                _disposed = false;
             }
         }
         #endregion Public Methods

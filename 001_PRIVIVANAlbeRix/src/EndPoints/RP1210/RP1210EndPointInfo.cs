@@ -92,6 +92,7 @@ namespace PRIVIVAN.AlbeRix.EndPoints.RP1210
                newProtoInfo.ProtocolDescription = protoInfo.ProtocolDescription;
                newProtoInfo.ProtocolParams = protoInfo.ProtocolParams;
                newProtoInfo.ProtocolString = protoInfo.ProtocolString;
+               newProtoInfo.ProtocolSpeed = protoInfo.ProtocolSpeed;
 
                newOne.Vendor.SupportedProtocols.Add(newProtoInfo);
             }
