@@ -4,7 +4,8 @@
  * port name that SerialPort.GetPortNames lists to its terminal, answers the framed commands (header
  * F0|length high, length low, flag, command; body; CRC-16 big endian, as SmartLinkData checks) and
  * carries CAN frames between the serial side (0x21 out, 0x31 in) and the virtual vehicle bus
- * (vbus.h), through the receive masks and filters the link sets.
+ * (vbus.h), through the receive masks and filters the link sets. After a serial baud command it takes
+ * frames only at the port speed that command set, as the device does.
  *
  * Use: bin/smartlink [/dev/ttyUSB-name]   (default /dev/ttyUSB-smartlink-<pid>; writing /dev needs root)
  * It prints the port name once the port is ready, and ends, removing the name, on SIGTERM/SIGINT or
@@ -30,6 +31,9 @@ static char name[256];
 static pthread_mutex_t out_lock = PTHREAD_MUTEX_INITIALIZER;
 /* The two receive buffers: a frame passes when its id bytes match a buffer's filter under its mask. */
 static uint32_t masks[2], filters[2];
+/* The port speed the device takes frames at (0: any, until a serial baud command): a frame sent at
+   another speed is noise to it. Mono sets 576000, which termios has no constant for, as B38400. */
+static speed_t rate;
 
 static unsigned crc16(const uint8_t *p, int n)
 {
@@ -120,8 +124,13 @@ static void command(uint8_t cmd, const uint8_t *b, int len)
             break;
         (cmd == 0x25 ? masks : filters)[b[0] & 1] = (uint32_t)b[1] << 24 | b[2] << 16 | b[3] << 8 | b[4];
         break;
-    case 0x1F:   /* reboot: receive everything again */
+    case 0x1D:   /* serial baud: 240 4800, 10 115200, 2 576000, from the next frame on */
+        if (len >= 1)
+            rate = b[0] == 240 ? B4800 : b[0] == 10 ? B115200 : B38400;
+        break;
+    case 0x1F:   /* reboot: receive everything again, at 115200 */
         memset(masks, 0, sizeof(masks));
+        rate = B115200;
         break;
     }
     /* every other command (0x1D serial baud, 0x1E protocol, ...) is acknowledged: command + 0x40 */
@@ -197,7 +206,8 @@ int main(int argc, char **argv)
                     break;
                 if (crc16(in, 4 + len) == (unsigned)(in[4 + len] << 8 | in[5 + len]))
                 {
-                    command(in[3], in + 4, len);
+                    if (!rate || (tcgetattr(slave, &raw) == 0 && cfgetospeed(&raw) == rate))
+                        command(in[3], in + 4, len);
                     drop = 4 + len + 2;
                 }
             }

@@ -91,15 +91,21 @@ namespace Tests
         }
 
         [Fact]
-        public void Discovery_ListsTheStandInsPort_AndSmartLinkReadsItsIdBlock_BeforeAndAfterABaudChange()
+        public void Discovery_ListsTheStandInsPort_AndSmartLinkReadsItsIdBlock_BeforeAndAfterABaudChangeAndAReboot()
         {
             using (var pair = new SmartLinkPair())
             {
                 var id = pair.Tool.GetIdBlock();
                 Assert.Equal("7/1.4.2/J1939, Iso15765/None/17.05.2024 00:00:00/SL-STANDIN-00001",
                     $"{id.ApplicationId}/{id.SoftwareVersion}/{id.SoftwareCapabilities}/{id.SupportedEcus}/{id.SoftwareDate:dd.MM.yyyy HH:mm:ss}/{id.CustomerPartNumber}");
+                // a CAN frame to send has no answer: without throwOnTimeout, no answer is null
+                Assert.Null(pair.Tool.SendAndWait(new SmartLinkData(SmartLinkCommand.CANSend, 0, 0x24, 0x03, 0, 0, 0), 300, null, false));
 
                 Assert.True(pair.Tool.SetSerialBaudRate(SerialBaudRate.SerialBaud_576000));
+                Assert.Equal(7, pair.Tool.GetIdBlock().ApplicationId);
+
+                // the reboot finds the device at 576000 after trying 4800 and 115200, and leaves it at 115200
+                Assert.True(pair.Tool.RebootDevice(200, 0, false));
                 Assert.Equal(7, pair.Tool.GetIdBlock().ApplicationId);
             }
         }

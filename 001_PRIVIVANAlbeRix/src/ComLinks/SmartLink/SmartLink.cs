@@ -265,7 +265,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
 
                 if( this._syncBlock.Signal.WaitOne( timeout, false ) )
                 {
-                    if( _syncBlock.TimeoutException != null )
+                    if( _syncBlock.TimeoutException != null && SendAndWaitThrowOnFail && throwOnTimeout )
                         throw ( _syncBlock.TimeoutException );
 
                     return _syncBlock.Response;
@@ -273,7 +273,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
                 else
                 {
                     //No Response
-                    if( SendAndWaitThrowOnFail )
+                    if( SendAndWaitThrowOnFail && throwOnTimeout )
                         throw new TimeoutException( "No response to packet: " + data.ToString() + " after " + timeout.ToString()
                             + " ms" );
 
@@ -403,6 +403,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
                         }, 25, numRetries, false ) )
                         result = true;
 
+                    exception = null;
                     break;
                 }
                 catch( Exception e )
@@ -721,19 +722,21 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
 
         private void ReleaseBlockedSend( SmartLinkData packet )
         {
-            if( _syncBlock != null )
+            // SendAndWait sets the field to null when it returns, maybe while this runs
+            var syncBlock = this._syncBlock;
+            if( syncBlock != null )
             {
                 bool release = true;
 
-                if( ( Application.App.Instance.Platform.TickCount - this._syncBlock.StartTime ) > this._syncBlock.Timeout && this._syncBlock.Response == null )
-                    this._syncBlock.TimeoutException = new TimeoutException();
-                else if( this._syncBlock.Predicate( packet ) )
-                    this._syncBlock.Response = packet;
+                if( ( Application.App.Instance.Platform.TickCount - syncBlock.StartTime ) > syncBlock.Timeout && syncBlock.Response == null )
+                    syncBlock.TimeoutException = new TimeoutException();
+                else if( syncBlock.Predicate( packet ) )
+                    syncBlock.Response = packet;
                 else
                     release = false;
 
                 if( release )
-                    this._syncBlock.Signal.Set();
+                    syncBlock.Signal.Set();
             }
         }
 
