@@ -241,7 +241,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
             var body = new byte[ data.Length - 6 ];
             Array.Copy( data, 4, body, 0, body.Length );
 
-            return SendAndWait( new SmartLinkData( cmd, 0x00, body ), timeout, predicate, throwOnTimeout );
+            return SendAndWait( new SmartLinkData( cmd, data[ 2 ], body ), timeout, predicate, throwOnTimeout );
         }
 
         public SmartLinkData SendAndWait( SmartLinkCommand command, byte[] data, int timeout )

@@ -59,7 +59,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
 
         public SmartLinkData( SmartLinkCommand command, byte flag, params byte[] data )
         {
-            var d = WrapPacket( (byte) command, data );
+            var d = WrapPacket( (byte) command, flag, data );
 
             byte[] h = new byte[ 4 ];
             byte[] b = new byte[ d.Length - 4 ];
@@ -77,7 +77,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
 
         public static byte[] ToPacket( SmartLinkCommand command, byte flag, byte[] data )
         {
-            return WrapPacket( (byte) command, data );
+            return WrapPacket( (byte) command, flag, data );
         }
 
         public override string ToString()
@@ -135,7 +135,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
             return result;
         }
 
-        private static byte[] WrapPacket( byte command, byte[] data )
+        private static byte[] WrapPacket( byte command, byte flag, byte[] data )
         {
             var length = data.Length;
 
@@ -145,15 +145,13 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
             var lengthHigh = (byte) ( length >> 8 );
             var lengthLow = (byte) ( length & 0xFF );
 
-            var zeroByte = (byte) 0;
-
             var body = new List<byte>( data );
 
             if( command == (byte) SmartLinkCommand.SendIso )
                 body.Insert( 0, (byte) data.Length );
 
             body.Insert( 0, command );
-            body.Insert( 0, zeroByte );
+            body.Insert( 0, flag );
             body.Insert( 0, lengthLow );
             body.Insert( 0, (byte) ( 0xF0 | lengthHigh ) );
 
