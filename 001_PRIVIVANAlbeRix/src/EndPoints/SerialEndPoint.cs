@@ -97,14 +97,18 @@ namespace PRIVIVAN.AlbeRix.EndPoints
       {
          this.PreDisconnect();
 
-         if (this._serialPort.IsOpen)
+         // a data received call in progress ends first; one that comes after finds the port gone
+         lock (_onDataReceivedLock)
          {
-            this._receiveTimer.Dispose();
-            this._serialPort.ReadTimeout = 0;
-            this._serialPort.DataReceived -= this._serialPort_DataReceived;
-            this._serialPort.ErrorReceived -= this._serialPort_ErrorReceived;
-            this._serialPort.Close();
-            this._serialPort = null;
+            if (this._serialPort.IsOpen)
+            {
+               this._receiveTimer.Dispose();
+               this._serialPort.ReadTimeout = 0;
+               this._serialPort.DataReceived -= this._serialPort_DataReceived;
+               this._serialPort.ErrorReceived -= this._serialPort_ErrorReceived;
+               this._serialPort.Close();
+               this._serialPort = null;
+            }
          }
 
          _connectedEndPointInfo = null;
@@ -227,6 +231,11 @@ namespace PRIVIVAN.AlbeRix.EndPoints
          // have been done before responding to subsequent files
          lock (_onDataReceivedLock)
          {
+            if (sender != this._serialPort)
+            {
+               return;
+            }
+
             byte[] data = new byte[this._serialPort.BytesToRead];
             this._serialPort.Read(data, 0, data.Length);
 
@@ -258,7 +267,7 @@ namespace PRIVIVAN.AlbeRix.EndPoints
             }
             catch (Exception e)
             {
-               // also when Disconnect closes the port during a tick
+               // a read of the port that fails (Disconnect waits for a tick to end: it takes the same lock)
                Log.EndPointLog.Debug("SerialPort poll: " + e.Message);
             }
          }
