@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using PRIVIVAN.AlbeRix.Application;
 using PRIVIVAN.AlbeRix.ComEngine;
 using PRIVIVAN.AlbeRix.ComEngine.J1939;
@@ -120,6 +122,37 @@ namespace Tests
             {
                 client.Disconnect();
                 server.Stop();
+            }
+        }
+
+        [Fact]
+        public void NetworkEndPoint_IsDisconnected_WhenTheOtherEndResetsTheConnection()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            var client = new NetworkClient();
+            var endPoint = new NetworkEndPoint();
+            try
+            {
+                listener.Start();
+                var accepted = Task.Run(() =>
+                {
+                    var c = listener.AcceptTcpClient();
+                    c.GetStream().Write(new byte[4], 0, 4);   // the id, as NetworkServer sends it
+                    return c;
+                });
+                client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                endPoint.Connect(new NetworkEndPointInfo { Client = client, Description = "loopback" });
+
+                accepted.Result.Client.LingerState = new LingerOption(true, 0);
+                accepted.Result.Client.Close();   // a reset: the client's read fails (an error), then it is closed
+
+                Assert.True(SpinWait.SpinUntil(() => endPoint.State == EndPointState.Disconnected, Wait), endPoint.State.ToString());
+            }
+            finally
+            {
+                endPoint.Disconnect();
+                client.Disconnect();
+                listener.Stop();
             }
         }
 

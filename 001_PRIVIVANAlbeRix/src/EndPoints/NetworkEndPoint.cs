@@ -33,6 +33,8 @@ namespace PRIVIVAN.AlbeRix.EndPoints
 
         public override void Connect(IEndPointInfo endPointInfo)
         {
+            //make sure we're not connected first, with the client and mode we connected with
+            this.Disconnect();
             if (endPointInfo is NetworkEndPointInfo)
             {
                 NetworkEndPointInfo netEndPointInfo = endPointInfo as NetworkEndPointInfo;
@@ -185,8 +187,8 @@ namespace PRIVIVAN.AlbeRix.EndPoints
 
         private void DisconnectNoNetworkClient()
         {
-            //only attempt to disconnect if we are connected
-            if (this.State == EndPointState.Connected)
+            //only attempt to disconnect if we are connected (or the network client has reported an error)
+            if (this.State == EndPointState.Connected || this.State == EndPointState.Error)
             {
                 //unregister for network client data reception
                 _networkClient.DataReceived -= _networkClient_DataReceived;
@@ -213,8 +215,8 @@ namespace PRIVIVAN.AlbeRix.EndPoints
 
         private void DisconnectOwnNetworkClient()
         {
-            //only attempt to disconnect if we are connected
-            if (this.State == EndPointState.Connected)
+            //only attempt to disconnect if we are connected (or the network client has reported an error)
+            if (this.State == EndPointState.Connected || this.State == EndPointState.Error)
             {
                 base.PreDisconnect();
                 base.PostDisconnect();
