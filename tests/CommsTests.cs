@@ -255,6 +255,39 @@ namespace Tests
             Assert.Equal(new[] { "SOFT_BUILD", "SOFT_VARIANT", "SOFT_OEM", "SOFT_PDN" }, softwareId.Fields);
         }
 
+        // An engine that only hands packets to its subscribers.
+        private sealed class PacketSource : IComEngine
+        {
+            public readonly List<EventHandler<ProtocolPacketReceivedEventArg>> Subscribers = new List<EventHandler<ProtocolPacketReceivedEventArg>>();
+            public event EventHandler<ProtocolPacketReceivedEventArg> ProtocolPacketReceived
+            {
+                add { lock (Subscribers) Subscribers.Add(value); }
+                remove { lock (Subscribers) Subscribers.Remove(value); }
+            }
+            public void Send(byte[] data) { }
+            public void Dispose() { }
+        }
+
+        [Fact]
+        public void DataRequester_ListensOnceWhileItemsAreRequested_AndPassesOverAShortPacket()
+        {
+            var engine = new PacketSource();
+            using (var requester = new DataRequester(1, engine) { PreFilter = new DataRequester.Filter { StartOffset = 3, FilterBytes = new byte[] { 0x2F } } })
+            {
+                requester.AddDataVar("{SA}", "0x2F");
+                var item = App.Instance.Data.GetAllDataItems(1).First();
+                requester.RequestDataItem(item, 100);
+                requester.RequestDataItem(item, 200);   // the same item at a new interval
+                Assert.Single(engine.Subscribers);
+
+                // a three-byte ISO 15765 frame ends before the prefilter's byte 3
+                engine.Subscribers.Single()(engine, new ProtocolPacketReceivedEventArg(new PRIVIVAN.AlbeRix.ComEngine.Iso15765.Iso15765Packet(0x7E8, new byte[] { 0x02, 0x3E, 0x00 })));
+
+                requester.StopAllRequests();
+                Assert.Empty(engine.Subscribers);
+            }
+        }
+
         [Fact]
         public void Controller_FoundFromItsDiscoveryExpression_IsPresentWhenReady_AndDroppedWhenSilent()
         {

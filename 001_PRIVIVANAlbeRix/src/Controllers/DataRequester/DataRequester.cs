@@ -328,6 +328,11 @@ namespace PRIVIVAN.AlbeRix.Controllers.DataRequester
                     request.Interval = interval;
 
                     _requestedDataItems.Add(dataItem.Id, request);
+                    // The engine subscription is made when the first item has just been added.
+                    if (_requestedDataItems.Count == 1)
+                    {
+                        Engine.ProtocolPacketReceived += Engine_ProtocolPacketReceived;
+                    }
                     _itemsRequested.Add(dataItem.Tag, dataItem);
 
                     // Handlers run while the write lock is held.
@@ -343,12 +348,6 @@ namespace PRIVIVAN.AlbeRix.Controllers.DataRequester
             }
             finally
             {
-                // Runs even if the body threw. The engine subscription is made when the table
-                // holds exactly one item, which is when the first item has just been added.
-                if (_requestedDataItems.Where(r => true).Count() == 1)
-                {
-                    Engine.ProtocolPacketReceived += Engine_ProtocolPacketReceived;
-                }
                 _lock.ExitWriteLock();
             }
         }
@@ -610,8 +609,8 @@ namespace PRIVIVAN.AlbeRix.Controllers.DataRequester
         /// <summary>
         /// Compares raw bytes: first PreFilter's bytes from StartOffset, then the descriptor's
         /// IdFilter from IdFilterOffset. With IdFilterOffset 2 and IdFilter {0x41,0x05}, bytes 2
-        /// and 3 must equal them. Empty filters match every packet, and a packet too short for an
-        /// offset throws IndexOutOfRangeException, which HandlePacket logs and rethrows.
+        /// and 3 must equal them. Empty filters match every packet, and a packet too short for a
+        /// filter does not match it.
         /// </summary>
         private bool PacketMatch(IProtocolPacket packet, RuntimeDataPacketDescriptor packetDescriptor)
         {
@@ -622,7 +621,7 @@ namespace PRIVIVAN.AlbeRix.Controllers.DataRequester
                 int preOff = PreFilter.StartOffset;
                 for (int i = 0; i < PreFilter.FilterBytes.Length; i++)
                 {
-                    if (packetData[preOff] != PreFilter.FilterBytes[i])
+                    if (preOff >= packetData.Length || packetData[preOff] != PreFilter.FilterBytes[i])
                     {
                         b = false;
                         break;
@@ -635,7 +634,7 @@ namespace PRIVIVAN.AlbeRix.Controllers.DataRequester
                 int idOff = packetDescriptor.IdFilterOffset;
                 for (int i = 0; i < packetDescriptor.IdFilter.Length; i++)
                 {
-                    if (packetData[idOff] != packetDescriptor.IdFilter[i])
+                    if (idOff >= packetData.Length || packetData[idOff] != packetDescriptor.IdFilter[i])
                     {
                         b = false;
                         break;
