@@ -321,6 +321,16 @@ namespace Tests
                     Assert.True(present.IsSet);
                     Assert.IsType<PRIVIVAN.SeldeNo.Controllers.CTIS.CTISController>(Controller.AvailableControllers.Single());
 
+                    // monitored again while found, it gets no second controller at its location
+                    Controller.MonitorControllers(App.Instance.Data.GetAllEcuDescriptors().Where(d => d.Id == 0).ToList());
+                    for (int i = 0; i < 3; i++)
+                    {
+                        pair.Ecu.Send(new J1939Packet(J1939Pair.EcuAddress, 0xFF0A, new byte[] { 0x34, 0x00, 0xFF, 0xA0, 0x5A, 0xFF, 0xFF, 0xFF }));
+                        pair.Ecu.Send(new J1939Packet(J1939Pair.EcuAddress, 0xFF00, new byte[] { 0x23, 0x10, 0x00, 0x00, 0x01, 0x78, 0x00, 0x00 }));
+                        Thread.Sleep(100);
+                    }
+                    Assert.Single(Controller.AvailableControllers);
+
                     Assert.True(absent.Wait(Wait));
                     Assert.Empty(Controller.AvailableControllers);
                     lock (presence) Assert.Equal(new[] { true, false }, presence.Take(2));

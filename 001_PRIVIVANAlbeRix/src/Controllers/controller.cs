@@ -137,15 +137,16 @@ namespace PRIVIVAN.AlbeRix.Controllers
                             wasMonitored = true;
                         }
 
-                        foreach (var location in mc.Locations)
-                        {               
-                            AddPossibleController(new ControllerInfo(null, mc, location));
-                            ListenEngine(mc);
-                            Log.AppLog.Trace($"Monitoring controller type {controllerDesc.Name} at {location.ControllerDescription}.");
-                        }
-
                         if (wasMonitored)
                         {
+                            // A controller already monitored keeps its locations, whether possible or available.
+                            foreach (var location in mc.Locations)
+                            {               
+                                AddPossibleController(new ControllerInfo(null, mc, location));
+                                ListenEngine(mc);
+                                Log.AppLog.Trace($"Monitoring controller type {controllerDesc.Name} at {location.ControllerDescription}.");
+                            }
+
                             MonitorStateChanged?.Invoke(null, new MonitorStateChangedEventArgs
                             {
                                 EcuDescriptor = mc,
