@@ -334,6 +334,15 @@ namespace Tests
         }
 
         [Fact]
+        public void Crc32_GivesTheStandardCheckValues_FromAnyStartIndex()
+        {
+            var data = System.Text.Encoding.ASCII.GetBytes("xx123456789");
+            // CRC-32/MPEG-2 (normal table) and CRC-32 (reversed table, final inversion by the caller)
+            Assert.Equal(0x0376E6E7u, new PRIVIVAN.AlbeRix.Data.CRC.Crc32().Get(data, 0xFFFFFFFF, 2));
+            Assert.Equal(0xCBF43926u, ~new PRIVIVAN.AlbeRix.Data.CRC.Crc32(true).Get(data, 0xFFFFFFFF, 2, 9));
+        }
+
+        [Fact]
         public void Looper_RetriesUntilTrue_AndRethrowsTheLastFailure()
         {
             int tries = 0;

@@ -8,9 +8,11 @@ namespace PRIVIVAN.AlbeRix.Data.CRC
     public class Crc32
     {
         uint[] _table = new uint[256];
+        bool _reversed;
 
         public Crc32(bool reversed = false)
         {
+            _reversed = reversed;
             if (reversed)
             {
                 BuildTableReversed(0xEDB88320);
@@ -20,13 +22,18 @@ namespace PRIVIVAN.AlbeRix.Data.CRC
 
         public uint Get(byte[] data, uint startValue = 0, int startIndex = 0, int length = -1)
         {
-            // length counts bytes from startIndex, and a negative length means data.Length bytes.
-            int stopIndex = length < 0 ? data.Length : length;
+            // length counts bytes from startIndex, and a negative length means the rest of data.
+            int stopIndex = length < 0 ? data.Length - startIndex : length;
             for (int i = startIndex; i < startIndex + stopIndex; i++)
             {
-                // & binds tighter than ^, so the index is the data byte XOR the register's low
-                // byte; byte 0x31 with register 0 reads _table[0x31].
-                startValue = _table[data[i] ^ (int)startValue & 0xFF] ^ (startValue >> 8);
+                // & binds tighter than ^, so the reversed table's index is the data byte XOR the
+                // register's low byte, and the register shifts right; the normal table's index is
+                // the data byte XOR the register's top byte, and the register shifts left. Either
+                // way byte 0x31 with register 0 reads _table[0x31].
+                if (_reversed)
+                    startValue = _table[data[i] ^ (int)startValue & 0xFF] ^ (startValue >> 8);
+                else
+                    startValue = _table[data[i] ^ (int)(startValue >> 24)] ^ (startValue << 8);
             }
             return startValue;
         }
