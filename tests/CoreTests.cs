@@ -331,7 +331,12 @@ namespace Tests
             Assert.Equal("héllo", ByteEncoding.ToString(bytes, 2, out read));
             Assert.Equal(written, read);
             Assert.Equal(ByteEncoding.GetByteCount("héllo"), written);
+
+            Assert.Equal("Named", Reflect.GetDisplayNameEnum(Shown.Named));
+            Assert.Null(Reflect.GetDisplayNameEnum(Shown.Plain));
         }
+
+        public enum Shown { [AlbeRixName("Named")] Named, Plain }
 
         [Fact]
         public void Crc32_GivesTheStandardCheckValues_FromAnyStartIndex()

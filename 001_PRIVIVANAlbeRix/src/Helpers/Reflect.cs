@@ -402,7 +402,7 @@ namespace PRIVIVAN.AlbeRix.Helpers
         /// <typeparam name="T">The type of Enum to get the enum value from. Required for static member function call.
         ///  Must be of type System.Enum in order to use constraints on it.</typeparam>
         /// <param name="value">The instance of the enum. Ex: ConnectionType.Network</param>
-        /// <returns>String of the AlbeRixName attribute tag on the enum instance.</returns>
+        /// <returns>String of the AlbeRixName attribute tag on the enum instance. Null if the value has no AlbeRixName attribute.</returns>
         public static string GetDisplayNameEnum<T>(string value) where T: struct, IConvertible
         {
             if (!typeof(T).IsEnum)
@@ -414,7 +414,7 @@ namespace PRIVIVAN.AlbeRix.Helpers
             if (memberInfo.Length > 0)
             {
                 AlbeRixNameAttribute nameAttr = memberInfo[0].GetCustomAttribute(typeof(AlbeRixNameAttribute), false) as AlbeRixNameAttribute;
-                return nameAttr.DisplayName;
+                return nameAttr?.DisplayName;
             }
             throw new ArgumentException("Enum Type: " + typeof(T).ToString() + " Does not contain a value named " + value);
         }
