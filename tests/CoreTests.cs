@@ -138,6 +138,60 @@ namespace Tests
             Assert.Null(config.CreateDatabaseInstance());
         }
 
+        public class CountingContainer : IScreenContainerCtrl
+        {
+            public string Category { get; set; } = ScreenManager.DEFAULT_CATEGORY;
+            public int Suspended;
+            private readonly List<IScreen> _screens = new List<IScreen>();
+            public void Add(IScreen screen) { _screens.Add(screen); }
+            public void Remove(IScreen screen) { _screens.Remove(screen); }
+            public void RemoveAll() { _screens.Clear(); }
+            public bool Contains(IScreen screen) { return _screens.Contains(screen); }
+            public void RefreshContent() { }
+            public void SuspendDrawing() { Suspended++; }
+            public void ResumeDrawing() { Suspended--; }
+        }
+
+        public class PlainScreen : IScreen
+        {
+            public nint GUIHandle { get { return 0; } }
+            public ScreenManager Manager { get; set; }
+            public bool AllowClose { get; set; } = true;
+            public object GUIObject { get { return this; } }
+            public string ScreenName { get { return GetType().Name; } }
+            public IScreenLogic Logic { get { return null; } }
+            public bool IsScreenEnabled { get; private set; } = true;
+            public void OnScreenChanged(ScreenManager.ScreenChangedEventArgs args) { }
+            public void Hide() { }
+            public virtual void Show() { }
+            public void Close() { }
+            public void Reset() { }
+            public void SetEnabled(bool enabled) { IsScreenEnabled = enabled; }
+            public T GetControl<T>(string name) where T : class { return null; }
+        }
+
+        public class FailingScreen : PlainScreen
+        {
+            public override void Show() { throw new InvalidOperationException(); }
+        }
+
+        [Fact]
+        public void ScreenManager_EnablesTheScreensShown_AndResumesDrawingWhenAScreenFailsToShow()
+        {
+            var main = new CountingContainer();
+            var manager = new ScreenManager(new List<IScreenContainerCtrl> { main, new CountingContainer { Category = "side" } }, null);
+            var plain = new PlainScreen();
+            manager.RegisterScreen(plain, typeof(PlainScreen), "plain", false, ScreenManager.DEFAULT_CATEGORY, "plain");
+            manager.RegisterScreen(new FailingScreen(), typeof(FailingScreen), "failing", false, ScreenManager.DEFAULT_CATEGORY, "failing");
+
+            manager.ActivateScreen("plain");
+            manager.EnableActiveScreens(false);
+            Assert.False(plain.IsScreenEnabled);
+
+            manager.ActivateScreen("failing");
+            Assert.Equal(0, main.Suspended);
+        }
+
         public interface ITestService : IService { }
         public class TestService : ITestService { public string Name { get { return "Test"; } } }
         public class BaseCtrl { }

@@ -419,6 +419,7 @@ namespace PRIVIVAN.AlbeRix.UI.Screen
 				}
 
 				IScreen activeScreen = null;
+				var drawingSuspended = false;
 				if (active != null)
 				{
 					// This does not create a new instance, since a ref becomes active only after
@@ -458,10 +459,11 @@ namespace PRIVIVAN.AlbeRix.UI.Screen
 						return;
 					}
 
-					// Drawing of this container stays suspended from here until ResumeDrawing at
-					// the end of the try block, so the hide, remove, add and show steps are
-					// painted as one change.
+					// Drawing of this container stays suspended from here until ResumeDrawing in
+					// the finally block, so the hide, remove, add and show steps are painted as
+					// one change, and it is resumed when one of them fails.
 					screenContainer.SuspendDrawing();
+					drawingSuspended = true;
 
 					if (activeScreen != null)
 					{
@@ -518,14 +520,19 @@ namespace PRIVIVAN.AlbeRix.UI.Screen
 					{
 						AppLog.ErrorException("Error changing screen. Screen = " + container.ActiveScreenRef.Name + " Type = " + container.ActiveScreenRef.ScreenType.ToString(), changeException);
 					}
-
-					screenContainer.ResumeDrawing();
 				}
 				catch (Exception e)
 				{
 					// Any other failure, including one thrown by a request handler, is only
 					// logged, and the steps done before it are not undone.
 					AppLog.ErrorException("Failed to activate screen.", e);
+				}
+				finally
+				{
+					if (drawingSuspended)
+					{
+						screenContainer.ResumeDrawing();
+					}
 				}
             }
             else
@@ -586,11 +593,11 @@ namespace PRIVIVAN.AlbeRix.UI.Screen
 		/// <param name="enable">True if active screens are to be enabled.</param>
 		public void EnableActiveScreens(bool enable)
         {
-            // Applies the flag to the active screen of every container, then raises ScreensEnabled
-            // once with the same flag.
+            // Applies the flag to the active screen of every container that has shown one, then
+            // raises ScreensEnabled once with the same flag.
             foreach (var container in _containers.Values)
             {
-                container.ActiveScreenRef.GetScreen().SetEnabled(enable);
+                container.ActiveScreenRef?.GetScreen().SetEnabled(enable);
             }
 
 			OnScreensEnabled(enable);
