@@ -319,6 +319,10 @@ namespace Tests
                     Assert.Null(reader.Dequeue(10));
                     writer.Enqueue(new SimServerLoadAppMessage { AppName = new string('x', 20) }, 100);
                     Assert.Throws<TimeoutException>(() => writer.Enqueue(new SimServerLoadAppMessage { AppName = new string('y', 20) }, 10));
+
+                    // Each read and write maps a view of the file only while it runs.
+                    var mapFile = Path.Combine(Path.GetTempPath(), ipcName);
+                    Assert.DoesNotContain(File.ReadAllLines("/proc/self/maps"), l => l.EndsWith(mapFile));
                 }
             }
             finally

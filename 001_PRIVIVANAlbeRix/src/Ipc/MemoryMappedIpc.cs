@@ -52,7 +52,7 @@ namespace PRIVIVAN.AlbeRix.Ipc
         public unsafe void Write(int offset, byte[] data)
         {
             byte* buf = (byte*)0;
-            var loc = _sharedMemory.CreateViewStream();
+            using var loc = _sharedMemory.CreateViewStream();
             // The range is checked before the pointer is acquired, so a bad offset throws while no
             // pointer is held.
             CheckRange(loc, offset, data.Length);
@@ -84,7 +84,7 @@ namespace PRIVIVAN.AlbeRix.Ipc
         public unsafe byte[] ReadBytes(int offset, int count)
         {
             byte* buf = (byte*)0;
-            var loc = _sharedMemory.CreateViewStream();
+            using var loc = _sharedMemory.CreateViewStream();
             CheckRange(loc, offset, count);
             byte[] buffer = new byte[count];
             loc.SafeMemoryMappedViewHandle.AcquirePointer(ref buf);
