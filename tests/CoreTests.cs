@@ -260,6 +260,9 @@ namespace Tests
                 Assert.Equal("CTIS", discovery.ControllerDescription);
                 Assert.Equal(typeof(int), data.GetParameter(10).ParameterType);
                 Assert.Equal("500000", Assert.Single(data.GetEcuConfig(1)).ParameterValue);
+
+                var packet = (DataPacketDescriptor)new DataPacketDescriptor { Id = 3, IdFilter = "0xFF 0x08", Message = "0x18" }.Clone();
+                Assert.Equal(new object[] { 3, "0xFF 0x08", "0x18", null }, new object[] { packet.Id, packet.IdFilter, packet.Message, packet.Tag });
             }
             finally
             {

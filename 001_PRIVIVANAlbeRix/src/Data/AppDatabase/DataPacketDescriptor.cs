@@ -24,18 +24,16 @@ namespace PRIVIVAN.AlbeRix.Data.AppDatabase
 
         public object Clone()
         {
-            // Each string goes through Substring(0, Length), which throws NullReferenceException
-            // if Filter, IdFilter, Message or Tag is null, so all four must be set before Clone is
-            // called.
+            // Strings are immutable, so the copy shares them, null ones included.
             return new DataPacketDescriptor()
             {
                 DataOffset = DataOffset,
-                Filter = Filter.Substring(0, Filter.Length),
+                Filter = Filter,
                 Id = Id,
-                IdFilter = IdFilter.Substring(0, IdFilter.Length),
+                IdFilter = IdFilter,
                 IdFilterOffset = IdFilterOffset,
-                Message = Message.Substring(0, Message.Length),
-                Tag = Tag.Substring(0, Tag.Length)
+                Message = Message,
+                Tag = Tag
             };
         }
     }
