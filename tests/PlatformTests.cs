@@ -37,12 +37,24 @@ namespace Tests
             // The probe as client launches itself as the SimServer, which answers as the DemoServer does.
             // A temp folder of their own keeps other programs' SimServers on this machine from answering.
             using (var probe = new Probe("client", privateTempFolder: true))
+            using (var peer = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0)))
             {
+                // This process as one more messenger peer of the two: it hears what they send each other.
+                probe.AddPeer(Process.GetCurrentProcess().Id, ((System.Net.IPEndPoint)peer.Client.LocalEndPoint).Port);
                 Assert.Equal("LAUNCHED 127.0.0.1 6006", probe.WaitFor("LAUNCHED", "FAILED"));
                 Assert.Equal("LOADAPP CTIS_6_Channel 5", probe.WaitFor("LOADAPP"));
                 Assert.Equal("STOPPED exited=True", probe.WaitFor("STOPPED"));
                 probe.WaitFor("ENDED");
                 Assert.Equal(0, probe.WaitForExit());
+
+                // The server signals its answer to the launcher (NativeData1), as sent from itself (NativeData2).
+                var signal = (int)new PlatformWindows().GetMessenger().RegisterMessage("PRIVIVAN.AlbeRix.SimServer.SimServerMsg").NativeId;
+                var from = new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0);
+                peer.Client.ReceiveTimeout = 5000;
+                byte[] datagram;
+                do datagram = peer.Receive(ref from);
+                while (BitConverter.ToInt32(datagram, 0) != signal || BitConverter.ToInt64(datagram, 12) == probe.Id);
+                Assert.Equal(probe.Id, BitConverter.ToInt64(datagram, 4));
             }
         }
 
@@ -126,6 +138,15 @@ namespace Tests
                     {
                     }
                 }
+            }
+
+            public int Id => _process.Id;
+
+            // Files a messenger peer in the probe's private temp folder, as each process files itself.
+            public void AddPeer(int processId, int port)
+            {
+                var folder = Directory.CreateDirectory(Path.Combine(_tempFolder, "PRIVIVAN.AlbeRix.Messenger")).FullName;
+                File.WriteAllText(Path.Combine(folder, processId.ToString()), port.ToString());
             }
 
             public int WaitForExit()

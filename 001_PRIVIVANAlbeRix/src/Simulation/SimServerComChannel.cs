@@ -82,8 +82,7 @@ namespace PRIVIVAN.AlbeRix.Simulation
 				throw;
 			}
 
-			int myProcID = Process.GetCurrentProcess().Id;
-			_targetProcessId = new IntPtr(myProcID);
+			_targetProcessId = new IntPtr(targetProcessId);
             ChannelState = ChannelStates.Open;
         }
 
