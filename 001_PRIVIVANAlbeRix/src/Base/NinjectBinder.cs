@@ -450,14 +450,7 @@ namespace PRIVIVAN.AlbeRix.Base
         /// <param name="type"></param>
         private object GetInternal(Type type)
         {
-            object bindingStd = null;
-            try
-            {
-                bindingStd = GetInternal(_kernel, type);
-            }
-            catch (Exception)
-            {
-            }
+            object bindingStd = GetInternal(_kernel, type);
 
             if (bindingStd != null)
                 return bindingStd;
@@ -472,14 +465,7 @@ namespace PRIVIVAN.AlbeRix.Base
         /// <param name="bindingParameters"></param>
         private object GetInternal(Type type, IList<BindingParam> bindingParameters)
         {
-            object bindingStd = null;
-            try
-            {
-                bindingStd = GetInternal(_kernel, type, bindingParameters);
-            }
-            catch (Exception)
-            {
-            }
+            object bindingStd = GetInternal(_kernel, type, bindingParameters);
 
             if (bindingStd != null)
                 return bindingStd;
