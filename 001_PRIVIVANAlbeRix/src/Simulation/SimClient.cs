@@ -44,16 +44,7 @@ namespace PRIVIVAN.AlbeRix.Simulation
 
 		private static Process GetProcess(int processId)
 		{
-			Process targetProcess = null;
-			try
-			{
-				targetProcess = Process.GetProcessById(processId);
-			}
-			catch (Exception)
-			{
-			}
-
-			return targetProcess;
+			return Process.GetProcessById(processId);
 		}
 
 		private void OnProcessExited()
