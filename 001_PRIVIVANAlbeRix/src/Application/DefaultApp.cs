@@ -47,8 +47,9 @@ namespace PRIVIVAN.AlbeRix.Application {
           Data.SetDataParameter("ToolAddress", Configuration.ToolAddress);
           Data.RefreshData();
         }
-      } catch (Exception) {
-        //Eat the exception
+      } catch (Exception e) {
+        // The application still starts, but the failure is reported.
+        Log.AppLog.ErrorException("Failed to create or load the application database.", e);
       }
     }
 
