@@ -110,8 +110,8 @@ namespace GaugesLibrary
 
     public void ResetMarkers()
     {
-      MaxValue = 0;
-      MinValue = 0;
+      MaxValue = double.NaN;
+      MinValue = double.NaN;
     }
 
     static void OnValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
