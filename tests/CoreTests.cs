@@ -138,6 +138,60 @@ namespace Tests
             Assert.Null(config.CreateDatabaseInstance());
         }
 
+        public class CountingContainer : IScreenContainerCtrl
+        {
+            public string Category { get; set; } = ScreenManager.DEFAULT_CATEGORY;
+            public int Suspended;
+            private readonly List<IScreen> _screens = new List<IScreen>();
+            public void Add(IScreen screen) { _screens.Add(screen); }
+            public void Remove(IScreen screen) { _screens.Remove(screen); }
+            public void RemoveAll() { _screens.Clear(); }
+            public bool Contains(IScreen screen) { return _screens.Contains(screen); }
+            public void RefreshContent() { }
+            public void SuspendDrawing() { Suspended++; }
+            public void ResumeDrawing() { Suspended--; }
+        }
+
+        public class PlainScreen : IScreen
+        {
+            public nint GUIHandle { get { return 0; } }
+            public ScreenManager Manager { get; set; }
+            public bool AllowClose { get; set; } = true;
+            public object GUIObject { get { return this; } }
+            public string ScreenName { get { return GetType().Name; } }
+            public IScreenLogic Logic { get { return null; } }
+            public bool IsScreenEnabled { get; private set; } = true;
+            public void OnScreenChanged(ScreenManager.ScreenChangedEventArgs args) { }
+            public void Hide() { }
+            public virtual void Show() { }
+            public void Close() { }
+            public void Reset() { }
+            public void SetEnabled(bool enabled) { IsScreenEnabled = enabled; }
+            public T GetControl<T>(string name) where T : class { return null; }
+        }
+
+        public class FailingScreen : PlainScreen
+        {
+            public override void Show() { throw new InvalidOperationException(); }
+        }
+
+        [Fact]
+        public void ScreenManager_EnablesTheScreensShown_AndResumesDrawingWhenAScreenFailsToShow()
+        {
+            var main = new CountingContainer();
+            var manager = new ScreenManager(new List<IScreenContainerCtrl> { main, new CountingContainer { Category = "side" } }, null);
+            var plain = new PlainScreen();
+            manager.RegisterScreen(plain, typeof(PlainScreen), "plain", false, ScreenManager.DEFAULT_CATEGORY, "plain");
+            manager.RegisterScreen(new FailingScreen(), typeof(FailingScreen), "failing", false, ScreenManager.DEFAULT_CATEGORY, "failing");
+
+            manager.ActivateScreen("plain");
+            manager.EnableActiveScreens(false);
+            Assert.False(plain.IsScreenEnabled);
+
+            manager.ActivateScreen("failing");
+            Assert.Equal(0, main.Suspended);
+        }
+
         public interface ITestService : IService { }
         public class TestService : ITestService { public string Name { get { return "Test"; } } }
         public class BaseCtrl { }
@@ -206,6 +260,9 @@ namespace Tests
                 Assert.Equal("CTIS", discovery.ControllerDescription);
                 Assert.Equal(typeof(int), data.GetParameter(10).ParameterType);
                 Assert.Equal("500000", Assert.Single(data.GetEcuConfig(1)).ParameterValue);
+
+                var packet = (DataPacketDescriptor)new DataPacketDescriptor { Id = 3, IdFilter = "0xFF 0x08", Message = "0x18" }.Clone();
+                Assert.Equal(new object[] { 3, "0xFF 0x08", "0x18", null }, new object[] { packet.Id, packet.IdFilter, packet.Message, packet.Tag });
             }
             finally
             {
@@ -265,6 +322,10 @@ namespace Tests
                     Assert.Null(reader.Dequeue(10));
                     writer.Enqueue(new SimServerLoadAppMessage { AppName = new string('x', 20) }, 100);
                     Assert.Throws<TimeoutException>(() => writer.Enqueue(new SimServerLoadAppMessage { AppName = new string('y', 20) }, 10));
+
+                    // Each read and write maps a view of the file only while it runs.
+                    var mapFile = Path.Combine(Path.GetTempPath(), ipcName);
+                    Assert.DoesNotContain(File.ReadAllLines("/proc/self/maps"), l => l.EndsWith(mapFile));
                 }
             }
             finally
@@ -331,6 +392,20 @@ namespace Tests
             Assert.Equal("héllo", ByteEncoding.ToString(bytes, 2, out read));
             Assert.Equal(written, read);
             Assert.Equal(ByteEncoding.GetByteCount("héllo"), written);
+
+            Assert.Equal("Named", Reflect.GetDisplayNameEnum(Shown.Named));
+            Assert.Null(Reflect.GetDisplayNameEnum(Shown.Plain));
+        }
+
+        public enum Shown { [AlbeRixName("Named")] Named, Plain }
+
+        [Fact]
+        public void Crc32_GivesTheStandardCheckValues_FromAnyStartIndex()
+        {
+            var data = System.Text.Encoding.ASCII.GetBytes("xx123456789");
+            // CRC-32/MPEG-2 (normal table) and CRC-32 (reversed table, final inversion by the caller)
+            Assert.Equal(0x0376E6E7u, new PRIVIVAN.AlbeRix.Data.CRC.Crc32().Get(data, 0xFFFFFFFF, 2));
+            Assert.Equal(0xCBF43926u, ~new PRIVIVAN.AlbeRix.Data.CRC.Crc32(true).Get(data, 0xFFFFFFFF, 2, 9));
         }
 
         [Fact]
