@@ -147,6 +147,10 @@ namespace Tests
                 BusController.Get(0x2F).UpdateConfigTargets(25, 45, 65, 85, 105, 0.6f);
                 Assert.True(WaitUntil(() => config?.CustomerLevelTargetHeight == 105));
                 Assert.Equal(0.6, config.VelocityRateLimit, 3);
+                // The written configuration reads back with its fraction; the door position's 4-bit error and not-available codes are known.
+                Assert.Equal(0.6, SSCfgHTargMessage.Create(SSCfgHTargMessage.Create(0xF9, 0x2F, 25, 45, 65, 85, 105, 0.6f).Data).VelocityRateLimit, 3);
+                Assert.Equal(DoorControl1Message.DoorPositionValue.Error, DoorControl1Message.Create(new byte[] { 0xFE }).DoorPosition);
+                Assert.Equal(DoorControl1Message.DoorPositionValue.NotAvailable, DoorControl1Message.Create(new byte[] { 0xFF }).DoorPosition);
 
                 logic.HaltAllAdjustments();
                 Assert.True(WaitUntil(() => status.SuspModeStatus == StatusMessage.SuspensionModeStatus.Stop));

@@ -9,8 +9,8 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus.Messages
       Open = 0x00,
       ClosingLast = 0x01,
       AllClosed = 0x02,
-      Error = 0xFE,
-      NotAvailable = 0xFF
+      Error = 0x0E,
+      NotAvailable = 0x0F
     }
 
     public DoorPositionValue DoorPosition { get; set; }

@@ -47,7 +47,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus.Messages
       result.NormalRideTargetHeight     = data[3];
       result.HighRideTargetHeight       = data[4];
       result.CustomerLevelTargetHeight  = data[5];
-      result.VelocityRateLimit          = (int)((data[7] << 8 | data[6]) * 0.0001f);
+      result.VelocityRateLimit          = (data[7] << 8 | data[6]) * 0.0001;
 
       return result;
     }
