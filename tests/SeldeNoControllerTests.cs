@@ -75,6 +75,11 @@ namespace Tests
                 rear.SetTerrain(CTISController.Terrain.MudSandSnow);
                 rear.SetRunFlat(true);
                 rear.ActuateSpareChannel(false, true, false, false);
+                // A command that sets one channel leaves the others at 'no change' (11b).
+                var command = CommandMessage1.Create();
+                command.DiagChannelsSelected[1] = 1;
+                command.SpareChannelsActuated[2] = 2;
+                Assert.Equal(new byte[] { 0xF7, 0xEF }, command.ToBytes().Skip(4).Take(2));
                 Assert.True(WaitUntil(() => rear.GetStatusMessage1().ChannelSupplyGrab[1]));
                 var status1 = rear.GetStatusMessage1();
                 Assert.Equal(CTISController.Load.Empty, status1.Load);

@@ -192,11 +192,11 @@ namespace PRIVIVAN.SeldeNo.Controllers.CTIS.Messages
 
             //Diagnostic Channels Selected
             //When Supply, Hold, Vent, Pressure Check,Inflate,Deflate
-            data[4] = (byte)(((DiagChannelsSelected[0] & 0xFF)) | ((DiagChannelsSelected[1] & 0xFF)<<2) | ((DiagChannelsSelected[2] & 0xFF) << 4) | ((DiagChannelsSelected[3] & 0xFF) << 6));
+            data[4] = (byte)(((DiagChannelsSelected[0] & 0x03)) | ((DiagChannelsSelected[1] & 0x03)<<2) | ((DiagChannelsSelected[2] & 0x03) << 4) | ((DiagChannelsSelected[3] & 0x03) << 6));
 
             //Spare Channels Actuated 
             //When Supply or Vent
-            data[5] = (byte)(((SpareChannelsActuated[0] & 0xFF)) | ((SpareChannelsActuated[1] & 0xFF) << 2) | ((SpareChannelsActuated[2] & 0xFF) << 4) | ((SpareChannelsActuated[3] & 0xFF) << 6));
+            data[5] = (byte)(((SpareChannelsActuated[0] & 0x03)) | ((SpareChannelsActuated[1] & 0x03) << 2) | ((SpareChannelsActuated[2] & 0x03) << 4) | ((SpareChannelsActuated[3] & 0x03) << 6));
 
             return data;
         }
