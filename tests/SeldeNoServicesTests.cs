@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using PRIVIVAN.AlbeRix.Application;
+using PRIVIVAN.AlbeRix.Controllers;
 using PRIVIVAN.AlbeRix.Service.EcuId;
 using PRIVIVAN.AlbeRix.Service.TroubleCode;
 using PRIVIVAN.SeldeNo;
@@ -51,6 +52,39 @@ namespace Tests
                     {
                         codes.StopRequestingTroubleCodes(controller);
                     }
+                }
+            }
+            finally
+            {
+                Disconnect(server);
+            }
+        }
+
+        [Fact]
+        public void TwoUnknownIdControllersOnOneUnderlyingServiceBothGetTheirTroubleCodes()
+        {
+            var server = Connect("Bootloader");
+            try
+            {
+                Assert.True(DemoServerTests.WaitUntil(() => Seldelio.AvailableControllers.OfType<BootloaderController>().Any()));
+                var bootloader = Seldelio.AvailableControllers.OfType<BootloaderController>().Single();
+                var unknowns = new[] { new UnknownIdController(bootloader.J1939, bootloader.DestAddress, bootloader.SourceAddress),
+                                       new UnknownIdController(bootloader.J1939, bootloader.DestAddress, bootloader.SourceAddress) };
+                var codes = Seldelio.ServiceManager.GetService<ITroubleCodeService>(typeof(UnknownIdController));
+                var received = new HashSet<IController>();
+                TroubleCodesReceivedDelegate onCodes = (c, list) => { lock (received) received.Add(c); };
+                codes.TroubleCodeReceived += onCodes;
+                try
+                {
+                    foreach (var unknown in unknowns)
+                        codes.RequestTroubleCodes(unknown, 500);
+                    Assert.True(DemoServerTests.WaitUntil(() => { lock (received) return received.SetEquals(unknowns); }));
+                }
+                finally
+                {
+                    foreach (var unknown in unknowns)
+                        codes.StopRequestingTroubleCodes(unknown);
+                    codes.TroubleCodeReceived -= onCodes;
                 }
             }
             finally

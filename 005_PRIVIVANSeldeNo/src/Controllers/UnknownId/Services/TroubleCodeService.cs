@@ -23,9 +23,9 @@ namespace PRIVIVAN.SeldeNo.Controllers.UnknownId.Services
         public void RequestTroubleCodes(IController controller, int rate)
         {
             ITroubleCodeService controllerService = GetControllerService(controller);
+            AddControllerMapping(controller);
             if (IncReqCount(controllerService) == 1)
             {
-                AddControllerMapping(controller);
                 controllerService.ActiveTroubleCodeReceived += Service_ActiveTroubleCodeReceived;
                 controllerService.NonActiveTroubleCodeReceived += Service_NonActiveTroubleCodeReceived;
                 controllerService.TroubleCodeReceived += Service_TroubleCodeReceived;
@@ -42,9 +42,9 @@ namespace PRIVIVAN.SeldeNo.Controllers.UnknownId.Services
         public void StopRequestingTroubleCodes(IController controller)
         {
             ITroubleCodeService controllerService = GetControllerService(controller);
+            RemoveControllerMapping(controller);
             if (DecReqCount(controllerService) == 0)
             {
-                RemoveControllerMapping(controller);                
                 controllerService.ActiveTroubleCodeReceived -= Service_ActiveTroubleCodeReceived;
                 controllerService.NonActiveTroubleCodeReceived -= Service_NonActiveTroubleCodeReceived;
                 controllerService.TroubleCodeReceived -= Service_TroubleCodeReceived;
@@ -143,7 +143,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.UnknownId.Services
             {
                 realController = controller;
             }
-            _realToUnknownController.Add(realController, controller);
+            _realToUnknownController[realController] = controller;
         }
 
         private void RemoveControllerMapping(IController controller)
