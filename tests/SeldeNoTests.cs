@@ -111,6 +111,19 @@ namespace Tests
         [Fact]
         public void BusSystemIsDetectedAndSelected()
         {
+            // Without a connection the selection fails, and the main window lays out again.
+            Seldelio.SelectSystem(SeldelioApp.SystemTypeBus);
+            Assert.Null(Seldelio.SelectedSystem);
+            Assert.True(OnWindow(() =>
+            {
+                var laidOut = false;
+                LayoutEventHandler onLayout = (s, e) => laidOut = true;
+                MainWindow.Layout += onLayout;
+                MainWindow.PerformLayout();
+                MainWindow.Layout -= onLayout;
+                return laidOut;
+            }));
+
             var server = Connect("BUS_3_Controller");
             try
             {

@@ -295,6 +295,7 @@ namespace PRIVIVAN.SeldeNo
                         AppSettings.Default.Save();
                     }
 
+                    Controller.ControllerPresence -= Controller_ControllerPresence;
                     Controller.ControllerPresence += Controller_ControllerPresence;
                     Controller.MonitorControllers(App.Instance.Data.GetAllEcuDescriptors());
                 }
@@ -460,12 +461,12 @@ namespace PRIVIVAN.SeldeNo
                     var lastSystem = SelectedSystem;
                     if (SelectedSystem != null)
                         DeselectSystemAsync().Wait();
+                    var sysDifferent = false;
                     try
                     {
                         OnSystemStateChanged(new SystemStateChangedEventArgs(SystemConnectionState.Connecting, sysType));
                         SelectedSystem = sysType;
 
-                        var sysDifferent = false;
                         if (lastSystem == null || lastSystem.Id != SelectedSystem.Id)
                         {
                             sysDifferent = true;
@@ -490,6 +491,10 @@ namespace PRIVIVAN.SeldeNo
                     }
                     catch (Exception e)
                     {
+                        if (sysDifferent)
+                        {
+                            App.Instance.ScreenManager.ResumeDrawing();
+                        }
                         SelectedSystem = null;
                         OnSystemStateChanged(new SystemStateChangedEventArgs(SystemConnectionState.Error, null));
                         Log.AppLog.ErrorException("Failed to select system.", e);
