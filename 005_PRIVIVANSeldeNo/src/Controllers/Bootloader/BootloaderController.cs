@@ -1,7 +1,7 @@
 /*
  * A SeldelioController for a device with no specific support: both constructors call Init to set
- * its Name, Connect reports Ready from a pool thread a second later, Disconnect reports
- * Disconnected at once, and fault-code lookups return a generic text.
+ * its Name, Connect reports Ready from a pool thread a second later unless it was disconnected
+ * meanwhile, Disconnect reports Disconnected at once, and fault-code lookups return a generic text.
  */
 using System;
 using System.ComponentModel;
@@ -73,11 +73,13 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bootloader
 			base.Connect();
 
 			// Ready is raised on a thread-pool thread after base.Connect returns, so handlers run
-			// off the caller's thread and Connect itself does not block for the second.
+			// off the caller's thread and Connect itself does not block for the second; a Disconnect
+			// within that second leaves the controller disconnected.
 			ThreadPool.QueueUserWorkItem((x) =>
 				{
 					Thread.Sleep(1000);
-					OnStateChanged(new ControllerStateChangedEventArgs(AlbeRix.Controllers.ControllerState.Ready));
+					if (State == AlbeRix.Controllers.ControllerState.Connecting)
+						OnStateChanged(new ControllerStateChangedEventArgs(AlbeRix.Controllers.ControllerState.Ready));
 				});
 		}
 

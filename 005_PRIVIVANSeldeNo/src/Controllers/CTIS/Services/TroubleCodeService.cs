@@ -86,7 +86,12 @@ namespace PRIVIVAN.SeldeNo.Controllers.CTIS.Services
         private void J1939_PacketReceived(object sender, J1939PacketReceivedEventArgs e)
         {
             CTISController source;
-            if (_listeningControllers.TryGetValue((int) e.Packet.SourceAddress, out source))
+            bool listening;
+            lock (_syncLock)
+            {
+                listening = _listeningControllers.TryGetValue((int) e.Packet.SourceAddress, out source);
+            }
+            if (listening)
             {
                 switch (e.Packet.PGN)
                 {                        

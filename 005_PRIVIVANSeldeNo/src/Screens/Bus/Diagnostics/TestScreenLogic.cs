@@ -115,6 +115,7 @@ namespace PRIVIVAN.SeldeNo.Screens.Bus.Diagnostics
 				if (_reqTimer != null)
 				{
 					_reqTimer.Change(Timeout.Infinite, Timeout.Infinite);
+					_reqTimer.Dispose();
 					_reqTimer = null;
 				}
 			}
