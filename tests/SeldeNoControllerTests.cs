@@ -75,6 +75,11 @@ namespace Tests
                 rear.SetTerrain(CTISController.Terrain.MudSandSnow);
                 rear.SetRunFlat(true);
                 rear.ActuateSpareChannel(false, true, false, false);
+                // A command that sets one channel leaves the others at 'no change' (11b).
+                var command = CommandMessage1.Create();
+                command.DiagChannelsSelected[1] = 1;
+                command.SpareChannelsActuated[2] = 2;
+                Assert.Equal(new byte[] { 0xF7, 0xEF }, command.ToBytes().Skip(4).Take(2));
                 Assert.True(WaitUntil(() => rear.GetStatusMessage1().ChannelSupplyGrab[1]));
                 var status1 = rear.GetStatusMessage1();
                 Assert.Equal(CTISController.Load.Empty, status1.Load);
@@ -147,6 +152,10 @@ namespace Tests
                 BusController.Get(0x2F).UpdateConfigTargets(25, 45, 65, 85, 105, 0.6f);
                 Assert.True(WaitUntil(() => config?.CustomerLevelTargetHeight == 105));
                 Assert.Equal(0.6, config.VelocityRateLimit, 3);
+                // The written configuration reads back with its fraction; the door position's 4-bit error and not-available codes are known.
+                Assert.Equal(0.6, SSCfgHTargMessage.Create(SSCfgHTargMessage.Create(0xF9, 0x2F, 25, 45, 65, 85, 105, 0.6f).Data).VelocityRateLimit, 3);
+                Assert.Equal(DoorControl1Message.DoorPositionValue.Error, DoorControl1Message.Create(new byte[] { 0xFE }).DoorPosition);
+                Assert.Equal(DoorControl1Message.DoorPositionValue.NotAvailable, DoorControl1Message.Create(new byte[] { 0xFF }).DoorPosition);
 
                 logic.HaltAllAdjustments();
                 Assert.True(WaitUntil(() => status.SuspModeStatus == StatusMessage.SuspensionModeStatus.Stop));
