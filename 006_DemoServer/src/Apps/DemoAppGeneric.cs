@@ -51,7 +51,7 @@ namespace DemoServer.Apps
                 ControllerState state = new ControllerState() { Data = x };
                 foreach (var y in x.Timers)
                 {
-                    state.LastTimerTick.Add(y.Name, 0);
+                    state.LastTimerTick.Add(y.Name, Environment.TickCount - y.Period);
                 }
                 States.Add(controller.SourceAddress, state);
 
