@@ -263,13 +263,16 @@ namespace DemoServer.Apps
         private void RunOpSet(DemoController controller, ControllerData controllerData, OpSet opSet, params object[] args)
         {
             PgnRef pgnRef = GetPgnRef(controller, opSet.Target.GetInt());
-            foreach (var x in opSet.Data)
+            lock (_pgnDataLock)
             {
                 // Clear values
-                if (x is DataBytes) { pgnRef.Data.SetValue(new byte[opSet.ByteLength]); }
+                if (opSet.Data.Exists(x => x is DataBytes)) { pgnRef.Data.SetValue(new byte[opSet.ByteLength]); }
 
-                if (x is DataBytes) { OpCopyBytes(x as DataBytes, x.Source, pgnRef.Data); }
-                else if (x is DataByte) { OpCopyByte(x as DataByte, x.Source, pgnRef.Data); }
+                foreach (var x in opSet.Data)
+                {
+                    if (x is DataBytes) { OpCopyBytes(x as DataBytes, x.Source, pgnRef.Data); }
+                    else if (x is DataByte) { OpCopyByte(x as DataByte, x.Source, pgnRef.Data); }
+                }
             }
         }
 
