@@ -221,6 +221,7 @@ namespace DemoServer.Data
             {
                 int byteOffset = 0;
                 int.TryParse(d.ByteOffset, out byteOffset);
+                while (tr.Count < byteOffset) { tr.Add(0); }
 
                 if (d is XmlBytes)
                 {
