@@ -125,6 +125,8 @@ namespace DemoServer.Data
         {
             if (typeof(T) == typeof(int))
                 return (T)(object)ParseInt(expression, vars);
+            if (typeof(T) == typeof(byte))
+                return (T)(object)(byte)ParseInt(expression, vars);
             if (typeof(T) == typeof(byte[]))
                 return (T)(object)ParseByteString(expression);
 
@@ -134,6 +136,8 @@ namespace DemoServer.Data
         {
             if (typeof(T) == typeof(int))
                 return (T)(object)ConvertVarIntToInt(expression, value);
+            if (typeof(T) == typeof(byte))
+                return (T)(object)value.GetByte();
             if (typeof(T) == typeof(byte[]))
                 return (T)(object)ConvertVarToByteArray(expression, value);
             throw new Exception();
