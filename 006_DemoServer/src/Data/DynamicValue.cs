@@ -20,7 +20,13 @@ namespace DemoServer.Data
 
         public string Name { get; private set; }
 
-        public int ByteSize { get; private set; }
+        public int ByteSize
+        {
+            get
+            {
+                return _vars.GetValue(_varName).ByteSize;
+            }
+        }
 
         private Func<string, IValue, T> ConvertExpression { get; set; }
 
@@ -40,15 +46,15 @@ namespace DemoServer.Data
         }
         public byte[] GetBytes()
         {
-            return GetValueInternal() as byte[];
+            return GetValue() as byte[];
         }
         public int GetInt()
         {
-            return Convert.ToInt32(GetValueInternal());
+            return Convert.ToInt32(GetValue());
         }
         public byte GetByte()
         {
-            return Convert.ToByte(GetValueInternal());
+            return Convert.ToByte(GetValue());
         }
         public void SetValue(object obj)
         {
