@@ -23,7 +23,7 @@ namespace DemoServer.Data
         private Dictionary<String, IVariable> _variables = new Dictionary<String, IVariable>();
         private Dictionary<String, SysVar> _sysVariableMap = new Dictionary<string, SysVar>() { { "${controller.SourceAddress}", SysVar.ControllerSourceAddress },
                                                                                                 { "${response.Data}", SysVar.ResponseData },
-                                                                                                { "${response.Pgn", SysVar.ResponsePgn },
+                                                                                                { "${response.Pgn}", SysVar.ResponsePgn },
                                                                                                 { "${response.SourceAddress}", SysVar.ResponseSourceAddress } };
 
         public Variables()
