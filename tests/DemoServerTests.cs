@@ -67,6 +67,39 @@ namespace Tests
             }
         }
 
+        // What no demo app's XML holds, run on the DemoServer's own classes (loaded from its build): a bit item past
+        // the bytes before it, a set of two byte runs and a byte item from a variable.
+        [Fact]
+        public void AnAppOfItsOwnXmlLoadsItsDataAndRunsItsSetAndCopyOps()
+        {
+            const string xml = @"<demoapp name=""T""><democontrollers><democontroller name=""C"" sourceAddress=""0x33"">
+                <pgns><pgn name=""Bits"" pgn=""0xFF00""><data><bit byteOffset=""2"" bitPosition=""1"" bitLength=""1"" data=""1""/></data></pgn>
+                  <pgn name=""Set"" pgn=""0xFF01"" data=""0xFF,0xFF,0xFF,0xFF""/></pgns>
+                <timers><timer name=""Idle"" period=""100""/></timers>
+                <pgnresponses><pgnresponse pgn=""0xEF33""><ops>
+                  <set target=""0xFF01"" bytelength=""4""><data source=""${response.Data}""><bytes byteOffset=""0"" targetByteOffset=""0"" count=""1""/><bytes byteOffset=""1"" targetByteOffset=""2"" count=""1""/></data></set>
+                  <copy target=""0xFF00""><data source=""${response.SourceAddress}""><byte targetByteOffset=""0""/></data></copy>
+                </ops></pgnresponse></pgnresponses></democontroller></democontrollers></demoapp>";
+            const System.Reflection.BindingFlags ALL = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            var demoServer = System.Reflection.Assembly.LoadFrom(DemoServerExe);
+            var data = demoServer.GetType("DemoServer.Data.DemoData").GetMethod("Load").Invoke(null, new object[] { xml, "T" });
+            var app = Activator.CreateInstance(demoServer.GetType("DemoServer.Apps.DemoAppGeneric"), ALL, null, new[] { "T", data }, null);
+            object Call(string method, params object[] args) => app.GetType().GetMethod(method, ALL).Invoke(app, args);
+            object Get(object o, string property) => o.GetType().GetProperty(property, ALL).GetValue(o);
+            try
+            {
+                var controller = ((System.Collections.IDictionary)Get(app, "Controllers"))[0x33];
+                Call("OnPacketReceived", controller, new J1939Packet { PGN = 0xEF33, SourceAddress = 0x21, Data = new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 } });
+                byte[] Bytes(int pgn) => (byte[])Get(Get(Call("GetPgnRef", controller, pgn), "Data"), "Value");
+                Assert.Equal(new byte[] { 0x21, 0, 2 }, Bytes(0xFF00));
+                Assert.Equal(new byte[] { 1, 0, 2, 0 }, Bytes(0xFF01));
+            }
+            finally
+            {
+                Call("Shutdown");
+            }
+        }
+
         [Fact]
         public void ShowConfigMessageOpensTheConfigFormOfTheLoadedApp()
         {
