@@ -139,7 +139,7 @@ namespace PRIVIVAN.AlbeRix.Controllers
 
                         if (wasMonitored)
                         {
-                            // A controller already monitored keeps its locations, whether possible or available.
+                            // Only a type that starts being monitored adds its locations; one already monitored has them, possible or available.
                             foreach (var location in mc.Locations)
                             {               
                                 AddPossibleController(new ControllerInfo(null, mc, location));

@@ -94,7 +94,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.RP1210
                 if (_endPoint != null)
                 {
                     _endPoint.EndPointStateChanged -= _endPoint_EndPointStateChanged;
-                    if (_endPoint.State == EndPointState.Connected)
+                    if (_endPoint.State == EndPointState.Connected || _endPoint.State == EndPointState.Error)
                         _endPoint.Disconnect();
 
                     _endPoint.DataAvailable -= _endPoint_DataAvailable;
@@ -119,7 +119,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.RP1210
                     if (_endPoint != null)
                     {
                         _endPoint.EndPointStateChanged -= _endPoint_EndPointStateChanged;
-                        if (_endPoint.State == EndPointState.Connected)
+                        if (_endPoint.State == EndPointState.Connected || _endPoint.State == EndPointState.Error)
                             _endPoint.Disconnect();
 
                         _endPoint.DataAvailable -= _endPoint_DataAvailable;
