@@ -129,15 +129,15 @@ namespace PRIVIVAN.AlbeRix.Controllers
                 {
                     if (controllerDesc.AutoDiscover)
                     {
-                        var wasMonitored = false;
+                        var newlyMonitored = false;
                         var mc = GetMonitoredController(controllerDesc);
                         if (mc == null)
                         {
                             mc = MonitorController(Link, controllerDesc);
-                            wasMonitored = true;
+                            newlyMonitored = true;
                         }
 
-                        if (wasMonitored)
+                        if (newlyMonitored)
                         {
                             // Only a type that starts being monitored adds its locations; one already monitored has them, possible or available.
                             foreach (var location in mc.Locations)
