@@ -364,26 +364,26 @@ namespace PRIVIVAN.AlbeRix.Controllers.DataRequester
             {
                 // There are multiple data items per packet
                 // Do not stop the packet request till all are finished
-                var b = _requestedDataItems.Where(item => item.Value.Descriptor.Id == request.Descriptor.Id).Select(item => item.Value).Count() != 0;
+                var isRequested = _requestedDataItems.Where(item => item.Value.Descriptor.Id == request.Descriptor.Id).Select(item => item.Value).Count() != 0;
                 // Returns quietly when the item is already gone, for instance when it was stopped
                 // between the caller's lookup and this lock.
-                if (b == false)
+                if (isRequested == false)
                 {
                     return;
                 }
-                var itemToRequest = _itemsRequested[request.Descriptor.Tag];
+                var stoppedItem = _itemsRequested[request.Descriptor.Tag];
                 // Counted before removal, so a count of 1 means this item is the only one left on
                 // its packet. With two items on packet 7, stopping the first leaves the packet
                 // requested and stopping the second removes it.
-                var matchingPacketRequests = _requestedDataItems.Where(item => item.Value.Descriptor.PacketId == request.Descriptor.PacketId).Select(item => item.Value).Count() == 1;
+                var lastItemOfPacket = _requestedDataItems.Where(item => item.Value.Descriptor.PacketId == request.Descriptor.PacketId).Select(item => item.Value).Count() == 1;
                 _requestedDataItems.Remove(request.Descriptor.Id);
                 _itemsRequested.Remove(request.Descriptor.Tag);
                 Log.AppLog.Info("Stop data request: " + request.Descriptor.Tag);
                 if (DataItemEvent != null && RaiseDataItemEvent)
                 {
-                    DataItemEvent(request.Source, new RequesterDataItemEventArgs(RequesterDataItemEventArgs.EventType.ItemRequestStopped, itemToRequest));
+                    DataItemEvent(request.Source, new RequesterDataItemEventArgs(RequesterDataItemEventArgs.EventType.ItemRequestStopped, stoppedItem));
                 }
-                if (matchingPacketRequests)
+                if (lastItemOfPacket)
                 {
                     PacketRequest removedPacketRequest = _requestedPackets[request.Descriptor.PacketId];
                     _requestedPackets.Remove(removedPacketRequest.Descriptor.Id);
@@ -550,7 +550,7 @@ namespace PRIVIVAN.AlbeRix.Controllers.DataRequester
         {
             foreach (var request in requests)
             {
-                int batchStart = Environment.TickCount;
+                int sendStart = Environment.TickCount;
                 try
                 {
                     Engine.Send(request.Descriptor.Message);
@@ -558,7 +558,7 @@ namespace PRIVIVAN.AlbeRix.Controllers.DataRequester
                 catch (Exception) { }
                 // A response counts once HandlePacket stamps LastResponseTick at or after the
                 // moment the send started; the stamp is checked every 10 ms.
-                while ((Environment.TickCount - batchStart) < packetTimeout && request.LastResponseTick < batchStart)
+                while ((Environment.TickCount - sendStart) < packetTimeout && request.LastResponseTick < sendStart)
                 {
                     Thread.Sleep(10);
                 }
