@@ -395,8 +395,8 @@ namespace PRIVIVAN.AlbeRix.Controllers.DataRequester
                 }
                 if (_requestedPackets.Count == 0)
                 {
-                    _requestTimer.Change(-1, -1);
-                    _updateTimer.Change(-1, -1);
+                    _requestTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                    _updateTimer.Change(Timeout.Infinite, Timeout.Infinite);
                     _requestFreq = int.MaxValue;
                     Log.AppLog.Info("No more data items to request. Stopping request timers.");
                 }
