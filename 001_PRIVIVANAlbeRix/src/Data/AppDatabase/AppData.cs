@@ -129,8 +129,8 @@ namespace PRIVIVAN.AlbeRix.Data.AppDatabase
             IList<EcuDiscovery> list = new List<EcuDiscovery>();
 
             // Filters on EcuIndex, not EcuId; no matches yields an empty list.
-            var ecuEcovery = _store.QueryF(string.Format("select * from EcuDiscovery where EcuIndex == {0}", ecuId));
-            foreach(var ed in ecuEcovery)
+            var ecuDiscovery = _store.QueryF(string.Format("select * from EcuDiscovery where EcuIndex == {0}", ecuId));
+            foreach(var ed in ecuDiscovery)
             {
                 list.Add(EcuDiscovery.Create(ed));
             }
