@@ -45,12 +45,12 @@ namespace PRIVIVAN.AlbeRix.Data.CRC
             ulong topBit = ((ulong)1) << ((int)WIDTH - 1);
             uint TABLEN = (uint)_table.Length;
 
-            for (uint divident = 0; divident < TABLEN; divident++)
+            for (uint dividend = 0; dividend < TABLEN; dividend++)
             {
                 // Puts the index in the top byte and shifts left eight times, XORing in the
                 // polynomial when the top bit is about to leave; for index 1 only the eighth step
                 // does this, so _table[1] equals the polynomial.
-                uint curByte = (uint)divident << ((int)WIDTH - 8);
+                uint curByte = (uint)dividend << ((int)WIDTH - 8);
                 for (ulong bit = 8; bit > 0; bit--)
                 {
                     if ((curByte & topBit) == topBit)
@@ -62,7 +62,7 @@ namespace PRIVIVAN.AlbeRix.Data.CRC
                         curByte <<= 1;
                     }
                 }
-                _table[divident] = curByte;
+                _table[dividend] = curByte;
             }
         }
 
@@ -70,11 +70,11 @@ namespace PRIVIVAN.AlbeRix.Data.CRC
         {
             uint TABLEN = (uint)_table.Length;
 
-            for (uint divident = 0; divident < TABLEN; divident++)
+            for (uint dividend = 0; dividend < TABLEN; dividend++)
             {
                 // Mirror image that starts from bit 0 and shifts right: for index 0x80 the set bit
                 // reaches bit 0 on the eighth step, so _table[0x80] equals the polynomial.
-                uint curByte = (uint)divident;
+                uint curByte = (uint)dividend;
                 for (ulong bit = 0; bit < 8; bit++)
                 {
                     if ((curByte & 0x01) == 1)
@@ -86,7 +86,7 @@ namespace PRIVIVAN.AlbeRix.Data.CRC
                         curByte >>= 1;
                     }
                 }
-                _table[divident] = curByte;
+                _table[dividend] = curByte;
             }
         }
     }
