@@ -50,7 +50,7 @@ namespace PRIVIVAN.AlbeRix.Data.CRC
                 // Puts the index in the top byte and shifts left eight times, XORing in the
                 // polynomial when the top bit is about to leave; for index 1 only the eighth step
                 // does this, so _table[1] equals the polynomial.
-                uint curByte = (uint)dividend << ((int)WIDTH - 8);
+                uint curByte = dividend << ((int)WIDTH - 8);
                 for (ulong bit = 8; bit > 0; bit--)
                 {
                     if ((curByte & topBit) == topBit)
@@ -74,7 +74,7 @@ namespace PRIVIVAN.AlbeRix.Data.CRC
             {
                 // Mirror image that starts from bit 0 and shifts right: for index 0x80 the set bit
                 // reaches bit 0 on the eighth step, so _table[0x80] equals the polynomial.
-                uint curByte = (uint)dividend;
+                uint curByte = dividend;
                 for (ulong bit = 0; bit < 8; bit++)
                 {
                     if ((curByte & 0x01) == 1)
