@@ -23,8 +23,8 @@ namespace PRIVIVAN.AlbeRix.Data.CRC
         public uint Get(byte[] data, uint startValue = 0, int startIndex = 0, int length = -1)
         {
             // length counts bytes from startIndex, and a negative length means the rest of data.
-            int stopIndex = length < 0 ? data.Length - startIndex : length;
-            for (int i = startIndex; i < startIndex + stopIndex; i++)
+            int count = length < 0 ? data.Length - startIndex : length;
+            for (int i = startIndex; i < startIndex + count; i++)
             {
                 // & binds tighter than ^, so the reversed table's index is the data byte XOR the
                 // register's low byte, and the register shifts right; the normal table's index is
