@@ -46,8 +46,7 @@ namespace PRIVIVAN.AlbeRix.Data.AppDatabase
       var ecuConfig = App.Instance.Data.GetEcuConfig(ecuDescriptor.Id);
       foreach (var config in ecuConfig)
       {
-        ParameterInfo pi = GetParameter(config.ParameterId, config.ParameterValue);        
-        instance.Config.Parameters.Add(pi);
+        instance.Config.Parameters.Add(GetParameter(config.ParameterId, config.ParameterValue));
       }
 
       instance.Engine = instance.MakeProtocolEngine(link, ecuDescriptor); 
@@ -109,8 +108,7 @@ namespace PRIVIVAN.AlbeRix.Data.AppDatabase
 
         foreach (var config in comEngineConfig)
         {
-          ParameterInfo parameterInfo = GetParameter(config.ParameterId, config.ParameterValue);          
-          comEngineParams.Add(parameterInfo);
+          comEngineParams.Add(GetParameter(config.ParameterId, config.ParameterValue));
         }
         // Engine settings have no location, so delegate-valued parameters are called with null.
         SetObjectProperties(engine, comEngineParams, null);
