@@ -170,8 +170,7 @@ namespace PRIVIVAN.AlbeRix.Controllers.DataRequester
         public void RequestDataItem(string name, int interval, object source = null)
         {
             // Looks the descriptor up by name for this instance's EcuId.
-            DataItemDescriptor item = App.Instance.Data.GetDataItemDescriptor(EcuId, name);
-            RequestDataItemInternal(item, source, interval);
+            RequestDataItemInternal(App.Instance.Data.GetDataItemDescriptor(EcuId, name), source, interval);
         }
 
         public void RequestDataItem(DataItemDescriptor itemDescriptor, int interval, object source = null)
@@ -705,14 +704,12 @@ namespace PRIVIVAN.AlbeRix.Controllers.DataRequester
 
         private RuntimeDataItemDescriptor GetRuntimeDataItemDescriptor(int id)
         {
-            var item = App.Instance.Data.GetDataItemDescriptor(EcuId, id);
-            return GetDataRuntimeItemDescriptor(item);
+            return GetDataRuntimeItemDescriptor(App.Instance.Data.GetDataItemDescriptor(EcuId, id));
         }
 
         private RuntimeDataItemDescriptor GetRuntimeDataItemDescriptor(string dataItemName)
         {
-            var item = App.Instance.Data.GetDataItemDescriptor(EcuId, dataItemName);
-            return GetDataRuntimeItemDescriptor(item);
+            return GetDataRuntimeItemDescriptor(App.Instance.Data.GetDataItemDescriptor(EcuId, dataItemName));
         }
 
         /// <summary>
