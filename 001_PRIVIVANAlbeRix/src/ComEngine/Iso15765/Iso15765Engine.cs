@@ -1,5 +1,4 @@
 using PRIVIVAN.AlbeRix.Application;
-using PRIVIVAN.AlbeRix.Collections;
 using PRIVIVAN.AlbeRix.ComEngine.CAN;
 using PRIVIVAN.AlbeRix.Helpers;
 using PRIVIVAN.AlbeRix.Logging;
@@ -329,7 +328,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
                     (int)(0x18DB0000 + (targetAddress << 8) + sourceAddress) :
                     (int)(0x18DA0000 + (targetAddress << 8) + sourceAddress),
-                        this.CreateCANData(ArraySegmentW<byte>.Empty,
+                        this.CreateCANData(Array.Empty<byte>(),
                             new byte[] {
                                 (byte)((pci >> 16) & 0xFF),
                                 (byte)((pci >> 8) & 0xFF),
@@ -344,7 +343,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
             {
                 int pci = MakeFlowControlPci(flowStatus, blockSize, stmin);
                 CANPacket cp =
-                    new CANPacket(canIdentifier, this.CreateCANData(ArraySegmentW<byte>.Empty,
+                    new CANPacket(canIdentifier, this.CreateCANData(Array.Empty<byte>(),
                             new byte[] {
                                 (byte)((pci >> 16) & 0xFF),
                                 (byte)((pci >> 8) & 0xFF),
@@ -358,7 +357,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
             {
                 int pci = MakeFlowControlPci(flowStatus, blockSize, stmin);
                 CANPacket cp =
-                    new CANPacket(canIdentifier, this.CreateCANData(ArraySegmentW<byte>.Empty,
+                    new CANPacket(canIdentifier, this.CreateCANData(Array.Empty<byte>(),
                             new byte[] {
                                 (byte)((pci >> 16) & 0xFF),
                                 (byte)((pci >> 8) & 0xFF),
@@ -374,7 +373,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 int pci = MakeFlowControlPci(flowStatus, blockSize, stmin);
                 CANPacket cp =
                     new CANPacket(canIdentifier,
-                        this.CreateCANData(ArraySegmentW<byte>.Empty,
+                        this.CreateCANData(Array.Empty<byte>(),
                         new byte[] {
                             targetAddress,
                             (byte)((pci >>16) & 0x0000FF),
@@ -390,7 +389,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 int pci = MakeFlowControlPci(flowStatus, blockSize, stmin);
                 CANPacket cp =
                     new CANPacket(canIdentifier,
-                        this.CreateCANData(ArraySegmentW<byte>.Empty,
+                        this.CreateCANData(Array.Empty<byte>(),
                         new byte[] {
                             targetAddress,
                             (byte)((pci >>16) & 0x0000FF),
@@ -408,7 +407,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
                     (int)(0x18CD0000 + (targetAddress << 8) + sourceAddress) :
                     (int)(0x18CE0000 + (targetAddress << 8) + sourceAddress),
-                        this.CreateCANData(ArraySegmentW<byte>.Empty,
+                        this.CreateCANData(Array.Empty<byte>(),
                             new byte[] { addressExtension,
                                 (byte)((pci >> 16) & 0xFF),
                                 (byte)((pci >> 8) & 0xFF),

@@ -5,7 +5,6 @@ using PRIVIVAN.AlbeRix.Base;
 using PRIVIVAN.AlbeRix.EndPoints;
 using System.Reflection;
 using System.Threading;
-using PRIVIVAN.AlbeRix.Collections;
 using PRIVIVAN.AlbeRix.Helpers;
 using PRIVIVAN.AlbeRix.ComEngine.CAN;
 
@@ -394,7 +393,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
 
                     if( Execute( () =>
                         {
-                            SendAndWait( SmartLinkCommand.Reset, timeout, ArraySegmentW<byte>.Empty );
+                            SendAndWait( SmartLinkCommand.Reset, timeout, Array.Empty<byte>() );
                             InvokeEndPointMethod( "SerialBaudRate", 115200 );
                             Thread.Sleep( 200 );
 
@@ -435,7 +434,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
             if( timeout == 0 )
                 Send( SmartLinkCommand.Reset, new byte[ 0 ] );
             else
-                s = SendAndWait( SmartLinkCommand.Reset, ArraySegmentW<byte>.Empty, timeout );
+                s = SendAndWait( SmartLinkCommand.Reset, Array.Empty<byte>(), timeout );
 
             return s;
         }
@@ -460,7 +459,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
             SmartLinkData result;
             try
             {
-                result = SendAndWait( SmartLinkCommand.GetStatus, ArraySegmentW<byte>.Empty, timeout );
+                result = SendAndWait( SmartLinkCommand.GetStatus, Array.Empty<byte>(), timeout );
             }
             finally
             {
@@ -481,14 +480,14 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
         {
             byte[] t = new byte[ 26 + 12 ];
 
-            var result = SendAndWait( SmartLinkCommand.GetStatus, ArraySegmentW<byte>.Empty, timeout );
+            var result = SendAndWait( SmartLinkCommand.GetStatus, Array.Empty<byte>(), timeout );
 
             if( result == null )
                 return null;
 
             Array.Copy( result.Body, 0, t, 0, 12 );
 
-            result = SendAndWait( SmartLinkCommand.GetIdentProperties, ArraySegmentW<byte>.Empty, timeout );
+            result = SendAndWait( SmartLinkCommand.GetIdentProperties, Array.Empty<byte>(), timeout );
 
             if( result == null )
                 return null;
