@@ -268,7 +268,7 @@ namespace PRIVIVAN.AlbeRix.Controllers.DataRequester
             RuntimeDataItemDescriptor descriptor;
             lock (_dataDescriptors)
             {
-                descriptor = GetDataRuntimeItemDescriptor(dataItem);
+                descriptor = GetRuntimeDataItemDescriptor(dataItem);
             }
             _lock.EnterWriteLock();
             try
@@ -301,7 +301,7 @@ namespace PRIVIVAN.AlbeRix.Controllers.DataRequester
                         throw new ArgumentException(string.Format("The data item for the tag {0} does not have a valid packet identifier.", dataItem.Tag));
                     }
                     PacketRequest request = new PacketRequest();
-                    request.Descriptor = GetDataRuntimePacketDescriptor(packet);
+                    request.Descriptor = GetRuntimeDataPacketDescriptor(packet);
                     request.Interval = interval;
                     // Because the tick starts at now, the packet is first sent on the first timer
                     // tick after more than one interval has passed.
@@ -704,19 +704,19 @@ namespace PRIVIVAN.AlbeRix.Controllers.DataRequester
 
         private RuntimeDataItemDescriptor GetRuntimeDataItemDescriptor(int id)
         {
-            return GetDataRuntimeItemDescriptor(App.Instance.Data.GetDataItemDescriptor(EcuId, id));
+            return GetRuntimeDataItemDescriptor(App.Instance.Data.GetDataItemDescriptor(EcuId, id));
         }
 
         private RuntimeDataItemDescriptor GetRuntimeDataItemDescriptor(string dataItemName)
         {
-            return GetDataRuntimeItemDescriptor(App.Instance.Data.GetDataItemDescriptor(EcuId, dataItemName));
+            return GetRuntimeDataItemDescriptor(App.Instance.Data.GetDataItemDescriptor(EcuId, dataItemName));
         }
 
         /// <summary>
         /// Cached by item Name for the life of the requester. The first time an item is seen, its
         /// packet's runtime descriptor is also cached by packet id.
         /// </summary>
-        private RuntimeDataItemDescriptor GetDataRuntimeItemDescriptor(DataItemDescriptor dataItemDescriptor)
+        private RuntimeDataItemDescriptor GetRuntimeDataItemDescriptor(DataItemDescriptor dataItemDescriptor)
         {
             if (_dataDescriptors.ContainsKey(dataItemDescriptor.Name) == false)
             {
@@ -726,7 +726,7 @@ namespace PRIVIVAN.AlbeRix.Controllers.DataRequester
                 if (_dataPacketDescriptors.ContainsKey(rdItemDescriptor.PacketId) == false)
                 {
                     var packetDescriptor = App.Instance.Data.GetDataPacketDescriptor(EcuId, rdItemDescriptor.PacketId);
-                    var rdPacketDescriptor = GetDataRuntimePacketDescriptor(packetDescriptor);
+                    var rdPacketDescriptor = GetRuntimeDataPacketDescriptor(packetDescriptor);
                     _dataPacketDescriptors.Add(rdPacketDescriptor.Id, rdPacketDescriptor);
                 }
                 return rdItemDescriptor;
@@ -740,7 +740,7 @@ namespace PRIVIVAN.AlbeRix.Controllers.DataRequester
         /// to 05, the message 22 NODE 01 becomes 22 05 01. The substituted text is written back
         /// into the passed descriptor's Message.
         /// </summary>
-        private RuntimeDataPacketDescriptor GetDataRuntimePacketDescriptor(DataPacketDescriptor dataDescriptor)
+        private RuntimeDataPacketDescriptor GetRuntimeDataPacketDescriptor(DataPacketDescriptor dataDescriptor)
         {
             foreach (var item in _dataVars)
             {
