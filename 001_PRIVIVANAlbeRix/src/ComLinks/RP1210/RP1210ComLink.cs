@@ -356,9 +356,9 @@ namespace PRIVIVAN.AlbeRix.ComLinks.RP1210
                     while (_endPoint.BytesAvailable > 0)
                     {
                         var lenData = _endPoint.Receive(2, 1000);
-                        var len = (int)((lenData[0] << 8) | lenData[1]);
+                        var len = (lenData[0] << 8) | lenData[1];
 
-                        var data = _endPoint.Receive((int)len, 1000);
+                        var data = _endPoint.Receive(len, 1000);
 
                         var msgLen = data.Length - 4;
                         var offset = 4;
@@ -371,13 +371,13 @@ namespace PRIVIVAN.AlbeRix.ComLinks.RP1210
                         {
                             msgLen--;
                             offset++;
-                            echo = (byte)data[4];
+                            echo = data[4];
                         }
 
                         if (_rp1210RawMode)
                         {
                             msgLen--;
-                            checksum = (byte)data[data.Length - 1];
+                            checksum = data[data.Length - 1];
                         }
 
                         var buff = new byte[msgLen];

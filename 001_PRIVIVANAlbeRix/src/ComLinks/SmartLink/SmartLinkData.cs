@@ -103,7 +103,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
 
             this._crc = Crc( _deviceData, _deviceData.Length - 2 );
 
-            int deviceCrc = (int) ( this._deviceData[ this._deviceData.Length - 2 ] << 8 ) + this._deviceData[ this._deviceData.Length - 1 ];
+            int deviceCrc = ( this._deviceData[ this._deviceData.Length - 2 ] << 8 ) + this._deviceData[ this._deviceData.Length - 1 ];
 
             if( this._crc != deviceCrc )
                 throw new ComLinkException( "The packet CRC [" + deviceCrc + "] did not match computed CRC [" + this._crc + "]", this );
