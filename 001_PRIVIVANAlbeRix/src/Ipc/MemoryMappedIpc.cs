@@ -52,11 +52,11 @@ namespace PRIVIVAN.AlbeRix.Ipc
         public unsafe void Write(int offset, byte[] data)
         {
             byte* buf = (byte*)0;
-            using var loc = _sharedMemory.CreateViewStream();
+            using var view = _sharedMemory.CreateViewStream();
             // The range is checked before the pointer is acquired, so a bad offset throws while no
             // pointer is held.
-            CheckRange(loc, offset, data.Length);
-            loc.SafeMemoryMappedViewHandle.AcquirePointer(ref buf);
+            CheckRange(view, offset, data.Length);
+            view.SafeMemoryMappedViewHandle.AcquirePointer(ref buf);
             try
             {
                 Marshal.Copy(data, 0, IntPtr.Add(new IntPtr(buf), offset), data.Length);
@@ -64,7 +64,7 @@ namespace PRIVIVAN.AlbeRix.Ipc
             finally
             {
                 // Releasing in finally keeps acquire and release paired even when the copy throws.
-                loc.SafeMemoryMappedViewHandle.ReleasePointer();
+                view.SafeMemoryMappedViewHandle.ReleasePointer();
             }
         }
         public void Write(int offset, string s)
@@ -84,17 +84,17 @@ namespace PRIVIVAN.AlbeRix.Ipc
         public unsafe byte[] ReadBytes(int offset, int count)
         {
             byte* buf = (byte*)0;
-            using var loc = _sharedMemory.CreateViewStream();
-            CheckRange(loc, offset, count);
+            using var view = _sharedMemory.CreateViewStream();
+            CheckRange(view, offset, count);
             byte[] buffer = new byte[count];
-            loc.SafeMemoryMappedViewHandle.AcquirePointer(ref buf);
+            view.SafeMemoryMappedViewHandle.AcquirePointer(ref buf);
             try
             {
                 Marshal.Copy(IntPtr.Add(new IntPtr(buf), offset), buffer, 0, count);
             }
             finally
             {
-                loc.SafeMemoryMappedViewHandle.ReleasePointer();
+                view.SafeMemoryMappedViewHandle.ReleasePointer();
             }
 
             return buffer;

@@ -141,8 +141,8 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
 
                 _endPointMethods = new Dictionary<string, object>();
 
-                var flags = _endPoint.GetType().GetMethods();
-                foreach( var method in flags )
+                var methods = _endPoint.GetType().GetMethods();
+                foreach( var method in methods )
                 {
                     var attrs = method.GetCustomAttributes( typeof( EndPointFeatureAttribute ), true );
                     if( attrs.Length != 0 )
@@ -326,12 +326,12 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
 
         public SmartLinkData SetHardwareMask( SmartLinkCANFilterMask mask, uint value, int timeout = 0 )
         {
-            byte ioi = 0x00;
+            byte rxBuffer = 0x00;
 
             if( mask == SmartLinkCANFilterMask.RXM1 )
-                ioi = 0x01;
+                rxBuffer = 0x01;
 
-            byte[] body = new byte[] { ioi, (byte) ( ( value & 0xFF000000 ) >> 24 ), (byte) ( ( value & 0x00FF0000 ) >> 16 ), (byte) ( ( value & 0x0000FF00 ) >> 8 ), (byte) ( ( value & 0x000000FF ) ) };
+            byte[] body = new byte[] { rxBuffer, (byte) ( ( value & 0xFF000000 ) >> 24 ), (byte) ( ( value & 0x00FF0000 ) >> 16 ), (byte) ( ( value & 0x0000FF00 ) >> 8 ), (byte) ( ( value & 0x000000FF ) ) };
 
             SmartLinkData response = null;
             if( timeout == 0 )
@@ -344,12 +344,12 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
 
         public SmartLinkData SetHardwareFilter( SmartLinkCANFilter filter, uint value, int timeout = 0 )
         {
-            byte ioi = 0x01;
+            byte rxBuffer = 0x01;
 
             if( filter == SmartLinkCANFilter.RXF0 || filter == SmartLinkCANFilter.RXF1 )
-                ioi = 0x00;
+                rxBuffer = 0x00;
 
-            byte[] body = new byte[] { ioi, (byte) ( ( value & 0xFF000000 ) >> 24 ), (byte) ( ( value & 0x00FF0000 ) >> 16 ), (byte) ( ( value & 0x0000FF00 ) >> 8 ), (byte) ( ( value & 0x000000FF ) ) };
+            byte[] body = new byte[] { rxBuffer, (byte) ( ( value & 0xFF000000 ) >> 24 ), (byte) ( ( value & 0x00FF0000 ) >> 16 ), (byte) ( ( value & 0x0000FF00 ) >> 8 ), (byte) ( ( value & 0x000000FF ) ) };
 
             SmartLinkData response = null;
             if( timeout == 0 )
@@ -454,7 +454,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
 
         public DeviceStatus GetDeviceStatus( int timeout = 300 )
         {
-            var t = SendAndWaitThrowOnFail;
+            var savedThrowOnFail = SendAndWaitThrowOnFail;
             SendAndWaitThrowOnFail = false;
 
             SmartLinkData result;
@@ -464,7 +464,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
             }
             finally
             {
-                SendAndWaitThrowOnFail = t;
+                SendAndWaitThrowOnFail = savedThrowOnFail;
             }
 
             DeviceStatus ds = new DeviceStatus();
@@ -479,31 +479,31 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
 
         public IdBlock GetIdBlock( int timeout = 300 )
         {
-            byte[] t = new byte[ 26 + 12 ];
+            byte[] idBytes = new byte[ 26 + 12 ];
 
             var result = SendAndWait( SmartLinkCommand.GetStatus, ArraySegmentW<byte>.Empty, timeout );
 
             if( result == null )
                 return null;
 
-            Array.Copy( result.Body, 0, t, 0, 12 );
+            Array.Copy( result.Body, 0, idBytes, 0, 12 );
 
             result = SendAndWait( SmartLinkCommand.GetIdentProperties, ArraySegmentW<byte>.Empty, timeout );
 
             if( result == null )
                 return null;
 
-            Array.Copy( result.Body, 0, t, 12, 26 );
+            Array.Copy( result.Body, 0, idBytes, 12, 26 );
 
             var idb = new IdBlock();
 
-            idb.ApplicationId = t[ 0 ];
-            idb.SoftwareVersion = t[ 1 ] + "." + t[ 2 ] + "." + t[ 3 ];
-            idb.SoftwareCapabilities = (SoftwareCapFlags) ( ( t[ 4 ] << 24 ) + ( t[ 5 ] << 16 ) + ( t[ 6 ] << 8 ) + t[ 7 ] );
-            idb.SupportedEcus = (EcuSupportFlags) ( ( t[ 8 ] << 24 ) + ( t[ 9 ] << 16 ) + ( t[ 10 ] << 8 ) + t[ 11 ] );
-            idb.CustomerPartNumber = Encoding.ASCII.GetString( t, 22, t.Length - 22 );
+            idb.ApplicationId = idBytes[ 0 ];
+            idb.SoftwareVersion = idBytes[ 1 ] + "." + idBytes[ 2 ] + "." + idBytes[ 3 ];
+            idb.SoftwareCapabilities = (SoftwareCapFlags) ( ( idBytes[ 4 ] << 24 ) + ( idBytes[ 5 ] << 16 ) + ( idBytes[ 6 ] << 8 ) + idBytes[ 7 ] );
+            idb.SupportedEcus = (EcuSupportFlags) ( ( idBytes[ 8 ] << 24 ) + ( idBytes[ 9 ] << 16 ) + ( idBytes[ 10 ] << 8 ) + idBytes[ 11 ] );
+            idb.CustomerPartNumber = Encoding.ASCII.GetString( idBytes, 22, idBytes.Length - 22 );
 
-            if( !DateTime.TryParse( Encoding.ASCII.GetString( t, 12, 10 ), out idb.SoftwareDate ) )
+            if( !DateTime.TryParse( Encoding.ASCII.GetString( idBytes, 12, 10 ), out idb.SoftwareDate ) )
                 idb.SoftwareDate = DateTime.MinValue;
 
             _cachedIdBlock = idb;
