@@ -2,6 +2,6 @@ using System.Collections.Generic;
 
 namespace PRIVIVAN.AlbeRix.ComLinks {
     public interface IComLinkCaps {
-        IDictionary<string, object> Capabilites { get; }
+        IDictionary<string, object> Capabilities { get; }
     }
 }
