@@ -148,8 +148,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
                     if( attrs.Length != 0 )
                     {
                         var featureAttr = attrs[ 0 ] as EndPointFeatureAttribute;
-                        var m = method;
-                        _endPointMethods.Add( featureAttr.MethodName, new Action<object[]>( p => m.Invoke( _endPoint, p ) ) );
+                        _endPointMethods.Add( featureAttr.MethodName, new Action<object[]>( p => method.Invoke( _endPoint, p ) ) );
                     }
                 }
 
