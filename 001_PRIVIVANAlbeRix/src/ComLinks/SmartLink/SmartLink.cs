@@ -105,7 +105,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
 
         #endregion
 
-        #region Contructors
+        #region Constructors
 
         public SmartLink()
         {
@@ -562,7 +562,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
 
         #endregion
 
-        #region ICallLink
+        #region ICANLink
 
         public virtual Base.Lock.LockHandle Lock()
         {
