@@ -23,7 +23,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
             public void ParseHeader( byte[] headerBytes )
             {
                 if( headerBytes.Length < 4 )
-                    throw new ArgumentException( "A valid header must contain " + "4" + " bytes" );
+                    throw new ArgumentException( "A valid header must contain 4 bytes" );
 
                 this.BodyLength = ( ( headerBytes[ 0 ] & 0x0F ) << 8 ) + headerBytes[ 1 ];
                 Flag = headerBytes[ 2 ];
