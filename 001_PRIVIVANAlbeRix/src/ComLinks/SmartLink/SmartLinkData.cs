@@ -23,7 +23,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
             public void ParseHeader( byte[] headerBytes )
             {
                 if( headerBytes.Length < 4 )
-                    throw new ArgumentException( "A valid header must contain " + "4" + " bytes" );
+                    throw new ArgumentException( "A valid header must contain 4 bytes" );
 
                 this.BodyLength = ( ( headerBytes[ 0 ] & 0x0F ) << 8 ) + headerBytes[ 1 ];
                 Flag = headerBytes[ 2 ];
@@ -103,7 +103,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.SmartLink
 
             this._crc = Crc( _deviceData, _deviceData.Length - 2 );
 
-            int deviceCrc = (int) ( this._deviceData[ this._deviceData.Length - 2 ] << 8 ) + this._deviceData[ this._deviceData.Length - 1 ];
+            int deviceCrc = ( this._deviceData[ this._deviceData.Length - 2 ] << 8 ) + this._deviceData[ this._deviceData.Length - 1 ];
 
             if( this._crc != deviceCrc )
                 throw new ComLinkException( "The packet CRC [" + deviceCrc + "] did not match computed CRC [" + this._crc + "]", this );
