@@ -71,7 +71,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
         /// In responder mode (DM14/DM16/DM15) indicates that the responder should not send a busy message to
         /// indicate it is busy. Instead, it can simply ignore the request.
         /// </summary>
-        public bool SupressBusyResponse { get; set; }
+        public bool SuppressBusyResponse { get; set; }
 
         /// <summary>
         /// Indicates that regular J1939 protocol behavior is suppressed.
@@ -1123,7 +1123,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
                 case MemoryAccessStatus.Busy:
 
                     Thread.Sleep(50);
-                    if (!SupressBusyResponse)
+                    if (!SuppressBusyResponse)
                         StatusRequest(packet.SourceAddress, DEFAULT_SOURCE);
                     break;
             }
