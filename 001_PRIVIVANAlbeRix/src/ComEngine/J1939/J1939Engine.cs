@@ -297,13 +297,13 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
         {
             byte[] pgnBytes = Pgn.ToBytes(pgn);
 
-            J1939Packet rtsPacket = new J1939Packet();
-            rtsPacket.PGN = 59904 | destination;
-            rtsPacket.Data = new byte[] { pgnBytes[2], pgnBytes[1], pgnBytes[0] };
-            rtsPacket.SourceAddress = source;
-            rtsPacket.Priority = priority;
+            J1939Packet requestPacket = new J1939Packet();
+            requestPacket.PGN = 59904 | destination;
+            requestPacket.Data = new byte[] { pgnBytes[2], pgnBytes[1], pgnBytes[0] };
+            requestPacket.SourceAddress = source;
+            requestPacket.Priority = priority;
 
-            HardwareSend(rtsPacket);
+            HardwareSend(requestPacket);
         }
 
         /// <summary>
