@@ -62,8 +62,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 int pci = MakeFirstFramePci(data.Length);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18DB0000 + (targetAddress << 8) + sourceAddress) :
-                    (int)(0x18DA0000 + (targetAddress << 8) + sourceAddress),
+                    0x18DB0000 + (targetAddress << 8) + sourceAddress :
+                    0x18DA0000 + (targetAddress << 8) + sourceAddress,
                         this.CreateCANData(data,
                             new byte[] { (byte)((pci >> 8) & 0xFF), (byte)(pci & 0xFF) }));
                 return new Iso15765Packet(this._outer, PduType.FirstFrame, cp);
@@ -115,8 +115,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 int pci = MakeFirstFramePci(data.Length);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18CD0000 + (targetAddress << 8) + sourceAddress) :
-                    (int)(0x18CE0000 + (targetAddress << 8) + sourceAddress),
+                    0x18CD0000 + (targetAddress << 8) + sourceAddress :
+                    0x18CE0000 + (targetAddress << 8) + sourceAddress,
                         this.CreateCANData(data,
                             new byte[] { addressExtension,
                         (byte)((pci >> 8) & 0xFF), (byte)(pci & 0xFF) }));
@@ -128,8 +128,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 byte pci = MakeSingleFramePci(data.Length);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18DB0000 + (targetAddress << 8) + sourceAddress) :
-                    (int)(0x18DA0000 + (targetAddress << 8) + sourceAddress),
+                    0x18DB0000 + (targetAddress << 8) + sourceAddress :
+                    0x18DA0000 + (targetAddress << 8) + sourceAddress,
                         this.CreateCANData(data, new byte[] { pci }));
                 return new Iso15765Packet(this._outer, PduType.SingleFrame, cp);
             }
@@ -172,8 +172,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 byte pci = MakeSingleFramePci(data.Length);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18CD0000 + (targetAddress << 8) + sourceAddress) :
-                     (int)(0x18CE0000 + (targetAddress << 8) + sourceAddress),
+                    0x18CD0000 + (targetAddress << 8) + sourceAddress :
+                     0x18CE0000 + (targetAddress << 8) + sourceAddress,
                         this.CreateCANData(data, new byte[] { addressExtension, pci }));
                 return new Iso15765Packet(this._outer, PduType.SingleFrame, cp);
             }
@@ -267,8 +267,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 byte pci = MakeConsecutiveFramePci(sequenceNumber);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18DB0000 + (targetAddress << 8) + sourceAddress) :
-                    (int)(0x18DA0000 + (targetAddress << 8) + sourceAddress),
+                    0x18DB0000 + (targetAddress << 8) + sourceAddress :
+                    0x18DA0000 + (targetAddress << 8) + sourceAddress,
                         this.CreateCANData(data, new byte[] { pci }));
                 return new Iso15765Packet(this._outer, PduType.ConsecutiveFrame, cp);
             }
@@ -315,8 +315,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 byte pci = MakeConsecutiveFramePci(sequenceNumber);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18CD0000 + (targetAddress << 8) + sourceAddress) :
-                    (int)(0x18CE0000 + (targetAddress << 8) + sourceAddress),
+                    0x18CD0000 + (targetAddress << 8) + sourceAddress :
+                    0x18CE0000 + (targetAddress << 8) + sourceAddress,
                         this.CreateCANData(data, new byte[] { addressExtension, pci }));
                 return new Iso15765Packet(this._outer, PduType.ConsecutiveFrame, cp);
             }
@@ -327,8 +327,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 int pci = this.MakeFlowControlPci(flowStatus, blockSize, stmin);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18DB0000 + (targetAddress << 8) + sourceAddress) :
-                    (int)(0x18DA0000 + (targetAddress << 8) + sourceAddress),
+                    0x18DB0000 + (targetAddress << 8) + sourceAddress :
+                    0x18DA0000 + (targetAddress << 8) + sourceAddress,
                         this.CreateCANData(ArraySegmentW<byte>.Empty,
                             new byte[] {
                                 (byte)((pci >> 16) & 0xFF),
@@ -406,8 +406,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 int pci = MakeFlowControlPci(flowStatus, blockSize, stmin);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18CD0000 + (targetAddress << 8) + sourceAddress) :
-                    (int)(0x18CE0000 + (targetAddress << 8) + sourceAddress),
+                    0x18CD0000 + (targetAddress << 8) + sourceAddress :
+                    0x18CE0000 + (targetAddress << 8) + sourceAddress,
                         this.CreateCANData(ArraySegmentW<byte>.Empty,
                             new byte[] { addressExtension,
                                 (byte)((pci >> 16) & 0xFF),
@@ -1040,7 +1040,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                     {
                         // Start mult-frame handling
                         int firstFrameLen = (packet.Data.Length >= 8) ?
-                            ((int)(packet.Data[0] & 0x0F) << 0x08) + packet.Data[1] + 2 : 0;
+                            ((packet.Data[0] & 0x0F) << 0x08) + packet.Data[1] + 2 : 0;
                         if (firstFrameLen < 8)
                         {
                             this._multiFrameData = null;

@@ -143,7 +143,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
             if (lastPacket) {
                 // message completed, send ack if this was a direct message
                 if (transaction.Type == TransactionType.Direct)
-                    _engine.EndOfMsgAck((byte) transaction.SourceAddress, transaction.NumBytesToSend,
+                    _engine.EndOfMsgAck(transaction.SourceAddress, transaction.NumBytesToSend,
                         transaction.NumPacketsToSend, transaction.PgnOfMessage, packet.Ps);
 
                 ExitTransaction(packet);
@@ -158,7 +158,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
             lock (_syncLock) {
                 var transaction = NewRxTransaction(packet);
                 if (transaction != null) {
-                    _engine.ClearToSend((byte) packet.SourceAddress, rts.NumPackets, 1, rts.PGN, 7, packet.Ps);
+                    _engine.ClearToSend(packet.SourceAddress, rts.NumPackets, 1, rts.PGN, 7, packet.Ps);
                     transaction.TimeoutTimer.Change(TransactionTimeout, -1);
                 }
             }
@@ -174,10 +174,10 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
 
                         if (DisableGCDuringTransport)
                             SendTransportPacketsNoGC(transaction, cts.NextPacketNumToSend - 1, cts.NumPacketsCanSend, packet.Ps,
-                        (byte) packet.SourceAddress);
+                        packet.SourceAddress);
                         else
                             SendTransportPackets(transaction, cts.NextPacketNumToSend - 1, cts.NumPacketsCanSend, packet.Ps,
-                                (byte) packet.SourceAddress);
+                                packet.SourceAddress);
                     }
                     else
                         AppLog.Warn("CTS message received but no transaction is open. Packet = " + packet);
@@ -487,7 +487,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
                     throw new J1939Exception("Cannot create transport transaction from packet. Packet = " + packet);
                 }
 
-                AssembledPacket = new J1939Packet((byte)SourceAddress, PgnOfMessage, new byte[NumBytesToSend]);
+                AssembledPacket = new J1939Packet(SourceAddress, PgnOfMessage, new byte[NumBytesToSend]);
             }
 
             public byte SourceAddress { get; set; }
