@@ -30,8 +30,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.CAN
 
         static CANEngine()
         {
-            var factory = new CANEngineFactory();
-            EngineStarter.Register(typeof(CANEngine), factory);
+            EngineStarter.Register(typeof(CANEngine), new CANEngineFactory());
         }
 
         /// <summary>

@@ -262,27 +262,22 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
 
             task.Start();
 
-            J1939Packet response = await task;
-
-            return response;
+            return await task;
     }
 
     public async Task<J1939Packet> RequestAsync(int pgn, bool ignoreAck = false, byte destination = DEFAULT_DESTINATION, int timeout = DEFAULT_REQ_TIMEOUT, int priority = DEFAULT_PRIORITY)
     {
-        var x = await RequestAsync(pgn, SourceAddress, ignoreAck, destination, timeout, priority);
-        return x;
+        return await RequestAsync(pgn, SourceAddress, ignoreAck, destination, timeout, priority);
     }
 
     public async System.Threading.Tasks.Task<J1939Packet> RequestAsync(PgnLong pgn, byte sourceAddress, bool ignoreAck = false, byte destination = DEFAULT_DESTINATION, int timeout = DEFAULT_REQ_TIMEOUT, int priority = DEFAULT_PRIORITY)
     {
-        var x = await RequestAsync((int)pgn, sourceAddress, ignoreAck, destination, timeout, priority);
-        return x;
+        return await RequestAsync((int)pgn, sourceAddress, ignoreAck, destination, timeout, priority);
     }
 
     public async System.Threading.Tasks.Task<J1939Packet> RequestAsync(PgnLong pgn, bool ignoreAck = false, byte destination = DEFAULT_DESTINATION, int timeout = DEFAULT_REQ_TIMEOUT, int priority = DEFAULT_PRIORITY)
     {
-        var x = await RequestAsync(pgn, SourceAddress, ignoreAck, destination, timeout, priority);
-        return x;
+        return await RequestAsync(pgn, SourceAddress, ignoreAck, destination, timeout, priority);
     }
 
 
