@@ -293,7 +293,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
             byte[] pgnBytes = Pgn.ToBytes(pgn);
 
             J1939Packet requestPacket = new J1939Packet();
-            requestPacket.PGN = 59904 | destination;
+            requestPacket.PGN = (int)PgnLong.Request | destination;
             requestPacket.Data = new byte[] { pgnBytes[2], pgnBytes[1], pgnBytes[0] };
             requestPacket.SourceAddress = source;
             requestPacket.Priority = priority;
@@ -581,8 +581,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
         public void EndOfMsgAck(int eomAckDest, int bytesRcvd, byte packetsRcvd, int pgnOfMsg, byte sourceAddress = DEFAULT_SOURCE)
         {
             byte[] pgnBytes = Pgn.ToBytes(pgnOfMsg);
-            J1939Packet packet = new J1939Packet(sourceAddress, 0xEC00 | eomAckDest, 
-                new byte[] { 0x13, (byte)(bytesRcvd & 0xFF), (byte)((bytesRcvd & 0xFF00) >> 8), packetsRcvd,  0xFF,
+            J1939Packet packet = new J1939Packet(sourceAddress, (int)PgnLong.TP_CM | eomAckDest, 
+                new byte[] { (byte)ConnectionControl.EndOfMsgACK, (byte)(bytesRcvd & 0xFF), (byte)((bytesRcvd & 0xFF00) >> 8), packetsRcvd,  0xFF,
                     pgnBytes[2], pgnBytes[1], pgnBytes[0] });
 
             packet.Priority = 7;
@@ -596,8 +596,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
         public void ClearToSend(int dest, byte packetsToRcv, byte nextPacketNum, int pgn, int priority = 7, byte sourceAddress = DEFAULT_SOURCE)
         {
             byte[] pgnBytes = Pgn.ToBytes(pgn);
-            J1939Packet packet = new J1939Packet(sourceAddress, 0xEC00 | dest,
-                new byte[] { 0x11, packetsToRcv, nextPacketNum, 0xff, 0xff,
+            J1939Packet packet = new J1939Packet(sourceAddress, (int)PgnLong.TP_CM | dest,
+                new byte[] { (byte)ConnectionControl.ClearToSend, packetsToRcv, nextPacketNum, 0xff, 0xff,
                     pgnBytes[2], pgnBytes[1], pgnBytes[0] });
 
             packet.Priority = priority;
@@ -611,8 +611,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
         public void RequestToSend(int dest, int byteSize, byte numPackets, byte maxPacketsPerCTS, int pgn, int priority = 7, byte sourceAddress = DEFAULT_SOURCE)
         {
             byte[] pgnBytes = Pgn.ToBytes(pgn);
-            J1939Packet packet = new J1939Packet(SourceAddress, 0xEC00 | dest, 
-                new byte[] { 0x10, (byte)(byteSize & 0xFF), (byte)((byteSize & 0xFF00) >> 8), numPackets, maxPacketsPerCTS, 
+            J1939Packet packet = new J1939Packet(SourceAddress, (int)PgnLong.TP_CM | dest, 
+                new byte[] { (byte)ConnectionControl.RequestToSend, (byte)(byteSize & 0xFF), (byte)((byteSize & 0xFF00) >> 8), numPackets, maxPacketsPerCTS, 
                     pgnBytes[2], pgnBytes[1], pgnBytes[0] });
 
             packet.Priority = 7;
@@ -623,8 +623,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
         public void BAM(int dest, int byteSize, byte numPackets, byte maxPacketsPerCTS, int pgn, int priority = 7, byte sourceAddress = DEFAULT_SOURCE)
         {
             byte[] pgnBytes = Pgn.ToBytes(pgn);
-            J1939Packet packet = new J1939Packet(SourceAddress, 0xEC00 | dest,
-                new byte[] { 0x20, (byte)(byteSize & 0xFF), (byte)((byteSize & 0xFF00) >> 8), numPackets, maxPacketsPerCTS,
+            J1939Packet packet = new J1939Packet(SourceAddress, (int)PgnLong.TP_CM | dest,
+                new byte[] { (byte)ConnectionControl.BroadcastAnnounceMsg, (byte)(byteSize & 0xFF), (byte)((byteSize & 0xFF00) >> 8), numPackets, maxPacketsPerCTS,
                     pgnBytes[2], pgnBytes[1], pgnBytes[0] });
 
             packet.Priority = 7;
@@ -639,8 +639,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
         {
             byte[] pgnBytes = Pgn.ToBytes(pgn);
 
-            J1939Packet packet = new J1939Packet(sourceAddress, 0xEC00 | dest,
-                new byte[] { 0xff, (byte)reason, 0xff, 0xff, 0xff,
+            J1939Packet packet = new J1939Packet(sourceAddress, (int)PgnLong.TP_CM | dest,
+                new byte[] { (byte)ConnectionControl.ConnectionAbort, (byte)reason, 0xff, 0xff, 0xff,
                     pgnBytes[2], pgnBytes[1], pgnBytes[0] });
 
             Send(packet);
@@ -651,7 +651,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
         /// </summary>
         public void MemoryAccess(int dest, int length, MemoryAccessPointerType ptrType, MemoryAccessCommand command, int pointer, byte pointerExtension, ushort key, byte sourceAddress = DEFAULT_SOURCE)
         {
-            J1939Packet packet = new J1939Packet(sourceAddress, 0xD900 | dest,
+            J1939Packet packet = new J1939Packet(sourceAddress, (int)PgnLong.MemoryAccessRequest | dest,
                 new byte[] { (byte)(length & 0xFF), (byte)(((length & 0x700) >> 3) | ((byte)ptrType << 4) | ((byte)command << 1) | 0x01),
                     (byte)(pointer & 0xFF), (byte)((pointer & 0xFF00) >> 8), (byte)((pointer & 0xFF0000) >> 16), pointerExtension,
                     (byte)(key & 0xFF), (byte)((key & 0xFF00) >> 8) });
@@ -661,7 +661,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
 
         public void MemoryAccessResponse(int dest, int length, MemoryAccessStatus status, int errorIndicator, byte EDCPExtension, ushort key, byte sourceAddress = DEFAULT_SOURCE)
         {
-            J1939Packet packet = new J1939Packet(sourceAddress, 0xD800 | dest, 
+            J1939Packet packet = new J1939Packet(sourceAddress, (int)PgnLong.MemoryAccessResponse | dest, 
                 new byte[] { (byte)(length & 0xFF), (byte)(((length & 0x700) >> 3) | ((byte)status << 1) | 0x01),
                     (byte)(errorIndicator & 0xFF), (byte)((errorIndicator & 0xFF00) >> 8), (byte)((errorIndicator & 0xFF0000) >> 16), EDCPExtension,
                     (byte)(key & 0xFF), (byte)((key & 0xFF00) >> 8) });
@@ -690,7 +690,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
                 Array.Copy(data, 0, payload, 1, data.Length);
             }
 
-            J1939Packet packet = new J1939Packet(SourceAddress, 0xD700 | destination, payload);
+            J1939Packet packet = new J1939Packet(SourceAddress, (int)PgnLong.BinaryDataTransfer | destination, payload);
 
             Send(packet);
         }
@@ -702,7 +702,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
             payload[1] = (byte)(((length & 0xFF00) >> 4) | (byte)type);
             Array.Copy(data, 0, payload, 2, length);
 
-            J1939Packet packet = new J1939Packet(sourceAddress, 0xD400 | destination, payload);
+            J1939Packet packet = new J1939Packet(sourceAddress, (int)PgnLong.DataSecurity | destination, payload);
 
             Send(packet);
         }
@@ -716,23 +716,23 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
 
         public void StopBroadcasts(byte destination = GlobalAddress, byte sourceAddress = DEFAULT_SOURCE)
         {
-            J1939Packet packet = new J1939Packet(sourceAddress, 0xDF00 | destination, new byte[] { 0xFC, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF });
+            J1939Packet packet = new J1939Packet(sourceAddress, (int)PgnLong.StopStartBroadcast | destination, new byte[] { 0xFC, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF });
 
             Send(packet);
         }
 
         public void StartBroadcasts(byte destination = GlobalAddress, byte sourceAddress = DEFAULT_SOURCE)
         {
-            J1939Packet packet = new J1939Packet(sourceAddress, 0xDF00 | destination, new byte[] { 0xFD, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF });
+            J1939Packet packet = new J1939Packet(sourceAddress, (int)PgnLong.StopStartBroadcast | destination, new byte[] { 0xFD, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF });
 
             Send(packet);
         }
 
         public J1939Packet ClearHistoricCodes(byte source, byte destination, int timeout)
         {
-            var response = Request(PgnLong.ClearPrevActiveDTC, source, false, destination, timeout, 6);
+            var response = Request(PgnLong.ClearPrevActiveDTC, source, false, destination, timeout, DEFAULT_PRIORITY);
 
-            if (response.Pf == 232)
+            if (response.Pf == (int)PgnShort.Acknowledgment)
             {
                 if (response.Data[0] == 0)
                 {
@@ -930,12 +930,12 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
         {
             if (!HandlesTransport) return;
 
-            if (packet.Pf == 0xEC)
+            if (packet.Pf == (int)PgnShort.TP_CM)
             {
                 
                 _transport.HandleConnectionManagement(packet);
             }
-            else if (packet.Pf == 0xEB)
+            else if (packet.Pf == (int)PgnShort.TP_DT)
             {
                 
                 _transport.HandleDataTransfer(packet);
@@ -951,7 +951,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
 
             int pgn = Pgn.GetFormat(packet.PGN) == PduFormat.PDU1 ? packet.PGN & 0xFF00 : packet.PGN;
             //Is it a decline to respond?
-            if (pgn == 0xE800)
+            if (pgn == (int)PgnLong.Acknowledgment)
             {
                 //It is so get the associated request.
                 int ack_pgn = Pgn.ToInt(packet.Data, 5);
@@ -988,7 +988,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939
         private void ServicePgnWaits(J1939Packet packet)
         {
             int pgn = PgnWaitKey(packet.PGN);
-            if (pgn == 0xE800) //Decline.
+            if (pgn == (int)PgnLong.Acknowledgment) //Decline.
             {
                 pgn = PgnWaitKey(Pgn.ToInt(packet.Data, 5));
             }

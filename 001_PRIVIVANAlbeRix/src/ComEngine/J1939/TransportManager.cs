@@ -64,10 +64,10 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
         }
 
         public void HandleConnectionManagement(J1939Packet packet) {
-            if (packet.Data[0] == 0x10) HandleRTS(CM_RTS.FromPacket(packet), packet);
-            if (packet.Data[0] == 0x11) HandleCTS(CM_CTS.FromPacket(packet), packet);
-            if (packet.Data[0] == 0x20) HandleBAM(CM_BAM.FromPacket(packet), packet);
-            if (packet.Data[0] == 0x13) HandleEndOfMsgAck(CM_EndOfMsgAck.FromPacket(packet), packet);
+            if (packet.Data[0] == (byte)ConnectionControl.RequestToSend) HandleRTS(CM_RTS.FromPacket(packet), packet);
+            if (packet.Data[0] == (byte)ConnectionControl.ClearToSend) HandleCTS(CM_CTS.FromPacket(packet), packet);
+            if (packet.Data[0] == (byte)ConnectionControl.BroadcastAnnounceMsg) HandleBAM(CM_BAM.FromPacket(packet), packet);
+            if (packet.Data[0] == (byte)ConnectionControl.EndOfMsgACK) HandleEndOfMsgAck(CM_EndOfMsgAck.FromPacket(packet), packet);
         }
 
         public void HandleDataTransfer(J1939Packet packet) {
@@ -194,7 +194,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
             for (var i = startPacketOffset; i < startPacketOffset + numPackets; i++) {
                 var packet = new J1939Packet();
                 packet.Priority = 7;
-                packet.PGN = 0xEB00 | destAddress;
+                packet.PGN = (int)PgnLong.TP_DT | destAddress;
                 packet.SourceAddress = (byte) sourceAddress;
                 packet.Data = new byte[8];
                 packet.Data = transaction.Packets[i];
@@ -253,7 +253,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
 
         private RxTransaction NewRxTransaction(J1939Packet packet) {
             var id = IdFromPacket(packet);
-            var type = packet.Ps == 0xff ? TransactionType.BAM : TransactionType.Direct;
+            var type = packet.Ps == J1939Engine.GlobalAddress ? TransactionType.BAM : TransactionType.Direct;
             var transactionExists = false;
             if (type == TransactionType.Direct) {
                 if (_directTransactions.ContainsKey(id)) {
@@ -276,7 +276,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
         }
 
         private TxTransaction NewTxTransaction(int source, int destination, int pgn, byte[] data) {
-            var type = destination == 0xff ? TransactionType.BAM : TransactionType.Direct;
+            var type = destination == J1939Engine.GlobalAddress ? TransactionType.BAM : TransactionType.Direct;
             var transactionExists = false;
             if (type == TransactionType.Direct) {
                 if (_directTransactions.ContainsKey(destination)) {
@@ -325,7 +325,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
         }
 
         private Transaction GetTransaction(J1939Packet packet) {
-            var type = packet.Ps == 0xff ? TransactionType.BAM : TransactionType.Direct;
+            var type = packet.Ps == J1939Engine.GlobalAddress ? TransactionType.BAM : TransactionType.Direct;
             var id = IdFromPacket(packet);
             return GetTransaction(id, type);
         }
@@ -340,7 +340,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
         }
 
         private void ExitTransaction(J1939Packet packet) {
-            var type = packet.Ps == 0xff ? TransactionType.BAM : TransactionType.Direct;
+            var type = packet.Ps == J1939Engine.GlobalAddress ? TransactionType.BAM : TransactionType.Direct;
             ExitTransaction(IdFromPacket(packet), type);
         }
 
@@ -465,7 +465,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
             public int PgnOfMessage { get; private set; }
 
             public RxTransaction(int id, J1939Packet packet) : base(id) {
-                if(packet.Data[0] == 0x10) {
+                if(packet.Data[0] == (byte)ConnectionControl.RequestToSend) {
                     var rts = CM_RTS.FromPacket(packet);
                     NumBytesToSend = rts.NumBytesToSend;
                     NumPacketsToSend = rts.NumPackets;
@@ -474,7 +474,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
                     SourceAddress = rts.SourceAddress;
                     Type = TransactionType.Direct;
                 }
-                else if(packet.Data[0] == 0x20) {
+                else if(packet.Data[0] == (byte)ConnectionControl.BroadcastAnnounceMsg) {
                     var bam = CM_BAM.FromPacket(packet);
                     NumBytesToSend = bam.NumBytesToSend;
                     NumPacketsToSend = bam.NumPackets;
