@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using PRIVIVAN.AlbeRix.ComEngine.CAN;
-using RawPacket = PRIVIVAN.AlbeRix.ComEngine.CAN.CANPacket;
 
 namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
     public class J1939Packet : IProtocolPacket {
@@ -56,7 +55,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
             Priority = priority;
         }
 
-        public J1939Packet(RawPacket canPacket)
+        public J1939Packet(CANPacket canPacket)
             : this() {
             SourceAddress = (byte)(canPacket.ExtendedId & 0xff);
             Priority = (canPacket.ExtendedId & (0x7 << 26)) >> 26;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using PRIVIVAN.AlbeRix.Application;
 using static PRIVIVAN.AlbeRix.Logging.Log;
-using Math = System.Math;
 
 namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
     /// <summary>
