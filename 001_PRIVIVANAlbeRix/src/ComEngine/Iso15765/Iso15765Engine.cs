@@ -632,7 +632,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
         }
         #endregion
 
-        #region Random Init
+        #region Static Constructor
         static Iso15765Engine()
         {
             _pciMap = new Dictionary<PduType, PciInfo>
