@@ -61,8 +61,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 int pci = MakeFirstFramePci(data.Length);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18DB0000 + (targetAddress << 8) + sourceAddress) :
-                    (int)(0x18DA0000 + (targetAddress << 8) + sourceAddress),
+                    0x18DB0000 + (targetAddress << 8) + sourceAddress :
+                    0x18DA0000 + (targetAddress << 8) + sourceAddress,
                         this.CreateCANData(data,
                             new byte[] { (byte)((pci >> 8) & 0xFF), (byte)(pci & 0xFF) }));
                 return new Iso15765Packet(this._outer, PduType.FirstFrame, cp);
@@ -114,8 +114,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 int pci = MakeFirstFramePci(data.Length);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18CD0000 + (targetAddress << 8) + sourceAddress) :
-                    (int)(0x18CE0000 + (targetAddress << 8) + sourceAddress),
+                    0x18CD0000 + (targetAddress << 8) + sourceAddress :
+                    0x18CE0000 + (targetAddress << 8) + sourceAddress,
                         this.CreateCANData(data,
                             new byte[] { addressExtension,
                         (byte)((pci >> 8) & 0xFF), (byte)(pci & 0xFF) }));
@@ -127,8 +127,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 byte pci = MakeSingleFramePci(data.Length);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18DB0000 + (targetAddress << 8) + sourceAddress) :
-                    (int)(0x18DA0000 + (targetAddress << 8) + sourceAddress),
+                    0x18DB0000 + (targetAddress << 8) + sourceAddress :
+                    0x18DA0000 + (targetAddress << 8) + sourceAddress,
                         this.CreateCANData(data, new byte[] { pci }));
                 return new Iso15765Packet(this._outer, PduType.SingleFrame, cp);
             }
@@ -171,8 +171,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 byte pci = MakeSingleFramePci(data.Length);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18CD0000 + (targetAddress << 8) + sourceAddress) :
-                     (int)(0x18CE0000 + (targetAddress << 8) + sourceAddress),
+                    0x18CD0000 + (targetAddress << 8) + sourceAddress :
+                     0x18CE0000 + (targetAddress << 8) + sourceAddress,
                         this.CreateCANData(data, new byte[] { addressExtension, pci }));
                 return new Iso15765Packet(this._outer, PduType.SingleFrame, cp);
             }
@@ -266,8 +266,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 byte pci = MakeConsecutiveFramePci(sequenceNumber);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18DB0000 + (targetAddress << 8) + sourceAddress) :
-                    (int)(0x18DA0000 + (targetAddress << 8) + sourceAddress),
+                    0x18DB0000 + (targetAddress << 8) + sourceAddress :
+                    0x18DA0000 + (targetAddress << 8) + sourceAddress,
                         this.CreateCANData(data, new byte[] { pci }));
                 return new Iso15765Packet(this._outer, PduType.ConsecutiveFrame, cp);
             }
@@ -314,8 +314,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 byte pci = MakeConsecutiveFramePci(sequenceNumber);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18CD0000 + (targetAddress << 8) + sourceAddress) :
-                    (int)(0x18CE0000 + (targetAddress << 8) + sourceAddress),
+                    0x18CD0000 + (targetAddress << 8) + sourceAddress :
+                    0x18CE0000 + (targetAddress << 8) + sourceAddress,
                         this.CreateCANData(data, new byte[] { addressExtension, pci }));
                 return new Iso15765Packet(this._outer, PduType.ConsecutiveFrame, cp);
             }
@@ -326,8 +326,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 int pci = this.MakeFlowControlPci(flowStatus, blockSize, stmin);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18DB0000 + (targetAddress << 8) + sourceAddress) :
-                    (int)(0x18DA0000 + (targetAddress << 8) + sourceAddress),
+                    0x18DB0000 + (targetAddress << 8) + sourceAddress :
+                    0x18DA0000 + (targetAddress << 8) + sourceAddress,
                         this.CreateCANData(Array.Empty<byte>(),
                             new byte[] {
                                 (byte)((pci >> 16) & 0xFF),
@@ -405,8 +405,8 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                 int pci = MakeFlowControlPci(flowStatus, blockSize, stmin);
                 CANPacket cp =
                     new CANPacket(this._outer.NetworkAddressType == NetworkTargetAddressType.Functional ?
-                    (int)(0x18CD0000 + (targetAddress << 8) + sourceAddress) :
-                    (int)(0x18CE0000 + (targetAddress << 8) + sourceAddress),
+                    0x18CD0000 + (targetAddress << 8) + sourceAddress :
+                    0x18CE0000 + (targetAddress << 8) + sourceAddress,
                         this.CreateCANData(Array.Empty<byte>(),
                             new byte[] { addressExtension,
                                 (byte)((pci >> 16) & 0xFF),
@@ -631,7 +631,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
         }
         #endregion
 
-        #region Random Init
+        #region Static Constructor
         static Iso15765Engine()
         {
             _pciMap = new Dictionary<PduType, PciInfo>
@@ -1039,7 +1039,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.Iso15765
                     {
                         // Start mult-frame handling
                         int firstFrameLen = (packet.Data.Length >= 8) ?
-                            ((int)(packet.Data[0] & 0x0F) << 0x08) + packet.Data[1] + 2 : 0;
+                            ((packet.Data[0] & 0x0F) << 0x08) + packet.Data[1] + 2 : 0;
                         if (firstFrameLen < 8)
                         {
                             this._multiFrameData = null;
