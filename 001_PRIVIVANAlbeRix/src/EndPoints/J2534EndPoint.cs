@@ -291,7 +291,7 @@ namespace PRIVIVAN.AlbeRix.EndPoints
             {
                 if (LockWhenReadWrite)
                 {
-                    rVal = PassThruReadWriteMsgsLock(_channelId, new IntPtr(m), ref numMessages, timeout);
+                    rVal = PassThruWriteMsgsLock(_channelId, new IntPtr(m), ref numMessages, timeout);
                 }
                 else
                 {
@@ -339,7 +339,7 @@ namespace PRIVIVAN.AlbeRix.EndPoints
             {
                 if (LockWhenReadWrite)
                 {
-                    rVal = PassThruReadWriteMsgsLock(_channelId, new IntPtr(m), ref numMessages, timeout);
+                    rVal = PassThruWriteMsgsLock(_channelId, new IntPtr(m), ref numMessages, timeout);
                 }
                 else
                 {
@@ -749,7 +749,7 @@ namespace PRIVIVAN.AlbeRix.EndPoints
             return _j2534.PassThruWriteMsgs(_channelId, msg, ref numMsgs, timeout);
         }
 
-        private int PassThruReadWriteMsgsLock(uint _channelId, IntPtr msg, ref uint numMsgs, uint timeout)
+        private int PassThruWriteMsgsLock(uint _channelId, IntPtr msg, ref uint numMsgs, uint timeout)
         {
             lock (_syncRoot)
             {
