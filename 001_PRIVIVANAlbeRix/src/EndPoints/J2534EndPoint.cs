@@ -731,29 +731,29 @@ namespace PRIVIVAN.AlbeRix.EndPoints
             return rVal;
         }
 
-        private int PassThruReadMsgs(uint _channelId, IntPtr msg, ref uint numMsgs, uint timeout)
+        private int PassThruReadMsgs(uint channelId, IntPtr msg, ref uint numMsgs, uint timeout)
         {
-            return _j2534.PassThruReadMsgs(_channelId, msg, ref numMsgs, timeout);
+            return _j2534.PassThruReadMsgs(channelId, msg, ref numMsgs, timeout);
         }
 
-        private int PassThruReadMsgsLock(uint _channelId, IntPtr msg, ref uint numMsgs, uint timeout)
+        private int PassThruReadMsgsLock(uint channelId, IntPtr msg, ref uint numMsgs, uint timeout)
         {
             lock (_syncRoot)
             {
-                return _j2534.PassThruReadMsgs(_channelId, msg, ref numMsgs, timeout);
+                return _j2534.PassThruReadMsgs(channelId, msg, ref numMsgs, timeout);
             }
         }
 
-        private int PassThruWriteMsgs(uint _channelId, IntPtr msg, ref uint numMsgs, uint timeout)
+        private int PassThruWriteMsgs(uint channelId, IntPtr msg, ref uint numMsgs, uint timeout)
         {
-            return _j2534.PassThruWriteMsgs(_channelId, msg, ref numMsgs, timeout);
+            return _j2534.PassThruWriteMsgs(channelId, msg, ref numMsgs, timeout);
         }
 
-        private int PassThruWriteMsgsLock(uint _channelId, IntPtr msg, ref uint numMsgs, uint timeout)
+        private int PassThruWriteMsgsLock(uint channelId, IntPtr msg, ref uint numMsgs, uint timeout)
         {
             lock (_syncRoot)
             {
-                return _j2534.PassThruWriteMsgs(_channelId, msg, ref numMsgs, timeout);
+                return _j2534.PassThruWriteMsgs(channelId, msg, ref numMsgs, timeout);
             }
         }
 
