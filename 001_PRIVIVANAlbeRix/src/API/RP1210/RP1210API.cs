@@ -140,7 +140,7 @@ namespace PRIVIVAN.AlbeRix.API.RP1210 {
 
     public delegate short delSendCommand(short nCommandNumber, short nClientId, byte[] fpchClientCommand, short nMessageSize);
 
-    public delegate void delReadVersion([Out] char[] fpchDllMajorVerison, [Out] char[] fpchDllMinorVersion, [Out] char[] fpchApiMajorVersion, [Out] char[] fpchApiMinorVersion);
+    public delegate void delReadVersion([Out] char[] fpchDllMajorVersion, [Out] char[] fpchDllMinorVersion, [Out] char[] fpchApiMajorVersion, [Out] char[] fpchApiMinorVersion);
 
     public delegate short delGetErrorMsg(short errorCode, StringBuilder fpchDescription);
 
