@@ -635,14 +635,14 @@ namespace PRIVIVAN.AlbeRix.EndPoints
             {
                 ProtocolID = (uint)command.Protocol,
                 DataSize = (uint)command.Mask.Count,
-                TxFlags = 256u
+                TxFlags = (uint)J2534API.TxFlagsBit.CAN_29BIT_ID
             };
 
             patternMsg = new J2534API.PASSTHRU_MSG()
             {
                 ProtocolID = (uint)command.Protocol,
                 DataSize = (uint)command.Mask.Count,
-                TxFlags = 256u
+                TxFlags = (uint)J2534API.TxFlagsBit.CAN_29BIT_ID
             };
 
             Marshal.Copy(command.Mask.ToArray(), 0, (IntPtr)maskMsg.Data, command.Mask.Count);
