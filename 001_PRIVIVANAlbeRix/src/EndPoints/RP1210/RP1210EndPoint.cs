@@ -27,7 +27,7 @@ namespace PRIVIVAN.AlbeRix.EndPoints.RP1210
       /// <summary>
       /// Read error code that indicates a state the client recovers from by itself
       /// </summary>
-      private const short ClientRecoveryErrorCode = 139;
+      private const short ClientRecoveryErrorCode = (short)RP1210API.Error.RxQueueFull;
 
       /// <summary>
       /// Instance of RP1210 API cass
