@@ -137,7 +137,7 @@ namespace PRIVIVAN.AlbeRix.EndPoints
             return "SerialEndPoint Tx: " + data.ToHexString() + " {timeout=" + timeout.ToString() + "}";
          });
 
-         _serialPort.WriteTimeout = timeout == -1 ? -1 : timeout;
+         _serialPort.WriteTimeout = timeout == -1 ? SerialPort.InfiniteTimeout : timeout;
          this._serialPort.Write(data, 0, data.Length);
       }
 
