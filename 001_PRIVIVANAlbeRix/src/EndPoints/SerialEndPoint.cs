@@ -180,7 +180,7 @@ namespace PRIVIVAN.AlbeRix.EndPoints
          return null;
       }
 
-      public static new IEndPointInfo QueryEndPointInfo(string connectString, System.Collections.Generic.Dictionary<string, string> args)
+      public static IEndPointInfo QueryEndPointInfo(string connectString, System.Collections.Generic.Dictionary<string, string> args)
       {
          var info = GetEndPointInfoForType<SerialEndPointInfo>(args);
          info.ConnectionString = connectString;
