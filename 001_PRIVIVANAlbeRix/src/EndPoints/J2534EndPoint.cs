@@ -291,7 +291,7 @@ namespace PRIVIVAN.AlbeRix.EndPoints
             {
                 if (LockWhenReadWrite)
                 {
-                    rVal = PassThruReadWriteMsgsLock(_channelId, new IntPtr(m), ref numMessages, timeout);
+                    rVal = PassThruWriteMsgsLock(_channelId, new IntPtr(m), ref numMessages, timeout);
                 }
                 else
                 {
@@ -339,7 +339,7 @@ namespace PRIVIVAN.AlbeRix.EndPoints
             {
                 if (LockWhenReadWrite)
                 {
-                    rVal = PassThruReadWriteMsgsLock(_channelId, new IntPtr(m), ref numMessages, timeout);
+                    rVal = PassThruWriteMsgsLock(_channelId, new IntPtr(m), ref numMessages, timeout);
                 }
                 else
                 {
@@ -635,14 +635,14 @@ namespace PRIVIVAN.AlbeRix.EndPoints
             {
                 ProtocolID = (uint)command.Protocol,
                 DataSize = (uint)command.Mask.Count,
-                TxFlags = 256u
+                TxFlags = (uint)J2534API.TxFlagsBit.CAN_29BIT_ID
             };
 
             patternMsg = new J2534API.PASSTHRU_MSG()
             {
                 ProtocolID = (uint)command.Protocol,
                 DataSize = (uint)command.Mask.Count,
-                TxFlags = 256u
+                TxFlags = (uint)J2534API.TxFlagsBit.CAN_29BIT_ID
             };
 
             Marshal.Copy(command.Mask.ToArray(), 0, (IntPtr)maskMsg.Data, command.Mask.Count);
@@ -731,29 +731,29 @@ namespace PRIVIVAN.AlbeRix.EndPoints
             return rVal;
         }
 
-        private int PassThruReadMsgs(uint _channelId, IntPtr msg, ref uint numMsgs, uint timeout)
+        private int PassThruReadMsgs(uint channelId, IntPtr msg, ref uint numMsgs, uint timeout)
         {
-            return _j2534.PassThruReadMsgs(_channelId, msg, ref numMsgs, timeout);
+            return _j2534.PassThruReadMsgs(channelId, msg, ref numMsgs, timeout);
         }
 
-        private int PassThruReadMsgsLock(uint _channelId, IntPtr msg, ref uint numMsgs, uint timeout)
+        private int PassThruReadMsgsLock(uint channelId, IntPtr msg, ref uint numMsgs, uint timeout)
         {
             lock (_syncRoot)
             {
-                return _j2534.PassThruReadMsgs(_channelId, msg, ref numMsgs, timeout);
+                return _j2534.PassThruReadMsgs(channelId, msg, ref numMsgs, timeout);
             }
         }
 
-        private int PassThruWriteMsgs(uint _channelId, IntPtr msg, ref uint numMsgs, uint timeout)
+        private int PassThruWriteMsgs(uint channelId, IntPtr msg, ref uint numMsgs, uint timeout)
         {
-            return _j2534.PassThruWriteMsgs(_channelId, msg, ref numMsgs, timeout);
+            return _j2534.PassThruWriteMsgs(channelId, msg, ref numMsgs, timeout);
         }
 
-        private int PassThruReadWriteMsgsLock(uint _channelId, IntPtr msg, ref uint numMsgs, uint timeout)
+        private int PassThruWriteMsgsLock(uint channelId, IntPtr msg, ref uint numMsgs, uint timeout)
         {
             lock (_syncRoot)
             {
-                return _j2534.PassThruWriteMsgs(_channelId, msg, ref numMsgs, timeout);
+                return _j2534.PassThruWriteMsgs(channelId, msg, ref numMsgs, timeout);
             }
         }
 

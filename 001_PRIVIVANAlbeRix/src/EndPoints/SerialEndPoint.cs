@@ -137,7 +137,7 @@ namespace PRIVIVAN.AlbeRix.EndPoints
             return "SerialEndPoint Tx: " + data.ToHexString() + " {timeout=" + timeout.ToString() + "}";
          });
 
-         _serialPort.WriteTimeout = timeout == -1 ? -1 : timeout;
+         _serialPort.WriteTimeout = timeout == -1 ? SerialPort.InfiniteTimeout : timeout;
          this._serialPort.Write(data, 0, data.Length);
       }
 
@@ -180,7 +180,7 @@ namespace PRIVIVAN.AlbeRix.EndPoints
          return null;
       }
 
-      public static new IEndPointInfo QueryEndPointInfo(string connectString, System.Collections.Generic.Dictionary<string, string> args)
+      public static IEndPointInfo QueryEndPointInfo(string connectString, System.Collections.Generic.Dictionary<string, string> args)
       {
          var info = GetEndPointInfoForType<SerialEndPointInfo>(args);
          info.ConnectionString = connectString;
