@@ -362,9 +362,9 @@ namespace Tests
         public void Lock_IsReentrantOnItsThreadAndExcludesOthers()
         {
             var theLock = new Lock();
-            var outer = theLock.Aquire();
-            var inner = theLock.Aquire();
-            var other = Task.Run(() => { using (theLock.Aquire()) { } });
+            var outer = theLock.Acquire();
+            var inner = theLock.Acquire();
+            var other = Task.Run(() => { using (theLock.Acquire()) { } });
 
             inner.Dispose();
             Assert.False(other.Wait(100));

@@ -4,14 +4,14 @@ using System.Threading;
 namespace PRIVIVAN.AlbeRix.Base
 {
     /// <summary>
-    /// A re-entrant lock taken with Aquire and released by disposing the handle it returns, so
+    /// A re-entrant lock taken with Acquire and released by disposing the handle it returns, so
     /// it is held for the extent of a using block. The thread that holds it may take it again.
     /// </summary>
     public class Lock
     {
         private readonly object _sync = new object();
 
-        public LockHandle Aquire()
+        public LockHandle Acquire()
         {
             Monitor.Enter(_sync);
             return new LockHandle(this);

@@ -332,7 +332,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.RP1210
 
         public override Lock.LockHandle Lock()
         {
-            return _lock.Aquire();
+            return _lock.Acquire();
         }
 
         protected override void EndPointSend(byte[] data)
