@@ -223,7 +223,7 @@ namespace PRIVIVAN.AlbeRix.Base
         /// <returns></returns>
         public object Get(Type type)
         {
-            return (object)GetInternal(type);
+            return GetInternal(type);
         }
 
         /// <summary>
