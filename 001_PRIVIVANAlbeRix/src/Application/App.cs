@@ -277,8 +277,7 @@ namespace PRIVIVAN.AlbeRix.Application {
       var vers = Assembly.GetExecutingAssembly().GetName().Version;
       var id = "NOT SPECIFIED";
       foreach (var a in Reflect.FindAssemblyAttribute<AlbeRixAssemblyAttribute>(Assembly.GetExecutingAssembly())) {
-        var name = a.Name;
-        if (name == "ChangesetId") {
+        if (a.Name == "ChangesetId") {
           id = a.Value;
         }
       }

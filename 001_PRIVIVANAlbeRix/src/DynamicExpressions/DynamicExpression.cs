@@ -70,7 +70,7 @@ namespace PRIVIVAN.AlbeRix.DynamicExpressions
       /// <returns>Formatted code block</returns>
       private string PrepareSource(string source, string className, string methodName, string usingStatements)
       {
-         var retVal = string.Format(source, new string[]
+         return string.Format(source, new string[]
                                       {
                                          className,
                                          _returnType.FullName,
@@ -80,8 +80,6 @@ namespace PRIVIVAN.AlbeRix.DynamicExpressions
                                          this._parameters,
                                          usingStatements
                                       });
-
-         return retVal;
       }
 
       /// <summary>
