@@ -258,7 +258,7 @@ namespace PRIVIVAN.AlbeRix.Helpers
         /// <returns>A collection of Type objects that contains all the types that implement the interface.</returns>
         public static List<Type> EnumTypesThatImplement(string interfaceName, List<string> p_assemblies)
         {
-            List<Type> dataLoggerTypes = new List<Type>();
+            List<Type> implementingTypes = new List<Type>();
             foreach (string assemblyPath in p_assemblies)
             {
                 Assembly assembly = Assembly.ReflectionOnlyLoadFrom(assemblyPath);
@@ -277,12 +277,12 @@ namespace PRIVIVAN.AlbeRix.Helpers
                     if ((type != null) && (type.GetInterface(interfaceName) != null))
                     {
                         Assembly reloadedAssembly = Assembly.Load(type.Assembly.FullName);
-                        dataLoggerTypes.Add(reloadedAssembly.GetType(type.UnderlyingSystemType.ToString()));
+                        implementingTypes.Add(reloadedAssembly.GetType(type.UnderlyingSystemType.ToString()));
                     }
                 }
             }
 
-            return dataLoggerTypes;
+            return implementingTypes;
         }
         /// <summary>
         /// Does a recursive depth-search on a specified directory for all files. Query is *.*
@@ -363,7 +363,7 @@ namespace PRIVIVAN.AlbeRix.Helpers
         /// <returns>The AlbeRix Name of the type if it has a AlbeRix Name attribute. Null if no attribute or exception is found.</returns>
         public static string GetDisplayName(Type type)
         {
-            string logName = null;
+            string displayName = null;
             try
             {
                 List<AlbeRixNameAttribute> attributes = Reflect.FindAttribute<AlbeRixNameAttribute>(type);
@@ -374,14 +374,14 @@ namespace PRIVIVAN.AlbeRix.Helpers
                         Log.AppLog.Warn("Detected multiple AlbeRixName attributes applied to type: " + type.ToString() + ". Using first found.");
                     }
 
-                    logName = attributes[0].DisplayName;
+                    displayName = attributes[0].DisplayName;
                 }
             }
             catch (Exception e)
             {
                 Log.AppLog.ErrorException("Object type: " + (type == null ? "null" : type.ToString()) + " does not contain a AlbeRixName attribute.", e);
             }
-            return logName;
+            return displayName;
         }
 
         /// <summary>
