@@ -321,11 +321,11 @@ namespace PRIVIVAN.AlbeRix.UI.Screen
 				// uncreated one would build it just to close it.
 				if (screen.Value.ScreenRef.ScreenAvailable)
 				{
-					var screenRef = screen.Value.ScreenRef.GetScreen();
+					var instance = screen.Value.ScreenRef.GetScreen();
 					// The screen's logic object, if there is one, is disposed before the screen
 					// itself is closed.
-					screenRef.Logic?.Dispose();
-					screenRef.Close();
+					instance.Logic?.Dispose();
+					instance.Close();
 				}
 			}
 
