@@ -482,9 +482,9 @@ namespace PRIVIVAN.AlbeRix.Base
         {
             String retVal = "";
 
-            foreach (BindingParam aBP in bindingParams)
+            foreach (BindingParam bindingParam in bindingParams)
             {
-                retVal += String.Format("Param Name: {0} Param Value: {1}", aBP.Name, aBP.Value);
+                retVal += String.Format("Param Name: {0} Param Value: {1}", bindingParam.Name, bindingParam.Value);
             }
 
             return retVal;

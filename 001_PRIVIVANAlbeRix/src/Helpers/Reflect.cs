@@ -328,13 +328,13 @@ namespace PRIVIVAN.AlbeRix.Helpers
 
             Type type = typeof(EnumType);
 
-            foreach (EnumType er in Enum.GetValues(type))
+            foreach (EnumType value in Enum.GetValues(type))
             {
-                foreach (MemberInfo memberInfo in type.GetMember(er.ToString()))
+                foreach (MemberInfo memberInfo in type.GetMember(value.ToString()))
                 {
                     foreach (object attr in memberInfo.GetCustomAttributes(typeof(AttrType), false))
                     {
-                        onFound(er, attr as AttrType);
+                        onFound(value, attr as AttrType);
                     }
                 }
             }
