@@ -701,11 +701,11 @@ namespace PRIVIVAN.AlbeRix.UI.Screen
 
 					// Only screens already created are closed. Unlike UnregisterAllScreens, this
 					// does not dispose logic objects, empty containers or clear the registry.
-					foreach (var screenRef in _screens)
+					foreach (var screen in _screens)
 					{
-						if (screenRef.Value.ScreenRef.ScreenAvailable)
+						if (screen.Value.ScreenRef.ScreenAvailable)
 						{
-							screenRef.Value.ScreenRef.GetScreen().Close();
+							screen.Value.ScreenRef.GetScreen().Close();
 						}
 					}
 				}
