@@ -132,10 +132,10 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus.Services
             switch (e.Packet.PGN)
             {
                 case 65226:
-                    OnTroubleCodeRecieved(busController, true, new TroubleCodeCollection(e.Packet)); break;
+                    OnTroubleCodeReceived(busController, true, new TroubleCodeCollection(e.Packet)); break;
 
                 case 65227:
-                    OnTroubleCodeRecieved(busController, false, new TroubleCodeCollection(e.Packet)); break;
+                    OnTroubleCodeReceived(busController, false, new TroubleCodeCollection(e.Packet)); break;
             }
         }
 
@@ -165,7 +165,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus.Services
         /// <param name="bus"></param>
         /// <param name="isActive"></param>
         /// <param name="codes"></param>
-        private void OnTroubleCodeRecieved(BusController bus, bool isActive, TroubleCodeCollection codes)
+        private void OnTroubleCodeReceived(BusController bus, bool isActive, TroubleCodeCollection codes)
         {
             var busCodes = new List<PRIVIVAN.AlbeRix.Service.TroubleCode.TroubleCode>();
 

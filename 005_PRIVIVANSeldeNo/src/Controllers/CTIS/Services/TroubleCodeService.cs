@@ -96,14 +96,14 @@ namespace PRIVIVAN.SeldeNo.Controllers.CTIS.Services
                 switch (e.Packet.PGN)
                 {                        
                     case (int)J1939Pgn.DM1_ACTIVE_DIAGNOSTIC_TROUBLE_CODES:
-                        this.OnTroubleCodeRecieved(
+                        this.OnTroubleCodeReceived(
                             source, 
                             true, 
                             new TroubleCodeCollection(e.Packet));
                         break;
 
                     case (int) J1939Pgn.DM2_PREVIOUSLY_ACTIVE_DIAGNOSTIC_TROUBLE_CODES:
-                        this.OnTroubleCodeRecieved(
+                        this.OnTroubleCodeReceived(
                             source,
                             false,
                             new TroubleCodeCollection(e.Packet));
@@ -133,7 +133,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.CTIS.Services
             }
         }
 
-        private void OnTroubleCodeRecieved(CTISController ctis, bool isActive, TroubleCodeCollection codes)
+        private void OnTroubleCodeReceived(CTISController ctis, bool isActive, TroubleCodeCollection codes)
         {
             var llCodes = new List<PRIVIVAN.AlbeRix.Service.TroubleCode.TroubleCode>();
 
