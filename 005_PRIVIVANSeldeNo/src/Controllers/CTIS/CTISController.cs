@@ -396,45 +396,45 @@ namespace PRIVIVAN.SeldeNo.Controllers.CTIS
 
         public J1939Packet UpdatePressureCheckInterval(int newInterval, int timeout)
         {
-            var cvm = ConfigVehicleMessage.Create();
-            cvm.PressureCheckInterval = (byte)newInterval;
+            var message = ConfigVehicleMessage.Create();
+            message.PressureCheckInterval = (byte)newInterval;
             return J1939.SendAndWait(
                 PGN_CONFIGURATION_1_PRIORITY_IND | DestAddress, 
-                cvm.ToBytes(), 
+                message.ToBytes(), 
                 timeout, 
                 PF_PROP1_PROP2);
         }
 
         public J1939Packet UpdateCCVSSourceAddress(int newAddress, int timeout)
         {
-            var cvm = ConfigVehicleMessage.Create();
-            cvm.CCVSSourceAddress = (byte)newAddress;
+            var message = ConfigVehicleMessage.Create();
+            message.CCVSSourceAddress = (byte)newAddress;
             return J1939.SendAndWait(
                 PGN_CONFIGURATION_1_PRIORITY_IND | DestAddress, 
-                cvm.ToBytes(), 
+                message.ToBytes(), 
                 timeout, 
                 PF_PROP1_PROP2);
         }
 
         public J1939Packet UpdateEEC1SourceAddress(int newAddress, int timeout)
         {
-            var cvm = ConfigVehicleMessage.Create();
-            cvm.EEC1SourceAddress = (byte)newAddress;
+            var message = ConfigVehicleMessage.Create();
+            message.EEC1SourceAddress = (byte)newAddress;
             return J1939.SendAndWait(
                 PGN_CONFIGURATION_1_PRIORITY_IND | DestAddress, 
-                cvm.ToBytes(), 
+                message.ToBytes(), 
                 timeout, 
                 PF_PROP1_PROP2);
         }
 
         public J1939Packet UpdateTireVolume(double frontTireVolume, double rearTireVolume, int timeout)
         {
-            var cvm = ConfigVehicleMessage2.Create();
-            cvm.TireVolumeFront = (ushort)Math.Round(((float)frontTireVolume / .1F), 0);
-            cvm.TireVolumeRear = (ushort) Math.Round(((float)rearTireVolume / .1F), 0);
+            var message = ConfigVehicleMessage2.Create();
+            message.TireVolumeFront = (ushort)Math.Round(((float)frontTireVolume / .1F), 0);
+            message.TireVolumeRear = (ushort) Math.Round(((float)rearTireVolume / .1F), 0);
             return J1939.SendAndWait(
                 PGN_CONFIGURATION_2_PRIORITY_IND | DestAddress,
-                cvm.ToBytes(),
+                message.ToBytes(),
                 timeout,
                 PF_PROP1_PROP2);
         }
