@@ -47,9 +47,9 @@ namespace PRIVIVAN.SeldeNo.Controllers.CTIS.Messages
             // The length check stops the loop early on a short array and leaves the remaining
             // limits at 0. With four terrains and seven bytes, terrain 3 would need index 8, so it
             // is skipped.
-            for (int totals = 0; totals < msg.NumberOfTerrains && (totals * 2) + 2 < data.Length; totals++)
+            for (int terrain = 0; terrain < msg.NumberOfTerrains && (terrain * 2) + 2 < data.Length; terrain++)
             {
-                msg.Overspeeds[totals] = ((data[(totals * 2) + 1]) | data[(totals * 2) + 2] << 8) * 0.1f;
+                msg.Overspeeds[terrain] = ((data[(terrain * 2) + 1]) | data[(terrain * 2) + 2] << 8) * 0.1f;
             }
 
             return msg;

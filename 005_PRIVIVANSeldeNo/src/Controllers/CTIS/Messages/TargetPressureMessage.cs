@@ -48,11 +48,11 @@ namespace PRIVIVAN.SeldeNo.Controllers.CTIS.Messages
             // entry (1, 2) is index 5, at bytes 11 and 12. Once the array runs out, the remaining
             // entries stay 0.
             int index = 0;
-            for (int totals = 0; totals < msg.NumberOfTerrains; totals++)
+            for (int terrain = 0; terrain < msg.NumberOfTerrains; terrain++)
             {
-                for (int totall = 0; totall < msg.NumberOfLoads && (index * 2) + 2 < data.Length; totall++)
+                for (int load = 0; load < msg.NumberOfLoads && (index * 2) + 2 < data.Length; load++)
                 {
-                    msg.TargetPressures[totals, totall] = (data[(index * 2) + 1] | data[(index * 2) + 2] << 8) * 0.1f;
+                    msg.TargetPressures[terrain, load] = (data[(index * 2) + 1] | data[(index * 2) + 2] << 8) * 0.1f;
                     index++;
                 }
             }
