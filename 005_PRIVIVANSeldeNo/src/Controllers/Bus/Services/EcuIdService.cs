@@ -13,21 +13,21 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus.Services
 
     public EcuIdBlock GetEcuId(IController controller, Action<EcuIdBlock> onFieldReceived = null)
     {
-      var cp = controller as BusController;
-      var eid = cp.GetEcuId(2000);
-      var compId = cp.GetComponentId(2000);
-      var swId = cp.GetSoftwareId(2000);
-      var mdl = "Unknown";
+      var busController = controller as BusController;
+      var eid = busController.GetEcuId(2000);
+      var compId = busController.GetComponentId(2000);
+      var swId = busController.GetSoftwareId(2000);
+      var version = "Unknown";
 
       if (swId.Fields.Count >= 3)
       {
-        mdl = swId.Fields[2];
+        version = swId.Fields[2];
       }
 
-      var varient = "Unknown";
+      var variant = "Unknown";
       if (swId.Fields.Count >= 2)
       {
-        varient = swId.Fields[1];
+        variant = swId.Fields[1];
       }
 
       var build = "Unknown";
@@ -41,11 +41,11 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus.Services
       result.AddField(MakeField(result.AvailableFields["Model"], 0, compId.Make, null));
       result.AddField(MakeField(result.AvailableFields["Configuration"], 3, compId.Model, null));
       result.AddField(MakeField(result.AvailableFields["SerialNumber"], 2, compId.SerialNumber, null));
-      result.AddField(MakeField(result.AvailableFields["SoftwareVersion"], 1, mdl, null));
+      result.AddField(MakeField(result.AvailableFields["SoftwareVersion"], 1, version, null));
       result.AddField(MakeField(result.AvailableFields["ECUPartNumber"], 4, eid.EcuPartNumber, null));
       result.AddField(MakeField(result.AvailableFields["ECUHardwareSerialNumber"], 5, eid.EcuSerialNumber, null));
       result.AddField(MakeField(result.AvailableFields["SoftwareBuild"], 6, build, null));
-      result.AddField(MakeField(result.AvailableFields["SoftwareVariant"], 7, varient, null));
+      result.AddField(MakeField(result.AvailableFields["SoftwareVariant"], 7, variant, null));
       result.AddField(MakeField(result.AvailableFields["EcuType"], 8, eid.EcuType, null));
       result.AddField(MakeField(result.AvailableFields["EcuLocation"], 9, eid.EcuLocation, null));
       result.AddField(MakeField(result.AvailableFields["EcuManufacturerName"], 10, eid.EcuManufacturerName, null));
