@@ -30,11 +30,11 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus.Messages
     {
       AirSuspensionControl2Message result = new AirSuspensionControl2Message();
 
-      byte rPos      = (byte)(data[1] & 0x0F);
-      byte fPos      = (byte)((data[1] & 0xF0) >> 4);
+      byte fPos      = (byte)(data[1] & 0x0F);
+      byte rPos      = (byte)((data[1] & 0xF0) >> 4);
 
-      result.LevelRequestFront = result.GetRequestLevel(rPos);
-      result.LevelRequestRear  = result.GetRequestLevel(fPos);
+      result.LevelRequestFront = result.GetRequestLevel(fPos);
+      result.LevelRequestRear  = result.GetRequestLevel(rPos);
       result.DestinationAddress = PgnPs;
 
       return result;
