@@ -1,4 +1,3 @@
-using Ppn = PRIVIVAN.SeldeNo.Controllers.Bus.BusController;
 using PRIVIVAN.AlbeRix.ComEngine.J1939;
 using System;
 
@@ -27,7 +26,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus.Messages
     /// <returns></returns>
     public static bool Match(J1939Packet packet)
     {
-      foreach(var addr in Ppn.Addresses)
+      foreach(var addr in BusController.Addresses)
       {
         if((PGN | addr) == packet.PGN)
         {
@@ -56,21 +55,21 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus.Messages
     {
       var data      = new byte[8];
       var destPos   = (byte)0;
-      var destCtlr  = Ppn.Get(destAddress);
+      var destCtlr  = BusController.Get(destAddress);
 
       if(destCtlr != null)
       {
         switch(destCtlr.Position)
         {
-          case Ppn.ControllerPosition.Front:
+          case BusController.ControllerPosition.Front:
             destPos = 1;
             break;
 
-          case Ppn.ControllerPosition.Center:
+          case BusController.ControllerPosition.Center:
             destPos = 3;
             break;
 
-          case Ppn.ControllerPosition.Rear:
+          case BusController.ControllerPosition.Rear:
             destPos = 2;
             break;
 
