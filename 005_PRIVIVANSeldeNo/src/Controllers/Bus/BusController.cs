@@ -487,15 +487,15 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus
         }
 
         /// <summary>
-        /// Loads code description data from the passed file name.
+        /// Loads code description data from the passed XML text.
         /// </summary>
-        /// <param name="fileName"></param>
+        /// <param name="xml"></param>
         /// <returns></returns>
-        private IDictionary<int, IDictionary<int, DtcInfo>> LoadCodeDescriptions(string fileName)
+        private IDictionary<int, IDictionary<int, DtcInfo>> LoadCodeDescriptions(string xml)
         {
             var codes = new Dictionary<int, IDictionary<int, DtcInfo>>();
 
-            var xdoc = XDocument.Parse(fileName);
+            var xdoc = XDocument.Parse(xml);
 
             foreach (var spnXmlElement in xdoc.Elements().Elements())
             {

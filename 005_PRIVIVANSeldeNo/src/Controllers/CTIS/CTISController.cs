@@ -699,10 +699,10 @@ namespace PRIVIVAN.SeldeNo.Controllers.CTIS
             }
         }
 
-        private IDictionary<int, IDictionary<int, DtcInfo>> LoadCodeDescriptions(string fileName)
+        private IDictionary<int, IDictionary<int, DtcInfo>> LoadCodeDescriptions(string xml)
         {
             IDictionary<int, IDictionary<int, DtcInfo>> result = new Dictionary<int, IDictionary<int, DtcInfo>>();
-            var document = System.Xml.Linq.XDocument.Parse(fileName);
+            var document = System.Xml.Linq.XDocument.Parse(xml);
             foreach (var spn in document.Elements().Elements())
             {
                 if (spn.Name == "spn")
