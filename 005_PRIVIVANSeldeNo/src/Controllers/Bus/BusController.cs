@@ -309,9 +309,9 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus
         /// <returns></returns>
         public PGNFDC5_EcuId GetEcuId(int timeout = DEFAULT_TIMEOUT)
         {
-            var response = J1939.Request((PgnLong)64965, true, DestAddress, timeout, 6);
+            var response = J1939.Request(PgnLong.EcuIdentification, true, DestAddress, timeout, 6);
 
-            if (response.PGN == 64965)
+            if (response.PGN == (int)PgnLong.EcuIdentification)
                 return PGNFDC5_EcuId.Parse(response.Data);
 
             throw new AlbeRixException(string.Format("Failed to get ecu id message. Got {0}", response));
@@ -324,9 +324,9 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus
         /// <returns></returns>
         public PGNFEEB_ComponentId GetComponentId(int timeout = DEFAULT_TIMEOUT)
         {
-            var response = J1939.Request((PgnLong)65259, true, DestAddress, timeout, 6);
+            var response = J1939.Request(PgnLong.ComponentIdentification, true, DestAddress, timeout, 6);
 
-            if (response.PGN == 65259)
+            if (response.PGN == (int)PgnLong.ComponentIdentification)
                 return PGNFEEB_ComponentId.Parse(response.Data);
 
             throw new AlbeRixException(string.Format("Failed to get component id message. Got {0}", response));
@@ -339,9 +339,9 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus
         /// <returns></returns>
         public PGNFEDA_SoftwareId GetSoftwareId(int timeout = DEFAULT_TIMEOUT)
         {
-            var response = J1939.Request((PgnLong)65242, true, DestAddress, timeout, 6);
+            var response = J1939.Request(PgnLong.SoftwareIdentification, true, DestAddress, timeout, 6);
 
-            if (response.PGN == 65242)
+            if (response.PGN == (int)PgnLong.SoftwareIdentification)
                 return PGNFEDA_SoftwareId.Parse(response.Data);
 
             throw new AlbeRixException(string.Format("Failed to get software id message. Got {0}", response));
@@ -352,7 +352,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus
         /// </summary>
         public void RequestCfgTargetHeightLevels()
         {
-            Request(126720);
+            Request(SSCfgHTargMessage.PGN);
         }
 
         /// <summary>
@@ -360,7 +360,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus
         /// </summary>
         public void RequestStatusMessage()
         {
-            J1939.Request((PgnLong)65288, true, DestAddress, 0, 6);
+            J1939.Request((PgnLong)StatusMessage.PGN, true, DestAddress, 0, 6);
         }
 
         /// <summary>
@@ -368,7 +368,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus
         /// </summary>
         public void RequestTargetHeightConfig()
         {
-            J1939.Request((PgnLong)65284, true, DestAddress, 0, 6);
+            J1939.Request((PgnLong)TargetHeightConfigMessage.PGN, true, DestAddress, 0, 6);
         }
 
         /// <summary>
@@ -376,7 +376,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus
         /// </summary>
         public void RequestTargetHeightLevels()
         {
-            J1939.Request((PgnLong)65283, true, DestAddress, 0, 6);
+            J1939.Request((PgnLong)TargetHeightLevelsMessage.PGN, true, DestAddress, 0, 6);
         }
 
         /// <summary>
@@ -386,11 +386,11 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus
         {
             if(Position == ControllerPosition.Center)
             {
-                J1939.Request((PgnLong)65285, true, DestAddress, 0, 6);
+                J1939.Request((PgnLong)AirSuspensionControl3Message.PGN_Center, true, DestAddress, 0, 6);
                 return;
             }
 
-            J1939.Request((PgnLong)65113, true, DestAddress, 0, 6);
+            J1939.Request((PgnLong)AirSuspensionControl3Message.PGN_Standard, true, DestAddress, 0, 6);
         }
 
         /// <summary>
@@ -400,11 +400,11 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus
         {
             if (Position == ControllerPosition.Center)
             {
-                J1939.Request((PgnLong)65286, true, DestAddress, 0, 6);
+                J1939.Request((PgnLong)AirSuspensionControl4Message.PGN_Center, true, DestAddress, 0, 6);
                 return;
             }
 
-            J1939.Request((PgnLong)65112, true, DestAddress, 0, 6);
+            J1939.Request((PgnLong)AirSuspensionControl4Message.PGN_Standard, true, DestAddress, 0, 6);
         }
 
         /// <summary>

@@ -131,10 +131,10 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus.Services
 
             switch (e.Packet.PGN)
             {
-                case 65226:
+                case (int)PgnLong.ActiveDTC:
                     OnTroubleCodeReceived(busController, true, new TroubleCodeCollection(e.Packet)); break;
 
-                case 65227:
+                case (int)PgnLong.PrevActiveDTC:
                     OnTroubleCodeReceived(busController, false, new TroubleCodeCollection(e.Packet)); break;
             }
         }
@@ -150,7 +150,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus.Services
                 try
                 {
                     foreach (var busController in _listeningControllers.Values)
-                        busController.Request(65227);
+                        busController.Request((int)PgnLong.PrevActiveDTC);
                 }
                 catch (Exception e)
                 {
