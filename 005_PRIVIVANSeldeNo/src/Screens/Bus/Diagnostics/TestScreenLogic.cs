@@ -186,34 +186,34 @@ namespace PRIVIVAN.SeldeNo.Screens.Bus.Diagnostics
 
 			switch (pgn)
 			{
-				case 0x00FE59:	// Air Suspension Control 3
+				case AirSuspensionControl3Message.PGN_Standard:	// Air Suspension Control 3
 					OnAirSuspensionControl3(e.Packet.SourceAddress, AirSuspensionControl3Message.Create(e.Packet.Data));
 					break;
-				case 0x00D200:	// Air Suspension Control 2
+				case AirSuspensionControl2Message.PGN:	// Air Suspension Control 2
 					OnAirSuspensionControl2(e.Packet.SourceAddress, AirSuspensionControl2Message.Create(e.Packet.Ps, e.Packet.Data));
 					break;
-				case 0x00FF05:	// Air Suspension Control 3
+				case AirSuspensionControl3Message.PGN_Center:	// Air Suspension Control 3
 					OnAirSuspensionControl3(e.Packet.SourceAddress, AirSuspensionControl3Message.Create(e.Packet.Data));
 					break;
-				case 0x00FE58:
+				case AirSuspensionControl4Message.PGN_Standard:
 					OnAirSuspensionControl4(e.Packet.SourceAddress, AirSuspensionControl4Message.Create(e.Packet.Data));
 					break;
-				case 0x00FF06:
+				case AirSuspensionControl4Message.PGN_Center:
 					OnAirSuspensionControl4(e.Packet.SourceAddress, AirSuspensionControl4Message.Create(e.Packet.Data));
 					break;
-				case 0x00FF08:
+				case StatusMessage.PGN:
 					OnStatus(e.Packet.SourceAddress, StatusMessage.Create(e.Packet.Data));
 					break;
-				case 0x00FEAE:
+				case Air1Message.PGN:
 					OnAir1(e.Packet.SourceAddress, Air1Message.Create(e.Packet.Data));
 					break;
-				case 0x00FF03:	// TargetHeight2 (Levels)
+				case TargetHeightLevelsMessage.PGN:	// TargetHeight2 (Levels)
 					OnTargetHeightLevels(e.Packet.SourceAddress, TargetHeightLevelsMessage.Create(e.Packet.Data));
 					break;
-				case 0x00FF04:
+				case TargetHeightConfigMessage.PGN:
 					OnTargetHeightConfig(e.Packet.SourceAddress, TargetHeightConfigMessage.Create(e.Packet.Data));
 					break;
-				case 0x00FF07:
+				case ModeStatusMessage.PGN:
 					break;
 			}
 		}
