@@ -40,7 +40,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.CTIS.Messages
             msg.NumberOfTerrains = data[0] & 0x0F;
             msg.NumberOfLoads = (data[0] & 0xF0) >> 4;
             // Any PGN other than PGN_FRONT, not only PGN_REAR, is treated as Rear.
-            msg.Group = (GroupType)((pgn == PGN_FRONT) ? 0 : 1);
+            msg.Group = (pgn == PGN_FRONT) ? GroupType.Front : GroupType.Rear;
             msg.TargetPressures = new float[msg.NumberOfTerrains, msg.NumberOfLoads];
 
             // The index counts entries across the whole table, terrain by terrain, so entry (t, l)
