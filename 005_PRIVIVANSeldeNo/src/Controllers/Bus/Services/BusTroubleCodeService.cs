@@ -94,7 +94,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus.Services
                 {
                     if (_listeningControllers.Count == 1)
                     {
-                        _requestTimer.Change(-1, -1);
+                        _requestTimer.Change(Timeout.Infinite, Timeout.Infinite);
                         _requestTimer.Dispose();
                         _requestTimer = null;
                     }
