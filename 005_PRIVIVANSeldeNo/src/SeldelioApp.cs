@@ -543,14 +543,11 @@ namespace PRIVIVAN.SeldeNo
         public IList<HelpManual> GetHelpManuals()
         {
             var path = (Configuration as ISeldelioConfig).ManualsPath;
-            var items =  new List<HelpManual>()
+            return new List<HelpManual>()
             {
                 new HelpManual("CTIS", "CTIS Help Manual", Path.Combine(path, CTISController.HelpManualFileName), typeof(CTISController)),
                 new HelpManual("Smart Suspension", "Smart Suspension Manual", Path.Combine(path, BusController.HelpManualFileName), typeof(BusController))
             };
-
-
-            return items;
         }
 
         public bool CheckEngPassword(int seed, int password)

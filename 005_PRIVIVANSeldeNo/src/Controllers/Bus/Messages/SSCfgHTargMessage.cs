@@ -96,9 +96,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus.Messages
       data[6] = (byte)(VelocityLimit & 0xFF);
       data[7] = (byte)((VelocityLimit & 0xFF00) >> 8);
 
-      var packet                        = new J1939Packet(sourceAddress, PGN | destAddress, data);
-      
-      return packet;
+      return new J1939Packet(sourceAddress, PGN | destAddress, data);
     }
   }
 }

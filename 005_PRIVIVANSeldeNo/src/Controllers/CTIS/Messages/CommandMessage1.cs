@@ -63,8 +63,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.CTIS.Messages
 
         public static CommandMessage1 Create()
         {
-            var message = new CommandMessage1();
-            return message;
+            return new CommandMessage1();
         }
 
 

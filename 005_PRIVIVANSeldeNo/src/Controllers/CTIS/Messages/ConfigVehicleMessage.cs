@@ -47,9 +47,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.CTIS.Messages
 
         public static ConfigVehicleMessage Create(byte[] data)
         {
-            var configMessage = new ConfigVehicleMessage();
-
-            return configMessage;
+            return new ConfigVehicleMessage();
         }
 
         public static ConfigVehicleMessage Create()

@@ -19,9 +19,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.CTIS.Messages
 
         public static ConfigVehicleMessage2 Create(byte[] data)
         {
-            var configMessage = new ConfigVehicleMessage2();
-
-            return configMessage;
+            return new ConfigVehicleMessage2();
         }
 
         public static ConfigVehicleMessage2 Create()

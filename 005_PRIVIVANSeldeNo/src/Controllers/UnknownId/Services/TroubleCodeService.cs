@@ -59,9 +59,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.UnknownId.Services
 
         public bool ClearAllCodes(IController controller)
         {
-            var clearTestResult = (controller as BaseControllerJ1939).ClearTroubleCodes(2000);
-
-            return clearTestResult;
+            return (controller as BaseControllerJ1939).ClearTroubleCodes(2000);
         }
 
         private void Service_TroubleCodeReceived(IController controller, IList<TroubleCode> troubleCode)
