@@ -142,7 +142,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.CTIS.Services
                 _hashBuilder.Clear();
                 _hashBuilder.Append(isActive ? "A" : "H").Append(tc.SPN).Append(tc.FMI);
 
-                var desc = ctis.GetCodeDescription(tc.SPN, (int)tc.FMI);
+                var desc = ctis.GetCodeDescription(tc.SPN, tc.FMI);
 
                 var llCode = new CTISTroubleCode(Hash.GetHash(default(Hash.HashType), _hashBuilder.ToString()));
 
