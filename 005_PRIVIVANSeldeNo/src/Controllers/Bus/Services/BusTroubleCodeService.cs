@@ -94,7 +94,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus.Services
                 {
                     if (_listeningControllers.Count == 1)
                     {
-                        _requestTimer.Change(-1, -1);
+                        _requestTimer.Change(Timeout.Infinite, Timeout.Infinite);
                         _requestTimer.Dispose();
                         _requestTimer = null;
                     }
@@ -131,11 +131,11 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus.Services
 
             switch (e.Packet.PGN)
             {
-                case 65226:
-                    OnTroubleCodeRecieved(busController, true, new TroubleCodeCollection(e.Packet)); break;
+                case (int)PgnLong.ActiveDTC:
+                    OnTroubleCodeReceived(busController, true, new TroubleCodeCollection(e.Packet)); break;
 
-                case 65227:
-                    OnTroubleCodeRecieved(busController, false, new TroubleCodeCollection(e.Packet)); break;
+                case (int)PgnLong.PrevActiveDTC:
+                    OnTroubleCodeReceived(busController, false, new TroubleCodeCollection(e.Packet)); break;
             }
         }
 
@@ -150,7 +150,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus.Services
                 try
                 {
                     foreach (var busController in _listeningControllers.Values)
-                        busController.Request(65227);
+                        busController.Request((int)PgnLong.PrevActiveDTC);
                 }
                 catch (Exception e)
                 {
@@ -165,7 +165,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.Bus.Services
         /// <param name="bus"></param>
         /// <param name="isActive"></param>
         /// <param name="codes"></param>
-        private void OnTroubleCodeRecieved(BusController bus, bool isActive, TroubleCodeCollection codes)
+        private void OnTroubleCodeReceived(BusController bus, bool isActive, TroubleCodeCollection codes)
         {
             var busCodes = new List<PRIVIVAN.AlbeRix.Service.TroubleCode.TroubleCode>();
 

@@ -96,14 +96,14 @@ namespace PRIVIVAN.SeldeNo.Controllers.CTIS.Services
                 switch (e.Packet.PGN)
                 {                        
                     case (int)J1939Pgn.DM1_ACTIVE_DIAGNOSTIC_TROUBLE_CODES:
-                        this.OnTroubleCodeRecieved(
+                        this.OnTroubleCodeReceived(
                             source, 
                             true, 
                             new TroubleCodeCollection(e.Packet));
                         break;
 
                     case (int) J1939Pgn.DM2_PREVIOUSLY_ACTIVE_DIAGNOSTIC_TROUBLE_CODES:
-                        this.OnTroubleCodeRecieved(
+                        this.OnTroubleCodeReceived(
                             source,
                             false,
                             new TroubleCodeCollection(e.Packet));
@@ -133,7 +133,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.CTIS.Services
             }
         }
 
-        private void OnTroubleCodeRecieved(CTISController ctis, bool isActive, TroubleCodeCollection codes)
+        private void OnTroubleCodeReceived(CTISController ctis, bool isActive, TroubleCodeCollection codes)
         {
             var llCodes = new List<PRIVIVAN.AlbeRix.Service.TroubleCode.TroubleCode>();
 
@@ -142,7 +142,7 @@ namespace PRIVIVAN.SeldeNo.Controllers.CTIS.Services
                 _hashBuilder.Clear();
                 _hashBuilder.Append(isActive ? "A" : "H").Append(tc.SPN).Append(tc.FMI);
 
-                var desc = ctis.GetCodeDescription(tc.SPN, (int)tc.FMI);
+                var desc = ctis.GetCodeDescription(tc.SPN, tc.FMI);
 
                 var llCode = new CTISTroubleCode(Hash.GetHash(default(Hash.HashType), _hashBuilder.ToString()));
 
