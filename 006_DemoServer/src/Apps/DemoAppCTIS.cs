@@ -164,7 +164,7 @@ namespace DemoServer.Apps
                 dm1.SourceAddress = controller.SourceAddress;
                 dm1.Data = new byte[] { 0xF7, 0xFF, 0x00, 0xE0, 0xE1, 0x7F, 0x10, 0xE0, 0xF3, 0x7F, 0x0F, 0xE0, 0xF3, 0x7F, };
                 controller.Send(dm1, 0xFF);
-                controller.SetStateVar("lastDm1", (Int32)Environment.TickCount);
+                controller.SetStateVar("lastDm1", Environment.TickCount);
             }
 
             // TSL Feedback
@@ -204,7 +204,7 @@ namespace DemoServer.Apps
                 dm1.SourceAddress = controller.SourceAddress;
                 dm1.Data = new byte[] { 0xF7, 0xFF, 0x00, 0xE0, 0xE1, 0x7F, 0x10, 0xE0, 0xF3, 0x7F, };
                 controller.Send(dm1, 0xFF);
-                controller.SetStateVar("lastDm1", (Int32)Environment.TickCount);
+                controller.SetStateVar("lastDm1", Environment.TickCount);
             }
 
             // TSL Feedback
