@@ -41,8 +41,7 @@ namespace DemoServer.Data
 
         public byte EvalByte(params object[] args)
         {
-            var d = (Expression as DynamicExpression<Delegate_EvalByte>);
-            return d.Eval(args);
+            return (Expression as DynamicExpression<Delegate_EvalByte>).Eval(args);
         }
 
         public object GetValue()

@@ -294,9 +294,7 @@ namespace DemoServer.DemoAppXml
 
         private static XmlSendPgn ParseSendPgn(XElement element)
         {
-            XmlSendPgn result = XmlSendPgn.Parse(element);
-
-            return result;
+            return XmlSendPgn.Parse(element);
         }
 
         private static XmlData ParseData(XElement element)
@@ -397,15 +395,11 @@ namespace DemoServer.DemoAppXml
 
         private static XmlBit ParseBit(XElement element)
         {
-            XmlBit result = XmlBit.Parse(element);
-
-            return result;
+            return XmlBit.Parse(element);
         }
         private static XmlBytes ParseBytes(XElement element)
         {
-            XmlBytes result = XmlBytes.Parse(element);
-
-            return result;
+            return XmlBytes.Parse(element);
         }
 
         private static XmlByte ParseByte(XElement element)
@@ -415,9 +409,7 @@ namespace DemoServer.DemoAppXml
 
         private static XmlText ParseText(XElement element)
         {
-            XmlText result = XmlText.Parse(element);
-
-            return result;
+            return XmlText.Parse(element);
         }
     }
 }

@@ -13,9 +13,7 @@ namespace DemoServer.DemoAppXml.XmlTypes
 
         public static XmlBit Parse(XElement element)
         {
-            XmlBit result = new XmlBit(element);
-            
-            return result; 
+            return new XmlBit(element);
         }
     }
 }

@@ -13,8 +13,7 @@ namespace DemoServer.DemoAppXml.XmlTypes
 
         public static XmlByte Parse(XElement element)
         {
-             XmlByte result = new XmlByte(element);
-            return result;
+            return new XmlByte(element);
         }
     }
 }

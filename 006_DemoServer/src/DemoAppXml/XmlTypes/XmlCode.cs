@@ -10,9 +10,7 @@ namespace DemoServer.DemoAppXml.XmlTypes
 
         public static XmlCode Parse(XElement element)
         {
-            XmlCode result = new XmlCode();
-
-            return result;
+            return new XmlCode();
         }
     }
 }

@@ -41,8 +41,7 @@ namespace DemoServer.DemoAppXml.XmlTypes
         {
             XmlDemoApp result = new XmlDemoApp();
             
-            string name = GetAttribute("name", element, true);
-            result.Name = name;
+            result.Name = GetAttribute("name", element, true);
             
             return result;
         }

@@ -13,9 +13,7 @@ namespace DemoServer.DemoAppXml.XmlTypes
 
         public static XmlText Parse(XElement element)
         {
-            XmlText result = new XmlText(element);
-            
-            return result;
+            return new XmlText(element);
         }
     }
 }
