@@ -58,8 +58,8 @@ namespace DemoServer.Data
                     {
                         if (v.Data.Data.Count > 0)
                         {
-                            var valu = new StaticValue<byte[]>(ParseData(v.Data));
-                            cd.Vars.SetVar($"${{{v.Name}}}", valu);
+                            var value = new StaticValue<byte[]>(ParseData(v.Data));
+                            cd.Vars.SetVar($"${{{v.Name}}}", value);
                         }
                     }
                     else if (v.Expression != null)
