@@ -235,7 +235,7 @@ namespace DemoServer.Data
                 }
                 else if (d is XmlBit)
                 {
-                    byte ba = BitToByteArray(d);
+                    byte ba = BitToByte(d);
 
                     if (tr.Count > byteOffset)
                     {
@@ -256,7 +256,7 @@ namespace DemoServer.Data
             return Encoding.Default.GetBytes(s);
         }
 
-        private byte BitToByteArray(BaseXmlTypeData bitData)
+        private byte BitToByte(BaseXmlTypeData bitData)
         {
             int num, bitPos, bitLen;
 
