@@ -160,30 +160,30 @@ namespace DemoServer.Data
                 int varValue = val.GetInt();
 
                 ulong afterValue;
-                int afterMathMul = afterMath.Length;
+                int afterMathDigits = afterMath.Length;
                 if (!PRIVIVAN.AlbeRix.Helpers.Numbers.TryParse(afterMath, 16, out afterValue))
                 {
                     if (afterMath.Length > 0)//if this is the case, we really cant parse it
                         throw new Exception();
-                    afterMathMul = 0;//1 * 0 = 0, so the vars value not effected by what is after it
+                    afterMathDigits = 0;//1 * 0 = 0, so the vars value not effected by what is after it
                 }
 
-                ulong beforeMathMul = (ulong)(varValue * Math.Pow(16, afterMathMul));
+                ulong shiftedVarValue = (ulong)(varValue * Math.Pow(16, afterMathDigits));
 
                 ulong beforeValue;
-                int beforeMathMul2 = beforeMath.Length;
+                int beforeMathDigits = beforeMath.Length;
                 if (!PRIVIVAN.AlbeRix.Helpers.Numbers.TryParse(beforeMath, 16, out beforeValue))
                 {
                     if (beforeMath.Length > 0)//if this is the case, we really cant parse it
                         throw new Exception();
-                    beforeMathMul2 = 0;//1 * 0 = 0, so the vars value not effected by what is before it
+                    beforeMathDigits = 0;//1 * 0 = 0, so the vars value not effected by what is before it
                 }
 
-                int newValue = (int)beforeMathMul;
-                if (afterMathMul > 0)
+                int newValue = (int)shiftedVarValue;
+                if (afterMathDigits > 0)
                     newValue += (int)afterValue;
-                if (beforeMathMul2 > 0)
-                    newValue += (int)(beforeValue * Math.Pow(16, afterMathMul + val.ByteSize * 2));
+                if (beforeMathDigits > 0)
+                    newValue += (int)(beforeValue * Math.Pow(16, afterMathDigits + val.ByteSize * 2));
 
                 return newValue;
             }
