@@ -159,11 +159,11 @@ namespace DemoServer.Apps
             {
                 // Send DM 1
                 J1939Packet dm1 = new J1939Packet();
-                dm1.PGN = 0xFECA;
+                dm1.PGN = (int)PgnLong.ActiveDTC;
                 dm1.Priority = 6;
                 dm1.SourceAddress = controller.SourceAddress;
                 dm1.Data = new byte[] { 0xF7, 0xFF, 0x00, 0xE0, 0xE1, 0x7F, 0x10, 0xE0, 0xF3, 0x7F, 0x0F, 0xE0, 0xF3, 0x7F, };
-                controller.Send(dm1, 0xFF);
+                controller.Send(dm1, J1939Engine.GlobalAddress);
                 controller.SetStateVar("lastDm1", Environment.TickCount);
             }
 
@@ -199,11 +199,11 @@ namespace DemoServer.Apps
             {
                 // Send DM 1
                 J1939Packet dm1 = new J1939Packet();
-                dm1.PGN = 0xFECA;
+                dm1.PGN = (int)PgnLong.ActiveDTC;
                 dm1.Priority = 6;
                 dm1.SourceAddress = controller.SourceAddress;
                 dm1.Data = new byte[] { 0xF7, 0xFF, 0x00, 0xE0, 0xE1, 0x7F, 0x10, 0xE0, 0xF3, 0x7F, };
-                controller.Send(dm1, 0xFF);
+                controller.Send(dm1, J1939Engine.GlobalAddress);
                 controller.SetStateVar("lastDm1", Environment.TickCount);
             }
 
@@ -238,18 +238,18 @@ namespace DemoServer.Apps
             if (packet.PduFormat == PduFormat.PDU1)
             {
                 // PS == 255 or == my Source Address
-                if (packet.Ps == 255 || packet.Ps == controller.SourceAddress)
+                if (packet.Ps == J1939Engine.GlobalAddress || packet.Ps == controller.SourceAddress)
                 {
                     // check if this is a seldelio bus request
-                    if ((packet.PGN & 0xFF00) == 0xEA00)
+                    if ((packet.PGN & 0xFF00) == (int)PgnLong.Request)
                     {
                         Int32 pgnRequest = Pgn.ToInt(packet.Data, 0);
-                        if (pgnRequest == 0xFDC5)
+                        if (pgnRequest == (int)PgnLong.EcuIdentification)
                         {
                             // seldelio source adress claim request
                             String response = (controller.SourceAddress == 0x33) ? "PartNumber*HardwareSerial*REAR*EcuType*ManName*HardId" : "PartNumber*HardwareSerial*FRONT*EcuType*ManName*HardId";
                             byte[] responseData = Encoding.ASCII.GetBytes(response);
-                            Int32 pgn = 0xFDC5;
+                            Int32 pgn = (int)PgnLong.EcuIdentification;
                             Int32 pgnInv = (pgn & 0xFF0000) >> 16 | (pgn & 0xFF00) | (pgn & 0xFF);
                             controller.Send(new J1939Packet()
                             {
@@ -259,7 +259,7 @@ namespace DemoServer.Apps
                                 Data = responseData
                             }, 0xF9);
                         } // seldelio source adress claim / id request
-                        else if (pgnRequest == 0xFEDA)
+                        else if (pgnRequest == (int)PgnLong.SoftwareIdentification)
                         {
                             String stringToSend = "SOFT_BUILD*SOFT_VARIANT*SOFT_OEM*SOFT_PDN";
                             byte[] responseData = Encoding.ASCII.GetBytes(stringToSend);
@@ -267,7 +267,7 @@ namespace DemoServer.Apps
                             Array.Copy(responseData, 0, newResponseData, 1, responseData.Length);
                             // field count
                             newResponseData[0] = 4;
-                            Int32 pgn = 0xFEDA;
+                            Int32 pgn = (int)PgnLong.SoftwareIdentification;
                             Int32 pgnInv = (pgn & 0xFF0000) >> 16 | (pgn & 0xFF00) | (pgn & 0xFF);
                             controller.Send(new J1939Packet()
                             {
@@ -289,11 +289,11 @@ namespace DemoServer.Apps
                                 Data = responseData
                             });
                         }// diag request
-                        else if (pgnRequest == 0xFEEB) // manuf
+                        else if (pgnRequest == (int)PgnLong.ComponentIdentification) // manuf
                         {
                             String response = "MAKE*MODEL*CompSerialNumber*PDNAssembly";
                             byte[] responseData = Encoding.ASCII.GetBytes(response);
-                            Int32 pgn = 0xFEEB;
+                            Int32 pgn = (int)PgnLong.ComponentIdentification;
                             Int32 pgnInv = (pgn & 0xFF0000) >> 16 | (pgn & 0xFF00) | (pgn & 0xFF);
                             controller.Send(new J1939Packet()
                             {

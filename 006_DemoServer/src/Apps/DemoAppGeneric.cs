@@ -156,9 +156,9 @@ namespace DemoServer.Apps
             ControllerState state;
             if (States.TryGetValue(controller.SourceAddress, out state))
             {
-                if (packet.PduFormat == PduFormat.PDU2 || packet.Ps == 0xFF || packet.Ps == controller.SourceAddress)
+                if (packet.PduFormat == PduFormat.PDU2 || packet.Ps == J1939Engine.GlobalAddress || packet.Ps == controller.SourceAddress)
                 {
-                    if ((packet.PGN & 0xFF00) == 0xEA00)
+                    if ((packet.PGN & 0xFF00) == (int)PgnLong.Request)
                     {
                         int pgn = Pgn.ToInt(packet.Data, 0);
                         if (state.Data.Pgns.ContainsKey(pgn))
@@ -221,7 +221,7 @@ namespace DemoServer.Apps
                     }
                     else if (packet.PduFormat == PduFormat.PDU2)
                     {
-                        destAddress = 0xFF;
+                        destAddress = J1939Engine.GlobalAddress;
                     }
                 }
                 controller.Send(packet, destAddress);
