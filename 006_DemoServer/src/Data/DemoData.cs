@@ -58,8 +58,8 @@ namespace DemoServer.Data
                     {
                         if (v.Data.Data.Count > 0)
                         {
-                            var valu = new StaticValue<byte[]>(ParseData(v.Data));
-                            cd.Vars.SetVar($"${{{v.Name}}}", valu);
+                            var value = new StaticValue<byte[]>(ParseData(v.Data));
+                            cd.Vars.SetVar($"${{{v.Name}}}", value);
                         }
                     }
                     else if (v.Expression != null)
@@ -235,7 +235,7 @@ namespace DemoServer.Data
                 }
                 else if (d is XmlBit)
                 {
-                    byte ba = BitToByteArray(d);
+                    byte ba = BitToByte(d);
 
                     if (tr.Count > byteOffset)
                     {
@@ -256,7 +256,7 @@ namespace DemoServer.Data
             return Encoding.Default.GetBytes(s);
         }
 
-        private byte BitToByteArray(BaseXmlTypeData bitData)
+        private byte BitToByte(BaseXmlTypeData bitData)
         {
             int num, bitPos, bitLen;
 
