@@ -165,8 +165,8 @@ namespace GaugesLibrary
         double seconds = Math.Abs(zeroOrActualValue - nc.Value) / (nc.ParentGauge.ValueMax - nc.ParentGauge.ValueMin) / 2 * nc.SecondsPerNeedleFullRev;
 
         DoubleAnimation doubleAnimation = new DoubleAnimation();
-        doubleAnimation.To = Convert.ToDouble(zeroOrActualValue);
-        doubleAnimation.From = Convert.ToDouble(nc.Value);
+        doubleAnimation.To = zeroOrActualValue;
+        doubleAnimation.From = nc.Value;
         doubleAnimation.Duration = new Duration(TimeSpan.FromSeconds(seconds));
         Storyboard.SetTarget(doubleAnimation, nc);
         Storyboard.SetTargetProperty(doubleAnimation, new PropertyPath(ValueProperty));
@@ -181,7 +181,7 @@ namespace GaugesLibrary
     {
       var da = new DoubleAnimation();
 
-      da.To = Convert.ToDouble(toValue);
+      da.To = toValue;
       da.Duration = new Duration(TimeSpan.FromSeconds(duration));
 
       Storyboard.SetTarget(da, gaugeControl);
