@@ -196,7 +196,7 @@ namespace GaugesLibrary
       double needleProportionalHeadSize = 12;
       double needleLength = 90;
       double needleProportionalTailSize = 1.75;
-      double needleOveralllength = 95;
+      double needleOverallLength = 95;
 
       StringBuilder sb = new StringBuilder();
       sb.Append(needleProportionalHeadSize.ToString(System.Globalization.CultureInfo.InvariantCulture) + " ");
@@ -205,15 +205,13 @@ namespace GaugesLibrary
       sb.Append("-" + needleProportionalHeadSize.ToString(System.Globalization.CultureInfo.InvariantCulture) + " ");
       sb.Append("-" + needleLength.ToString(System.Globalization.CultureInfo.InvariantCulture) + " ");
       sb.Append("-" + needleProportionalTailSize.ToString(System.Globalization.CultureInfo.InvariantCulture) + " ");
-      sb.Append("-" + needleOveralllength.ToString(System.Globalization.CultureInfo.InvariantCulture) + " ");
+      sb.Append("-" + needleOverallLength.ToString(System.Globalization.CultureInfo.InvariantCulture) + " ");
       sb.Append("0 ");
       sb.Append("-" + needleLength.ToString(System.Globalization.CultureInfo.InvariantCulture) + " ");
       sb.Append(needleProportionalTailSize.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
       // Build a line up space shuttle like needle shape
-      string pc = sb.ToString();
-
-      Needle.Points = PointCollection.Parse(pc);
+      Needle.Points = PointCollection.Parse(sb.ToString());
     }
   }
 }
