@@ -165,8 +165,8 @@ namespace GaugesLibrary
         double seconds = Math.Abs(zeroOrActualValue - nc.Value) / (nc.ParentGauge.ValueMax - nc.ParentGauge.ValueMin) / 2 * nc.SecondsPerNeedleFullRev;
 
         DoubleAnimation doubleAnimation = new DoubleAnimation();
-        doubleAnimation.To = Convert.ToDouble(zeroOrActualValue);
-        doubleAnimation.From = Convert.ToDouble(nc.Value);
+        doubleAnimation.To = zeroOrActualValue;
+        doubleAnimation.From = nc.Value;
         doubleAnimation.Duration = new Duration(TimeSpan.FromSeconds(seconds));
         Storyboard.SetTarget(doubleAnimation, nc);
         Storyboard.SetTargetProperty(doubleAnimation, new PropertyPath(ValueProperty));
@@ -181,7 +181,7 @@ namespace GaugesLibrary
     {
       var da = new DoubleAnimation();
 
-      da.To = Convert.ToDouble(toValue);
+      da.To = toValue;
       da.Duration = new Duration(TimeSpan.FromSeconds(duration));
 
       Storyboard.SetTarget(da, gaugeControl);
@@ -196,7 +196,7 @@ namespace GaugesLibrary
       double needleProportionalHeadSize = 12;
       double needleLength = 90;
       double needleProportionalTailSize = 1.75;
-      double needleOveralllength = 95;
+      double needleOverallLength = 95;
 
       StringBuilder sb = new StringBuilder();
       sb.Append(needleProportionalHeadSize.ToString(System.Globalization.CultureInfo.InvariantCulture) + " ");
@@ -205,15 +205,13 @@ namespace GaugesLibrary
       sb.Append("-" + needleProportionalHeadSize.ToString(System.Globalization.CultureInfo.InvariantCulture) + " ");
       sb.Append("-" + needleLength.ToString(System.Globalization.CultureInfo.InvariantCulture) + " ");
       sb.Append("-" + needleProportionalTailSize.ToString(System.Globalization.CultureInfo.InvariantCulture) + " ");
-      sb.Append("-" + needleOveralllength.ToString(System.Globalization.CultureInfo.InvariantCulture) + " ");
+      sb.Append("-" + needleOverallLength.ToString(System.Globalization.CultureInfo.InvariantCulture) + " ");
       sb.Append("0 ");
       sb.Append("-" + needleLength.ToString(System.Globalization.CultureInfo.InvariantCulture) + " ");
       sb.Append(needleProportionalTailSize.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
       // Build a line up space shuttle like needle shape
-      string pc = sb.ToString();
-
-      Needle.Points = PointCollection.Parse(pc);
+      Needle.Points = PointCollection.Parse(sb.ToString());
     }
   }
 }
