@@ -2,7 +2,7 @@
 -- and SeldelioAppData. The build runs it through sqlite3 (PRIVIVAN.SeldeNo.csproj, target
 -- BuildAppDatabase) into $(OutDir)SeldelioApp.db.
 --
--- Discovery: Controller (001 Controllers/controller.cs) runs each EcuDiscovery.DiscoveryExpression
+-- Discovery: Controller (001 Controllers/Controller.cs) runs each EcuDiscovery.DiscoveryExpression
 -- (a C# method body over the raw packet "byte[] data": data[0] priority/DP, data[1] PF, data[2] PS,
 -- data[3] source address, data[4..] payload) on every received packet. The same packets keep a found
 -- controller alive (MonitorDisconnect: silent for 3000 ms = gone). What the DemoServer's apps
