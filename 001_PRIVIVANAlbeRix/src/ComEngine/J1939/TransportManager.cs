@@ -128,7 +128,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
 
             // if this is the last packet
             var lastPacket = packetNum == transaction.NumPacketsToSend;
-            transaction.TimeoutTimer.Change(-1, -1);
+            transaction.TimeoutTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
             if (lastPacket)
                 packetSize = transaction.NumBytesToSend - packetOffset;
@@ -149,7 +149,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
                 OnPacketReceived(transaction.AssembledPacket);
             }
             else {
-                transaction.TimeoutTimer.Change(TransactionTimeout, -1);
+                transaction.TimeoutTimer.Change(TransactionTimeout, Timeout.Infinite);
             }
         }
 
@@ -158,7 +158,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
                 var transaction = NewRxTransaction(packet);
                 if (transaction != null) {
                     _engine.ClearToSend(packet.SourceAddress, rts.NumPackets, 1, rts.PGN, 7, packet.Ps);
-                    transaction.TimeoutTimer.Change(TransactionTimeout, -1);
+                    transaction.TimeoutTimer.Change(TransactionTimeout, Timeout.Infinite);
                 }
             }
         }
@@ -242,7 +242,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
                 // create new transaction
                 transaction = NewRxTransaction(packet);
                 if (transaction != null)
-                    transaction.TimeoutTimer.Change(TransactionTimeout, -1);
+                    transaction.TimeoutTimer.Change(TransactionTimeout, Timeout.Infinite);
             }
         }
 
@@ -263,7 +263,7 @@ namespace PRIVIVAN.AlbeRix.ComEngine.J1939 {
 
             if (!transactionExists) {
                 var transaction = new RxTransaction(id, packet);
-                transaction.TimeoutTimer = new Timer(OnTransactionTimeout, transaction, -1, -1);
+                transaction.TimeoutTimer = new Timer(OnTransactionTimeout, transaction, Timeout.Infinite, Timeout.Infinite);
 
                 if (transaction.Type == TransactionType.Direct) _directTransactions.Add(id, transaction);
                 else if (transaction.Type == TransactionType.BAM) _bamTransactions.Add(id, transaction);
