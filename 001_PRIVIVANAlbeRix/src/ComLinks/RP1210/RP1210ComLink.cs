@@ -93,13 +93,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.RP1210
                 // State is not Connected, so Disconnect would leave the endpoint open: release it here
                 if (_endPoint != null)
                 {
-                    _endPoint.EndPointStateChanged -= _endPoint_EndPointStateChanged;
-                    if (_endPoint.State == EndPointState.Connected || _endPoint.State == EndPointState.Error)
-                        _endPoint.Disconnect();
-
-                    _endPoint.DataAvailable -= _endPoint_DataAvailable;
-                    _endPoint = null;
-                    ConnectedEndPoint = null;
+                    ReleaseEndPoint();
                 }
 
                 OnStatusReceived(this, new ComLinkStatusEventArgs(ComLinkStatusEventArgs.EventType.ConnectionFailed));
@@ -118,13 +112,7 @@ namespace PRIVIVAN.AlbeRix.ComLinks.RP1210
                 {
                     if (_endPoint != null)
                     {
-                        _endPoint.EndPointStateChanged -= _endPoint_EndPointStateChanged;
-                        if (_endPoint.State == EndPointState.Connected || _endPoint.State == EndPointState.Error)
-                            _endPoint.Disconnect();
-
-                        _endPoint.DataAvailable -= _endPoint_DataAvailable;
-                        _endPoint = null;
-                        ConnectedEndPoint = null;
+                        ReleaseEndPoint();
                         State = DeviceState.Disconnected;
                         PostDisconnect();
                         OnStatusReceived(this, new ComLinkStatusEventArgs(ComLinkStatusEventArgs.EventType.Disconnected));
@@ -346,6 +334,20 @@ namespace PRIVIVAN.AlbeRix.ComLinks.RP1210
         #endregion
 
         #region Private Functions
+
+        /// <summary>
+        /// Detaches from the endpoint, disconnects it if it is connected (or in error) and lets it go.
+        /// </summary>
+        private void ReleaseEndPoint()
+        {
+            _endPoint.EndPointStateChanged -= _endPoint_EndPointStateChanged;
+            if (_endPoint.State == EndPointState.Connected || _endPoint.State == EndPointState.Error)
+                _endPoint.Disconnect();
+
+            _endPoint.DataAvailable -= _endPoint_DataAvailable;
+            _endPoint = null;
+            ConnectedEndPoint = null;
+        }
 
         private void _endPoint_DataAvailable(object sender, EndPointDataAvailableEventArgs e)
         {
